@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace AtcTrainer.Contracts.Enums;
+
+/// <summary>
+/// Serialized by name; renaming a member breaks existing JSON.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<AtisCapability>))]
+public enum AtisCapability
+{
+    Fixed,
+    Rotating,
+    RotatingOrReal
+}

@@ -1,0 +1,15 @@
+using System.Text.Json.Serialization;
+
+namespace AtcTrainer.Contracts.Enums;
+
+/// <summary>
+/// Serialized by name; renaming a member breaks existing JSON.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<ControllerPositionType>))]
+public enum ControllerPositionType
+{
+    Ground,
+    Tower,
+    Approach,
+    Center
+}

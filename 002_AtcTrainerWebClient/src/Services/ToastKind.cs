@@ -1,0 +1,4 @@
+namespace AtcTrainer.Web.Client.Services;
+
+/// <summary>Severity of a toast notification.</summary>
+public enum ToastKind { Info, Success, Warning, Error }

@@ -1,0 +1,6 @@
+namespace AtcTrainer.Web.Client.Shared.Editor;
+
+public sealed class AliasFormModel
+{
+    public string Value { get; set; } = "";
+}

@@ -1,4 +1,3 @@
-using AtcTrainer.Contracts.Common;
 using AtcTrainer.Contracts.Enums;
 
 namespace AtcTrainer.Contracts.AircraftTypes;

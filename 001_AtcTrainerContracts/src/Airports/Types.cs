@@ -1,5 +1,4 @@
 using AtcTrainer.Contracts.Enums;       // OwnershipType, RunwaySurface, RunwayEdgeLighting
-using AtcTrainer.Contracts.Versioning; // IVersioned
 
 namespace AtcTrainer.Contracts.Airports;
 

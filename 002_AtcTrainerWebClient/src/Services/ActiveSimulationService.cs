@@ -1,7 +1,6 @@
 using AtcTrainer.Contracts.Capacity;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Simulation;
-using AtcTrainer.Web.Client.Models;
 using Microsoft.AspNetCore.Components;
 using HubState = Microsoft.AspNetCore.SignalR.Client.HubConnectionState;
 

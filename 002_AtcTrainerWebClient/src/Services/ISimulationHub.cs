@@ -19,16 +19,20 @@ public interface ISimulationHub : IAsyncDisposable
     Task StartAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Invokes a hub method and waits for it to return.</summary>
-    Task InvokeAsync(string method, params object[] args);
+    /// <remarks>
+    /// The params overload cannot also take a cancellation token, so callers that need to cancel
+    /// pass the arguments as an explicit array to the overload below.
+    /// </remarks>
+    Task InvokeAsync(string method, params object?[] args);
 
     /// <summary>Invokes a hub method and waits for its value.</summary>
-    Task<T> InvokeAsync<T>(string method, params object[] args);
+    Task<T> InvokeAsync<T>(string method, params object?[] args);
 
     /// <summary>
     /// Invokes a hub method that can be cancelled, so a server that has stopped answering
     /// surfaces as an <see cref="OperationCanceledException"/> (issue #128).
     /// </summary>
-    Task<T> InvokeAsync<T>(string method, object[] args, CancellationToken cancellationToken);
+    Task<T> InvokeAsync<T>(string method, object?[] args, CancellationToken cancellationToken);
 
     /// <summary>
     /// Raised when the connection re-establishes after a drop, with the new connection id.
@@ -40,6 +44,14 @@ public interface ISimulationHub : IAsyncDisposable
 
     /// <summary>Raised when the connection closes for good, after reconnect is exhausted.</summary>
     event Func<Exception?, Task>? Closed;
+}
+
+public interface ISimulationHubFactory
+{
+    /// <summary>
+    /// Each call returns a new, unstarted connection that the caller owns and must dispose.
+    /// </summary>
+    ISimulationHub Create();
 }
 
 /// <summary>
@@ -73,13 +85,13 @@ public sealed class SignalRSimulationHub : ISimulationHub
     public Task StartAsync(CancellationToken cancellationToken = default) =>
         _connection.StartAsync(cancellationToken);
 
-    public Task InvokeAsync(string method, params object[] args) =>
+    public Task InvokeAsync(string method, params object?[] args) =>
         _connection.InvokeCoreAsync(method, args);
 
-    public Task<T> InvokeAsync<T>(string method, params object[] args) =>
+    public Task<T> InvokeAsync<T>(string method, params object?[] args) =>
         _connection.InvokeCoreAsync<T>(method, args);
 
-    public Task<T> InvokeAsync<T>(string method, object[] args, CancellationToken cancellationToken) =>
+    public Task<T> InvokeAsync<T>(string method, object?[] args, CancellationToken cancellationToken) =>
         _connection.InvokeCoreAsync<T>(method, args, cancellationToken);
 
     public ValueTask DisposeAsync() => _connection.DisposeAsync();

@@ -29,9 +29,9 @@ public static class NavSections
     /// </summary>
     public static readonly NavGroup Simulator = new(
         Key: "simulator",
-        Title: "Simulator",
-        AnchorHref: "/simulation",
-        Prefixes: ["/simulation", "/simulator", "/replay"],
+        Label: "Simulator",
+        Href: "/simulation",
+        ActivePrefixes: ["/simulation", "/simulator", "/replay"],
         Items:
         [
             new("Play", "/simulation", NavLinkMatch.All),
@@ -43,9 +43,9 @@ public static class NavSections
 
     public static readonly NavGroup WorldEditor = new(
         Key: "world-editor",
-        Title: "World Editor",
-        AnchorHref: "/world-editor/airports",
-        Prefixes: ["/world-editor"],
+        Label: "World Editor",
+        Href: "/world-editor/airports",
+        ActivePrefixes: ["/world-editor"],
         Items:
         [
             Item("Areas", "/world-editor/areas"),
@@ -63,9 +63,9 @@ public static class NavSections
 
     public static readonly NavGroup Organization = new(
         Key: "organization",
-        Title: "My Organization",
-        AnchorHref: "/organization/classes",
-        Prefixes: ["/organization"],
+        Label: "My Organization",
+        Href: "/organization/classes",
+        ActivePrefixes: ["/organization"],
         Items:
         [
             Item("Classes", "/organization/classes"),
@@ -76,9 +76,9 @@ public static class NavSections
 
     public static readonly NavGroup Admin = new(
         Key: "admin",
-        Title: "Admin",
-        AnchorHref: "/admin/users",
-        Prefixes: ["/admin"],
+        Label: "Admin",
+        Href: "/admin/users",
+        ActivePrefixes: ["/admin"],
         Items:
         [
             Item("Users", "/admin/users"),

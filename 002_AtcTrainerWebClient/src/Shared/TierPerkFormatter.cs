@@ -61,9 +61,9 @@ public static class TierPerkFormatter
     /// <summary>Friendly label for the tier's ATIS capability.</summary>
     public static string AtisText(AtisCapability capability) => capability switch
     {
-        AtisCapability.Static => "Static",
+        AtisCapability.Fixed => "Static",
         AtisCapability.Rotating => "Rotating",
-        AtisCapability.Live => "Live weather (real METAR)",
+        AtisCapability.RotatingOrReal => "Live weather (real METAR)",
         _ => capability.ToString(),
     };
 

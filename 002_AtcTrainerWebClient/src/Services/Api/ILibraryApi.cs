@@ -11,7 +11,7 @@ public interface ILibraryApi
     Task<HttpResponseMessage> GetPageAsync(string segment, bool curated, string? query, CancellationToken ct = default);
 
     /// <summary>The distinct filter values on this kind, for the library toolbar's dropdown pickers.</summary>
-    Task<LibraryFacetsDto> GetFacetsAsync(string segment, bool curated, CancellationToken ct = default);
+    Task<LibraryFacetsDto?> GetFacetsAsync(string segment, bool curated, CancellationToken ct = default);
     /// <summary>
     /// A null preview means nothing usable came back for that id and kind.
     /// </summary>

@@ -1,6 +1,5 @@
 using AtcTrainer.Contracts.Airports;
 using AtcTrainer.Contracts.Library;
-using AtcTrainer.Contracts.Aircraft;
 using AtcTrainer.Contracts.Airlines;
 using AtcTrainer.Contracts.Areas;
 using AtcTrainer.Contracts.Enums;

@@ -24,7 +24,7 @@ public static class HubError
     /// Empty or null gives no code; any other text gives no code unless it starts with lowercase
     /// letters or underscores and a pipe, e.g. "quota|Limit" gives ("quota", "Limit").
     /// </summary>
-    public static (string? Code, string Text) Parse(string? message)
+    public static (string? Code, string Message) Parse(string? message)
     {
         if (string.IsNullOrEmpty(message)) return (null, string.Empty);
         // The last wrapper is used so nested prefixes leave only the innermost thrown payload.

@@ -106,7 +106,7 @@ public class ActiveSimulationService
     public bool CanModerate => Authority.CanModerate;
 
     public SessionAccessDto? Access { get; private set; }
-    public JoinAudience Audience => Access?.Audience ?? JoinAudience.Private;
+    public JoinAudience Audience => Access?.Audience ?? JoinAudience.Anyone;
     /// <summary>
     /// Filters by the client clock at read time, so a request drops out of the list once its
     /// ExpiresAt passes even without a new push; oldest request first.
@@ -167,7 +167,7 @@ public class ActiveSimulationService
 
     public AtisDto? Atis { get; private set; }
 
-    public AtisCapability HostAtisCapability { get; private set; } = AtisCapability.None;
+    public AtisCapability HostAtisCapability { get; private set; } = AtisCapability.Fixed;
 
     public List<AtisAirportOptionDto> TrafficAirports { get; private set; } = [];
 
@@ -314,7 +314,7 @@ public class ActiveSimulationService
         {
             // Merge this request into the existing roster, replacing any
             // earlier one from the same user.
-            var access = Access ?? new SessionAccessDto(JoinPolicy.RequestToJoin, JoinCode ?? "", [], [], JoinAudience.Private);
+            var access = Access ?? new SessionAccessDto(JoinPolicy.Ask, JoinCode ?? "", [], [], JoinAudience.Anyone);
             Access = access with
             {
                 Pending = new List<JoinRequestDto>(access.Pending.Where(r => r.UserId != dto.UserId)) { dto }
@@ -638,7 +638,7 @@ public class ActiveSimulationService
         AircraftTypes = [];
         GroundLayouts = [];
         Atis = null;
-        HostAtisCapability = AtisCapability.None;
+        HostAtisCapability = AtisCapability.Fixed;
         TrafficAirports = [];
     }
 }

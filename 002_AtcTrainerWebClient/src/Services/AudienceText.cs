@@ -24,7 +24,7 @@ public static class AudienceText
         isAssignment ? "Members of the class" : audience switch
         {
             JoinAudience.Organization => "Members of the host's organization",
-            JoinAudience.SharedClass => "People in the host's classes",
+            JoinAudience.Class => "People in the host's classes",
             _ => "Anyone with the code",
         };
 
@@ -34,7 +34,7 @@ public static class AudienceText
     public static string Option(JoinAudience audience) => audience switch
     {
         JoinAudience.Organization => "My organization",
-        JoinAudience.SharedClass => "My classes",
+        JoinAudience.Class => "My classes",
         _ => "Anyone with the code",
     };
 
@@ -44,7 +44,7 @@ public static class AudienceText
     public static string Hint(JoinAudience audience) => audience switch
     {
         JoinAudience.Organization => "Only members of your organization can join.",
-        JoinAudience.SharedClass => "Only people who share an active class with you can join.",
+        JoinAudience.Class => "Only people who share an active class with you can join.",
         _ => "Anyone who has the code can join.",
     };
 }

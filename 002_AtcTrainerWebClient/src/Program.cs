@@ -16,6 +16,8 @@ builder.Services.AddScoped<IToastService, ToastService>();
 builder.Services.AddScoped<ISimulationHubFactory, SignalRSimulationHubFactory>();
 builder.Services.AddScoped(sp => new CapacityService(sp.GetRequiredService<IPublicApi>()));
 builder.Services.AddScoped<ViewPreferencesStore>();
+builder.Services.AddScoped<ActiveSimulationService>();
+
 builder.Services.AddAuthorizationCore();
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddScoped<AuthenticationStateProvider, ServerAuthenticationStateProvider>();

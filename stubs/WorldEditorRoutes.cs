@@ -1,9 +1,198 @@
-// Stand-in server: the WorldEditor routes (filled in by the WorldEditor work).
+// Stand-in server: the world-editor collection routes (api/areas, api/airports, api/waypoints,
+// api/routes, api/regions, api/scenarios, api/aircraft-types, api/airlines, api/ground-layouts) over
+// the in-memory store of WorldEditorStore.cs. Not the product's server; the apt.dat import and the
+// scenario preview are plain stand-ins for the game server's engines.
+using System.Security.Claims;
+using AtcTrainer.Contracts;
+using AtcTrainer.Contracts.Enums;
+using AtcTrainer.Contracts.Ground;
+
 namespace AtcTrainer.Stubs;
 
 public static class WorldEditorRoutes
 {
     public static void MapWorldEditor(this WebApplication app, RouteGroupBuilder api, RouteGroupBuilder open)
     {
+        var kinds = app.Services.GetRequiredService<StubStore>().Kinds;
+        MapKind(api, kinds.Areas);
+        MapKind(api, kinds.Airports);
+        MapKind(api, kinds.Waypoints);
+        MapKind(api, kinds.Routes);
+        MapKind(api, kinds.Regions);
+        MapKind(api, kinds.Scenarios);
+        MapKind(api, kinds.AircraftTypes);
+        MapKind(api, kinds.Airlines);
+        MapKind(api, kinds.GroundLayouts, g => new GroundLayoutSummaryDto(g.Id, g.AirportId, g.AirportIcao, g.Name, g.Shapes.Count,
+            g.SourceAttribution, g.SourceKind, g.OwnershipType, g.OwnerOrganizationName, g.IsBuiltIn, g.CanEdit, g.IsPublished, g.CanPublish,
+            g.IsCurated, g.IsCuratedClone, g.Version));
+
+        api.MapPost("scenarios/{id:guid}/preview", (Guid id, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                return store.Scenarios.TryGetValue(id, out var s) && store.CanSee(user, id) ? Results.Ok(store.PreviewOf(s)) : Results.NotFound();
+            }
+        });
+
+        api.MapPost("ground-layouts/import", (ImportGroundLayoutRequest r, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                var k = store.Kinds.GroundLayouts;
+                if (!store.Airports.TryGetValue(r.AirportId, out var airport) || !store.CanSee(user, r.AirportId))
+                    return Results.NotFound();
+                if (store.LimitOf(user, k.Kind) is { } limit && store.CountOwned(k.Kind, user.Id) >= limit)
+                    return Results.StatusCode(403);
+                var shapes = StubStore.ParseAptDatPavements(r.AptDatText ?? "");
+                if (shapes.Count == 0)
+                    return Results.ValidationProblem(new Dictionary<string, string[]> { ["AptDatText"] = ["No pavement blocks (row 110 with its 111–116 nodes) found in the apt.dat text."] });
+                var id = Guid.NewGuid();
+                var name = string.IsNullOrWhiteSpace(r.Name) ? $"{airport.Icao} ground (apt.dat)" : r.Name.Trim();
+                var dto = k.Build(new UpsertGroundLayoutRequest(r.AirportId, name, shapes, false, r.MakeCurated), id, null) with
+                {
+                    SourceKind = GroundLayoutSource.AptDat, SourceAttribution = StubStore.AptDatAttribution(r.AptDatText ?? ""),
+                };
+                store.Owners[id] = user.Id;
+                k.Items[id] = k.Stamp(dto, store.StampFor(id, user, "1"));
+                return Results.Ok(k.Stamp(k.Items[id], store.StampFor(id, user, "1")));
+            }
+        });
+
+        api.MapPost("ground-layouts/{id:guid}/reimport", (Guid id, ReimportGroundLayoutRequest r, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                var k = store.Kinds.GroundLayouts;
+                if (!k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id))
+                    return Results.NotFound();
+                if (!store.StampFor(id, user, "").CanEdit)
+                    return Results.StatusCode(403);
+                var shapes = StubStore.ParseAptDatPavements(r.AptDatText ?? "");
+                if (shapes.Count == 0)
+                    return Results.ValidationProblem(new Dictionary<string, string[]> { ["AptDatText"] = ["No pavement blocks (row 110 with its 111–116 nodes) found in the apt.dat text."] });
+                var kept = old.Shapes.Where(s => s.Kind is GroundShapeKind.HoldShort or GroundShapeKind.RunwayExit || s.Origin == GroundShapeOrigin.Authored).ToList();
+                var version = Next(old.Version);
+                k.Items[id] = old with
+                {
+                    Shapes = [.. shapes, .. kept], SourceKind = GroundLayoutSource.AptDat,
+                    SourceAttribution = StubStore.AptDatAttribution(r.AptDatText ?? ""), Version = version,
+                };
+                return Results.Ok(new ReimportGroundLayoutResult(k.Stamp(k.Items[id], store.StampFor(id, user, version)),
+                    old.Shapes.Count - kept.Count, kept.Count));
+            }
+        });
+    }
+
+    private static string Next(string? version) => ((int.TryParse(version, out var v) ? v : 0) + 1).ToString();
+
+    private static IResult Conflict(string noun) => Results.Problem(statusCode: 409, type: ProblemTypes.ConcurrencyConflict,
+        title: "Concurrency conflict", detail: $"This {noun} was changed by someone else since you opened it. Reload the latest version and try again.");
+
+    /// <summary>The If-Match tag the client sends ("\"3\""), unquoted; null when absent.</summary>
+    private static string? IfMatch(HttpRequest req) =>
+        req.Headers.IfMatch.FirstOrDefault() is { } tag ? tag.Trim().Trim('"') : null;
+
+    private static void MapKind<TDto, TReq>(RouteGroupBuilder api, WorldKind<TDto, TReq> k, Func<TDto, object>? listItem = null)
+        where TDto : class, IVersioned where TReq : class
+    {
+        var g = api.MapGroup(k.Route);
+        TDto View(StubStore store, Guid id, StubUser user) => k.Stamp(k.Items[id], store.StampFor(id, user, k.Items[id].Version));
+
+        g.MapGet("", (string? q, HttpContext ctx, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                var items = k.Items.Keys.Where(id => store.CanSee(user, id)).Select(id => View(store, id, user))
+                    .Where(d => string.IsNullOrWhiteSpace(q) || k.Text(d).Contains(q.Trim(), StringComparison.OrdinalIgnoreCase))
+                    .OrderBy(d => k.Text(d), StringComparer.OrdinalIgnoreCase).ToList();
+                ctx.Response.Headers["X-Total-Count"] = items.Count.ToString();
+                return Results.Ok(listItem is null ? items.Cast<object>().ToList() : items.Select(listItem).ToList());
+            }
+        });
+
+        g.MapGet("{id:guid}", (Guid id, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                return k.Items.ContainsKey(id) && store.CanSee(user, id) ? Results.Ok(View(store, id, user)) : Results.NotFound();
+            }
+        });
+
+        g.MapPost("", (TReq r, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                if (StubStore.Validate(r) is { Count: > 0 } errors)
+                    return Results.ValidationProblem(errors);
+                var builtIn = k.MakeBuiltIn(r) && store.IsAdmin(user);
+                if (!builtIn && store.LimitOf(user, k.Kind) is { } limit && store.CountOwned(k.Kind, user.Id) >= limit)
+                    return Results.Problem(statusCode: 403, detail: $"You've reached your {k.Noun} quota for your current tier.");
+                var id = Guid.NewGuid();
+                if (!builtIn)
+                    store.Owners[id] = user.Id;
+                k.Items[id] = k.Stamp(k.Build(r, id, null), store.StampFor(id, user, "1"));
+                return Results.Created($"/api/{k.Route}/{id}", k.Items[id]);
+            }
+        });
+
+        g.MapPut("{id:guid}", (Guid id, TReq r, HttpRequest req, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                if (!k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id))
+                    return Results.NotFound();
+                if (!store.StampFor(id, user, "").CanEdit)
+                    return Results.StatusCode(403);
+                if (IfMatch(req) is { } tag && tag != old.Version)
+                    return Conflict(k.Noun);
+                if (StubStore.Validate(r) is { Count: > 0 } errors)
+                    return Results.ValidationProblem(errors);
+                k.Items[id] = k.Stamp(k.Build(r, id, old), store.StampFor(id, user, Next(old.Version)));
+                return Results.Ok(k.Items[id]);
+            }
+        });
+
+        g.MapDelete("{id:guid}", (Guid id, HttpRequest req, ClaimsPrincipal p, StubStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.CurrentUser(p)!;
+                if (!k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id))
+                    return Results.NotFound();
+                if (!store.StampFor(id, user, "").CanEdit)
+                    return Results.StatusCode(403);
+                if (IfMatch(req) is { } tag && tag != old.Version)
+                    return Conflict(k.Noun);
+                k.Items.Remove(id);
+                store.Owners.Remove(id);
+                store.Published.Remove(id);
+                return Results.NoContent();
+            }
+        });
+
+        foreach (var publish in new[] { true, false })
+        {
+            g.MapPost("{id:guid}/" + (publish ? "publish" : "unpublish"), (Guid id, ClaimsPrincipal p, StubStore store) =>
+            {
+                lock (store.Gate)
+                {
+                    var user = store.CurrentUser(p)!;
+                    if (!k.Items.ContainsKey(id) || !store.CanSee(user, id))
+                        return Results.NotFound();
+                    if (!store.StampFor(id, user, "").CanPublish)
+                        return Results.Problem(statusCode: 403, detail: "Your tier doesn't include Library sharing.");
+                    if (publish) store.Published.Add(id); else store.Published.Remove(id);
+                    k.Items[id] = View(store, id, user);
+                    return Results.Ok(k.Items[id]);
+                }
+            });
+        }
     }
 }

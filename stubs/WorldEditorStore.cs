@@ -271,7 +271,7 @@ public sealed class WorldKinds(StubStore s)
         (r, id, old) => new AirportDto(id, r.AreaId, s.AreaName(r.AreaId), r.Icao.Trim().ToUpperInvariant(), r.Iata, r.Name.Trim(), r.City, r.Country,
             r.Latitude, r.Longitude, r.ElevationFt, default, null, false, false, false, false,
             r.Runways.Select(w => new RunwayDto(w.Id ?? Guid.NewGuid(), w.End1Designator, w.End1ThresholdLat, w.End1ThresholdLon, w.End1IlsFrequencyMhz,
-                w.End2Designator ?? "", w.End2ThresholdLat, w.End2ThresholdLon, w.End2IlsFrequencyMhz, w.WidthM, w.Surface, w.EdgeLighting,
+                w.End2Designator!, w.End2ThresholdLat, w.End2ThresholdLon, w.End2IlsFrequencyMhz, w.WidthM, w.Surface, w.EdgeLighting,
                 w.HasCenterlineLighting)).ToList(), r.MakeCurated, false),
         (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },

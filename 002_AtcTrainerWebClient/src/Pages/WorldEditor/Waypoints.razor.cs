@@ -5,7 +5,7 @@ using AtcTrainer.Contracts.Me;
 using AtcTrainer.Contracts.Waypoints;
 using AtcTrainer.Web.Client.Shared;
 using AtcTrainer.Web.Client.Shared.Editor;
-using AtcTrainer.Web.Client.Shared.FilterPopout;
+using static AtcTrainer.Web.Client.Shared.FilterPopout;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -16,7 +16,6 @@ namespace AtcTrainer.Web.Client.Pages.WorldEditor;
 
 [Authorize]
 [Route("/world-editor/waypoints")]
-[RenderModeInteractiveWebAssembly]
 public partial class Waypoints : WorldEditorPageBase<WaypointDto>
 {
     private List<WaypointDto>? waypoints;

@@ -28,7 +28,7 @@ public sealed class GroundEditSession : IAsyncDisposable
     /// A static, shared empty snapshot that is sent on every draw.
     /// </summary>
     private static readonly SimulationSnapshotDto EmptySnapshot = new(
-        0, SimulationPhase.Idle, new List<AircraftSnapshotDto>(), new List<ConflictSnapshotDto>());
+        0, 0, new List<AircraftSnapshotDto>(), new List<ConflictSnapshotDto>());
     private static readonly double[] RangeSteps = [0.2, 0.5, 1, 2, 3, 5, 10, 20];
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
     public static readonly string[] StandTypes = ["gate", "hangar", "tie-down", "misc"];
@@ -99,7 +99,7 @@ public sealed class GroundEditSession : IAsyncDisposable
         airports = allAirports;
         var first = EditableAirports.FirstOrDefault();
         // If no airport is editable, the draft starts on Guid.Empty centered at 0,0.
-        Begin(null, null, GroundLayoutSource.Custom, first?.Id ?? Guid.Empty, "", [],
+        Begin(null, null, GroundLayoutSource.HandDrawn, first?.Id ?? Guid.Empty, "", [],
               makeBuiltIn: false, makeCurated: false, first?.Latitude ?? 0, first?.Longitude ?? 0);
     }
 
@@ -165,7 +165,7 @@ public sealed class GroundEditSession : IAsyncDisposable
     {
         // The JS session is created once and reused across opens. The canvas setup below runs only
         // once per open, because Begin and CloseAsync reset CanvasReady.
-        radar ??= await RadarJsSession<GroundEditSession>.CreateAsync(_js, this);
+        radar ??= await RadarJsSession<GroundEditSession>.CreateAsync(_js, this, false);
         if (!IsOpen || CanvasReady) return;
         await radar.InitCanvasAsync(Canvas);
         await radar.Radar.InvokeVoidAsync("setShowCoords", Canvas, true);
@@ -338,21 +338,21 @@ public sealed class GroundEditSession : IAsyncDisposable
         var kind = Enum.TryParse<GroundShapeKind>(shape.Kind, out var k) ? k : default;
         // Stamp the active runway on runway-tagged shapes (hold line /
         // runway protection area).
-        var runway = kind is GroundShapeKind.HoldShortLine or GroundShapeKind.RunwayProtectionArea
+        var runway = kind is GroundShapeKind.HoldShort or GroundShapeKind.RunwayExit
                      && !string.IsNullOrWhiteSpace(ActiveRunway) ? ActiveRunway : null;
 
         var committedVertices = shape.Vertices.Select(v => new GroundVertex(v.Lat, v.Lon)).ToList();
         // Only Aircraft shapes take the stand name, heading and type. Every other kind gets the
         // runway, which is null unless it is a runway-tagged kind and a runway is active.
-        Shapes.Add(kind is not GroundShapeKind.Aircraft
+        Shapes.Add(kind is not GroundShapeKind.ParkingStand
             ? new GroundShape(kind, null, runway, null, null, committedVertices,
-                null, null, null, null, null, null, null, null, GroundShapeOrigin.Drawn)
+                null, null, null, null, null, null, null, null, GroundShapeOrigin.Authored)
             : new GroundShape(kind,
                 string.IsNullOrWhiteSpace(ActiveStandName) ? null : ActiveStandName.Trim(),
                 null, null, null, committedVertices, ActiveStandHeading, ActiveStandType,
-                null, null, null, null, null, null, GroundShapeOrigin.Drawn));
+                null, null, null, null, null, null, GroundShapeOrigin.Authored));
         // Placement of these kinds is one shape per arming: disarm after each.
-        if (kind is >= GroundShapeKind.HoldShortLine and <= GroundShapeKind.Aircraft)
+        if (kind is >= GroundShapeKind.HoldShort and <= GroundShapeKind.ParkingStand)
         {
             ActiveKind = null;
             await SetEditModeAsync(false);

@@ -24,13 +24,13 @@ public class GroundShapeTables : ComponentBase
     {
         // apron/taxiway + buildings -> Apron expander; stands -> Stands; bars + runway exits -> Bars table
         var airport = Session.Shapes.Select((s, i) => (s, i))
-            .Where(x => x.s.Kind is GroundShapeKind.Apron or GroundShapeKind.Taxiway or GroundShapeKind.Building).ToList();
+            .Where(x => x.s.Kind is GroundShapeKind.Pavement or GroundShapeKind.Taxiway or GroundShapeKind.Marking).ToList();
         // Only shapes of kind Stand land here; they get editable name and heading inputs instead
         // of a points count.
-        var stands = Session.Shapes.Select((s, i) => (s, i)).Where(x => x.s.Kind == GroundShapeKind.Stand).ToList();
+        var stands = Session.Shapes.Select((s, i) => (s, i)).Where(x => x.s.Kind == GroundShapeKind.ParkingStand).ToList();
         // Bars and runway exits share one table because both carry a runway name that can be
         // edited inline.
-        var bars = Session.Shapes.Select((s, i) => (s, i)).Where(x => x.s.Kind is GroundShapeKind.Bar or GroundShapeKind.RunwayExit).ToList();
+        var bars = Session.Shapes.Select((s, i) => (s, i)).Where(x => x.s.Kind is GroundShapeKind.HoldShort or GroundShapeKind.RunwayExit).ToList();
 
         if (airport.Count > 0)
         {

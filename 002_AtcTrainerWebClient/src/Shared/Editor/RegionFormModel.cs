@@ -30,7 +30,7 @@ public sealed class RegionFormModel : IOwnershipFlags
 
     public RegionLineStyle LineStyle { get; set; }
 
-    public ControllerPositionType OwnerPosition { get; set; } = ControllerPositionType.ArrDep;
+    public ControllerPositionType OwnerPosition { get; set; } = ControllerPositionType.Approach;
 
     public string TelephonyName { get; set; } = "";
 

@@ -18,7 +18,7 @@ public sealed class RegionPoints(
     /// </summary>
     public static (Guid? Id, RunwayEnd? End) Decode(RegionPointType type, string value)
     {
-        if (type == RegionPointType.RunwayEnd)
+        if (type == RegionPointType.Runway)
         {
             return RunwayOptionCodec.Decode(value);
         }
@@ -41,11 +41,11 @@ public sealed class RegionPoints(
             .Where(a => a.AreaId == areaId)
             .Select(a => (a.Id.ToString(), a.Icao))
             .ToList(),
-        RegionPointType.RunwayEnd => (airports ?? [])
+        RegionPointType.Runway => (airports ?? [])
             .Where(a => a.AreaId == areaId)
             .SelectMany(a => a.Runways.SelectMany(rw =>
                 RunwayOptionCodec.EndOptions(rw).Select(opt =>
-                    (RunwayOptionCodec.Encode(rw.Id, opt.End), $"{a.Icao} {opt.Label}"))))
+                    (RunwayOptionCodec.Encode(rw.Id, opt.End), $"{a.Icao} {opt.Designator}"))))
             .ToList(),
         _ => [],
     };
@@ -74,7 +74,7 @@ public sealed class RegionPoints(
                 var a = airports?.FirstOrDefault(x => x.Id == pointId);
                 return a is null ? null : (a.Latitude, a.Longitude);
             }
-            case RegionPointType.RunwayEnd:
+            case RegionPointType.Runway:
             {
                 // Runway ids are searched across all airports, not filtered by area.
                 var rw = (airports ?? []).SelectMany(a => a.Runways).FirstOrDefault(x => x.Id == pointId);

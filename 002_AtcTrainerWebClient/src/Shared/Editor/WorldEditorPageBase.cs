@@ -329,7 +329,7 @@ public abstract class WorldEditorPageBase<TDto> : ComponentBase, IDisposable whe
         this.StartCreate();
     }
 
-    protected void OpenForm(Guid? id, string? version = null)
+    protected void OpenForm(Guid? id = null, string? version = null)
     {
         this.editingId = id;
         // The version is sent with an update so the server can reject a save made against a stale

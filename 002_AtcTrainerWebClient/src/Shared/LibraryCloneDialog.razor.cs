@@ -15,6 +15,10 @@ public partial class LibraryCloneDialog : ComponentBase
 
     private bool isCloning;
 
+    /// <summary>A clone can start once the preview has loaded and, where there is a target picker, a
+    /// target is chosen.</summary>
+    private bool CanClone => !IsLoadingPreview && (TargetOptions is null || SelectedTargetId != null);
+
     /// <summary>
     /// Minimum time in milliseconds that the progress state stays visible, so a fast clone does not
     /// just flicker.

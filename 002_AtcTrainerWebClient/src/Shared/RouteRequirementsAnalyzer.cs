@@ -27,7 +27,7 @@ public static class RouteRequirementsAnalyzer
     /// </summary>
     public static IReadOnlyList<RouteTemplateStep> TemplateFor(RouteType routeType) => routeType switch
     {
-        RouteType.Standard =>
+        RouteType.Departure =>
         [
             new(WaypointRole.Runway, "Runway", true,
                 "The route's first leg is literally where the aircraft spawns, regardless of its role tag — tagging it Runway is the authoring convention that keeps this readable."),
@@ -40,24 +40,24 @@ public static class RouteRequirementsAnalyzer
             new(WaypointRole.Entry, "Entry", true,
                 "Must be the route's first leg — otherwise this aircraft spawns under Center instead of Approach, since capture-based handoff can't fire for a waypoint the aircraft never flies to."),
             OptionalFillerStep,
-            new(WaypointRole.RadarVector, "Radar Vectors (optional)", false,
+            new(WaypointRole.RadarVectors, "Radar Vectors (optional)", false,
                 "An explicit open segment — on capture, the aircraft holds its current heading and altitude and waits for ATC. Not required: a STAR that simply runs out of legs is held exactly the same way."),
         ],
         RouteType.Approach =>
         [
             new(WaypointRole.Entry, "Entry (if spawn-eligible)", false,
                 "Tag the first leg Entry only if this approach should be spawnable directly on its own (configuration 1) — omit it if this approach is only ever reached by linking from an Arrival route (configurations 2/3)."),
-            new(WaypointRole.InitialApproachFix, "IAF", true,
+            new(WaypointRole.Iaf, "IAF", true,
                 "The Approach→Tower handoff's own fallback trigger, and the join point when this approach is reached via a linked Arrival or a controller's clearance. Sets no altitude/speed of its own unless you give this leg its own constraint (below)."),
             OptionalFillerStep,
-            new(WaypointRole.RunwayThreshold, "Vector", true,
+            new(WaypointRole.Vector, "Vector", true,
                 "Arms the ILS. Must come before FAF in the leg sequence, or the ILS will never activate. Defaults to 2000ft/180kt if this leg has no altitude/speed constraint of its own."),
-            new(WaypointRole.FinalApproachThreshold, "FAF", true,
+            new(WaypointRole.Faf, "FAF", true,
                 "Activates the ILS — but only if a Vector leg armed it first, and only if this route has a Runway assigned. Any altitude constraint here has no effect once the ILS takes over (the 3° glideslope drives altitude from this point on) — only a speed constraint applies, defaulting to 150kt if unset."),
             new(WaypointRole.Runway, "Runway", false,
                 "Marks the final-approach endpoint. If omitted, the last leg is used automatically — the ILS course itself always comes from the route's own Runway field, not this leg's role tag."),
         ],
-        RouteType.Departure =>
+        RouteType.Crossing =>
         [
             new(WaypointRole.Entry, "Entry", true,
                 "Must be the route's first leg — otherwise this aircraft spawns under Center instead of Approach, since capture-based handoff can't fire for a waypoint the aircraft never flies to."),
@@ -90,7 +90,7 @@ public static class RouteRequirementsAnalyzer
             .ToList();
 
         var anomalies = new List<string>();
-        if (routeType is RouteType.Arrival or RouteType.Departure)
+        if (routeType is RouteType.Arrival or RouteType.Crossing)
         {
             // An empty route is flagged too, since it has no first leg to be Entry.
             if (legRoles.Count == 0 || legRoles[0] != WaypointRole.Entry)
@@ -100,10 +100,10 @@ public static class RouteRequirementsAnalyzer
         }
 
         // Only the first FAF and first Vector are compared; later duplicate tags are ignored.
-        var fafIndex = IndexOfRole(legRoles, WaypointRole.FinalApproachThreshold);
+        var fafIndex = IndexOfRole(legRoles, WaypointRole.Faf);
         if (fafIndex >= 0)
         {
-            var vectorIndex = IndexOfRole(legRoles, WaypointRole.RunwayThreshold);
+            var vectorIndex = IndexOfRole(legRoles, WaypointRole.Vector);
             // A Vector on the same leg as the FAF cannot happen, since a leg has one role, so the
             // check is only for missing or later.
             if (vectorIndex < 0 || vectorIndex > fafIndex)
@@ -133,7 +133,7 @@ public static class RouteRequirementsAnalyzer
 
         // Applies independently of the FAF checks, so an Arrival with an FAF can collect several
         // anomalies at once.
-        if (routeType == RouteType.Arrival && legRoles.Any(r => r is WaypointRole.InitialApproachFix or WaypointRole.RunwayThreshold or WaypointRole.FinalApproachThreshold))
+        if (routeType == RouteType.Arrival && legRoles.Any(r => r is WaypointRole.Iaf or WaypointRole.Vector or WaypointRole.Faf))
         {
             anomalies.Add("This Arrival route has an IAF/Vector/FAF leg, but Arrival routes no longer fly the approach themselves — did you mean to type this route Approach instead? (An Arrival ends at a STAR/common point; the runway-bound legs belong on a linked or standalone Approach route.)");
         }

@@ -87,7 +87,7 @@ public partial class AircraftTypes : WorldEditorPageBase<AircraftTypeDto>
     /// </summary>
     protected override void StartCreate()
     {
-        OpenForm();
+        OpenForm(null);
         form = new AircraftTypeFormModel();
     }
 

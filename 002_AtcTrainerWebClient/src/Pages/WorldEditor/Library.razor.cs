@@ -41,10 +41,10 @@ public partial class Library : IDisposable
             return Task.CompletedTask;
         });
 
-        // Restore runs before loading, so restored data is shown first; forceFresh still asks the
+        // Restore runs before loading, so restored data is shown first; a server-paged list still asks the
         // server again.
         browse.Restore();
-        await browse.EnsureLoadedAsync(forceFresh: true);
+        await browse.EnsureLoadedAsync();
     }
 
     /// <summary>

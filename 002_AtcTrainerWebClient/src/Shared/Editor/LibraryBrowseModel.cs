@@ -103,15 +103,15 @@ public sealed partial class LibraryBrowseModel
 
     public LibraryBrowseView BrowseView(EventCallback<int> pageChanged, EventCallback<int> pageSizeChanged) => new(
         Curated: this.Curated,
-        PublisherLabel: this.Curated ? "Source" : "Published by",
+        SourceColumnLabel: this.Curated ? "Source" : "Published by",
         EmptyMessage: this.Curated ? "Nothing curated yet." : "Nothing published to the Library yet.",
-        Query: this.FilterText,
+        FilterText: this.FilterText,
         Page: this.Page,
         PageSize: this.PageSize,
         PageChanged: pageChanged,
         PageSizeChanged: pageSizeChanged,
-        Total: this.ListsOf(this.ActiveKind).ServerTotal(this.Curated),
-        Filtered: this.FilterActive);
+        ServerTotal: this.ListsOf(this.ActiveKind).ServerTotal(this.Curated),
+        FilterActive: this.FilterActive);
 
     public void NotifyChanged() => this.Changed?.Invoke();
 
@@ -141,6 +141,10 @@ public sealed partial class LibraryBrowseModel
     // All KindLists, with the kind name their state keys are suffixed with.
     private IEnumerable<(string Kind, IKindLists Lists)> AllLists =>
         Enum.GetValues<LibraryKind>().Select(k => (k.ToString(), this.ListsOf(k)));
+
+    /// <summary>True once the server reported a total for the active list: its rows are then one
+    /// filtered page, and filtering happens on the server.</summary>
+    public bool ServerPaged => this.ListsOf(this.ActiveKind).ServerTotal(this.Curated) != null;
 
     private static bool NeedsAreas(LibraryKind kind) =>
         kind is LibraryKind.Airports or LibraryKind.Routes or LibraryKind.Regions or LibraryKind.Scenarios;
@@ -384,6 +388,31 @@ public sealed partial class LibraryBrowseModel
             this.filterGroupCache[key] = (src, groups);
             return groups;
         }
+    }
+
+    // The active kind's groups: a server-paged list offers the server's facet values, any other
+    // list the distinct values of its loaded rows.
+    private List<FilterPopout.Group> BuildFilterGroups()
+    {
+        var lists = this.ListsOf(this.ActiveKind);
+        FilterPopout.Group Field(string label, IEnumerable<string?> values) => Group(label,
+            this.ServerPaged ? lists.FacetOptions(this.Curated, FacetParam[label]) : DistinctOptions(values!));
+        var status = Group("Status", [("Available", "Available"), ("Owned", "Owned"), ("Update", "Update available")]);
+        var publishedBy = Field("Published by", lists.PublishedBy(this.Curated));
+        return this.ActiveKind switch
+        {
+            LibraryKind.Airports => [Field("Country", (this.CurrentAirports ?? []).Select(a => a.Country)),
+                Field("Area", (this.CurrentAirports ?? []).Select(a => a.AreaName)), publishedBy, status],
+            LibraryKind.Routes => [Group("Type", EnumOptions<AtcTrainer.Contracts.Enums.RouteType>()),
+                Field("Source area", (this.CurrentRoutes ?? []).Select(r => r.SourceAreaName)),
+                Field("Airport", (this.CurrentRoutes ?? []).Select(r => r.AirportIcao)), publishedBy, status],
+            LibraryKind.Regions => [Group("Shape", EnumOptions<AtcTrainer.Contracts.Enums.RegionShape>()),
+                Field("Source area", (this.CurrentRegions ?? []).Select(r => r.SourceAreaName)), publishedBy, status],
+            LibraryKind.Scenarios => [Field("Source area", (this.CurrentScenarios ?? []).Select(s => s.SourceAreaName)), publishedBy, status],
+            LibraryKind.GroundLayouts => [Field("Airport", (this.CurrentGroundLayouts ?? []).Select(g => g.SourceAirportIcao)),
+                Group("Origin", EnumOptions<AtcTrainer.Contracts.Enums.GroundLayoutSource>()), publishedBy, status],
+            _ => [publishedBy, status],
+        };
     }
 
     // Sorted, case-insensitively distinct non-blank options for a text field.

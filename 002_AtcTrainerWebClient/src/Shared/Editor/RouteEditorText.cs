@@ -29,8 +29,8 @@ public static class RouteEditorText
         {
             RouteType.Departure => "Departure (SID)",
             RouteType.Arrival => "Arrival (STAR)",
-            RouteType.InstrumentApproach => "Approach (to runway)",
-            RouteType.Enroute => "Crossing (enroute)",
+            RouteType.Approach => "Approach (to runway)",
+            RouteType.Crossing => "Crossing (enroute)",
             _ => t.ToString(),
         };
 
@@ -58,9 +58,9 @@ public static class RouteEditorText
             "If left blank: defaults to 2000ft. (Vector arms the ILS regardless of whether this field is set.)",
         WaypointRole.Vector =>
             "If left blank: defaults to 180kt. (Vector arms the ILS regardless of whether this field is set.)",
-        WaypointRole.FinalApproachFix when isAltitude =>
+        WaypointRole.Faf when isAltitude =>
             "Has no effect once the ILS activates here — altitude is always driven by the 3° glideslope from this point on. Set a Vector-leg altitude instead if the aircraft needs to be lower before reaching the FAF.",
-        WaypointRole.FinalApproachFix =>
+        WaypointRole.Faf =>
             "If left blank: defaults to 150kt.",
         _ => null,
     };

@@ -80,7 +80,7 @@ public sealed class RouteLookup
 
         // Any end other than RunwayEnd1 reads the End2 threshold, and that threshold is nullable,
         // unlike End1's.
-        if (end != RunwayEnd.RunwayEnd1)
+        if (end != RunwayEnd.End1)
         {
             // The other end's threshold may be absent, in which case there's no position.
             return (rw.End2ThresholdLat, rw.End2ThresholdLon) is ({ } lat, { } lon) ? (lat, lon) : null;
@@ -112,7 +112,7 @@ public sealed class RouteLookup
 
     /// <summary>The route's FAF leg, or null if the route has none.</summary>
     public static RouteLegFormModel? FafLeg(RouteFormModel form)
-        => form.Legs.FirstOrDefault(l => l.Role == WaypointRole.FinalApproachFix);
+        => form.Legs.FirstOrDefault(l => l.Role == WaypointRole.Faf);
 
     /// <summary>The FAF leg's altitude constraint value (feet), or null if absent or an At constraint.</summary>
     public static double? FafGlideCheckAltitudeFt(RouteFormModel form)

@@ -32,11 +32,11 @@ public static class RunwayOptionCodec
     /// <summary>The ends a runway offers, in (end value, designator) form ready for a select.</summary>
     public static IEnumerable<(RunwayEnd End, string Designator)> EndOptions(RunwayDto runway)
     {
-        yield return (RunwayEnd.One, runway.End1Designator);
+        yield return (RunwayEnd.End1, runway.End1Designator);
         // A runway without a second designator offers only end One.
         if (runway.End2Designator is not null)
         {
-            yield return (RunwayEnd.Two, runway.End2Designator);
+            yield return (RunwayEnd.End2, runway.End2Designator);
         }
     }
 }

@@ -37,7 +37,7 @@ public sealed class ScenarioLookup
 	public List<RouteDto> RoutesFor(Guid areaId) => ats?.Where((RouteDto r) => r.AreaId == areaId).ToList() ?? new List<RouteDto>();
 
 	/// <summary>Just the APPROACH-type routes of <paramref name="areaId"/>. Ordered same as <see cref="RoutesFor"/> — nothing here re-sorts.</summary>
-	public List<RouteDto> ApproachRoutesFor(Guid areaId) => RoutesFor(areaId).Where((RouteDto r) => r.RouteType == RouteType.APPROACH).ToList();
+	public List<RouteDto> ApproachRoutesFor(Guid areaId) => RoutesFor(areaId).Where((RouteDto r) => r.RouteType == RouteType.Approach).ToList();
 
 	/// <summary>All regions of <paramref name="areaId"/> as <c>(value, display)</c> option pairs — "(&lt;position family&gt;) &lt;region name&gt;", value = the region id. Family only, not the specific sub-type.</summary>
 	public List<(string Value, string Display)> RegionOptions(Guid areaId) => (att == null ? Array.Empty<RegionDto>() : att.Where((RegionDto r) => r.AreaId == areaId)).Select((RegionDto r) => (Value: r.Id.ToString(), Display: "(" + FamilyAbbreviation(r.OwnerPosition) + ") " + r.Name)).ToList();
@@ -47,10 +47,10 @@ public sealed class ScenarioLookup
 	/// </summary>
 	private static string FamilyAbbreviation(ControllerPositionType position) => position switch
 	{
-		ControllerPositionType.GROUND => "GND",
-		ControllerPositionType.TOWER => "TWR",
-		ControllerPositionType.APPROACH => "APP",
-		ControllerPositionType.AREA => "CTR",
+		ControllerPositionType.Ground => "GND",
+		ControllerPositionType.Tower => "TWR",
+		ControllerPositionType.Approach => "APP",
+		ControllerPositionType.Center => "CTR",
 		_ => position.ToString()
 	};
 
@@ -62,17 +62,17 @@ public sealed class ScenarioLookup
 		return ats?.FirstOrDefault((RouteDto r) => Guid.TryParse(routeIdStr, out Guid routeId) && r.Id == routeId)?.RouteType;
 	}
 
-	/// <summary>The <see cref="FlowType"/> values that make sense for the route <paramref name="routeIdStr"/> names (#253) — <see cref="RouteType.DEPARTURE"/> → just <see cref="FlowType.DEPARTURE"/>, <see cref="RouteType.ARRIVAL"/> → just <see cref="FlowType.ARRIVAL"/>, <see cref="RouteType.OVERFLIGHT"/> → <see cref="FlowType.OVERFLIGHT"/>/<see cref="FlowType.MILITARY_CROSSING"/>. Any other route type, or no recognised route (blank/stale) → every flow type is on offer.</summary>
+	/// <summary>The <see cref="FlowType"/> values that make sense for the route <paramref name="routeIdStr"/> names (#253) — <see cref="RouteType.Departure"/> → just <see cref="FlowType.Departure"/>, <see cref="RouteType.Arrival"/> → just <see cref="FlowType.Arrival"/>, <see cref="RouteType.Crossing"/> → <see cref="FlowType.CivilCrossing"/>/<see cref="FlowType.MilitaryCrossing"/>. Any other route type, or no recognised route (blank/stale) → every flow type is on offer.</summary>
 	public List<FlowType> FlowTypesFor(string routeIdStr)
 	{
 		switch (RouteTypeFor(routeIdStr))
 		{
-		case RouteType.DEPARTURE:
-			return new List<FlowType> { FlowType.DEPARTURE };
-		case RouteType.ARRIVAL:
-			return new List<FlowType> { FlowType.ARRIVAL };
-		case RouteType.OVERFLIGHT:
-			return new List<FlowType> { FlowType.OVERFLIGHT, FlowType.MILITARY_CROSSING };
+		case RouteType.Departure:
+			return new List<FlowType> { FlowType.Departure };
+		case RouteType.Arrival:
+			return new List<FlowType> { FlowType.Arrival };
+		case RouteType.Crossing:
+			return new List<FlowType> { FlowType.CivilCrossing, FlowType.MilitaryCrossing };
 		default:
 			// Every value of the enum, in declaration order, so newly added flow types appear here
 			// automatically.
@@ -91,17 +91,17 @@ public sealed class ScenarioLookup
 		FlowType flowType;
 		switch (rt?.RouteType)
 		{
-		case RouteType.DEPARTURE:
-			flowType = FlowType.DEPARTURE;
+		case RouteType.Departure:
+			flowType = FlowType.Departure;
 			break;
-		case RouteType.ARRIVAL:
+		case RouteType.Arrival:
 		// APPROACH routes map to ARRIVAL here, although FlowTypesFor offers every flow type for
 		// them.
-		case RouteType.APPROACH:
-			flowType = FlowType.ARRIVAL;
+		case RouteType.Approach:
+			flowType = FlowType.Arrival;
 			break;
-		case RouteType.OVERFLIGHT:
-			flowType = FlowType.OVERFLIGHT;
+		case RouteType.Crossing:
+			flowType = FlowType.CivilCrossing;
 			break;
 		default:
 			// An unrecognised or blank route keeps the user's current choice instead of resetting
@@ -112,7 +112,7 @@ public sealed class ScenarioLookup
 		spawnFlowFormModel.FlowType = flowType;
 		// A null route also differs from ARRIVAL, so an unknown route clears the continuation as
 		// well.
-		if (rt?.RouteType != RouteType.ARRIVAL)
+		if (rt?.RouteType != RouteType.Arrival)
 		{
 			flow.ContinuationRouteId = "";
 		}
@@ -123,7 +123,7 @@ public sealed class ScenarioLookup
 	{
 		Guid routeId;
 		RouteDto rt = ((!Guid.TryParse(evt.RouteId, out routeId)) ? null : ats?.FirstOrDefault((RouteDto r) => r.Id == routeId));
-		if (rt == null || rt.RouteType != RouteType.ARRIVAL)
+		if (rt == null || rt.RouteType != RouteType.Arrival)
 		{
 			evt.ContinuationRouteId = "";
 		}
@@ -149,13 +149,13 @@ public sealed class ScenarioLookup
 	{
 		// With no MILITARY_CROSSING flow there is nothing to warn about, whatever airlines are
 		// selected.
-		if (!form.SpawnFlows.Any((SpawnFlowFormModel f) => f.FlowType == FlowType.MILITARY_CROSSING))
+		if (!form.SpawnFlows.Any((SpawnFlowFormModel f) => f.FlowType == FlowType.MilitaryCrossing))
 		{
 			return false;
 		}
 		// Matches on the airline id's string form, so AirlineIds entries must be in
 		// Guid.ToString() form to count.
-		return !(atv ?? Array.Empty<AtcTrainer.Contracts.Airlines.AirlineDto>()).Any((AtcTrainer.Contracts.Airlines.AirlineDto a) => form.AirlineIds.Contains(a.Id.ToString()) && a.Category == AirlineCategory.MILITARY);
+		return !(atv ?? Array.Empty<AtcTrainer.Contracts.Airlines.AirlineDto>()).Any((AtcTrainer.Contracts.Airlines.AirlineDto a) => form.AirlineIds.Contains(a.Id.ToString()) && a.Category == AirlineCategory.Military);
 	}
 
 	/// <summary>Editor-local soft warnings over a ScenarioFormModel's ScheduledEvents — derived off the same already-cached loads every other picker here uses, and deliberately *not* hard validation. (#248.)</summary>

@@ -25,7 +25,7 @@ public class WikiTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Theory]
-    [InlineData("# Title\n## A *bold* part ##\n```\n# not a heading\n```\n### 1.5 NMi rule", "2:a-bold-part:A bold part|3:1-5-nmi-rule:1.5 NMi rule")]
+    [InlineData("# Title\n## A *bold* part ##\n```\n# not a heading\n```\n### Tower & Ground (info)", "2:a-bold-part:A bold part|3:tower-ground-info:Tower & Ground (info)")]
     [InlineData("## Wind\r\n#### Too deep\r\n", "2:wind:Wind")]
     public void Headings_from_markdown_skip_fences_and_match_markdig_ids(string markdown, string expected)
     {

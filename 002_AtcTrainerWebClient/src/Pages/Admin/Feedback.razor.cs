@@ -74,7 +74,7 @@ public class Feedback : AdminPageBase
         },
         new()
         {
-            Kind = FeedbackKind.KnownIssue,
+            Kind = FeedbackKind.Bug,
             Heading = "Known bugs",
             NewLabel = "New bug",
             EditLabel = "Edit bug",
@@ -280,9 +280,9 @@ public class Feedback : AdminPageBase
                 builder.OpenComponent<StatusChip>(140);
                 // Done entries always use the success chip. Open ones use the section's colour,
                 // purple for features and warning for bugs.
-                builder.AddComponentParameter(141, "Kind", item.Status == RoadmapStatus.Done ? "success" : section.OpenChipKind);
+                builder.AddComponentParameter(141, "Kind", item.Status == RoadmapStatus.Implemented ? "success" : section.OpenChipKind);
                 builder.AddAttribute(142, "ChildContent", (RenderFragment)(chip =>
-                    chip.AddContent(143, item.Status == RoadmapStatus.Done ? section.DoneLabel : "Open")));
+                    chip.AddContent(143, item.Status == RoadmapStatus.Implemented ? section.DoneLabel : "Open")));
                 builder.CloseComponent();
                 builder.CloseElement();
                 builder.AddMarkupContent(144, "\n");
@@ -358,12 +358,12 @@ public class Feedback : AdminPageBase
                 field.AddAttribute(89, "class", "toggle-switch");
                 // This checkbox is bound by hand because it maps a bool onto the two-state
                 // RoadmapStatus. Checked means Done and unchecked means Open.
-                field.AddAttribute(90, "checked", itemFormStatus == RoadmapStatus.Done);
+                field.AddAttribute(90, "checked", itemFormStatus == RoadmapStatus.Implemented);
                 field.AddAttribute(91, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
                 {
                     // The checkbox change event carries a bool in Value, so the cast assumes this
                     // stays a checkbox input.
-                    itemFormStatus = (bool)e.Value! ? RoadmapStatus.Done : RoadmapStatus.Open;
+                    itemFormStatus = (bool)e.Value! ? RoadmapStatus.Implemented : RoadmapStatus.Open;
                 }));
                 field.AddMultipleAttributes(92, context.Attributes);
                 field.CloseElement();
@@ -601,7 +601,7 @@ public class Feedback : AdminPageBase
         {
             builder.OpenComponent<DeleteConfirmDialog>(270);
             // Any kind other than KnownIssue is named a feature here.
-            builder.AddComponentParameter(271, "ObjectName", (item.Kind == FeedbackKind.KnownIssue ? "known bug" : "feature") + " " + item.Title);
+            builder.AddComponentParameter(271, "ObjectName", (item.Kind == FeedbackKind.Bug ? "known bug" : "feature") + " " + item.Title);
             builder.AddComponentParameter(272, "Message", item.IsPublished
                 ? "It is on the public list, so users stop seeing it immediately. This cannot be undone."
                 : "This cannot be undone.");
@@ -634,7 +634,7 @@ public class Feedback : AdminPageBase
     /// </summary>
     private static string KindChip(FeedbackKind kind) => kind switch
     {
-        FeedbackKind.KnownIssue => "danger",
+        FeedbackKind.Bug => "danger",
         FeedbackKind.UserReport => "warning",
         _ => "info",
     };
@@ -818,7 +818,7 @@ public class Feedback : AdminPageBase
         // Because formKind is a single slot, setting it opens the form in the matching section and
         // closes any form open in the other one.
         formKind = r.Kind;
-        Toasts.Info($"Pre-filled a new {(r.Kind == FeedbackKind.KnownIssue ? "known bug" : "feature")} above. Review it and save.");
+        Toasts.Info($"Pre-filled a new {(r.Kind == FeedbackKind.Bug ? "known bug" : "feature")} above. Review it and save.");
     }
 
     private async Task SaveItemAsync()

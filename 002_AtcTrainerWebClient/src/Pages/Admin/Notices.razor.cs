@@ -76,7 +76,7 @@ public partial class Notices : AdminListPageBase<NoticeDto>
             formTitle,
             formBody,
             formType,
-            AvatarUrl: "",
+            AuthorDisplayName: "",
             CreatedAt: Time.GetUtcNow(),
             IsPublished: formIsPublished);
 

@@ -30,9 +30,11 @@ public partial class RuleSets : AdminListPageBase<RuleSetDto>
     {
         // Rebuilt on every load, carrying over prior selections so a reload keeps the Source facet
         // as the user left it.
-        filterGroups = FilterPopout.PreserveSelections([
+        List<FilterPopout.Group> fresh = [
             new() { Label = "Source", Options = [("System", "System"), ("Admin", "Admin")] }
-        ], filterGroups);
+        ];
+        FilterPopout.PreserveSelections(fresh, filterGroups);
+        filterGroups = fresh;
     }
 
     private List<RuleSetDto> FilteredRuleSets => (items ?? [])

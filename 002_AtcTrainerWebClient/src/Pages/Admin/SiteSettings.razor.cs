@@ -123,6 +123,25 @@ public partial class SiteSettings : IDisposable
         return true;
     }
 
+    /// <summary>Copies the loaded settings into the form fields; the sign-off time is shown in UTC.</summary>
+    private void ApplyFromSettings()
+    {
+        if (settings is null)
+        {
+            return;
+        }
+
+        signupsEnabled = settings.SignupsEnabled;
+        paymentsEnabled = settings.PaymentsEnabled;
+        showPrices = settings.ShowPrices;
+        loginsEnabled = settings.LoginsEnabled;
+        allowButtonOnlyWhenBusy = settings.AllowButtonOnlyWhenBusy;
+        capacityOverride = settings.CapacityOverride;
+        maxActiveSessions = settings.MaxActiveSessions;
+        signOffTimerEnabled = settings.SignOffAtUtc is not null;
+        signOffAtLocalInput = settings.SignOffAtUtc is { } at ? DateTime.SpecifyKind(at.UtcDateTime, DateTimeKind.Unspecified) : null;
+    }
+
     /// <summary>Null or below 1 means no concurrency cap.</summary>
     private static int? NormalizedMax(int? v)
         => v is >= 1 ? v : null;

@@ -22,7 +22,7 @@ public class Tiers : AdminListPageBase<TierDto>
 {
     [Microsoft.AspNetCore.Components.Inject] private IPublicApi PublicClient { get; set; } = null!;
 
-    protected override string? Permission => "tiers.manage";
+    protected override string Permission => "tiers.manage";
 
     private string formName = "";
     private bool formCanShare;
@@ -424,7 +424,7 @@ public class Tiers : AdminListPageBase<TierDto>
         // formEnabledVoiceIdsSelected and what SaveAsync parses back with Guid.Parse. A voice that
         // isn't Operational keeps its status in the label, e.g. "Tower (Downloading)".
         voiceOptions = (voices ?? new List<AtcTrainer.Contracts.Voices.VoiceDto>())
-            .Select(v => (v.Id.ToString(), v.Status == AtcTrainer.Contracts.Enums.VoiceDownloadStatus.Operational ? v.DisplayName : $"{v.DisplayName} ({v.Status})"))
+            .Select(v => (v.Id.ToString(), v.Status == AtcTrainer.Contracts.Enums.VoiceDownloadStatus.Ready ? v.DisplayName : $"{v.DisplayName} ({v.Status})"))
             .ToList();
         // Toolbar popout: the ORing facets.
         List<FilterPopout.Group> newGroups =
@@ -506,7 +506,7 @@ public class Tiers : AdminListPageBase<TierDto>
         formSortOrder = 0;
         formStripePriceId = null;
         formLimitsJson = "{}";
-        formAtisCapability = AtcTrainer.Contracts.Enums.AtisCapability.Observer;
+        formAtisCapability = AtcTrainer.Contracts.Enums.AtisCapability.Fixed;
         formSttUseGpuSidecar = false;
         formEnabledVoiceIdsSelected = new HashSet<string>();
         // Clears a stale error left by the previous form. The newly keyed editor then reports its

@@ -19,7 +19,7 @@ public sealed class SimAircraft
     public bool Expedite, AltAssigned, IlsArmed, IlsActive, GsCaptured, ClearedToLand, AwaitingClearance, Done;
     public string Lateral = "LNAV";
     public string Controller = "Center";
-    public string? SeatName, GroundPhase;
+    public string? SeatName, GroundPhase, GroundRunway;
     public RunwaySnapshotDto? IlsRunway;
 
     private const double TurnRateDegPerSec = 3, ClimbFpm = 1800, ExpediteFpm = 3000, SpeedKtPerSec = 2, GlideFtPerNm = 318;
@@ -50,7 +50,17 @@ public sealed class SimAircraft
                 var glide = d * GlideFtPerNm;
                 if (!GsCaptured && Alt >= glide - 100) GsCaptured = true;
                 if (GsCaptured) { TargetAlt = glide; Expedite = false; }
-                if (d < 0.3) Done = true;
+                if (d < 0.3 && ClearedToLand) Done = true;
+                else if (d < 0.3)
+                {
+                    // Not cleared to land at the threshold: it goes around on the runway heading.
+                    IlsArmed = IlsActive = GsCaptured = false;
+                    IlsRunway = null;
+                    Lateral = "HDG";
+                    TargetHdg = Math.Round(rwy.HeadingDeg);
+                    TargetAlt = 3000;
+                    AltAssigned = true;
+                }
             }
         }
         if (Lateral == "LNAV" && Route.Count > 0)
@@ -101,7 +111,7 @@ public sealed class SimAircraft
         Math.Round(Vs), Controller, Flow.ToString(), Type, TargetAlt, TargetHdg, TargetSpd,
         Route.FirstOrDefault()?.Name ?? "", Lateral, VerticalMode, IlsArmed, IlsActive,
         Route.Select(p => new RouteWaypointSnapshotDto(p.Name, p.Lat, p.Lon, p.Function)).ToList(), RouteName,
-        GroundPhase, GroundPhase is null ? null : IlsRunway?.Name, AwaitingClearance, IlsActive, GsCaptured, SeatName);
+        GroundPhase, GroundPhase is null ? null : GroundRunway, AwaitingClearance || IlsActive && !ClearedToLand, IlsActive, GsCaptured, SeatName);
 
     private string VerticalMode => GsCaptured ? "GS"
         : TargetAlt is not { } t || Math.Abs(t - Alt) <= 0.5 ? "ALT"

@@ -66,7 +66,11 @@ public static class SimulationRoutes
                             pushes.Add((s.Connections.Keys.ToList(), C.ReceiveAtis, s.Atis));
                         }
                         if (s.Running) pushes.Add((s.Connections.Keys.ToList(), C.ReceiveSnapshot, s.Tick(1)));
+                        // A session nobody has been connected to for ten minutes ends.
+                        s.IdleTicks = s.Connections.Count == 0 ? s.IdleTicks + 1 : 0;
+                        if (s.IdleTicks >= 600) s.Record.EndedAt = now;
                     }
+                    store.Live.Sessions.RemoveAll(s => s.Record.EndedAt is not null);
                 }
                 foreach (var (to, method, arg) in pushes.Where(p => p.To.Count > 0))
                 {

@@ -47,6 +47,8 @@ public sealed class LiveSession
     public List<LiveInvite> Invites { get; } = [];
     public List<(Guid UserId, PeerVoiceReportDto Report)> VoiceReports { get; } = [];
     public List<SimAircraft> Aircraft { get; } = [];
+    /// <summary>Ticks in a row with nobody connected.</summary>
+    public int IdleTicks { get; set; }
     public double SimTime { get; private set; }
     public int TickCount { get; private set; }
     private readonly Dictionary<SimFlow, double> nextSpawn = [];
@@ -124,6 +126,7 @@ public sealed class LiveSession
             Ias = departure ? 0 : start.SpeedKt ?? (flow.FlowType == FlowType.MilitaryCrossing ? 350 : 250),
             Controller = departure ? "Tower" : flow.FlowType == FlowType.Arrival ? "Approach" : "Center",
             GroundPhase = departure ? "HoldingShort" : null,
+            GroundRunway = departure && start.Function == "Runway" ? start.Name : null,
             AwaitingClearance = departure,
         };
         a.TargetAlt = departure ? firstLevel ?? 5000 : a.Alt;

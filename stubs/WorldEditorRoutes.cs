@@ -55,6 +55,8 @@ public static class WorldEditorRoutes
                     SourceKind = GroundLayoutSource.AptDat, SourceAttribution = StubStore.AptDatAttribution(r.AptDatText ?? ""),
                 };
                 store.Owners[id] = user.Id;
+                if (r.MakeCurated && store.IsAdmin(user))
+                    store.Curated.Add(id);
                 k.Items[id] = k.Stamp(dto, store.StampFor(id, user, "1"));
                 return Results.Ok(k.Stamp(k.Items[id], store.StampFor(id, user, "1")));
             }
@@ -136,6 +138,8 @@ public static class WorldEditorRoutes
                 var id = Guid.NewGuid();
                 if (!builtIn)
                     store.Owners[id] = user.Id;
+                if (k.MakeCurated(r) && store.IsAdmin(user))
+                    store.Curated.Add(id);
                 k.Items[id] = k.Stamp(k.Build(r, id, null), store.StampFor(id, user, "1"));
                 return Results.Created($"/api/{k.Route}/{id}", k.Items[id]);
             }
@@ -154,6 +158,8 @@ public static class WorldEditorRoutes
                     return Conflict(k.Noun);
                 if (StubStore.Validate(r) is { Count: > 0 } errors)
                     return Results.ValidationProblem(errors);
+                if (store.IsAdmin(user) && k.MakeCurated(r)) store.Curated.Add(id);
+                else if (store.IsAdmin(user)) store.Curated.Remove(id);
                 k.Items[id] = k.Stamp(k.Build(r, id, old), store.StampFor(id, user, Next(old.Version)));
                 return Results.Ok(k.Items[id]);
             }
@@ -173,6 +179,7 @@ public static class WorldEditorRoutes
                 k.Items.Remove(id);
                 store.Owners.Remove(id);
                 store.Published.Remove(id);
+                store.Curated.Remove(id);
                 return Results.NoContent();
             }
         });

@@ -6,6 +6,7 @@
 //   Airlines, GroundLayouts (full layouts; the list route answers GroundLayoutSummaryDto).
 //   Owners     — item id → owning user id, for every kind; an id absent here is built-in.
 //   Published  — ids of published items, for every kind (the library reads these).
+//   Curated    — ids of curated items (team content; only curators, i.e. admins here, may mark them).
 // ViewFor(kind, dto, user) gives the DTO as a given user sees it (CanEdit, CanPublish, IsPublished);
 // Kinds lists every kind with its route, resource kind and builder (used by WorldEditorRoutes).
 using System.Collections;
@@ -28,12 +29,13 @@ namespace AtcTrainer.Stubs;
 
 /// <summary>What the server derives about an item for one viewer.</summary>
 public readonly record struct WorldStamp(OwnershipType Ownership, string? OrgName, bool IsBuiltIn, bool CanEdit,
-    bool CanPublish, bool IsPublished, string Version);
+    bool CanPublish, bool IsPublished, string Version, bool IsCurated = false);
 
 /// <summary>One world-editor collection: its store, its route, how a request becomes a DTO and how
 /// the derived fields are stamped onto it.</summary>
 public sealed class WorldKind<TDto, TReq>(ResourceKind kind, string route, string noun, Dictionary<Guid, TDto> items,
-    Func<TDto, string> text, Func<TReq, Guid, TDto?, TDto> build, Func<TDto, WorldStamp, TDto> stamp, Func<TReq, bool> builtIn)
+    Func<TDto, string> text, Func<TReq, Guid, TDto?, TDto> build, Func<TDto, WorldStamp, TDto> stamp, Func<TReq, bool> builtIn,
+    Func<TReq, bool> curated)
     where TDto : class, IVersioned
 {
     public ResourceKind Kind => kind;
@@ -45,6 +47,7 @@ public sealed class WorldKind<TDto, TReq>(ResourceKind kind, string route, strin
     public Func<TReq, Guid, TDto?, TDto> Build => build;
     public Func<TDto, WorldStamp, TDto> Stamp => stamp;
     public Func<TReq, bool> MakeBuiltIn => builtIn;
+    public Func<TReq, bool> MakeCurated => curated;
 }
 
 public sealed partial class StubStore
@@ -62,6 +65,8 @@ public sealed partial class StubStore
     public Dictionary<Guid, Guid> Owners { get; } = new();
     /// <summary>Ids of published items (any kind).</summary>
     public HashSet<Guid> Published { get; } = new();
+    /// <summary>Ids of curated items (any kind).</summary>
+    public HashSet<Guid> Curated { get; } = new();
 
     private WorldKinds? kinds;
     public WorldKinds Kinds => kinds ??= new WorldKinds(this);
@@ -113,7 +118,7 @@ public sealed partial class StubStore
         var mine = viewer is not null && owned && ownerId == viewer.Id;
         return new WorldStamp(owned ? OwnershipType.User : OwnershipType.BuiltIn,
             Organizations.FirstOrDefault(o => o.Id == owner?.OrganizationId)?.Name, !owned,
-            mine || viewer is not null && IsAdmin(viewer), mine && canShare, Published.Contains(id), version);
+            mine || viewer is not null && IsAdmin(viewer), mine && canShare, Published.Contains(id), version, Curated.Contains(id));
     }
 
     // Names of referenced items, as the server fills them in.
@@ -263,8 +268,8 @@ public sealed class WorldKinds(StubStore s)
 {
     public WorldKind<AreaDto, UpsertAreaRequest> Areas { get; } = new(ResourceKind.Area, "areas", "area", s.Areas, a => a.Name,
         (r, id, _) => new AreaDto(id, r.Name.Trim(), default, null, false, false, r.MakeCurated, false),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit, Version = m.Version },
-        r => r.MakeBuiltIn);
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit, Version = m.Version },
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<AirportDto, UpsertAirportRequest> Airports { get; } = new(ResourceKind.Airport, "airports", "airport", s.Airports,
         a => $"{a.Icao} {a.Iata} {a.Name} {a.City}",
@@ -273,16 +278,16 @@ public sealed class WorldKinds(StubStore s)
             r.Runways.Select(w => new RunwayDto(w.Id ?? Guid.NewGuid(), w.End1Designator, w.End1ThresholdLat, w.End1ThresholdLon, w.End1IlsFrequencyMhz,
                 w.End2Designator!, w.End2ThresholdLat, w.End2ThresholdLon, w.End2IlsFrequencyMhz, w.WidthM, w.Surface, w.EdgeLighting,
                 w.HasCenterlineLighting)).ToList(), r.MakeCurated, false),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },
-        r => r.MakeBuiltIn);
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<WaypointDto, UpsertWaypointRequest> Waypoints { get; } = new(ResourceKind.Waypoint, "waypoints", "waypoint", s.Waypoints,
         w => $"{w.Name} {w.AirportIcao} {string.Join(' ', w.AdditionalTelephonyAliases)}",
         (r, id, _) => new WaypointDto(id, r.AreaId, s.AreaName(r.AreaId), r.AirportId, s.AirportIcao(r.AirportId), r.Name.Trim().ToUpperInvariant(),
             r.Latitude, r.Longitude, r.Function, default, null, false, false, r.MakeCurated, false, r.AdditionalTelephonyAliases ?? []),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit, Version = m.Version },
-        r => r.MakeBuiltIn);
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit, Version = m.Version },
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<RouteDto, UpsertRouteRequest> Routes { get; } = new(ResourceKind.Route, "routes", "route", s.Routes,
         r => $"{r.Name} {r.RunwayName} {r.AirportIcao}",
@@ -293,9 +298,9 @@ public sealed class WorldKinds(StubStore s)
                 l.AltitudeConstraintKind, l.AltitudeConstraintMaxFt, l.SpeedConstraintKind, l.SpeedConstraintMaxKt)).ToList(),
             r.MakeCurated, false, r.GoAroundRouteId, r.GoAroundRouteId is null ? null : s.RouteName(r.GoAroundRouteId),
             r.AirportId ?? s.RunwayOf(r.RunwayId)?.Airport.Id, s.AirportIcao(r.AirportId) ?? s.RunwayOf(r.RunwayId)?.Airport.Icao),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },
-        r => r.MakeBuiltIn);
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<RegionDto, UpsertRegionRequest> Regions { get; } = new(ResourceKind.Region, "regions", "region", s.Regions,
         r => $"{r.Name} {r.TelephonyName}",
@@ -305,9 +310,9 @@ public sealed class WorldKinds(StubStore s)
             false, false, false, false,
             r.Points.Select((p, i) => new RegionPointDto(i + 1, p.Type, p.Id, p.RunwayEnd, s.PointName(p.Type, p.Id, p.RunwayEnd))).ToList(),
             r.MakeCurated, false, r.LineWidth, r.LineStyle),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName!, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName!, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },
-        r => r.MakeBuiltIn);
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<ScenarioDto, UpsertScenarioRequest> Scenarios { get; } = new(ResourceKind.Scenario, "scenarios", "scenario", s.Scenarios,
         c => $"{c.Name} {c.AreaName}",
@@ -322,35 +327,35 @@ public sealed class WorldKinds(StubStore s)
                 s.AircraftTypes.TryGetValue(e.AircraftTypeId, out var at) ? at.Code : "", e.CallsignOverride ?? "", e.ContinuationRouteId,
                 e.ContinuationRouteId is null ? null! : s.RouteName(e.ContinuationRouteId))).ToList(),
             r.MakeCurated, false),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },
-        r => r.MakeBuiltIn);
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<AircraftTypeDto, UpsertAircraftTypeRequest> AircraftTypes { get; } = new(ResourceKind.AircraftType, "aircraft-types",
         "aircraft type", s.AircraftTypes, a => $"{a.Code} {a.Name}",
         (r, id, _) => new AircraftTypeDto(id, r.Code.Trim().ToUpperInvariant(), r.Name.Trim(), r.ClimbSpeedKt, r.CruiseSpeedKt, r.DescentSpeedKt,
             r.MaxSpeedKt, r.ClimbRateFpm, r.DescentRateFpm, r.TurnRateDegPerSec, r.AccelerationKtPerSec, r.DecelerationKtPerSec,
             r.RotationSpeedKt, false, false, default, null, false, false, r.MakeCurated, false),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },
-        r => r.MakeBuiltIn);
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<AirlineDto, UpsertAirlineRequest> Airlines { get; } = new(ResourceKind.Airline, "airlines", "airline", s.Airlines,
         a => $"{a.IcaoCode} {a.AirlineName} {a.TelephonyName} {a.Country}",
         (r, id, _) => new AirlineDto(id, r.IcaoCode.Trim().ToUpperInvariant(), r.AirlineName.Trim(), r.TelephonyName.Trim(), r.Country.Trim(),
             false, false, default, null, false, false, r.MakeCurated, false, r.AdditionalTelephonyAliases ?? [], r.Category),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },
-        r => r.MakeBuiltIn);
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     public WorldKind<GroundLayoutDto, UpsertGroundLayoutRequest> GroundLayouts { get; } = new(ResourceKind.GroundLayout, "ground-layouts",
         "ground layout", s.GroundLayouts, g => $"{g.Name} {g.AirportIcao}",
         (r, id, old) => new GroundLayoutDto(id, r.AirportId, s.AirportIcao(r.AirportId) ?? "", r.Name.Trim(), r.Shapes,
             old?.SourceAttribution ?? "", old?.SourceKind ?? GroundLayoutSource.HandDrawn, default, null, false, false, false, false,
             r.MakeCurated, false),
-        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, CanEdit = m.CanEdit,
+        (d, m) => d with { OwnershipType = m.Ownership, OwnerOrganizationName = m.OrgName, IsBuiltIn = m.IsBuiltIn, IsCurated = m.IsCurated, CanEdit = m.CanEdit,
             CanPublish = m.CanPublish, IsPublished = m.IsPublished, Version = m.Version },
-        r => r.MakeBuiltIn);
+        r => r.MakeBuiltIn, r => r.MakeCurated);
 
     /// <summary>Ids of every stored item of a kind.</summary>
     public IEnumerable<Guid> IdsOf(ResourceKind kind) => kind switch

@@ -177,7 +177,7 @@ function render(s) {
     if (s.regionPreview) drawRegion(ctx, p, s.regionPreview, '#3fd0e0');
     if (s.snapshot) drawAircraft(ctx, p, s, s.snapshot.aircraft ?? s.snapshot.Aircraft);
     ctx.fillStyle = '#5d7a8c';
-    ctx.fillText(`${s.view.rangeNm} NM`, 8, canvas.height - 8);
+    ctx.fillText(`${+(+s.view.rangeNm).toFixed(1)} NM`, 8, canvas.height - 8);
     if (s.showCoords && s.mouse) {
         const g = p.toGeo(s.mouse.x, s.mouse.y);
         ctx.fillText(`${g.lat.toFixed(5)} ${g.lon.toFixed(5)}`, 8, 16);

@@ -17,6 +17,7 @@ builder.Services.AddScoped<ISimulationHubFactory, SignalRSimulationHubFactory>()
 builder.Services.AddScoped(sp => new CapacityService(sp.GetRequiredService<IPublicApi>()));
 builder.Services.AddScoped<ViewPreferencesStore>();
 builder.Services.AddScoped<ActiveSimulationService>();
+builder.Services.AddScoped<PeerVoiceService>();
 
 builder.Services.AddAuthorizationCore();
 builder.Services.AddCascadingAuthenticationState();

@@ -214,7 +214,7 @@ public class JoinInvite : ComponentBase
         status = "Joining…";
         try
         {
-            await Sim.EnsureConnectedAsync(inviteToken: token);
+            await Sim.EnsureConnectedAsync(null, null, inviteToken: token);
             // The stored token is cleared only after the server accepted it, so a failed network
             // attempt followed by a success still finds it present.
             await ForgetTokenAsync();

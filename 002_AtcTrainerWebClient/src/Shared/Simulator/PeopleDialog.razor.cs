@@ -77,7 +77,7 @@ public class PeopleDialog : ComponentBase, IDisposable
     private static readonly PolicyOption[] PolicyOptions =
     [
         new(JoinPolicy.Open, "Open", "Anyone with the code can join."),
-        new(JoinPolicy.Controlled, "Ask to join", "Newcomers wait until you admit them."),
+        new(JoinPolicy.Ask, "Ask to join", "Newcomers wait until you admit them."),
         new(JoinPolicy.Locked, "Locked", "Nobody new can join. People who drop out can still come back."),
     ];
 
@@ -515,7 +515,7 @@ public class PeopleDialog : ComponentBase, IDisposable
                     body.AddAttribute(109, "data-testid", "no-requests");
                     // The empty text depends on the policy, because requests only arise under Ask
                     // to join.
-                    body.AddContent(110, Policy == JoinPolicy.Controlled
+                    body.AddContent(110, Policy == JoinPolicy.Ask
                         ? "Nobody is waiting to join."
                         : "Requests appear here when the policy is Ask to join.");
                     body.CloseElement();

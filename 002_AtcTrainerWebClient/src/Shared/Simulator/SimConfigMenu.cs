@@ -238,7 +238,7 @@ namespace AtcTrainer.Web.Client.Shared.Simulator
 
                 // This check is nested inside the non-Fixed branch, so RealAndRotating is the only
                 // capability that also offers the mode select.
-                if (Sim.HostAtisCapability == AtisCapability.RealAndRotating)
+                if (Sim.HostAtisCapability == AtisCapability.RotatingOrReal)
                 {
                     builder.OpenElement(12, "label");
                     builder.AddAttribute(13, "class", "settings-menu-item");

@@ -75,6 +75,13 @@ public sealed partial class SimulatorComms
         return null;
     }
 
+    /// <summary>A person holds the seat <paramref name="target"/> names, so a call to it is live.</summary>
+    public bool IsLive(string target) => HumanHolderOf(target) is not null;
+
+    /// <summary>The selected channel goes to a peer's live voice rather than the automated
+    /// pipeline.</summary>
+    public bool IsPeerRoute => SelectedChannel is { } t && IsLive(t);
+
     /// <summary>Subscribes to peer-voice state changes so each change re-syncs the live-voice
     /// route; the subscription itself fires nothing.</summary>
     public void AttachPeerVoice()

@@ -20,7 +20,7 @@ public class SimulatorToolbar : ComponentBase
     /// Only a private session whose configuration is not locked omits the audience label; any other
     /// audience, or a locked config, appends the label text to the tooltip.
     /// </summary>
-    string JoinCodeTitle => Sim.Audience == SimAudience.Private && !Sim.ConfigLocked
+    string JoinCodeTitle => Sim.Audience == AtcTrainer.Contracts.Enums.JoinAudience.Anyone && !Sim.ConfigLocked
         ? "Share this code so others can join"
         : "Share this code so others can join. Who can join: " + AudienceText.Label(Sim.Audience, Sim.ConfigLocked);
 

@@ -43,7 +43,7 @@ public class Dashboard : ComponentBase, IDisposable
     private string feedbackBody = "";
     private List<RoadmapItemDto>? roadmapItems;
     private string? loadError;
-    private FeedbackKind feedbackKind = FeedbackKind.FeatureRequest;
+    private FeedbackKind feedbackKind = FeedbackKind.Feature;
     private bool feedbackAnonymous;
     private bool feedbackSubmitting;
     private string? feedbackError;
@@ -488,9 +488,9 @@ public class Dashboard : ComponentBase, IDisposable
         builder.AddAttribute(2, "role", "radiogroup");
         builder.AddAttribute(3, "aria-label", "Feedback kind");
         builder.AddAttribute(4, CssScope);
-        RenderKindButton(builder, 10, FeedbackKind.FeatureRequest, "Feature request");
+        RenderKindButton(builder, 10, FeedbackKind.Feature, "Feature request");
         builder.AddMarkupContent(20, "\n");
-        RenderKindButton(builder, 30, FeedbackKind.BugReport, "Bug report");
+        RenderKindButton(builder, 30, FeedbackKind.Bug, "Bug report");
         builder.CloseElement();
 
         builder.OpenComponent<FormField>(40);
@@ -500,7 +500,7 @@ public class Dashboard : ComponentBase, IDisposable
         {
             input.OpenElement(0, "input");
             input.AddAttribute(1, "class", "input");
-            input.AddAttribute(2, "placeholder", feedbackKind == FeedbackKind.FeatureRequest
+            input.AddAttribute(2, "placeholder", feedbackKind == FeedbackKind.Feature
                 ? "e.g. Dark mode for the radar scope"
                 : "e.g. Numpad console loses focus after a handoff");
             input.AddMultipleAttributes(3, field.Attributes);
@@ -522,7 +522,7 @@ public class Dashboard : ComponentBase, IDisposable
             input.OpenElement(0, "textarea");
             input.AddAttribute(1, "class", "input");
             input.AddAttribute(2, "rows", "4");
-            input.AddAttribute(3, "placeholder", feedbackKind == FeedbackKind.FeatureRequest
+            input.AddAttribute(3, "placeholder", feedbackKind == FeedbackKind.Feature
                 ? "What would this let you do?"
                 : "What happened, and what did you expect instead?");
             input.AddMultipleAttributes(4, field.Attributes);
@@ -614,10 +614,10 @@ public class Dashboard : ComponentBase, IDisposable
     }
 
     private List<RoadmapItemDto> RoadmapFeatures =>
-        (roadmapItems ?? new List<RoadmapItemDto>()).Where(i => i.Kind == FeedbackKind.FeatureRequest).ToList();
+        (roadmapItems ?? new List<RoadmapItemDto>()).Where(i => i.Kind == FeedbackKind.Feature).ToList();
 
     private List<RoadmapItemDto> RoadmapBugs =>
-        (roadmapItems ?? new List<RoadmapItemDto>()).Where(i => i.Kind == FeedbackKind.BugReport).ToList();
+        (roadmapItems ?? new List<RoadmapItemDto>()).Where(i => i.Kind == FeedbackKind.Bug).ToList();
     /// <summary>
     /// Both conditions are needed: a member of an organization who prefers the individual view
     /// still sees the plan and quota.
@@ -651,7 +651,7 @@ public class Dashboard : ComponentBase, IDisposable
             var meTask = AccountClient.GetMeAsync();
             var noticesTask = PublicClient.GetPublishedNoticesAsync();
             var roadmapTask = PublicClient.GetPublishedRoadmapAsync();
-            var sessionsTask = SessionsClient.GetSessionsPageAsync(pageNumber: 1, pageSize: 5);
+            var sessionsTask = SessionsClient.GetSessionsPageAsync(page: 1, pageSize: 5);
 
             // Each result is applied and rendered as soon as it is awaited. Its card swaps its
             // skeleton for content while later requests are still pending.
@@ -802,7 +802,7 @@ public class Dashboard : ComponentBase, IDisposable
     /// </summary>
     private static string ResourceKindName(ResourceKind kind) => kind switch
     {
-        ResourceKind.AircraftProfile => "Aircraft Types",
+        ResourceKind.AircraftType => "Aircraft Types",
         ResourceKind.GroundLayout => "Ground Layouts",
         _ => kind.ToString() + "s"
     };

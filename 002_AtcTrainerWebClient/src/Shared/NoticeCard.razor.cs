@@ -30,10 +30,10 @@ public class NoticeCard : ComponentBase
     /// </summary>
     private string Icon => Notice.Type switch
     {
-        NoticeType.Info        => "ℹ️",
+        NoticeType.Information => "ℹ️",
         NoticeType.Maintenance => "🔧",
         NoticeType.Warning     => "⚠️",
-        NoticeType.Critical    => "🚨",
+        NoticeType.Disruption  => "🚨",
         _ => "ℹ️",
     };
 

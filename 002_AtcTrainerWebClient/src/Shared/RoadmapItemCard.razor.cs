@@ -42,7 +42,7 @@ public class RoadmapItemCard : ComponentBase
         ? "roadmap-item-implemented"
         : Item.Kind switch
         {
-            RoadmapKind.Feature => "roadmap-item-open-feature",
+            FeedbackKind.Feature => "roadmap-item-open-feature",
             _ => "roadmap-item-open-bug",
         };
 
@@ -50,7 +50,7 @@ public class RoadmapItemCard : ComponentBase
         ? "success"
         : Item.Kind switch
         {
-            RoadmapKind.Feature => "purple",
+            FeedbackKind.Feature => "purple",
             _ => "warning",
         };
 
@@ -60,7 +60,7 @@ public class RoadmapItemCard : ComponentBase
     private string StatusLabel => IsImplemented
         ? Item.Kind switch
         {
-            RoadmapKind.Feature => "Implemented",
+            FeedbackKind.Feature => "Implemented",
             _ => "Fixed",
         }
         : "Open";

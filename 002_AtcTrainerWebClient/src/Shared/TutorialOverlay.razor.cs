@@ -111,17 +111,17 @@ public partial class TutorialOverlay : IDisposable
         {
             // Centred modal-style placement, with author offsets and any
             // manual drag adjustment on top.
-            double vxCentred = _dragOffsetX + ViewportFraction(step.OffsetXPercent, ViewportWidthFallback);
+            double vxCentred = _dragOffsetX + ViewportFraction(step.OffsetX, ViewportWidthFallback);
             // Positive author Y percentages move the callout up, hence the subtraction; the same
             // sign rule applies below the target.
-            double vyCentred = _dragOffsetY - ViewportFraction(step.OffsetYPercent, ViewportHeightFallback);
+            double vyCentred = _dragOffsetY - ViewportFraction(step.OffsetY, ViewportHeightFallback);
             // With no offset and no drag, emit no style so the CSS class alone centres the box.
             return vxCentred == 0 && vyCentred == 0
                 ? string.Empty
                 : $"transform: translate(calc(-50% + {Px(vxCentred)}), calc(-50% + {Px(vyCentred)}));";
         }
 
-        double left = rect.Left + _dragOffsetX + ViewportFraction(step.OffsetXPercent, rect.ViewportWidth);
+        double left = rect.Left + _dragOffsetX + ViewportFraction(step.OffsetX, rect.ViewportWidth);
         // Clamp to viewport so the callout doesn't run off the right edge.
         left = Math.Clamp(left, 12, Math.Max(12, rect.ViewportWidth - CalloutWidthPx - 12));
 
@@ -134,7 +134,7 @@ public partial class TutorialOverlay : IDisposable
             : Math.Max(12, rect.Top - CalloutHeightEstimatePx - Gap);
         // Offsets are applied after the above/below choice, so a drag never flips the callout to
         // the other side.
-        top += _dragOffsetY - ViewportFraction(step.OffsetYPercent, rect.ViewportHeight);
+        top += _dragOffsetY - ViewportFraction(step.OffsetY, rect.ViewportHeight);
         // A 12px floor keeps the header, the only drag handle, reachable even after dragging
         // upward.
         top = Math.Max(12, top);

@@ -7,7 +7,7 @@ using Microsoft.JSInterop;
 namespace AtcTrainer.Web.Client.Tutorial;
 
 /// <summary>
-/// Drives the walkthrough one step at a time. A step with a LiveCondition either advances itself
+/// Drives the walkthrough one step at a time. A step with an IsComplete condition either advances itself
 /// once the condition holds or, when reached by going back, waits for a manual advance.
 /// </summary>
 public class TutorialService
@@ -107,11 +107,11 @@ public class TutorialService
 
         // Only the path is compared, so a query string or fragment on the current URL still counts
         // as the same page.
-        if (step.PageUrl is not null && new Uri(_nav.Uri).AbsolutePath != step.PageUrl)
-            _nav.NavigateTo(step.PageUrl);
+        if (step.Route is not null && new Uri(_nav.Uri).AbsolutePath != step.Route)
+            _nav.NavigateTo(step.Route);
 
         var module = await EnsureModuleAsync();
-        if (step.TargetSelector == TutorialStep.AircraftHighlightSentinel)
+        if (step.Selector == TutorialStep.AircraftHighlightSentinel)
         {
             // Passing null clears any element highlight while the aircraft highlight is in use. If
             // the snapshot holds no aircraft, target is null.
@@ -122,10 +122,10 @@ public class TutorialService
         else
         {
             await module.InvokeVoidAsync("clearAircraftHighlight");
-            CurrentTargetRect = await module.InvokeAsync<TutorialHighlightResult>("highlight", step.TargetSelector);
+            CurrentTargetRect = await module.InvokeAsync<TutorialHighlightResult>("highlight", step.Selector);
         }
 
-        if (step.LiveCondition is not null)
+        if (step.IsComplete is not null)
         {
             // Going back onto a step whose condition already holds would otherwise jump straight
             // forward again, so the user advances by hand.
@@ -133,7 +133,7 @@ public class TutorialService
             {
                 AwaitingManualAdvance = true;
             }
-            else if (step.LiveCondition(_sim))
+            else if (step.IsComplete(_sim))
             {
                 // The condition already holds, so skip ahead. Returning here avoids raising
                 // Changed for a step that is no longer current.
@@ -165,7 +165,7 @@ public class TutorialService
     {
         // Fire-and-forget: this is a synchronous event handler. NextAsync unsubscribes as its
         // first step, so the handler stops after one advance.
-        if (CurrentStep?.LiveCondition?.Invoke(_sim) == true)
+        if (CurrentStep?.IsComplete?.Invoke(_sim) == true)
             _ = NextAsync();
     }
 

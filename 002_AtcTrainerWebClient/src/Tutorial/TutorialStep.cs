@@ -6,14 +6,14 @@ public record TutorialStep(
     string Key,
     string Title,
     string Body,
-    string? PageUrl = null,
-    string? TargetSelector = null,
-    Func<ActiveSimulationService, bool>? LiveCondition = null,
-    double? OffsetXPercent = null,
-    double? OffsetYPercent = null)
+    string? Route = null,
+    string? Selector = null,
+    Func<ActiveSimulationService, bool>? IsComplete = null,
+    double? OffsetX = null,
+    double? OffsetY = null)
 {
     /// <summary>
-    /// When TargetSelector equals this value, the step highlights the first aircraft in the latest
+    /// When Selector equals this value, the step highlights the first aircraft in the latest
     /// simulation snapshot instead of a page element.
     /// </summary>
     public const string AircraftHighlightSentinel = "__tutorial_aircraft__";

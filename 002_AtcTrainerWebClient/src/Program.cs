@@ -1,6 +1,7 @@
 using AtcTrainer.Web.Client;
 using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
+using AtcTrainer.Web.Client.Tutorial;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
@@ -18,6 +19,7 @@ builder.Services.AddScoped(sp => new CapacityService(sp.GetRequiredService<IPubl
 builder.Services.AddScoped<ViewPreferencesStore>();
 builder.Services.AddScoped<ActiveSimulationService>();
 
+builder.Services.AddScoped<TutorialService>();
 builder.Services.AddAuthorizationCore();
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddScoped<AuthenticationStateProvider, ServerAuthenticationStateProvider>();

@@ -39,7 +39,7 @@ public static class TutorialContent
             "This is what you see right after logging in: your tier and resource usage, any "
             + "notices posted by an administrator, and — if you're in an organization — the "
             + "assignments handed to you.",
-            Route: "/",
+            Route: "/home",
             Selector: "[data-tutorial-id='home-heading']"),
         new TutorialStep("simulation-join",
             "Join a Session",

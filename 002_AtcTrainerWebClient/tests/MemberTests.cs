@@ -1,0 +1,183 @@
+using System.Net;
+using System.Text.Json;
+using AtcTrainer.Contracts.Billing;
+using AtcTrainer.Contracts.Enums;
+using AtcTrainer.Contracts.Notices;
+using AtcTrainer.Contracts.Tiers;
+using AtcTrainer.Stubs;
+using AtcTrainer.Web.Client.Pages;
+using AtcTrainer.Web.Client.Services;
+using AtcTrainer.Web.Client.Services.Api;
+using AtcTrainer.Web.Client.Shared;
+using AtcTrainer.Web.Client.Tutorial;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AtcTrainer.Web.Client.Tests;
+
+public class MemberTests(StubServer server) : IClassFixture<StubServer>
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    private StubStore Store => server.Services.GetRequiredService<StubStore>();
+
+    /// <summary>A fresh user of its own (password = name), so tests never share state; seeded users stay as they are.</summary>
+    private StubUser NewUser(string name, Guid? tierId = null)
+    {
+        name += Guid.NewGuid().ToString("N")[..6];
+        var u = new StubUser { Email = name + "@example.test", DisplayName = name, Password = name, TierId = tierId ?? Store.Tiers[0].Id };
+        lock (Store.Gate) Store.Users.Add(u);
+        return u;
+    }
+
+    private static string Login(StubUser u) => u.Password;
+
+    private async Task<BunitContext> ContextAsync(StubUser u)
+    {
+        var ctx = await server.ContextAsync(Login(u));
+        ctx.AddBunitPersistentComponentState();
+        ctx.Services.AddScoped<ActiveSimulationService>();
+        ctx.Services.AddScoped<TutorialService>();
+        return ctx;
+    }
+
+    [Fact]
+    public async Task J5_upgrade_lists_the_tiers_and_checkout_answers_unpaid()
+    {
+        var u = NewUser("upgrader");
+        await using var ctx = await ContextAsync(u);
+        var page = ctx.Render<Upgrade>();
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".tier-card").Count), Wait);
+        Assert.Contains("Your Plan", page.FindAll(".tier-card")[0].TextContent);
+        page.FindAll(".tier-card")[1].QuerySelector("button.tier-cta")!.Click();
+        page.WaitForAssertion(() => Assert.Contains("Payments are not available", page.Find(".tier-request-note").TextContent), Wait);
+    }
+
+    [Fact]
+    public async Task J12_collaborators_lists_who_played_together_and_sets_auto_admit_and_blocks()
+    {
+        var (host, peer) = (NewUser("host"), NewUser("peer"));
+        var session = new StubSessionRecord { OwnerId = host.Id, ScenarioName = "Practice" };
+        session.ParticipantIds.AddRange([host.Id, peer.Id]);
+        lock (Store.Gate) Store.Sessions.Add(session);
+
+        await using var ctx = await ContextAsync(host);
+        var page = ctx.Render<Collaborators>();
+        page.WaitForAssertion(() => Assert.Contains(peer.DisplayName, page.Find("[data-testid=collaborator-row]").TextContent), Wait);
+        page.Find("[data-testid=auto-admit]").Change(true);
+        page.WaitForAssertion(() => Assert.Contains((host.Id, peer.Id), Store.AutoAdmits), Wait);
+        page.Find("[data-testid=block]").Click();
+        page.FindAll(".btn-danger-solid").Single().Click();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll("[data-testid=collaborator-row]")), Wait);
+        Assert.Contains(Store.Blocks, b => b.BlockerId == host.Id && b.BlockedId == peer.Id);
+        Assert.DoesNotContain((host.Id, peer.Id), Store.AutoAdmits);
+    }
+
+    [Fact]
+    public async Task J13_blocked_users_lists_the_blocks_and_unblocks()
+    {
+        var (blocker, blocked) = (NewUser("blocker"), NewUser("blocked"));
+        lock (Store.Gate) Store.Blocks.Add((blocker.Id, blocked.Id, DateTimeOffset.UtcNow));
+
+        await using var ctx = await ContextAsync(blocker);
+        var page = ctx.Render<BlockedUsers>();
+        page.WaitForAssertion(() => Assert.Contains(blocked.DisplayName, page.Find("[data-testid=blocked-row]").TextContent), Wait);
+        page.Find("[data-testid=unblock]").Click();
+        page.Find(".btn-primary").Click();
+        page.WaitForAssertion(() => Assert.Contains("You have not blocked anyone", page.Markup), Wait);
+        Assert.Empty(await ctx.Services.GetRequiredService<IAccountApi>().GetBlockedUsersAsync());
+    }
+
+    [Fact]
+    public async Task J14_assignments_shows_the_trainees_classes()
+    {
+        var u = NewUser("student");
+        await using var ctx = await ContextAsync(u);
+        var page = ctx.Render<Assignments>();
+        page.WaitForAssertion(() => Assert.Contains("No assignments yet", page.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task Tutorial_starts_on_first_visit_walks_its_steps_and_is_recorded_when_skipped()
+    {
+        var u = NewUser("newcomer");
+        await using var ctx = await ContextAsync(u);
+        var overlay = ctx.Render<TutorialOverlay>();
+        ctx.Render<Dashboard>();
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/home");
+
+        overlay.WaitForAssertion(() => Assert.Contains("Step 1 of", overlay.Markup), Wait);
+        overlay.FindAll("button").Single(b => b.TextContent.Contains("Next")).Click();
+        // The Home step stays on the dashboard, which is where it points.
+        overlay.WaitForAssertion(() => Assert.Contains("Step 2 of", overlay.Markup), Wait);
+        Assert.EndsWith("/home", nav.Uri);
+        overlay.FindAll("button").Single(b => b.TextContent == "Skip").Click();
+        overlay.WaitForAssertion(() => Assert.Empty(overlay.Markup.Trim()), Wait);
+        Assert.True(u.HasSeenTutorial);
+    }
+
+    [Fact]
+    public async Task Tutorial_skips_a_step_already_done_but_waits_on_it_when_gone_back_to()
+    {
+        var u = NewUser("walker");
+        await using var ctx = await ContextAsync(u);
+        var tutorial = ctx.Services.GetRequiredService<TutorialService>();
+        await tutorial.StartAsync([new("a", "A", ""), new("b", "B", "", IsComplete: _ => true), new("c", "C", "")]);
+
+        await tutorial.NextAsync();
+        Assert.Equal("c", tutorial.CurrentStep?.Key);
+        await tutorial.PreviousAsync();
+        Assert.Equal("b", tutorial.CurrentStep?.Key);
+        Assert.True(tutorial.AwaitingManualAdvance);
+    }
+
+    [Theory]
+    [InlineData(null, "0", "Unlimited", "badge-success")]
+    [InlineData(0, "0/0", "Quota reached", "badge-danger")]
+    [InlineData(1, "0/1", "Quota not reached", "badge-success")]
+    public async Task Dashboard_shows_each_quota_against_its_tier_limit(int? limit, string count, string text, string badge)
+    {
+        var limits = JsonSerializer.SerializeToElement(new Dictionary<string, int?> { ["Area"] = limit });
+        var tier = new TierDto(Guid.NewGuid(), "Test tier", false, false, false, "", 9, limits, [], "price_test");
+        lock (Store.Gate) Store.Tiers.Add(tier);
+        var u = NewUser("quota", tier.Id);
+        u.HasSeenTutorial = true;
+
+        await using var ctx = await ContextAsync(u);
+        var page = ctx.Render<Dashboard>();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".home-quota-list li")), Wait);
+        var area = page.FindAll(".home-quota-list li").Single(li => li.TextContent.Contains("Areas"));
+        Assert.Equal(count, area.QuerySelector(".home-quota-count")!.TextContent);
+        Assert.Equal(text, area.QuerySelector("." + badge)!.TextContent);
+    }
+
+    [Theory]
+    [InlineData(NoticeType.Information, "ℹ️")]
+    [InlineData(NoticeType.Maintenance, "🔧")]
+    [InlineData(NoticeType.Warning, "⚠️")]
+    [InlineData(NoticeType.Disruption, "🚨")]
+    public async Task A_notice_shows_the_icon_and_style_of_its_type(NoticeType type, string icon)
+    {
+        await using var ctx = new BunitContext();
+        var card = ctx.Render<NoticeCard>(p => p.Add(c => c.Notice,
+            new NoticeDto(Guid.NewGuid(), "Title", "Body", type, "Admin", DateTimeOffset.UtcNow, true)));
+        Assert.Equal(icon, card.Find(".notice-card-icon").TextContent);
+        Assert.Contains("notice-card-" + type.ToString().ToLowerInvariant(), card.Find(".notice-card").ClassName);
+    }
+
+    [Fact]
+    public async Task Billing_answers_unpaid_and_leaves_the_tier_as_it_was()
+    {
+        var u = NewUser("payer");
+        var http = await server.ClientAsync(Login(u));
+        var account = new AccountApi(http);
+        var pro = Store.Tiers.First(t => t.Name == "Pro");
+
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await account.StartCheckoutAsync(new CreateCheckoutRequest(pro.Id))).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await account.OpenBillingPortalAsync()).StatusCode);
+        await Assert.ThrowsAsync<HttpRequestException>(() => account.GetCheckoutSessionAsync("cs_test"));
+        Assert.Equal("Free", (await account.GetMeAsync())?.TierName);
+    }
+}

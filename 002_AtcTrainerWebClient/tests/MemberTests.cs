@@ -55,6 +55,30 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Fact]
+    public async Task J6_dashboard_shows_profile_notice_and_quota_and_sends_feedback()
+    {
+        var u = NewUser("member");
+        u.HasSeenTutorial = true;
+        var title = "Notice " + u.DisplayName;
+        lock (Store.Gate) Store.Notices.Add(new(Guid.NewGuid(), title, "Body", NoticeType.Maintenance, "Admin", DateTimeOffset.UtcNow, true));
+
+        await using var ctx = await ContextAsync(u);
+        var page = ctx.Render<Dashboard>();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".home-quota-list li")), Wait);
+        Assert.Contains("Welcome back, " + u.DisplayName, page.Markup);
+        Assert.Contains(title, page.Find(".home-notices").TextContent);
+        Assert.Equal("Free", page.Find(".home-tier-name").TextContent);
+
+        page.FindAll("button").Single(b => b.TextContent == "Send feedback").Click();
+        var submit = () => page.FindAll("button").Single(b => b.TextContent == "Submit");
+        page.Find("textarea").Change("The radar could show range rings.");
+        Assert.True(submit().HasAttribute("disabled"));
+        page.Find("input.input").Change("Range rings");
+        submit().Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Submit", page.Markup), Wait);
+    }
+
+    [Fact]
     public async Task J12_collaborators_lists_who_played_together_and_sets_auto_admit_and_blocks()
     {
         var (host, peer) = (NewUser("host"), NewUser("peer"));

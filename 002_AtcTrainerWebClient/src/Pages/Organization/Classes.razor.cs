@@ -125,8 +125,8 @@ public class Classes : ComponentBase, IDisposable
 		state switch
 		{
 			AtcClassState.Active => "success",
-			AtcClassState.Pending => "purple",
-			AtcClassState.Archived => "danger",
+			AtcClassState.Concept => "purple",
+			AtcClassState.Cancelled => "danger",
 			_ => "neutral",
 		};
 

@@ -485,8 +485,8 @@ public class Curricula : ComponentBase, IDisposable
     private static string ClassStateKind(AtcClassState state) => state switch
     {
         AtcClassState.Active => "success",
-        AtcClassState.Preview => "purple",
-        AtcClassState.Archived => "danger",
+        AtcClassState.Concept => "purple",
+        AtcClassState.Cancelled => "danger",
         _ => "neutral",
     };
 
@@ -701,7 +701,7 @@ public class Curricula : ComponentBase, IDisposable
             form.Rows.Select(row => row.AssignmentId!.Value).ToList());
 
         HttpResponseMessage response = editingId is Guid id
-            ? await OrgClient.UpdateCurriculumAsync(id, request, ifMatch: editingVersion)
+            ? await OrgClient.UpdateCurriculumAsync(id, request, version: editingVersion)
             : await OrgClient.CreateCurriculumAsync(request);
 
         if (response.IsSuccessStatusCode)
@@ -749,7 +749,7 @@ public class Curricula : ComponentBase, IDisposable
         pendingDelete = null;
         // The version comes from the last load, so deleting a curriculum that changed in the
         // meantime is rejected.
-        var response = await OrgClient.DeleteCurriculumAsync(target.Id, ifMatch: target.Version);
+        var response = await OrgClient.DeleteCurriculumAsync(target.Id, version: target.Version);
         if (response.IsSuccessStatusCode)
         {
             // Navigating away from a deleted selection avoids leaving the detail pane pointed at

@@ -296,7 +296,8 @@ public static class OrganizationRoutes
 
     private static IResult? Problems(Dictionary<string, string[]> errors) => errors.Count == 0 ? null : Results.ValidationProblem(errors);
 
-    private static void Name(Dictionary<string, string[]> errors, string? name, int max = 100)
+    /// <summary>A name is required; a class's (UpsertAtcClassRequest) is at most 100 characters.</summary>
+    private static void Name(Dictionary<string, string[]> errors, string? name, int? max = null)
     {
         if (string.IsNullOrWhiteSpace(name)) errors["Name"] = ["Name is required."];
         else if (name.Trim().Length > max) errors["Name"] = [$"Name must be at most {max} characters."];
@@ -325,7 +326,7 @@ public static class OrganizationRoutes
     private static IResult? Invalid(StubStore s, Guid orgId, UpsertAtcClassRequest req)
     {
         var errors = new Dictionary<string, string[]>();
-        Name(errors, req.Name);
+        Name(errors, req.Name, 100);
         if ((req.Description ?? "").Length > 500) errors["Description"] = ["Description must be at most 500 characters."];
         if (req.CurriculumId is { } cid && !s.Curricula.Any(c => c.Id == cid && c.OrganizationId == orgId))
         {
@@ -346,12 +347,12 @@ public static class OrganizationRoutes
         {
             var kept = free.FirstOrDefault(r => r.ScenarioId == id);
             if (kept is not null) free.Remove(kept);
-            return new AssignmentScenarioDto(kept?.Id ?? Guid.NewGuid(), i + 1, id, "", kept?.ConfigOverrides);
+            return new AssignmentScenarioDto(kept?.Id ?? Guid.NewGuid(), i, id, "", kept?.ConfigOverrides);
         }).ToList();
     }
 
     private static List<CurriculumAssignmentDto> Sequenced(IEnumerable<Guid> assignmentIds) =>
-        assignmentIds.Select((id, i) => new CurriculumAssignmentDto(i + 1, id, "")).ToList();
+        assignmentIds.Select((id, i) => new CurriculumAssignmentDto(i, id, "")).ToList();
 
     private static List<AtcClassMemberDto> Members(UpsertAtcClassRequest req) =>
         (req.MemberIds ?? []).Distinct().Select(id => new AtcClassMemberDto(id, "", "")).ToList();

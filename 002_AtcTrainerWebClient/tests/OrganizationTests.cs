@@ -1,3 +1,6 @@
+using AtcTrainer.Contracts.Assignments;
+using AtcTrainer.Contracts.Classes;
+using AtcTrainer.Contracts.Curricula;
 using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Pages;
 using Bunit;
@@ -93,5 +96,100 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         Assert.Equal(rows, page.FindAll(".list-row").Count);
         if (pager is null) Assert.Contains("No sessions match", page.Markup);
         else Assert.Contains(pager, page.Markup);
+    }
+
+    private Guid SchoolId { get { lock (Store.Gate) { return Store.Organizations.Single(o => o.Name == "Demo Flight School").Id; } } }
+
+    /// <summary>An assignment of one scenario and a curriculum holding it, stored for the school (test setup).</summary>
+    private (AssignmentDto Assignment, CurriculumDto Curriculum) Syllabus(string name)
+    {
+        var a = new AssignmentDto(Guid.NewGuid(), SchoolId, name + " assignment", null, DateTimeOffset.UtcNow, null, "",
+            [new AssignmentScenarioDto(Guid.NewGuid(), 0, Guid.NewGuid(), "", null)], "1");
+        var c = new CurriculumDto(Guid.NewGuid(), SchoolId, name + " curriculum", "", DateTimeOffset.UtcNow, [new(0, a.Id, "")], "1");
+        lock (Store.Gate) { Store.Assignments.Add(a); Store.Curricula.Add(c); }
+        return (a, c);
+    }
+
+    private static IRenderedComponent<T> At<T>(BunitContext ctx, string url) where T : IComponent
+    {
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
+        return ctx.Render<T>();
+    }
+
+    private static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.FindAll("button").First(b => b.TextContent.Trim() == text).Click();
+
+    [Fact]
+    public async Task J25_class_with_a_student_shows_the_students_assignment_results()
+    {
+        var (assignment, curriculum) = Syllabus("Tower");
+        var cadet = NewUser("cadet", SchoolId);
+        Played(cadet, "Tower run", assignmentScenarioId: assignment.Scenarios[0].Id);
+        await using var ctx = await SignedInAsync("orgadmin");
+        var form = At<OrgPages.Classes>(ctx, "/organization/classes/new");
+        form.WaitForAssertion(() => Assert.Contains(curriculum.Name, form.Find(".form-card").TextContent), Wait);
+        form.Find(".form-card input.input").Change("Spring class");
+        var selects = form.FindAll(".form-card select");
+        selects[0].Change("Active");
+        selects[1].Change(curriculum.Id.ToString());
+        form.WaitForAssertion(() =>
+        {
+            form.Find(".ms-search-input").Focus();
+            form.FindAll(".ms-dropdown-option").First(o => o.TextContent.StartsWith("cadet")).MouseDown();
+        }, Wait);
+        Click(form, "Save class");
+        AtcClassDto created = null!;
+        form.WaitForAssertion(() => { lock (Store.Gate) { created = Store.Classes.Single(c => c.Name == "Spring class"); } }, Wait);
+        Assert.Equal([cadet.Id], created.Members.Select(m => m.UserId));
+
+        var detail = ctx.Render<OrgPages.Classes>(p => p.Add(c => c.SelectedId, created.Id));
+        // The results panel closes when the page syncs with its address, so the click is repeated until the panel shows.
+        detail.WaitForAssertion(() =>
+        {
+            if (!detail.Markup.Contains("Hide results")) Click(detail, "Results");
+            Assert.Contains("0 (1x)", detail.Find("table").TextContent);
+        }, Wait);
+    }
+
+    [Fact]
+    public async Task J26_curriculum_is_built_from_an_assignment()
+    {
+        var (assignment, _) = Syllabus("Approach");
+        await using var ctx = await SignedInAsync("orgadmin");
+        var page = At<OrgPages.Curricula>(ctx, "/organization/curricula/new");
+        page.WaitForAssertion(() => Click(page, "Add assignment"), Wait);
+        page.Find(".form-card input.input").Change("Radar course");
+        page.Find(".form-card select").Change(assignment.Id.ToString());
+        Click(page, "Save curriculum");
+        page.WaitForAssertion(() => Assert.Contains("Radar course", page.Markup), Wait);
+        lock (Store.Gate)
+        {
+            Assert.Equal([assignment.Id], Store.Curricula.Single(c => c.Name == "Radar course").Assignments.Select(a => a.AssignmentId));
+        }
+    }
+
+    [Theory]
+    [InlineData("", false, "required")]
+    [InlineData("Basics", true, "Pick an assignment for every step, or delete the empty ones.")]
+    public async Task Curricula_refuse_a_blank_name_and_an_empty_step(string name, bool emptyStep, string error)
+    {
+        await using var ctx = await SignedInAsync("orgadmin");
+        var page = At<OrgPages.Curricula>(ctx, "/organization/curricula/new");
+        page.WaitForAssertion(() => page.Find(".form-card input.input").Change(name), Wait);
+        if (emptyStep) Click(page, "Add assignment");
+        Click(page, "Save curriculum");
+        page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
+    }
+
+    [Theory]
+    [InlineData("", "required")]
+    [InlineData("A name far too long for a class: it is written out in full so that it runs well past the one hundred characters a class name may have", "100")]
+    public async Task Classes_refuse_a_blank_or_overlong_name(string name, string error)
+    {
+        await using var ctx = await SignedInAsync("orgadmin");
+        var page = At<OrgPages.Classes>(ctx, "/organization/classes/new");
+        page.WaitForAssertion(() => page.Find(".form-card input.input").Change(name), Wait);
+        Click(page, "Save class");
+        page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
     }
 }

@@ -8,9 +8,6 @@ namespace AtcTrainer.Stubs;
 
 public sealed partial class StubStore
 {
-    /// <summary>Who blocked whom, and when; the simulation hub adds to it too.</summary>
-    public List<(Guid BlockerId, Guid BlockedId, DateTimeOffset At)> Blocks { get; } = [];
-
     /// <summary>Collaborators a user lets into their private sessions without asking.</summary>
     public HashSet<(Guid OwnerId, Guid PeerId)> AutoAdmits { get; } = [];
 

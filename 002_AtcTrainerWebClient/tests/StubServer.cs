@@ -33,9 +33,7 @@ public sealed class StubServer : WebApplicationFactory<Program>
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         var http = await ClientAsync(user);
         ctx.Services.AddSingleton(http);
-        ctx.Services.AddAtcApiClients();
-        ctx.Services.AddSingleton(TimeProvider.System);
-        ctx.Services.AddSingleton<IToastService, ToastService>();
+        ctx.Services.AddAtcClientServices();
         var auth = ctx.AddAuthorization();
         if (user is not null)
         {

@@ -15,7 +15,6 @@ namespace AtcTrainer.Web.Client.Pages.WorldEditor;
 /// World editor hub — ground layouts. Import flow: pick library airport + paste apt.dat.
 /// </summary>
 [Authorize]
-[Route("/world-editor/ground-layouts")]
 public partial class GroundLayouts : WorldEditorPageBase<GroundLayoutSummaryDto>, IAsyncDisposable
 {
     // The parked-ramp drawing editor is the shared GroundEditSession. The

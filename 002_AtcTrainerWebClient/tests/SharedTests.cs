@@ -1,8 +1,6 @@
 using AtcTrainer.Web.Client.Services;
-using AtcTrainer.Web.Client.Services.Api;
 using AtcTrainer.Web.Client.Shared;
 using Bunit;
-using Bunit.TestDoubles;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
@@ -15,7 +13,6 @@ public class SharedTests(StubServer server) : IClassFixture<StubServer>
     public async Task A_signed_out_user_opening_an_authorized_page_is_sent_to_sign_in()
     {
         await using var ctx = await server.ContextAsync();
-        ctx.Services.AddScoped(sp => new CapacityService(sp.GetRequiredService<IPublicApi>()));
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         nav.NavigateTo("/wiki/glossary");
         ctx.Render<App>();

@@ -1,0 +1,195 @@
+using AtcTrainer.Contracts.Assignments;
+using AtcTrainer.Contracts.Classes;
+using AtcTrainer.Contracts.Curricula;
+using AtcTrainer.Stubs;
+using AtcTrainer.Web.Client.Pages;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using OrgPages = AtcTrainer.Web.Client.Pages.Organization;
+
+namespace AtcTrainer.Web.Client.Tests;
+
+/// <summary>History, replay, and the organization pages: classes, curricula, assignments.</summary>
+public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    private StubStore Store => server.Services.GetRequiredService<StubStore>();
+
+    /// <summary>A page context signed in as the user; the pages keep their prerender hand-off in persistent state.</summary>
+    private async Task<BunitContext> SignedInAsync(string user)
+    {
+        var ctx = await server.ContextAsync(user);
+        ctx.AddBunitPersistentComponentState();
+        return ctx;
+    }
+
+    /// <summary>A user of its own (password = name), so each test sees only its own sessions.</summary>
+    private StubUser NewUser(string name, Guid? organizationId = null)
+    {
+        var user = new StubUser { Email = name + "@example.test", DisplayName = name, Password = name, OrganizationId = organizationId };
+        lock (Store.Gate) { Store.Users.Add(user); }
+        return user;
+    }
+
+    /// <summary>A played session as the stand-in hub records it: two aircraft, one of them given a command.</summary>
+    private StubSessionRecord Played(StubUser owner, string scenario, int minutesAgo = 30, Guid? assignmentScenarioId = null)
+    {
+        var start = DateTimeOffset.UtcNow.AddMinutes(-minutesAgo);
+        var rec = new StubSessionRecord { OwnerId = owner.Id, ScenarioName = scenario, StartedAt = start, EndedAt = start.AddMinutes(20), AssignmentScenarioId = assignmentScenarioId };
+        rec.ParticipantIds.Add(owner.Id);
+        rec.Callsigns.AddRange(["KLM123", "DLH4"]);
+        rec.Commands.Add((start.AddSeconds(90), owner.Id, "KLM123", "ClimbTo", "FL120"));
+        lock (Store.Gate) { Store.Sessions.Add(rec); }
+        return rec;
+    }
+
+    [Fact]
+    public async Task J10_history_lists_a_played_session_opens_its_report_and_deletes_it()
+    {
+        var user = NewUser("historian");
+        var rec = Played(user, "Schiphol arrivals");
+        await using var ctx = await SignedInAsync(user.Password);
+        var page = ctx.Render<SimulationHistory>();
+        page.WaitForAssertion(() => Assert.Contains("Schiphol arrivals", page.Markup), Wait);
+        // One aircraft handled (+10), one never given a command (-10).
+        Assert.Equal("0", page.Find(".list-row-meta").TextContent.Trim());
+
+        page.FindAll("button").First(b => b.TextContent == "Report").Click();
+        page.WaitForAssertion(() => Assert.Contains("DLH4 never given a command (-10)", page.Markup), Wait);
+
+        page.Find(".row-menu-panel button").Click();
+        page.FindAll("button").First(b => b.TextContent.StartsWith("Delete replay")).Click();
+        page.WaitForAssertion(() => Assert.Contains("No sessions yet", page.Markup), Wait);
+        lock (Store.Gate) { Assert.DoesNotContain(rec, Store.Sessions); }
+    }
+
+    [Fact]
+    public async Task J11_replay_shows_the_sessions_commands_and_score()
+    {
+        var user = NewUser("replayer");
+        var rec = Played(user, "Night departures");
+        await using var ctx = await SignedInAsync(user.Password);
+        var page = ctx.Render<Replay>(p => p.Add(r => r.SessionId, rec.Id));
+        page.WaitForAssertion(() =>
+        {
+            Assert.Contains("KLM123: ClimbTo FL120", page.Find(".event-wheel").TextContent);
+            Assert.Equal("0", page.Find(".score-total").TextContent);
+            Assert.Contains("KLM123 handled", page.Markup);
+        }, Wait);
+        Assert.Equal("1 / 2", page.Find(".scrub-label").TextContent.Trim());
+    }
+
+    [Theory]
+    [InlineData(30, "", 25, "Page 1 of 2")]
+    [InlineData(30, "  PATTERN 1 ", 11, "Page 1 of 1")] // "Pattern 1", "Pattern 10" … "Pattern 19"
+    [InlineData(3, "nothing like it", 0, null)]
+    public async Task History_filters_by_scenario_name_and_pages_by_25(int played, string filter, int rows, string? pager)
+    {
+        var user = NewUser("filter" + Guid.NewGuid().ToString("N")[..8]);
+        for (var i = 0; i < played; i++) Played(user, $"Pattern {i}", minutesAgo: 100 + i);
+        await using var ctx = await SignedInAsync(user.Password);
+        var page = ctx.Render<SimulationHistory>();
+        page.WaitForAssertion(() => Assert.Contains("Pattern 0", page.Markup), Wait);
+        page.Find("input.filter-input").Input(filter);
+        Assert.Equal(rows, page.FindAll(".list-row").Count);
+        if (pager is null) Assert.Contains("No sessions match", page.Markup);
+        else Assert.Contains(pager, page.Markup);
+    }
+
+    private Guid SchoolId { get { lock (Store.Gate) { return Store.Organizations.Single(o => o.Name == "Demo Flight School").Id; } } }
+
+    /// <summary>An assignment of one scenario and a curriculum holding it, stored for the school (test setup).</summary>
+    private (AssignmentDto Assignment, CurriculumDto Curriculum) Syllabus(string name)
+    {
+        var a = new AssignmentDto(Guid.NewGuid(), SchoolId, name + " assignment", null, DateTimeOffset.UtcNow, null, "",
+            [new AssignmentScenarioDto(Guid.NewGuid(), 0, Guid.NewGuid(), "", null)], "1");
+        var c = new CurriculumDto(Guid.NewGuid(), SchoolId, name + " curriculum", "", DateTimeOffset.UtcNow, [new(0, a.Id, "")], "1");
+        lock (Store.Gate) { Store.Assignments.Add(a); Store.Curricula.Add(c); }
+        return (a, c);
+    }
+
+    private static IRenderedComponent<T> At<T>(BunitContext ctx, string url) where T : IComponent
+    {
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
+        return ctx.Render<T>();
+    }
+
+    private static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.FindAll("button").First(b => b.TextContent.Trim() == text).Click();
+
+    [Fact]
+    public async Task J25_class_with_a_student_shows_the_students_assignment_results()
+    {
+        var (assignment, curriculum) = Syllabus("Tower");
+        var cadet = NewUser("cadet", SchoolId);
+        Played(cadet, "Tower run", assignmentScenarioId: assignment.Scenarios[0].Id);
+        await using var ctx = await SignedInAsync("orgadmin");
+        var form = At<OrgPages.Classes>(ctx, "/organization/classes/new");
+        form.WaitForAssertion(() => Assert.Contains(curriculum.Name, form.Find(".form-card").TextContent), Wait);
+        form.Find(".form-card input.input").Change("Spring class");
+        var selects = form.FindAll(".form-card select");
+        selects[0].Change("Active");
+        selects[1].Change(curriculum.Id.ToString());
+        form.WaitForAssertion(() =>
+        {
+            form.Find(".ms-search-input").Focus();
+            form.FindAll(".ms-dropdown-option").First(o => o.TextContent.StartsWith("cadet")).MouseDown();
+        }, Wait);
+        Click(form, "Save class");
+        AtcClassDto created = null!;
+        form.WaitForAssertion(() => { lock (Store.Gate) { created = Store.Classes.Single(c => c.Name == "Spring class"); } }, Wait);
+        Assert.Equal([cadet.Id], created.Members.Select(m => m.UserId));
+
+        var detail = ctx.Render<OrgPages.Classes>(p => p.Add(c => c.SelectedId, created.Id));
+        // The results panel closes when the page syncs with its address, so the click is repeated until the panel shows.
+        detail.WaitForAssertion(() =>
+        {
+            if (!detail.Markup.Contains("Hide results")) Click(detail, "Results");
+            Assert.Contains("0 (1x)", detail.Find("table").TextContent);
+        }, Wait);
+    }
+
+    [Fact]
+    public async Task J26_curriculum_is_built_from_an_assignment()
+    {
+        var (assignment, _) = Syllabus("Approach");
+        await using var ctx = await SignedInAsync("orgadmin");
+        var page = At<OrgPages.Curricula>(ctx, "/organization/curricula/new");
+        page.WaitForAssertion(() => Click(page, "Add assignment"), Wait);
+        page.Find(".form-card input.input").Change("Radar course");
+        page.Find(".form-card select").Change(assignment.Id.ToString());
+        Click(page, "Save curriculum");
+        page.WaitForAssertion(() => Assert.Contains("Radar course", page.Markup), Wait);
+        lock (Store.Gate)
+        {
+            Assert.Equal([assignment.Id], Store.Curricula.Single(c => c.Name == "Radar course").Assignments.Select(a => a.AssignmentId));
+        }
+    }
+
+    [Theory]
+    [InlineData("", false, "required")]
+    [InlineData("Basics", true, "Pick an assignment for every step, or delete the empty ones.")]
+    public async Task Curricula_refuse_a_blank_name_and_an_empty_step(string name, bool emptyStep, string error)
+    {
+        await using var ctx = await SignedInAsync("orgadmin");
+        var page = At<OrgPages.Curricula>(ctx, "/organization/curricula/new");
+        page.WaitForAssertion(() => page.Find(".form-card input.input").Change(name), Wait);
+        if (emptyStep) Click(page, "Add assignment");
+        Click(page, "Save curriculum");
+        page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
+    }
+
+    [Theory]
+    [InlineData("", "required")]
+    [InlineData("A name far too long for a class: it is written out in full so that it runs well past the one hundred characters a class name may have", "100")]
+    public async Task Classes_refuse_a_blank_or_overlong_name(string name, string error)
+    {
+        await using var ctx = await SignedInAsync("orgadmin");
+        var page = At<OrgPages.Classes>(ctx, "/organization/classes/new");
+        page.WaitForAssertion(() => page.Find(".form-card input.input").Change(name), Wait);
+        Click(page, "Save class");
+        page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
+    }
+}

@@ -107,8 +107,8 @@ public sealed partial class StubStore
 
     public bool IsAdmin(StubUser user) => user.Roles.Contains(AdminRole);
 
-    /// <summary>Built-in items, the user's own, and (for admins) everything.</summary>
-    public bool CanSee(StubUser user, Guid id) => !Owners.TryGetValue(id, out var o) || o == user.Id || IsAdmin(user);
+    /// <summary>Built-in and curated items, the user's own, and (for admins) everything.</summary>
+    public bool CanSee(StubUser user, Guid id) => !Owners.TryGetValue(id, out var o) || o == user.Id || Curated.Contains(id) || IsAdmin(user);
 
     public WorldStamp StampFor(Guid id, StubUser? viewer, string version)
     {

@@ -104,7 +104,7 @@ public sealed partial class StubStore
 // Lookups into the other areas' parts of the store (scenarios: world editor; rule sets: administration).
 public sealed partial class StubStore
 {
-    public string? ScenarioNameOf(Guid id) => null;
+    public string? ScenarioNameOf(Guid id) => Scenarios.TryGetValue(id, out var s) ? s.Name : null;
 
     public string RuleSetNameOf(Guid? id) => id is null ? "Default" : "";
 

@@ -1,6 +1,7 @@
 using AtcTrainer.Contracts.Assignments;
 using AtcTrainer.Contracts.Classes;
 using AtcTrainer.Contracts.Curricula;
+using AtcTrainer.Contracts.Scenarios;
 using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Pages;
 using Bunit;
@@ -191,5 +192,38 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         page.WaitForAssertion(() => page.Find(".form-card input.input").Change(name), Wait);
         Click(page, "Save class");
         page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
+    }
+
+    [Fact]
+    public async Task J27_assignment_takes_a_scenario_and_its_config_overrides()
+    {
+        ScenarioDto scenario;
+        lock (Store.Gate)
+        {
+            scenario = Store.Kinds.Scenarios.Seed(new UpsertScenarioRequest(Store.Areas.Keys.First(), "Evening rush", 30, null, false, [], [], [], []));
+        }
+        await using var ctx = await SignedInAsync("orgadmin");
+        var page = ctx.Render<OrgPages.Assignments>();
+        page.WaitForAssertion(() => Assert.False(page.FindAll("button").First(b => b.TextContent == "New assignment").HasAttribute("disabled")), Wait);
+        Click(page, "New assignment");
+        page.Find(".form-card input.input").Change("Rush hour");
+        Click(page, "Add scenario");
+        page.FindAll(".form-card select")[1].Change(scenario.Id.ToString());
+        Click(page, "Save assignment");
+        page.WaitForAssertion(() => Assert.Contains("Rush hour", page.Find(".row-list").TextContent), Wait);
+
+        page.FindAll(".list-row").First(r => r.TextContent.Contains("Rush hour")).QuerySelectorAll("button").First(b => b.TextContent == "Edit").Click();
+        Click(page, "Settings");
+        page.FindAll(".form-field").First(f => f.TextContent.Contains("Wind speed (kt)")).QuerySelector("input")!.Change("25");
+        Click(page, "Save Settings");
+        page.WaitForAssertion(() =>
+        {
+            lock (Store.Gate)
+            {
+                var saved = Store.Assignments.Single(a => a.Name == "Rush hour");
+                Assert.Equal(scenario.Id, saved.Scenarios.Single().ScenarioId);
+                Assert.Equal(25, saved.Scenarios.Single().ConfigOverrides?.WindSpeedKt);
+            }
+        }, Wait);
     }
 }

@@ -231,20 +231,25 @@ public static class OrganizationRoutes
         return new AssignmentResultsDto(a.Id, a.Name, a.Description ?? "", a.Scenarios, students);
     }
 
-    /// <summary>Each student's breakdown over every run of the assignment's scenarios, and the class's over all of them.</summary>
+    /// <summary>Each student's breakdown over every run of the assignment's scenarios; the class's is their average over the students who ran any.</summary>
     private static AssignmentReportDto Report(StubStore s, AtcClassDto c, AssignmentDto a, Guid? ruleSetId)
     {
         var ruleSet = ruleSetId ?? a.RuleSetId;
-        var all = new List<StubSessionRecord>();
-        var students = c.Members.Select(m => s.Users.FirstOrDefault(x => x.Id == m.UserId)).OfType<StubUser>().Select(u =>
+        var students = new List<StudentBreakdownDto>();
+        var attempted = new List<ScoreBreakdownDto>();
+        foreach (var u in c.Members.Select(m => s.Users.FirstOrDefault(x => x.Id == m.UserId)).OfType<StubUser>())
         {
-            var runs = a.Scenarios.SelectMany(row => Runs(s, u.Id, row.Id)).ToList();
-            all.AddRange(runs);
-            return new StudentBreakdownDto(u.Id, u.DisplayName, StubStore.Breakdown(runs.SelectMany(r => s.Findings(r, ruleSet)).ToList(), runs.Sum(r => r.Commands.Count)));
-        }).ToList();
-        all = all.Distinct().ToList();
-        return new AssignmentReportDto(a.Id, a.Name, a.Description, students,
-            StubStore.Breakdown(all.SelectMany(r => s.Findings(r, ruleSet)).ToList(), all.Sum(r => r.Commands.Count)), ruleSet, s.RuleSetNameOf(ruleSet));
+            var runs = a.Scenarios.SelectMany(row => Runs(s, u.Id, row.Id)).Distinct().ToList();
+            var breakdown = StubStore.Breakdown(runs.SelectMany(r => s.Findings(r, ruleSet)).ToList(), runs.Sum(r => r.Commands.Count));
+            students.Add(new StudentBreakdownDto(u.Id, u.DisplayName, breakdown));
+            if (runs.Count > 0) attempted.Add(breakdown);
+        }
+        var n = Math.Max(attempted.Count, 1);
+        var aggregate = new ScoreBreakdownDto(attempted.Sum(b => b.TotalScore) / n,
+            attempted.SelectMany(b => b.Categories).GroupBy(k => k.Category)
+                .Select(g => new CategoryScoreDto(g.Key, g.First().DisplayName, g.Sum(k => k.Points) / n, g.SelectMany(k => k.Findings).ToList())).ToList(),
+            new ReportMetricsDto((int)Math.Round(attempted.Sum(b => b.Metrics.CommandCount) / (double)n), null, null));
+        return new AssignmentReportDto(a.Id, a.Name, a.Description, students, aggregate, ruleSet, s.RuleSetNameOf(ruleSet));
     }
 
     private static List<StubSessionRecord> Runs(StubStore s, Guid userId, Guid assignmentScenarioId) =>

@@ -1,6 +1,7 @@
 using AtcTrainer.Web.Client;
 using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
+using AtcTrainer.Web.Client.Tutorial;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
@@ -17,7 +18,9 @@ builder.Services.AddScoped<ISimulationHubFactory, SignalRSimulationHubFactory>()
 builder.Services.AddScoped(sp => new CapacityService(sp.GetRequiredService<IPublicApi>()));
 builder.Services.AddScoped<ViewPreferencesStore>();
 builder.Services.AddScoped<ActiveSimulationService>();
+builder.Services.AddScoped<PeerVoiceService>();
 
+builder.Services.AddScoped<TutorialService>();
 builder.Services.AddAuthorizationCore();
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddScoped<AuthenticationStateProvider, ServerAuthenticationStateProvider>();

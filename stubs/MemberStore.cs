@@ -78,7 +78,7 @@ public sealed partial class StubStore
 
     /// <summary>
     /// The class assignments of a trainee: the one place that reads the organization part of the
-    /// store. Until that part holds classes, there are none.
+    /// store.
     /// </summary>
-    public List<MyClassAssignmentsDto> ClassAssignmentsOf(StubUser u) => [];
+    public List<MyClassAssignmentsDto> ClassAssignmentsOf(StubUser u) => AssignmentsFor(u.Id);
 }

@@ -198,14 +198,14 @@ public static class OrganizationRoutes
     }
 
     /// <summary>
-    /// The stand-in hub records no aircraft positions, so the replay has one (empty) frame at the start
-    /// and one at each accepted command, and its event feed lists the commands.
+    /// The frames the stand-in hub recorded (one per tick); a session recorded without them gets one
+    /// empty frame at the start and one at each accepted command. The event feed lists the commands.
     /// </summary>
     private static SessionReplayDto Replay(StubSessionRecord rec)
     {
         var times = rec.Commands.Select(c => (c.At - rec.StartedAt).TotalSeconds).Prepend(0).Distinct().Order().ToList();
         return new SessionReplayDto(rec.Id, rec.ScenarioName, rec.StartedAt, rec.EndedAt,
-            times.Select((t, i) => new SimulationSnapshotDto(t, i, [], [])).ToList(), [], [], [], [],
+            rec.Snapshots.Count > 0 ? [.. rec.Snapshots] : times.Select((t, i) => new SimulationSnapshotDto(t, i, [], [])).ToList(), [], [], [], [],
             rec.Commands.OrderBy(c => c.At).Select(c => new SimEventSummaryDto((c.At - rec.StartedAt).TotalSeconds, "Command",
                 $"{c.Callsign}: {c.Method}{(c.Argument is null ? "" : " " + c.Argument)}")).ToList());
     }

@@ -106,7 +106,11 @@ public sealed partial class StubStore
 {
     public string? ScenarioNameOf(Guid id) => Scenarios.TryGetValue(id, out var s) ? s.Name : null;
 
-    public string RuleSetNameOf(Guid? id) => id is null ? "Default" : "";
+    /// <summary>A rule set's name; without one the system default's (the session is scored by the default rules).</summary>
+    public string RuleSetNameOf(Guid? id) =>
+        (id is null ? RuleSets.FirstOrDefault(r => r.IsSystemDefault) : RuleSets.FirstOrDefault(r => r.Id == id))?.Name ?? "Default";
 
-    public IEnumerable<(string RuleId, double Points)> RulePointsOf(Guid? ruleSetId) => [];
+    /// <summary>The points a chosen rule set gives each of its rules (none without a chosen set).</summary>
+    public IEnumerable<(string RuleId, double Points)> RulePointsOf(Guid? ruleSetId) =>
+        RuleSets.FirstOrDefault(r => r.Id == ruleSetId)?.Rules.Select(r => (r.Id, (double)r.Points)) ?? [];
 }

@@ -6,6 +6,7 @@ using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Pages;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using OrgPages = AtcTrainer.Web.Client.Pages.Organization;
 
@@ -57,11 +58,11 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         // One aircraft handled (+10), one never given a command (-10).
         Assert.Equal("0", page.Find(".list-row-meta").TextContent.Trim());
 
-        page.FindAll("button").First(b => b.TextContent == "Report").Click();
+        await Click(page, "Report");
         page.WaitForAssertion(() => Assert.Contains("DLH4 never given a command (-10)", page.Markup), Wait);
 
-        page.Find(".row-menu-panel button").Click();
-        page.FindAll("button").First(b => b.TextContent.StartsWith("Delete replay")).Click();
+        await Act(() => page.Find(".row-menu-panel button").ClickAsync(new()));
+        await Act(() => page.FindAll("button").First(b => b.TextContent.StartsWith("Delete replay")).ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("No sessions yet", page.Markup), Wait);
         lock (Store.Gate) { Assert.DoesNotContain(rec, Store.Sessions); }
     }
@@ -93,8 +94,8 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         await using var ctx = await SignedInAsync(user.Password);
         var page = ctx.Render<SimulationHistory>();
         page.WaitForAssertion(() => Assert.Contains("Pattern 0", page.Markup), Wait);
-        page.Find("input.filter-input").Input(filter);
-        Assert.Equal(rows, page.FindAll(".list-row").Count);
+        await Act(() => page.Find("input.filter-input").InputAsync(new() { Value = filter }));
+        page.WaitForAssertion(() => Assert.Equal(rows, page.FindAll(".list-row").Count), Wait);
         if (pager is null) Assert.Contains("No sessions match", page.Markup);
         else Assert.Contains(pager, page.Markup);
     }
@@ -117,8 +118,24 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         return ctx.Render<T>();
     }
 
-    private static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
-        page.FindAll("button").First(b => b.TextContent.Trim() == text).Click();
+    /// <summary>
+    /// Runs a page action once it can be done: the pages render again as their loads come in, so an
+    /// element may not be there yet, or a found one may already have been replaced (its event not sent).
+    /// </summary>
+    private static async Task Act(Func<Task> action)
+    {
+        for (var until = DateTime.UtcNow + Wait; ; await Task.Delay(50))
+        {
+            try { await action(); return; }
+            catch (Exception e) when (e is ElementNotFoundException or Bunit.Rendering.UnknownEventHandlerIdException or InvalidOperationException or ArgumentOutOfRangeException && DateTime.UtcNow < until) { }
+        }
+    }
+
+    private static Task Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        Act(() => page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()));
+
+    private static Task Change<T>(IRenderedComponent<T> page, string selector, string value, int index = 0) where T : IComponent =>
+        Act(() => page.FindAll(selector)[index].ChangeAsync(new() { Value = value }));
 
     [Fact]
     public async Task J25_class_with_a_student_shows_the_students_assignment_results()
@@ -129,27 +146,23 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         await using var ctx = await SignedInAsync("orgadmin");
         var form = At<OrgPages.Classes>(ctx, "/organization/classes/new");
         form.WaitForAssertion(() => Assert.Contains(curriculum.Name, form.Find(".form-card").TextContent), Wait);
-        form.Find(".form-card input.input").Change("Spring class");
-        var selects = form.FindAll(".form-card select");
-        selects[0].Change("Active");
-        selects[1].Change(curriculum.Id.ToString());
-        form.WaitForAssertion(() =>
-        {
-            form.Find(".ms-search-input").Focus();
-            form.FindAll(".ms-dropdown-option").First(o => o.TextContent.StartsWith("cadet")).MouseDown();
-        }, Wait);
-        Click(form, "Save class");
+        await Change(form, ".form-card input.input", "Spring class");
+        await Change(form, ".form-card select", "Active");
+        await Change(form, ".form-card select", curriculum.Id.ToString(), 1);
+        await Act(() => form.Find(".form-card .ms-search-input").FocusAsync(new()));
+        await Act(() => form.FindAll(".form-card .ms-dropdown-option").First(o => o.TextContent.StartsWith("cadet")).MouseDownAsync(new()));
+        await Click(form, "Save class");
         AtcClassDto created = null!;
         form.WaitForAssertion(() => { lock (Store.Gate) { created = Store.Classes.Single(c => c.Name == "Spring class"); } }, Wait);
         Assert.Equal([cadet.Id], created.Members.Select(m => m.UserId));
 
         var detail = ctx.Render<OrgPages.Classes>(p => p.Add(c => c.SelectedId, created.Id));
         // The results panel closes when the page syncs with its address, so the click is repeated until the panel shows.
-        detail.WaitForAssertion(() =>
+        await Act(async () =>
         {
-            if (!detail.Markup.Contains("Hide results")) Click(detail, "Results");
+            if (!detail.Markup.Contains("Hide results")) await detail.FindAll("button").First(b => b.TextContent == "Results").ClickAsync(new());
             Assert.Contains("0 (1x)", detail.Find("table").TextContent);
-        }, Wait);
+        });
     }
 
     [Fact]
@@ -158,11 +171,11 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         var (assignment, _) = Syllabus("Approach");
         await using var ctx = await SignedInAsync("orgadmin");
         var page = At<OrgPages.Curricula>(ctx, "/organization/curricula/new");
-        page.WaitForAssertion(() => Click(page, "Add assignment"), Wait);
-        page.Find(".form-card input.input").Change("Radar course");
-        page.Find(".form-card select").Change(assignment.Id.ToString());
-        Click(page, "Save curriculum");
-        page.WaitForAssertion(() => Assert.Contains("Radar course", page.Markup), Wait);
+        await Click(page, "Add assignment");
+        await Change(page, ".form-card input.input", "Radar course");
+        await Change(page, ".form-card select", assignment.Id.ToString());
+        await Click(page, "Save curriculum");
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll(".list-row"), r => r.TextContent.Contains("Radar course")), Wait);
         lock (Store.Gate)
         {
             Assert.Equal([assignment.Id], Store.Curricula.Single(c => c.Name == "Radar course").Assignments.Select(a => a.AssignmentId));
@@ -176,9 +189,9 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await SignedInAsync("orgadmin");
         var page = At<OrgPages.Curricula>(ctx, "/organization/curricula/new");
-        page.WaitForAssertion(() => page.Find(".form-card input.input").Change(name), Wait);
-        if (emptyStep) Click(page, "Add assignment");
-        Click(page, "Save curriculum");
+        await Change(page, ".form-card input.input", name);
+        if (emptyStep) await Click(page, "Add assignment");
+        await Click(page, "Save curriculum");
         page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
     }
 
@@ -189,8 +202,8 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await SignedInAsync("orgadmin");
         var page = At<OrgPages.Classes>(ctx, "/organization/classes/new");
-        page.WaitForAssertion(() => page.Find(".form-card input.input").Change(name), Wait);
-        Click(page, "Save class");
+        await Change(page, ".form-card input.input", name);
+        await Click(page, "Save class");
         page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
     }
 
@@ -205,17 +218,17 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         await using var ctx = await SignedInAsync("orgadmin");
         var page = ctx.Render<OrgPages.Assignments>();
         page.WaitForAssertion(() => Assert.False(page.FindAll("button").First(b => b.TextContent == "New assignment").HasAttribute("disabled")), Wait);
-        Click(page, "New assignment");
-        page.Find(".form-card input.input").Change("Rush hour");
-        Click(page, "Add scenario");
-        page.FindAll(".form-card select")[1].Change(scenario.Id.ToString());
-        Click(page, "Save assignment");
+        await Click(page, "New assignment");
+        await Change(page, ".form-card input.input", "Rush hour");
+        await Click(page, "Add scenario");
+        await Change(page, ".form-card select", scenario.Id.ToString(), 1);
+        await Click(page, "Save assignment");
         page.WaitForAssertion(() => Assert.Contains("Rush hour", page.Find(".row-list").TextContent), Wait);
 
-        page.FindAll(".list-row").First(r => r.TextContent.Contains("Rush hour")).QuerySelectorAll("button").First(b => b.TextContent == "Edit").Click();
-        Click(page, "Settings");
-        page.FindAll(".form-field").First(f => f.TextContent.Contains("Wind speed (kt)")).QuerySelector("input")!.Change("25");
-        Click(page, "Save Settings");
+        await Act(() => page.FindAll(".list-row").First(r => r.TextContent.Contains("Rush hour")).QuerySelectorAll("button").First(b => b.TextContent == "Edit").ClickAsync(new()));
+        await Click(page, "Settings");
+        await Act(() => page.FindAll(".form-field").First(f => f.TextContent.Contains("Wind speed (kt)")).QuerySelector("input")!.ChangeAsync(new() { Value = "25" }));
+        await Click(page, "Save Settings");
         page.WaitForAssertion(() =>
         {
             lock (Store.Gate)

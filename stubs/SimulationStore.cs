@@ -1,6 +1,9 @@
 // Stand-in server: the simulation part of the store. The hub records each session here; the
 // history, replay and collaborator routes read these records.
+using AtcTrainer.Contracts.Airports;
 using AtcTrainer.Contracts.Enums;
+using AtcTrainer.Contracts.Regions;
+using AtcTrainer.Contracts.Routes;
 using AtcTrainer.Contracts.Simulation;
 
 namespace AtcTrainer.Stubs;
@@ -57,15 +60,60 @@ public sealed partial class StubStore
     public SimulationLive Live => live ??= new(Gate);
     private SimulationLive? live;
 
-    /// <summary>Scenarios the hub can play besides the world editor's (none unless a caller adds one).</summary>
-    public Dictionary<Guid, SimScenario> ExtraScenarios { get; } = [];
-
-    /// <summary>The one place the hub reads a scenario to play.</summary>
+    /// <summary>The one place the hub reads a scenario to play: the world editor's scenario with its flows'
+    /// routes, and the routes, runways and the scenario's regions of its area.</summary>
     public SimScenario? SimScenarioOf(Guid scenarioId)
     {
         lock (Gate)
         {
-            return ExtraScenarios.GetValueOrDefault(scenarioId);
+            if (!Scenarios.TryGetValue(scenarioId, out var s)) return null;
+            var flows = s.SpawnFlows.Where(f => Routes.ContainsKey(f.RouteId))
+                .Select(f => new SimFlow(f.Name, f.FlowType, SimRouteOf(Routes[f.RouteId]), f.SpawnIntervalSeconds, f.MaxAircraft)).ToList();
+            var runways = Airports.Values.Where(a => a.AreaId == s.AreaId).SelectMany(a => a.Runways.SelectMany(r => RunwayEnds(a, r))).ToList();
+            var regions = s.RegionIds.Where(Regions.ContainsKey).Select(id => RegionSnapshotOf(Regions[id])).OfType<RegionSnapshotDto>().ToList();
+            return new SimScenario(s.Id, s.Name, s.AreaName, flows, Routes.Values.Where(r => r.AreaId == s.AreaId).Select(SimRouteOf).ToList(),
+                s.AircraftTypeCodes, s.AirlineIcaoCodes, runways, regions);
         }
+    }
+
+    private SimRoute SimRouteOf(RouteDto r) => new(r.Id, r.Name, r.RouteType,
+        r.Legs.OrderBy(l => l.Sequence).Select(l =>
+            l.WaypointId is { } w && Waypoints.TryGetValue(w, out var wp) ? new SimPoint(wp.Name, wp.Latitude, wp.Longitude, wp.Function.ToString(), l.AltitudeConstraintFt, l.SpeedConstraintKt)
+            : RunwayOf(l.RunwayId) is { } p ? new SimPoint(p.Airport.Icao + " " + RunwayName(l.RunwayId, l.RunwayEnd ?? RunwayEnd.End1),
+                Threshold(p.Runway, l.RunwayEnd).Lat, Threshold(p.Runway, l.RunwayEnd).Lon, "Runway", l.AltitudeConstraintFt, l.SpeedConstraintKt)
+            : null).OfType<SimPoint>().ToList());
+
+    private static (double Lat, double Lon) Threshold(RunwayDto r, RunwayEnd? end) => end == RunwayEnd.End2 && r.End2ThresholdLat is { } lat && r.End2ThresholdLon is { } lon
+        ? (lat, lon) : (r.End1ThresholdLat, r.End1ThresholdLon);
+
+    /// <summary>Both ends of a runway, as the simulator draws and clears them; the second end's id is derived from the runway's.</summary>
+    private static IEnumerable<RunwaySnapshotDto> RunwayEnds(AirportDto a, RunwayDto r)
+    {
+        var (lat1, lon1) = Threshold(r, RunwayEnd.End1);
+        var (lat2, lon2) = Threshold(r, RunwayEnd.End2);
+        var length = Geo.DistanceNm(lat1, lon1, lat2, lon2) * 1852;
+        var heading = length > 0 ? Geo.Bearing(lat1, lon1, lat2, lon2) : 0;
+        var end2Id = new Guid(r.Id.ToByteArray().Select((b, i) => i == 15 ? (byte)(b ^ 0xFF) : b).ToArray());
+        yield return new(r.Id, r.Id, r.End1Designator, heading, lat1, lon1, length, a.Icao, a.Name, a.Latitude, a.Longitude, r.WidthM, r.Surface.ToString());
+        if (length > 0)
+            yield return new(end2Id, r.Id, r.End2Designator, Geo.Norm(heading + 180), lat2, lon2, length, a.Icao, a.Name, a.Latitude, a.Longitude, r.WidthM, r.Surface.ToString());
+    }
+
+    private (double Lat, double Lon)? PositionOf(RegionPointType? type, Guid? id, RunwayEnd? end) => type switch
+    {
+        RegionPointType.Waypoint => id is { } w && Waypoints.TryGetValue(w, out var wp) ? (wp.Latitude, wp.Longitude) : null,
+        RegionPointType.Airport => id is { } a && Airports.TryGetValue(a, out var ap) ? (ap.Latitude, ap.Longitude) : null,
+        RegionPointType.Runway => RunwayOf(id) is { } p ? Threshold(p.Runway, end) : null,
+        _ => null,
+    };
+
+    private RegionSnapshotDto? RegionSnapshotOf(RegionDto r)
+    {
+        var center = PositionOf(r.CenterPointType, r.CenterPointId, r.CenterPointRunwayEnd);
+        var points = r.Points.OrderBy(p => p.Sequence).Select(p => PositionOf(p.Type, p.Id, p.RunwayEnd))
+            .OfType<(double Lat, double Lon)>().Select(p => new AtcTrainer.Contracts.Simulation.RegionPointDto(p.Lat, p.Lon)).ToList();
+        return r.Shape == RegionShape.Circle && center is null ? null
+            : new(r.Name, r.Shape == RegionShape.Circle ? "circle" : "polygon", r.OwnerPosition.ToString(), r.ColorHex ?? "#4a90d9",
+                r.FillOpacityPercent, center?.Lat, center?.Lon, r.RadiusMeters / 1852, points, r.LineWidth, r.LineStyle.ToString());
     }
 }

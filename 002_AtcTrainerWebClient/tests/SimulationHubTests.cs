@@ -1,8 +1,10 @@
 using System.Net;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Simulation;
-using AtcTrainer.Stubs;
+using System.Net.Http.Json;
+using AtcTrainer.Contracts.Scenarios;
 using AtcTrainer.Web.Client.Services;
+using AtcTrainer.Web.Client.Services.Api;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -18,11 +20,11 @@ public class SimulationHubTests(StubServer server) : IClassFixture<StubServer>
     {
         var sim = await ConnectAsync(SimulationProtocol.Version);
         var first = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault());
-        Assert.Equal(8000, first.Altitude);
+        Assert.Equal(10000, first.Altitude);
 
         await sim.Hub!.InvokeAsync<byte[]?>(HubMethods.SetTargetAltitude, first.Callsign, 12000.0, true);
 
-        var climbing = await UntilAsync(() => sim.LatestSnapshot!.Aircraft.SingleOrDefault(a => a.Callsign == first.Callsign && a.Altitude > 8000));
+        var climbing = await UntilAsync(() => sim.LatestSnapshot!.Aircraft.SingleOrDefault(a => a.Callsign == first.Callsign && a.Altitude > 10000));
         Assert.Equal(12000, climbing.TargetAltitude);
         Assert.Equal("CLB", climbing.VerticalMode);
         Assert.NotEqual((first.Lat, first.Lon), (climbing.Lat, climbing.Lon));
@@ -50,23 +52,24 @@ public class SimulationHubTests(StubServer server) : IClassFixture<StubServer>
         await sim.LeaveAsync();
     }
 
-    /// <summary>Signs the trainee in, stores a one-flow scenario and hosts it through ActiveSimulationService.</summary>
+    /// <summary>Signs the organization admin in (no scenario quota), makes a one-flow scenario on the seeded arrival route and hosts it through ActiveSimulationService.</summary>
     private async Task<ActiveSimulationService> ConnectAsync(int protocol)
     {
         var http = server.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false, AllowAutoRedirect = false });
         var login = await http.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
         {
-            ["email"] = "trainee@example.test", ["password"] = "trainee", ["returnUrl"] = "/home",
+            ["email"] = "orgadmin@example.test", ["password"] = "orgadmin", ["returnUrl"] = "/home",
         }));
         Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
         var cookie = string.Join("; ", login.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
 
-        var store = server.Services.GetRequiredService<StubStore>();
-        var route = new SimRoute(Guid.NewGuid(), "ARR1", RouteType.Arrival,
-            [new("ALPHA", 52.0, 4.0, "Nav", 8000, 250), new("BRAVO", 52.3, 4.4, "Nav"), new("CHARLIE", 52.5, 4.8, "Nav")]);
-        var scenario = new SimScenario(Guid.NewGuid(), "Hub test", "Test area",
-            [new("Arrivals", FlowType.Arrival, route, 120, 1)], [route], ["A320"], ["TST"], [], []);
-        lock (store.Gate) store.ExtraScenarios[scenario.Id] = scenario;
+        http.DefaultRequestHeaders.Add("Cookie", cookie);
+        var world = new WorldEditorApi(http);
+        var route = (await world.GetRoutesAsync())!.Single(r => r.Name == "ARTIP 1A");
+        using var created = await world.CreateAsync("api/scenarios", new UpsertScenarioRequest(route.AreaId, "Hub test", 30, null, false, [], [], [],
+            [new(route.Id, "Arrivals", FlowType.Arrival, 120, 1, 0)], []));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var scenario = (await created.Content.ReadFromJsonAsync<ScenarioDto>(ApiClientBase.Json))!;
 
         var sim = new ActiveSimulationService(null!, new TestHubFactory(server, cookie, protocol));
         await sim.EnsureConnectedAsync(scenario.Id, null);

@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using AtcTrainer.Contracts.Scenarios;
 using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
+using AtcTrainer.Web.Client.Shared.Simulator;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -38,7 +39,8 @@ public class SimulationHubTests(StubServer server) : IClassFixture<StubServer>
 
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => sim.Hub!.InvokeAsync<byte[]?>(HubMethods.SetTargetHeading, "NOPE1", 90.0));
 
-        Assert.Equal((HubErrorCode.NotFound, "No aircraft NOPE1 in this session."), HubError.Parse(ex.Message));
+        Assert.Equal(HubErrorCode.NotFound, HubError.Parse(ex.Message).Code);
+        Assert.Equal("No aircraft NOPE1 in this session.", SimulatorUiState.ExtractServerErrorMessage(ex));
         await sim.LeaveAsync();
     }
 

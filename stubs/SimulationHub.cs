@@ -92,6 +92,8 @@ public sealed partial class SimulationHub(StubStore store) : Hub
         var me = Me;
         var s = Live.OfCode(code) ?? throw Error(HubErrorCode.NotFound, "No active session found for that code.");
         CheckBanned(s, me.Id);
+        // Collaborators the host lets in without asking (the collaborators page) skip the request.
+        if (store.AutoAdmits.Contains((s.OwnerId, me.Id))) s.Admitted.Add(me.Id);
         if (!s.Participants.ContainsKey(me.Id) && !s.Admitted.Contains(me.Id))
         {
             if (s.Audience != JoinAudience.Anyone && me.OrganizationId != s.OwnerOrganizationId)
@@ -220,7 +222,7 @@ public sealed partial class SimulationHub(StubStore store) : Hub
         var me = Me;
         var s = Live.OfCode(code) ?? throw Error(HubErrorCode.NotFound, "No active session found for that code.");
         if (IsBanned(s, me.Id)) return new JoinDecisionDto(JoinDecisionStatus.Banned, "The host blocked you from this session.");
-        if (s.Policy == JoinPolicy.Open || s.Admitted.Contains(me.Id) || s.Participants.ContainsKey(me.Id))
+        if (s.Policy == JoinPolicy.Open || s.Admitted.Contains(me.Id) || s.Participants.ContainsKey(me.Id) || store.AutoAdmits.Contains((s.OwnerId, me.Id)))
             return new JoinDecisionDto(JoinDecisionStatus.Admitted, null);
         if (s.Policy == JoinPolicy.Locked) return new JoinDecisionDto(JoinDecisionStatus.Denied, "This session is not taking new people.");
         if (!s.Pending.ContainsKey(me.Id) && s.Pending.Count >= 10)

@@ -174,6 +174,8 @@ public static class OrganizationRoutes
         {
             var rec = mine.FirstOrDefault(x => x.Id == id);
             if (rec is null) return Results.NotFound();
+            // Only the host deletes a session; the others who took part keep it in their history.
+            if (rec.OwnerId != s.CurrentUser(p)?.Id) return Results.Forbid();
             s.Sessions.Remove(rec);
             return Results.NoContent();
         }));

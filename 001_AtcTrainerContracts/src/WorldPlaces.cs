@@ -1,14 +1,16 @@
+using System.Globalization;
+
 namespace AtcTrainer.Contracts;
 
-/// <summary>Place names the editors offer as quick picks; free text stays allowed.</summary>
+/// <summary>
+/// Place names the editors suggest: country names from the runtime's region data, and the cities
+/// known for a country (none are bundled, so a country's city list is empty and any text is kept).
+/// </summary>
 public static class WorldPlaces
 {
-    /// <summary>Country names, sorted.</summary>
-    public static readonly IReadOnlyList<string> Countries =
-    [
-        "Argentina", "Australia", "Austria", "Belgium", "Brazil", "Canada", "China", "Czechia", "Denmark",
-        "Finland", "France", "Germany", "Greece", "India", "Ireland", "Italy", "Japan", "Mexico", "Netherlands",
-        "New Zealand", "Norway", "Poland", "Portugal", "Singapore", "South Africa", "Spain", "Sweden",
-        "Switzerland", "Turkey", "United Arab Emirates", "United Kingdom", "United States"
-    ];
+    public static IReadOnlyList<string> Countries { get; } = CultureInfo.GetCultures(CultureTypes.SpecificCultures)
+        .Select(c => { try { return new RegionInfo(c.Name).EnglishName; } catch (ArgumentException) { return null; } })
+        .OfType<string>().Distinct().Order(StringComparer.OrdinalIgnoreCase).ToList();
+
+    public static IReadOnlyDictionary<string, string[]> CitiesByCountry { get; } = new Dictionary<string, string[]>();
 }

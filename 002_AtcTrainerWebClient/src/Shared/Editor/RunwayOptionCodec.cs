@@ -33,7 +33,7 @@ public static class RunwayOptionCodec
     public static IEnumerable<(RunwayEnd End, string Designator)> EndOptions(RunwayDto runway)
     {
         yield return (RunwayEnd.End1, runway.End1Designator);
-        // A runway without a second designator offers only end One.
+        // A runway without a second designator offers only end End1.
         if (runway.End2Designator is not null)
         {
             yield return (RunwayEnd.End2, runway.End2Designator);

@@ -38,7 +38,7 @@ public sealed partial class StubStore
     [
         "users.manage", "roles.manage", "organizations.manage", "notices.manage", "feedback.manage",
         "tiers.manage", "voices.manage", "rulesets.manage", "phraseology.manage", "logs.view",
-        "site_settings.manage", "classes.manage",
+        "site_settings.manage", "classes.manage", "world_editor.make_builtin", "world_editor.manage_curated",
     ];
 
     public object Gate { get; } = new();

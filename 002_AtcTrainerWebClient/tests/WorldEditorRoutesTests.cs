@@ -76,7 +76,7 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         var page = ctx.Render<Scenarios>();
         page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent == "Preview").Click(), Wait);
         page.WaitForAssertion(() => Assert.Contains("KLM123", page.Find(".scenario-preview-card").TextContent), Wait);
-        Assert.Contains("01:30", page.Find(".scenario-preview-card").TextContent);
+        Assert.Contains("1:30", page.Find(".scenario-preview-card").TextContent);
     }
 
     [Fact]

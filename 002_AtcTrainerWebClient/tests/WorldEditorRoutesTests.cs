@@ -44,7 +44,7 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         var page = ctx.Render<AircraftTypes>();
         page.WaitForAssertion(() => Assert.Contains("A320", page.Markup), Wait);
         page.FindAll("button").First(b => b.TextContent == "New aircraft type").Click();
-        page.Find("input[placeholder='B738']").Change("B77W");
+        page.WaitForElement("input[placeholder='B738']", Wait).Change("B77W");
         page.Find("input[placeholder='Boeing 737-800']").Change("Boeing 777-300ER");
         page.Find("form").Submit();
         page.WaitForAssertion(() => Assert.Contains("Boeing 777-300ER", page.Find(".row-list").TextContent), Wait);
@@ -57,7 +57,7 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         var page = ctx.Render<Airlines>();
         page.WaitForAssertion(() => Assert.Contains("KLM Royal Dutch Airlines", page.Markup), Wait);
         page.FindAll("button").First(b => b.TextContent == "New airline").Click();
-        page.Find("input[placeholder='KLM']").Change("DLH");
+        page.WaitForElement("input[placeholder='KLM']", Wait).Change("DLH");
         page.Find("form").Submit();
         Assert.Contains("The AirlineName field is required.", page.Find(".validation-errors").TextContent);
         Assert.DoesNotContain("DLH", page.Find(".row-list").TextContent);
@@ -88,8 +88,8 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         await using var ctx = await ContextAsync("trainee");
         var page = ctx.Render<Library>();
         page.WaitForAssertion(() => page.Find("select.library-kind-select").Change(nameof(LibraryKind.Airlines)), Wait);
-        page.WaitForAssertion(() => Assert.Contains("Scandinavian Airlines", page.Markup), Wait);
-        page.FindAll("button").First(b => b.TextContent == "Preview").Click();
+        page.WaitForAssertion(() => page.FindAll("tr").First(r => r.TextContent.Contains("Scandinavian Airlines"))
+            .QuerySelectorAll("button").First(b => b.TextContent == "Preview").Click(), Wait);
         page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent == "Clone").Click(), Wait);
         page.WaitForAssertion(() => Assert.Contains("Owned", page.FindAll("button").Select(b => b.TextContent)), Wait);
         var mine = await ctx.Services.GetRequiredService<IWorldEditorApi>().GetAirlinesAsync();

@@ -2,6 +2,7 @@
 // update-from-curated) over the world-editor store of WorldEditorStore.cs. Not the product's
 // server: every page, facet count, preview and clone is computed from what the store holds.
 // Curated tab: items marked curated that are not themselves clones. Published tab: published items.
+// Preview legs and points are numbered from 0, as the client's clone dialog reads them.
 using System.Security.Claims;
 using System.Text.Json;
 using AtcTrainer.Contracts;
@@ -48,10 +49,10 @@ public static class LibraryRoutes
             (r, i) => new LibraryRouteDto(r.Id, r.Name, r.RouteType, r.Legs.Count, r.AreaName, r.AirportId, r.AirportIcao, i.Publisher,
                 i.Owned, i.Clones, null, i.Update),
             r => new() { ["type"] = r.RouteType.ToString(), ["sourceArea"] = r.AreaName, ["airport"] = r.AirportIcao },
-            (s, r) => new LibraryRoutePreviewDto(r.Id, r.Name, r.RouteType, r.Legs.Select(l =>
+            (s, r) => new LibraryRoutePreviewDto(r.Id, r.Name, r.RouteType, r.Legs.OrderBy(l => l.Sequence).Select((l, i) =>
             {
                 var at = l.WaypointId is not null ? s.CoordOf(RegionPointType.Waypoint, l.WaypointId, null) : s.CoordOf(RegionPointType.Runway, l.RunwayId, l.RunwayEnd);
-                return new LibraryRouteLegPreviewDto(l.Sequence, l.Role, l.WaypointName ?? l.RunwayName ?? "", at?.Lat, at?.Lon, l.AltitudeConstraintFt,
+                return new LibraryRouteLegPreviewDto(i, l.Role, l.WaypointName ?? l.RunwayName ?? "", at?.Lat, at?.Lon, l.AltitudeConstraintFt,
                     l.SpeedConstraintKt, l.AltitudeConstraintKind, l.AltitudeConstraintMaxFt, l.SpeedConstraintKind, l.SpeedConstraintMaxKt);
             }).ToList()),
             "areaId", r => r.AreaId,
@@ -65,8 +66,8 @@ public static class LibraryRoutes
                 var center = s.CoordOf(r.CenterPointType, r.CenterPointId, r.CenterPointRunwayEnd);
                 return new LibraryRegionPreviewDto(r.Id, r.Name, r.Shape, r.ColorHex, r.FillOpacityPercent, r.LineWidth, r.LineStyle,
                     center?.Lat, center?.Lon, r.RadiusMeters is { } m ? m / 1852.0 : null,
-                    r.Points.Select(p => (p, at: s.CoordOf(p.Type, p.Id, p.RunwayEnd)))
-                        .Select(x => new LibraryRegionPointPreviewDto(x.p.Sequence, x.p.Name ?? "", x.at?.Lat, x.at?.Lon)).ToList());
+                    r.Points.OrderBy(p => p.Sequence).Select((p, i) => (i, p, at: s.CoordOf(p.Type, p.Id, p.RunwayEnd)))
+                        .Select(x => new LibraryRegionPointPreviewDto(x.i, x.p.Name ?? "", x.at?.Lat, x.at?.Lon)).ToList());
             },
             "areaId", r => r.AreaId,
             (s, r, id, to, fromCurated) => s.Areas.ContainsKey(to!.Value)

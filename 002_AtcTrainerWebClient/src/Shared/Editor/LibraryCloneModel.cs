@@ -198,7 +198,7 @@ public sealed class LibraryCloneModel
         finally
         {
             // This runs on success and on failure, so the spinner always clears and the host
-            // re-renders with either the preview or the Error.
+            // re-renders with the Error; the caller notifies again once it has stored the preview.
             LoadingPreview = false;
             _browse.NotifyChanged();
         }
@@ -211,6 +211,7 @@ public sealed class LibraryCloneModel
         // this kind and routes and regions make an HTTP call.
         Open(LibraryKind.Airports, a.Id, a.Icao + " — " + a.Name, "From: " + a.AreaName, CloneTarget.Area, preselectBy: a.AreaName);
         PreviewAirport = await LoadPreviewAsync<LibraryAirportPreviewDto>("airports", a.Id);
+        _browse.NotifyChanged();
     }
 
     /// <summary>Opens the clone dialog's preview for <paramref name="r"/>.</summary>
@@ -218,6 +219,7 @@ public sealed class LibraryCloneModel
     {
         Open(LibraryKind.Routes, r.Id, r.Name, "From: " + r.SourceAreaName, CloneTarget.Area, preselectBy: r.SourceAreaName);
         PreviewRoute = await LoadPreviewAsync<LibraryRoutePreviewDto>("routes", r.Id);
+        _browse.NotifyChanged();
     }
 
     /// <summary>Opens the clone dialog's preview for <paramref name="r"/>.</summary>
@@ -225,6 +227,7 @@ public sealed class LibraryCloneModel
     {
         Open(LibraryKind.Regions, r.Id, r.Name, "From: " + r.SourceAreaName, CloneTarget.Area, preselectBy: r.SourceAreaName);
         PreviewRegion = await LoadPreviewAsync<LibraryRegionPreviewDto>("regions", r.Id);
+        _browse.NotifyChanged();
     }
 
     /// <summary>

@@ -44,7 +44,12 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
 
     private static void Fill<T>(IRenderedComponent<T> page, params string[] values) where T : IComponent
     {
-        for (int i = 0; i < values.Length; i++) page.FindAll(".form-card input:not([type=checkbox])")[i].Change(values[i]);
+        const string inputs = ".form-card input:not([type=checkbox])";
+        for (int i = 0; i < values.Length; i++)
+        {
+            page.FindAll(inputs)[i].Change(values[i]);
+            page.WaitForAssertion(() => Assert.Equal(values[i], page.FindAll(inputs)[i].GetAttribute("value")), Wait);
+        }
     }
 
     /// <summary>Waits for a row of the page's list to show the text.</summary>
@@ -57,7 +62,7 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     private static void SaveBar<T>(IRenderedComponent<T> page) where T : IComponent
     {
         page.WaitForAssertion(() => Assert.False(page.Find(".save-bar .btn-primary").HasAttribute("disabled")), Wait);
-        SaveBar(page);
+        page.Find(".save-bar .btn-primary").Click();
     }
 
     [Fact]
@@ -66,16 +71,17 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
         await using var ctx = await ContextAsync();
         var page = Open<Users>(ctx, "trainee@example.test");
         StartCreate(page, "New user");
-        page.Find(".country-picker input").Focus();
-        page.Find(".country-picker input").Input("Netherl");
-        page.FindAll(".country-option").Single(o => o.TextContent.StartsWith("Netherlands")).MouseDown();
-        var phone = page.Find("input[placeholder='e.g. 06 1234 5678']");
-        phone.Input("123");
-        page.WaitForAssertion(() => Assert.Contains("Not a valid number for Netherlands.", page.Markup), Wait);
-        page.Find("input[placeholder='e.g. 06 1234 5678']").Input("06 1234 5678");
         page.Find("input[placeholder='letters and numbers only']").Input("pilot7");
         page.Find("input[type=email]").Input("pilot7@example.test");
         foreach (var pw in page.FindAll("input[type=password]")) pw.Input("Secret#77");
+        page.Find(".country-picker input").Focus();
+        page.Find(".country-picker input").Input("Netherl");
+        // The calling codes come from the server (libphonenumber) once the picker has focus.
+        page.WaitForAssertion(() => Assert.Contains("Netherlands (+31)", page.Markup), Wait);
+        page.FindAll(".country-option").Single(o => o.TextContent.StartsWith("Netherlands")).MouseDown();
+        page.WaitForElement("input[placeholder='e.g. 06 1234 5678']", Wait).Input("123");
+        page.WaitForAssertion(() => Assert.Contains("Not a valid number for Netherlands.", page.Markup), Wait);
+        page.Find("input[placeholder='e.g. 06 1234 5678']").Input("06 1234 5678");
         page.WaitForAssertion(() => Assert.False(page.Find(".form-card .btn-primary").HasAttribute("disabled")), Wait);
         Save(page);
         WaitForRow(page, "pilot7@example.test");

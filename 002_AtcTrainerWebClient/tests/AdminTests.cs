@@ -1,6 +1,7 @@
 using System.Text.Json;
 using AtcTrainer.Contracts.Admin;
 using AtcTrainer.Contracts.Enums;
+using AtcTrainer.Contracts.Feedback;
 using AtcTrainer.Contracts.Tiers;
 using AtcTrainer.Web.Client.Pages.Admin;
 using AtcTrainer.Web.Client.Services.Api;
@@ -131,6 +132,25 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
         WaitForRow(page, "Maintenance tonight");
         var published = await Public(ctx).GetPublishedNoticesAsync();
         Assert.Contains(published!, n => n.Title == "Maintenance tonight" && n.AuthorDisplayName == "Admin");
+    }
+
+    [Fact]
+    public async Task J32_a_member_report_is_read_and_a_feature_goes_on_the_roadmap()
+    {
+        await using (var trainee = await ContextAsync("trainee"))
+        {
+            var sent = await trainee.Services.GetRequiredService<IAccountApi>().SubmitFeedbackReportAsync(
+                new SubmitFeedbackReportRequest(FeedbackKind.Bug, "Radar flickers", "After ten minutes.", false));
+            Assert.True(sent.IsSuccessStatusCode);
+        }
+        await using var ctx = await ContextAsync();
+        var page = Open<Feedback>(ctx, "Radar flickers");
+        Assert.Contains("Trainee", page.Markup);
+        StartCreate(page, "New feature");
+        Fill(page, "Night mode");
+        Save(page);
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".form-card")), Wait);
+        Assert.Contains(await Public(ctx).GetPublishedRoadmapAsync(), i => i.Title == "Night mode" && i.Kind == FeedbackKind.Feature && i.Status == RoadmapStatus.Open);
     }
 
     [Fact]

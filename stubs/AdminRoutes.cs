@@ -254,7 +254,9 @@ public static class AdminRoutes
             (s, r, id) => Invalid(("Name", Required(r.Name, "Name") ?? (s.Organizations.Any(o => o.Id != id && string.Equals(o.Name, r.Name.Trim(), StringComparison.OrdinalIgnoreCase)) ? "An organization with that name exists." : null))),
             (s, r, _) => new(Guid.NewGuid(), r.Name.Trim(), 0, DateTimeOffset.UtcNow),
             (s, o, r) => o with { Name = r.Name.Trim() },
-            (s, o) => { s.Users.Where(u => u.OrganizationId == o.Id).ToList().ForEach(u => u.OrganizationId = null); return null; });
+            (s, o) => s.Users.Any(u => u.OrganizationId == o.Id) || s.ClassOrganization.ContainsValue(o.Id)
+                || s.Curricula.Any(c => c.OrganizationId == o.Id) || s.Assignments.Any(a => a.OrganizationId == o.Id)
+                ? Bad($"{o.Name} still has members, classes, curricula or assignments; remove those first.") : null);
     }
 
     private static void MapNotices(RouteGroupBuilder g)

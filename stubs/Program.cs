@@ -24,9 +24,9 @@ builder.Services.AddSignalR().AddMessagePackProtocol(o => o.SerializerOptions = 
 var app = builder.Build();
 app.UseBlazorFrameworkFiles();
 app.UseStaticFiles();
+app.UseRefusalLog();
 app.UseAuthentication();
 app.UseAuthorization();
-app.UseRefusalLog();
 
 app.MapAccount();
 var api = app.MapGroup("api").RequireAuthorization();

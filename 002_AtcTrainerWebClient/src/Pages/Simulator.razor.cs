@@ -155,14 +155,14 @@ public class Simulator : ComponentBase, IAsyncDisposable
         if (!firstRender)
             return;
 
-        // Hosting by scenario id never runs the session here: it queues the host request on the
-        // shared service and moves to the live route, whose fresh instance then takes that queued
-        // entry in OnInitialized.
+        // Hosting by scenario id queues the host request on the shared service and moves to the
+        // live route; the router keeps this instance for the live route, so it takes that queued
+        // entry here and runs the session.
         if (ScenarioId is { } hostScenarioId)
         {
             Sim.QueueHost(hostScenarioId, AssignmentScenarioId);
             Nav.NavigateTo("/simulator/live", replace: true);
-            return;
+            entry = Sim.TakeQueuedEntry();
         }
 
         if (AuthStateTask is not null)

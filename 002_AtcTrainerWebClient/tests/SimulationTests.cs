@@ -1,9 +1,20 @@
+using System.Net.Http.Json;
+using System.Security.Claims;
 using AtcTrainer.Contracts.Capacity;
+using AtcTrainer.Contracts.Enums;
+using AtcTrainer.Contracts.Scenarios;
+using AtcTrainer.Stubs;
 using AtcTrainer.Contracts.Simulation;
 using AtcTrainer.Web.Client.Services;
+using AtcTrainer.Web.Client.Services.Api;
 using AtcTrainer.Web.Client.Shared.Simulator;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AtcTrainer.Web.Client.Tests;
 
@@ -213,5 +224,124 @@ public class SimulationRulesTests
     public void A_full_refusal_is_known_by_its_code(string? message, bool full)
     {
         Assert.Equal(full, CapacityText.IsFullRefusal(message));
+    }
+}
+
+/// <summary>Jobs J7–J9 through their pages, the program's own services and the stand-in hub.</summary>
+public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
+{
+    [Fact]
+    public async Task J7_play_lists_a_stored_scenario_with_its_details_and_offers_to_host_it()
+    {
+        await using var ctx = await ContextAsync("trainee");
+        var scenario = await StoreScenarioAsync(ctx, "Play test arrivals");
+
+        var page = ctx.Render<Pages.Simulation>();
+        page.WaitForAssertion(() => Assert.Contains("Play test arrivals", page.Markup), TimeSpan.FromSeconds(10));
+        page.FindAll("button.list-row").Single(b => b.TextContent.Contains("Play test arrivals")).Click();
+
+        Assert.Contains("1 flow", page.Find(".detail-grid").TextContent);
+        Assert.Equal($"/simulator/host/{scenario.Id}", page.Find(".detail-actions a").GetAttribute("href"));
+    }
+
+    [Fact]
+    public async Task J8_the_simulator_hosts_the_scenario_and_a_numpad_climb_shows_in_the_next_snapshots()
+    {
+        await using var ctx = await ContextAsync("admin");
+        var scenario = await StoreScenarioAsync(ctx, "Simulator test arrivals");
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        var sim = ctx.Services.GetRequiredService<ActiveSimulationService>();
+
+        var page = ctx.Render<Pages.Simulator>(p => p.Add(s => s.ScenarioId, scenario.Id));
+        Assert.EndsWith(ActiveSimulationService.LiveRoute, nav.Uri);
+        var first = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault());
+
+        page.FindAll(".sim-toolbar button").Single(b => b.TextContent.Trim() == "Controller").Click();
+        page.FindAll("button.position-btn").Single(b => b.TextContent == "Approach").Click();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".numpad-seat-banner")), TimeSpan.FromSeconds(5));
+        await page.InvokeAsync(() => page.Instance.OnAircraftClicked(first.Callsign));
+        page.FindAll(".numpad-actions button").First(b => b.TextContent.Trim() == "FL").Click();
+        foreach (var digit in "150") page.FindAll("button.numpad-digit").Single(b => b.TextContent.Trim() == digit.ToString()).Click();
+        page.FindAll(".numpad-footer button").Single(b => b.TextContent.Trim() == "EXE").Click();
+
+        var climbing = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault(a => a.Callsign == first.Callsign && a.TargetAltitude == 15000));
+        Assert.Null(page.FindAll(".form-alert.alert-error").FirstOrDefault());
+        page.FindAll("button").Single(b => b.TextContent.Contains("End Session")).Click();
+        await UntilAsync(() => nav.Uri.Contains("/replay/") ? nav.Uri : null);
+        Assert.Null(sim.Hub);
+    }
+
+    [Fact]
+    public async Task J9_an_invite_link_joins_the_second_user_into_the_hosts_session()
+    {
+        await using var host = await ContextAsync("orgadmin");
+        var scenario = await StoreScenarioAsync(host, "Invite test arrivals");
+        var hostSim = host.Services.GetRequiredService<ActiveSimulationService>();
+        await hostSim.EnsureConnectedAsync(scenario.Id, null);
+        var invite = await hostSim.Hub!.InvokeAsync<CreatedInviteDto>("CreateInvite", SessionInviteRules.DefaultLifetimeMinutes);
+
+        await using var guest = await ContextAsync("trainee");
+        var nav = guest.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/simulator/join-invite#" + invite.Token);
+        var page = guest.Render<Pages.JoinInvite>();
+        page.WaitForElement("button.btn-primary").Click();
+
+        await UntilAsync(() => nav.Uri.EndsWith(ActiveSimulationService.LiveRoute) ? nav.Uri : null);
+        Assert.Equal(hostSim.SessionId, guest.Services.GetRequiredService<ActiveSimulationService>().SessionId);
+        await hostSim.EndSessionAsync();
+    }
+
+    /// <summary>A signed-in page context whose simulation service reaches the stand-in hub as the same user.</summary>
+    private async Task<BunitContext> ContextAsync(string user)
+    {
+        var ctx = await server.ContextAsync(user);
+        var http = server.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false, AllowAutoRedirect = false });
+        var login = await http.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["email"] = user + "@example.test", ["password"] = user, ["returnUrl"] = "/home",
+        }));
+        var cookie = string.Join("; ", login.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
+        ctx.Services.AddScoped<ISimulationHubFactory>(_ => new TestHubFactory(server, cookie));
+        var id = server.Services.GetRequiredService<StubStore>().Users.First(u => u.Email == user + "@example.test").Id;
+        var auth = ctx.AddAuthorization();
+        auth.SetAuthorized(user);
+        auth.SetClaims(new Claim(ClaimTypes.NameIdentifier, id.ToString()));
+        ctx.AddBunitPersistentComponentState();
+        return ctx;
+    }
+
+    /// <summary>Stores a one-flow arrival scenario over the seeded area and route through the world editor's API.</summary>
+    private static async Task<ScenarioDto> StoreScenarioAsync(BunitContext ctx, string name)
+    {
+        var world = ctx.Services.GetRequiredService<IWorldEditorApi>();
+        var area = (await world.GetAreasAsync())!.First();
+        var route = (await world.GetRoutesAsync())!.First(r => r.AreaId == area.Id);
+        using var created = await world.CreateAsync("api/scenarios", new UpsertScenarioRequest(area.Id, name, 30, 1, false, [], [], [],
+            [new UpsertSpawnFlowRequest(route.Id, "Arrivals", FlowType.Arrival, 60, 2, 0)], []));
+        created.EnsureSuccessStatusCode();
+        return (await created.Content.ReadFromJsonAsync<ScenarioDto>(AtcTrainer.Contracts.Json.WireJson.Create()))!;
+    }
+
+    private static async Task<T> UntilAsync<T>(Func<T?> probe)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (probe() is { } value) return value;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("The expected state never arrived.");
+    }
+
+    private sealed class TestHubFactory(StubServer server, string cookie) : ISimulationHubFactory
+    {
+        public ISimulationHub Create() => new SignalRSimulationHub(new HubConnectionBuilder()
+            .WithUrl(new Uri(server.Server.BaseAddress, $"{SimulationProtocol.HubPath}?{SimulationProtocol.QueryParameter}={SimulationProtocol.Version}"), o =>
+            {
+                o.Transports = HttpTransportType.LongPolling;
+                o.HttpMessageHandlerFactory = _ => server.Server.CreateHandler();
+                o.Headers["Cookie"] = cookie;
+            })
+            .AddMessagePackProtocol(o => o.SerializerOptions = SimulationMessagePack.Options)
+            .Build());
     }
 }

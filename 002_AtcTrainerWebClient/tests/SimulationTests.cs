@@ -238,7 +238,7 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
 
         var page = ctx.Render<Pages.Simulation>();
         page.WaitForAssertion(() => Assert.Contains("Play test arrivals", page.Markup), TimeSpan.FromSeconds(10));
-        page.FindAll("button.list-row").Single(b => b.TextContent.Contains("Play test arrivals")).Click();
+        page.WaitForAssertion(() => page.FindAll("button.list-row").Single(b => b.TextContent.Contains("Play test arrivals")).Click());
 
         Assert.Contains("1 flow", page.Find(".detail-grid").TextContent);
         Assert.Equal($"/simulator/host/{scenario.Id}", page.Find(".detail-actions a").GetAttribute("href"));
@@ -256,7 +256,9 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         Assert.EndsWith(ActiveSimulationService.LiveRoute, nav.Uri);
         var first = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault());
 
+        page.WaitForState(() => page.FindAll(".sim-toolbar button").Any(b => b.TextContent.Trim() == "Controller"));
         page.FindAll(".sim-toolbar button").Single(b => b.TextContent.Trim() == "Controller").Click();
+        page.WaitForState(() => page.FindAll("button.position-btn").Any(b => b.TextContent == "Approach"));
         page.FindAll("button.position-btn").Single(b => b.TextContent == "Approach").Click();
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".numpad-seat-banner")), TimeSpan.FromSeconds(5));
         await page.InvokeAsync(() => page.Instance.OnAircraftClicked(first.Callsign));

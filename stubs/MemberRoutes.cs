@@ -13,7 +13,7 @@ public static class MemberRoutes
         api.MapGet("me/quota", (ClaimsPrincipal p, StubStore s) => s.CurrentUser(p) is { } u ? Results.Ok(s.QuotaOf(u)) : Results.Unauthorized());
         api.MapPost("me/tutorial-seen", (ClaimsPrincipal p, StubStore s) => Change(p, s, u => u.HasSeenTutorial = true));
         api.MapPost("me/mode-switch-notice/consume", (ClaimsPrincipal p, StubStore s) => Change(p, s, u => u.ModeSwitchNoticePending = false));
-        api.MapGet("me/assignments", (ClaimsPrincipal p, StubStore s) => s.CurrentUser(p) is { } u ? Results.Ok(s.ClassAssignmentsOf(u)) : Results.Unauthorized());
+        api.MapGet("me/assignments", (ClaimsPrincipal p, StubStore s) => s.CurrentUser(p) is { } u ? Results.Ok(s.AssignmentsFor(u.Id)) : Results.Unauthorized());
 
         api.MapGet("me/blocked-users", (ClaimsPrincipal p, StubStore s) =>
         {

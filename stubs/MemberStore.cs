@@ -1,6 +1,5 @@
-// Stand-in server: the member part of the store — blocks, collaborator choices, over-quota
-// clocks — and the lookups the member routes compute their answers from.
-using AtcTrainer.Contracts.Classes;
+// Stand-in server: the member part of the store — collaborator choices and over-quota clocks —
+// and the lookups the member routes compute their answers from (blocks live in the simulation part).
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Me;
 
@@ -75,10 +74,4 @@ public sealed partial class StubStore
             AutoAdmits.Remove((ownerId, peerId));
         }
     }
-
-    /// <summary>
-    /// The class assignments of a trainee: the one place that reads the organization part of the
-    /// store. Until that part holds classes, there are none.
-    /// </summary>
-    public List<MyClassAssignmentsDto> ClassAssignmentsOf(StubUser u) => [];
 }

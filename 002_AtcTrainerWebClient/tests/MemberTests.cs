@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
+using AtcTrainer.Contracts.Areas;
 using AtcTrainer.Contracts.Billing;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Notices;
@@ -158,16 +160,22 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Theory]
-    [InlineData(null, "0", "Unlimited", "badge-success")]
-    [InlineData(0, "0/0", "Quota reached", "badge-danger")]
-    [InlineData(1, "0/1", "Quota not reached", "badge-success")]
-    public async Task Dashboard_shows_each_quota_against_its_tier_limit(int? limit, string count, string text, string badge)
+    [InlineData(null, 1, "1", "Unlimited", "badge-success")]
+    [InlineData(0, 0, "0/0", "Quota reached", "badge-danger")]
+    [InlineData(4, 2, "2/4", "Quota not reached", "badge-success")]
+    [InlineData(4, 3, "3/4", "Quota almost reached", "badge-warning")]
+    public async Task Dashboard_shows_each_quota_against_its_tier_limit(int? limit, int owned, string count, string text, string badge)
     {
         var limits = JsonSerializer.SerializeToElement(new Dictionary<string, int?> { ["Area"] = limit });
         var tier = new TierDto(Guid.NewGuid(), "Test tier", false, false, false, "", 9, limits, [], "price_test");
         lock (Store.Gate) Store.Tiers.Add(tier);
         var u = NewUser("quota", tier.Id);
         u.HasSeenTutorial = true;
+        var http = await server.ClientAsync(Login(u));
+        for (var i = 0; i < owned; i++)
+        {
+            (await http.PostAsJsonAsync("api/areas", new UpsertAreaRequest("Area " + i, false), ApiClientBase.Json)).EnsureSuccessStatusCode();
+        }
 
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Dashboard>();

@@ -78,6 +78,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         page.Find("input.input").Change("Range rings");
         submit().Click();
         page.WaitForAssertion(() => Assert.DoesNotContain("Submit", page.Markup), Wait);
+        Assert.Contains(Store.FeedbackReports, f => f.Title == "Range rings" && f.SubmittedByDisplayName == u.DisplayName);
     }
 
     [Fact]

@@ -39,8 +39,6 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     {
         var ctx = await server.ContextAsync(Login(u));
         ctx.AddBunitPersistentComponentState();
-        ctx.Services.AddScoped<ActiveSimulationService>();
-        ctx.Services.AddScoped<TutorialService>();
         return ctx;
     }
 

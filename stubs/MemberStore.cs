@@ -23,12 +23,10 @@ public sealed partial class StubStore
     {
         lock (Gate)
         {
-            var limits = Tiers.FirstOrDefault(t => t.Id == u.TierId)?.Limits;
             var now = DateTimeOffset.UtcNow;
             return Enum.GetValues<ResourceKind>().Select(kind =>
             {
-                int? limit = limits is { } l && l.TryGetProperty(kind.ToString(), out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number
-                    ? v.GetInt32() : null;
+                int? limit = LimitOf(u, kind);
                 int used = CountOwned(kind, u.Id);
                 if (limit is not { } max || used <= max)
                 {

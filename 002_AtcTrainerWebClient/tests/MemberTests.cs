@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using AtcTrainer.Contracts.Areas;
+using AtcTrainer.Contracts.Assignments;
 using AtcTrainer.Contracts.Billing;
+using AtcTrainer.Contracts.Curricula;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Notices;
 using AtcTrainer.Contracts.Tiers;
@@ -115,12 +117,28 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Fact]
-    public async Task J14_assignments_shows_the_trainees_classes()
+    public async Task J14_assignments_shows_the_trainees_class_assignments_and_attempts()
     {
         var u = NewUser("student");
+        var org = Store.Organizations[0].Id;
+        var row = new AssignmentScenarioDto(Guid.NewGuid(), 0, Guid.NewGuid(), "", null);
+        var assignment = new AssignmentDto(Guid.NewGuid(), org, "Week 1", null, DateTimeOffset.UtcNow, null, "", [row]);
+        var curriculum = new CurriculumDto(Guid.NewGuid(), org, "Approach", "", DateTimeOffset.UtcNow, [new(0, assignment.Id, "")]);
+        var run = new StubSessionRecord { OwnerId = u.Id, AssignmentScenarioId = row.Id, ScenarioName = "Arrivals" };
+        lock (Store.Gate)
+        {
+            Store.Assignments.Add(assignment);
+            Store.Curricula.Add(curriculum);
+            Store.Classes.Add(new(Guid.NewGuid(), "Class " + u.DisplayName, "", DateOnly.FromDateTime(DateTime.UtcNow), AtcClassState.Active,
+                curriculum.Id, null, [new(u.Id, u.DisplayName, u.Email)], DateTimeOffset.UtcNow));
+            Store.Sessions.Add(run);
+        }
+
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Assignments>();
-        page.WaitForAssertion(() => Assert.Contains("No assignments yet", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("Class " + u.DisplayName, page.Find(".class-section-title").TextContent), Wait);
+        Assert.Contains("Week 1", page.Markup);
+        Assert.Contains("1 attempt", page.Find(".list-row-sub").TextContent);
     }
 
     [Fact]

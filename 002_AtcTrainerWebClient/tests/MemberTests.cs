@@ -10,7 +10,6 @@ using AtcTrainer.Contracts.Notices;
 using AtcTrainer.Contracts.Tiers;
 using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Pages;
-using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
 using AtcTrainer.Web.Client.Shared;
 using AtcTrainer.Web.Client.Tutorial;

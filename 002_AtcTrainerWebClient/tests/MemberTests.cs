@@ -1,12 +1,15 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
+using AtcTrainer.Contracts.Areas;
+using AtcTrainer.Contracts.Assignments;
 using AtcTrainer.Contracts.Billing;
+using AtcTrainer.Contracts.Curricula;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Notices;
 using AtcTrainer.Contracts.Tiers;
 using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Pages;
-using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
 using AtcTrainer.Web.Client.Shared;
 using AtcTrainer.Web.Client.Tutorial;
@@ -37,8 +40,6 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     {
         var ctx = await server.ContextAsync(Login(u));
         ctx.AddBunitPersistentComponentState();
-        ctx.Services.AddScoped<ActiveSimulationService>();
-        ctx.Services.AddScoped<TutorialService>();
         return ctx;
     }
 
@@ -76,6 +77,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         page.Find("input.input").Change("Range rings");
         submit().Click();
         page.WaitForAssertion(() => Assert.DoesNotContain("Submit", page.Markup), Wait);
+        Assert.Contains(Store.FeedbackReports, f => f.Title == "Range rings" && f.SubmittedByDisplayName == u.DisplayName);
     }
 
     [Fact]
@@ -114,12 +116,28 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Fact]
-    public async Task J14_assignments_shows_the_trainees_classes()
+    public async Task J14_assignments_shows_the_trainees_class_assignments_and_attempts()
     {
         var u = NewUser("student");
+        var org = Store.Organizations[0].Id;
+        var row = new AssignmentScenarioDto(Guid.NewGuid(), 0, Guid.NewGuid(), "", null);
+        var assignment = new AssignmentDto(Guid.NewGuid(), org, "Week 1", null, DateTimeOffset.UtcNow, null, "", [row]);
+        var curriculum = new CurriculumDto(Guid.NewGuid(), org, "Approach", "", DateTimeOffset.UtcNow, [new(0, assignment.Id, "")]);
+        var run = new StubSessionRecord { OwnerId = u.Id, AssignmentScenarioId = row.Id, ScenarioName = "Arrivals" };
+        lock (Store.Gate)
+        {
+            Store.Assignments.Add(assignment);
+            Store.Curricula.Add(curriculum);
+            Store.Classes.Add(new(Guid.NewGuid(), "Class " + u.DisplayName, "", DateOnly.FromDateTime(DateTime.UtcNow), AtcClassState.Active,
+                curriculum.Id, null, [new(u.Id, u.DisplayName, u.Email)], DateTimeOffset.UtcNow));
+            Store.Sessions.Add(run);
+        }
+
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Assignments>();
-        page.WaitForAssertion(() => Assert.Contains("No assignments yet", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("Class " + u.DisplayName, page.Find(".class-section-title").TextContent), Wait);
+        Assert.Contains("Week 1", page.Markup);
+        Assert.Contains("1 attempt", page.Find(".list-row-sub").TextContent);
     }
 
     [Fact]
@@ -158,16 +176,22 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Theory]
-    [InlineData(null, "0", "Unlimited", "badge-success")]
-    [InlineData(0, "0/0", "Quota reached", "badge-danger")]
-    [InlineData(1, "0/1", "Quota not reached", "badge-success")]
-    public async Task Dashboard_shows_each_quota_against_its_tier_limit(int? limit, string count, string text, string badge)
+    [InlineData(null, 1, "1", "Unlimited", "badge-success")]
+    [InlineData(0, 0, "0/0", "Quota reached", "badge-danger")]
+    [InlineData(4, 2, "2/4", "Quota not reached", "badge-success")]
+    [InlineData(4, 3, "3/4", "Quota almost reached", "badge-warning")]
+    public async Task Dashboard_shows_each_quota_against_its_tier_limit(int? limit, int owned, string count, string text, string badge)
     {
         var limits = JsonSerializer.SerializeToElement(new Dictionary<string, int?> { ["Area"] = limit });
         var tier = new TierDto(Guid.NewGuid(), "Test tier", false, false, false, "", 9, limits, [], "price_test");
         lock (Store.Gate) Store.Tiers.Add(tier);
         var u = NewUser("quota", tier.Id);
         u.HasSeenTutorial = true;
+        var http = await server.ClientAsync(Login(u));
+        for (var i = 0; i < owned; i++)
+        {
+            (await http.PostAsJsonAsync("api/areas", new UpsertAreaRequest("Area " + i, false), ApiClientBase.Json)).EnsureSuccessStatusCode();
+        }
 
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Dashboard>();

@@ -134,7 +134,7 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         selects[1].Change(curriculum.Id.ToString());
         form.WaitForAssertion(() =>
         {
-            form.Find(".ms-search-input").Focus();
+            form.Find(".form-card .ms-search-input").Focus();
             form.FindAll(".ms-dropdown-option").First(o => o.TextContent.StartsWith("cadet")).MouseDown();
         }, Wait);
         Click(form, "Save class");

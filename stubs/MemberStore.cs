@@ -1,6 +1,5 @@
-// Stand-in server: the member part of the store — blocks, collaborator choices, over-quota
-// clocks — and the lookups the member routes compute their answers from.
-using AtcTrainer.Contracts.Classes;
+// Stand-in server: the member part of the store — collaborator choices and over-quota clocks —
+// and the lookups the member routes compute their answers from (blocks live in the simulation part).
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Me;
 
@@ -24,12 +23,10 @@ public sealed partial class StubStore
     {
         lock (Gate)
         {
-            var limits = Tiers.FirstOrDefault(t => t.Id == u.TierId)?.Limits;
             var now = DateTimeOffset.UtcNow;
             return Enum.GetValues<ResourceKind>().Select(kind =>
             {
-                int? limit = limits is { } l && l.TryGetProperty(kind.ToString(), out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number
-                    ? v.GetInt32() : null;
+                int? limit = LimitOf(u, kind);
                 int used = CountOwned(kind, u.Id);
                 if (limit is not { } max || used <= max)
                 {
@@ -75,10 +72,4 @@ public sealed partial class StubStore
             AutoAdmits.Remove((ownerId, peerId));
         }
     }
-
-    /// <summary>
-    /// The class assignments of a trainee: the one place that reads the organization part of the
-    /// store. Until that part holds classes, there are none.
-    /// </summary>
-    public List<MyClassAssignmentsDto> ClassAssignmentsOf(StubUser u) => [];
 }

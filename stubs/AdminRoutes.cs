@@ -155,7 +155,9 @@ public static class AdminRoutes
         g.MapGet("", (StubStore s) => { lock (s.Gate) { return s.Roles.ToList(); } });
         g.MapGet("permissions", () => StubStore.AllPermissions);
         IResult? Check(StubStore s, Guid? id, string? name, List<string>? keys) => Invalid(
-            ("Name", name is null ? null : Required(name, "Name") ?? (s.Roles.Any(r => r.Id != id && string.Equals(r.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)) ? "A role with that name exists." : null)),
+            ("Name", name is null ? null : Required(name, "Name")
+                ?? (!System.Text.RegularExpressions.Regex.IsMatch(name.Trim(), "^[A-Za-z0-9_-]+$") ? "Use letters, numbers, hyphens and underscores only." : null)
+                ?? (s.Roles.Any(r => r.Id != id && string.Equals(r.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)) ? "A role with that name exists." : null)),
             ("PermissionKeys", keys?.FirstOrDefault(k => !StubStore.AllPermissions.Contains(k)) is { } unknown ? $"Unknown permission '{unknown}'." : null));
         g.MapPost("", (CreateRoleRequest r, StubStore s) =>
         {

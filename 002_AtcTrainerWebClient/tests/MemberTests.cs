@@ -94,7 +94,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         page.Find("[data-testid=auto-admit]").Change(true);
         page.WaitForAssertion(() => Assert.Contains((host.Id, peer.Id), Store.AutoAdmits), Wait);
         page.Find("[data-testid=block]").Click();
-        page.FindAll(".btn-danger-solid").Single().Click();
+        page.WaitForAssertion(() => page.FindAll(".btn-danger-solid").Single().Click(), Wait);
         page.WaitForAssertion(() => Assert.Empty(page.FindAll("[data-testid=collaborator-row]")), Wait);
         Assert.Contains(Store.Blocks, b => b.BlockerId == host.Id && b.BlockedId == peer.Id);
         Assert.DoesNotContain((host.Id, peer.Id), Store.AutoAdmits);
@@ -157,7 +157,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         Assert.EndsWith("/home", nav.Uri);
         overlay.FindAll("button").Single(b => b.TextContent == "Skip").Click();
         overlay.WaitForAssertion(() => Assert.Empty(overlay.Markup.Trim()), Wait);
-        Assert.True(u.HasSeenTutorial);
+        overlay.WaitForAssertion(() => Assert.True(u.HasSeenTutorial), Wait);
     }
 
     [Fact]

@@ -117,7 +117,7 @@ public static class CoreRoutes
     }
 
     private static string LocalOr(string? url, string fallback) =>
-        !string.IsNullOrEmpty(url) && Uri.TryCreate(url, UriKind.Absolute, out var abs) ? abs.PathAndQuery
+        !string.IsNullOrEmpty(url) && Uri.TryCreate(url, UriKind.Absolute, out var abs) ? abs.PathAndQuery + abs.Fragment
         : !string.IsNullOrEmpty(url) && url.StartsWith('/') && !url.StartsWith("//") ? url : fallback;
 
     private static IResult Form(string title, string action, string? returnUrl, string? error, string fields)

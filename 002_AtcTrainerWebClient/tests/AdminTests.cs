@@ -37,18 +37,18 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     }
 
     /// <summary>Clicks the button named <paramref name="label"/> and waits for the form it opens.</summary>
-    private static void StartCreate<T>(IRenderedComponent<T> page, string label) where T : IComponent
+    private static async Task StartCreate<T>(IRenderedComponent<T> page, string label) where T : IComponent
     {
-        page.FindAll("button").First(b => b.TextContent.Trim() == label).Click();
+        await Ui.Act(() => page.FindAll("button").First(b => b.TextContent.Trim() == label).ClickAsync(new()));
         page.WaitForElement(".form-card input", Wait);
     }
 
-    private static void Fill<T>(IRenderedComponent<T> page, params string[] values) where T : IComponent
+    private static async Task Fill<T>(IRenderedComponent<T> page, params string[] values) where T : IComponent
     {
         const string inputs = ".form-card input:not([type=checkbox])";
         for (int i = 0; i < values.Length; i++)
         {
-            page.FindAll(inputs)[i].Change(values[i]);
+            await Ui.Act(() => page.FindAll(inputs)[i].ChangeAsync(new() { Value = values[i] }));
             page.WaitForAssertion(() => Assert.Equal(values[i], page.FindAll(inputs)[i].GetAttribute("value")), Wait);
         }
     }
@@ -57,13 +57,13 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     private static void WaitForRow<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
         page.WaitForAssertion(() => Assert.Contains(page.FindAll(".row-list .list-row"), r => r.TextContent.Contains(text)), Wait);
 
-    private static void Save<T>(IRenderedComponent<T> page) where T : IComponent => page.Find(".form-card .btn-primary").Click();
+    private static Task Save<T>(IRenderedComponent<T> page) where T : IComponent => Ui.Act(() => page.Find(".form-card .btn-primary").ClickAsync(new()));
 
     /// <summary>Clicks the save bar's Save once the edit has made it dirty.</summary>
-    private static void SaveBar<T>(IRenderedComponent<T> page) where T : IComponent
+    private static async Task SaveBar<T>(IRenderedComponent<T> page) where T : IComponent
     {
         page.WaitForAssertion(() => Assert.False(page.Find(".save-bar .btn-primary").HasAttribute("disabled")), Wait);
-        page.Find(".save-bar .btn-primary").Click();
+        await Ui.Act(() => page.Find(".save-bar .btn-primary").ClickAsync(new()));
     }
 
     [Fact]
@@ -71,20 +71,20 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<Users>(ctx, "trainee@example.test");
-        StartCreate(page, "New user");
-        page.Find("input[placeholder='letters and numbers only']").Input("pilot7");
-        page.Find("input[type=email]").Input("pilot7@example.test");
-        foreach (var pw in page.FindAll("input[type=password]")) pw.Input("Secret#77");
-        page.Find(".country-picker input").Focus();
-        page.Find(".country-picker input").Input("Netherl");
+        await StartCreate(page, "New user");
+        await Ui.Act(() => page.Find("input[placeholder='letters and numbers only']").InputAsync(new() { Value = "pilot7" }));
+        await Ui.Act(() => page.Find("input[type=email]").InputAsync(new() { Value = "pilot7@example.test" }));
+        foreach (var i in Enumerable.Range(0, page.FindAll("input[type=password]").Count)) await Ui.Act(() => page.FindAll("input[type=password]")[i].InputAsync(new() { Value = "Secret#77" }));
+        await Ui.Act(() => page.Find(".country-picker input").FocusAsync(new()));
+        await Ui.Act(() => page.Find(".country-picker input").InputAsync(new() { Value = "Netherl" }));
         // The calling codes come from the server (libphonenumber) once the picker has focus.
         page.WaitForAssertion(() => Assert.Contains("Netherlands (+31)", page.Markup), Wait);
-        page.FindAll(".country-option").Single(o => o.TextContent.StartsWith("Netherlands")).MouseDown();
-        page.WaitForElement("input[placeholder='e.g. 06 1234 5678']", Wait).Input("123");
+        await Ui.Act(() => page.FindAll(".country-option").Single(o => o.TextContent.StartsWith("Netherlands")).MouseDownAsync(new()));
+        await Ui.Act(() => page.Find("input[placeholder='e.g. 06 1234 5678']").InputAsync(new() { Value = "123" }));
         page.WaitForAssertion(() => Assert.Contains("Not a valid number for Netherlands.", page.Markup), Wait);
-        page.Find("input[placeholder='e.g. 06 1234 5678']").Input("06 1234 5678");
+        await Ui.Act(() => page.Find("input[placeholder='e.g. 06 1234 5678']").InputAsync(new() { Value = "06 1234 5678" }));
         page.WaitForAssertion(() => Assert.False(page.Find(".form-card .btn-primary").HasAttribute("disabled")), Wait);
-        Save(page);
+        await Save(page);
         WaitForRow(page, "pilot7@example.test");
         Assert.Contains(await Api(ctx).GetUsersAsync(), u => u.Email == "pilot7@example.test" && u.Roles.SequenceEqual(["Trainee"]) && u.TierName == "Free");
     }
@@ -94,11 +94,11 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<Roles>(ctx, "OrgAdmin");
-        StartCreate(page, "New role");
-        page.Find("input[placeholder='e.g. content-reviewer']").Change("notice-editor");
-        page.WaitForElement(".ms-search-input", Wait).Focus();
-        page.WaitForElements(".ms-dropdown-option", Wait).Single(o => o.TextContent.Contains("notices.manage")).MouseDown();
-        Save(page);
+        await StartCreate(page, "New role");
+        await Ui.Act(() => page.Find("input[placeholder='e.g. content-reviewer']").ChangeAsync(new() { Value = "notice-editor" }));
+        await Ui.Act(() => page.Find(".ms-search-input").FocusAsync(new()));
+        await Ui.Act(() => page.FindAll(".ms-dropdown-option").Single(o => o.TextContent.Contains("notices.manage")).MouseDownAsync(new()));
+        await Save(page);
         WaitForRow(page, "notice-editor");
 
         var created = await Api(ctx).CreateUserAsync(new CreateUserRequest("editor", "editor@example.test", null!, null!, "notice-editor", "editor", "editor", null, false));
@@ -113,9 +113,9 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<Organizations>(ctx, "Demo Flight School");
-        StartCreate(page, "New organization");
-        Fill(page, "Test Aero Club");
-        Save(page);
+        await StartCreate(page, "New organization");
+        await Fill(page, "Test Aero Club");
+        await Save(page);
         WaitForRow(page, "Test Aero Club");
         Assert.Contains(await Api(ctx).GetOrganizationsAsync(), o => o.Name == "Test Aero Club" && o.MemberCount == 0);
     }
@@ -125,10 +125,10 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<Notices>(ctx, "New notice");
-        StartCreate(page, "New notice");
-        Fill(page, "Maintenance tonight");
-        page.Find(".form-card textarea").Change("The simulator is down from 22:00 UTC.");
-        Save(page);
+        await StartCreate(page, "New notice");
+        await Fill(page, "Maintenance tonight");
+        await Ui.Act(() => page.Find(".form-card textarea").ChangeAsync(new() { Value = "The simulator is down from 22:00 UTC." }));
+        await Save(page);
         WaitForRow(page, "Maintenance tonight");
         var published = await Public(ctx).GetPublishedNoticesAsync();
         Assert.Contains(published!, n => n.Title == "Maintenance tonight" && n.AuthorDisplayName == "Admin");
@@ -146,9 +146,9 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
         await using var ctx = await ContextAsync();
         var page = Open<Feedback>(ctx, "Radar flickers");
         Assert.Contains("Trainee", page.Markup);
-        StartCreate(page, "New feature");
-        Fill(page, "Night mode");
-        Save(page);
+        await StartCreate(page, "New feature");
+        await Fill(page, "Night mode");
+        await Save(page);
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".form-card")), Wait);
         Assert.Contains(await Public(ctx).GetPublishedRoadmapAsync(), i => i.Title == "Night mode" && i.Kind == FeedbackKind.Feature && i.Status == RoadmapStatus.Open);
     }
@@ -158,9 +158,9 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<Tiers>(ctx, "School");
-        StartCreate(page, "New tier");
-        Fill(page, "Club", "For flying clubs");
-        Save(page);
+        await StartCreate(page, "New tier");
+        await Fill(page, "Club", "For flying clubs");
+        await Save(page);
         WaitForRow(page, "Club");
         var landing = await Public(ctx).GetTiersAsync();
         Assert.Contains(landing!, t => t.Name == "Club" && t.Tagline == "For flying clubs" && !t.IsDefault);
@@ -171,9 +171,9 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<Voices>(ctx, "Standard");
-        StartCreate(page, "New voice");
-        Fill(page, "en_US-ryan-high", "Ryan (US)", "https://voices.example/ryan.onnx", "https://voices.example/ryan.json");
-        Save(page);
+        await StartCreate(page, "New voice");
+        await Fill(page, "en_US-ryan-high", "Ryan (US)", "https://voices.example/ryan.onnx", "https://voices.example/ryan.json");
+        await Save(page);
         WaitForRow(page, "Ryan (US)");
         var voice = (await Public(ctx).GetVoicesAsync()).Single(v => v.Key == "en_US-ryan-high");
         Assert.Contains(voice.Status, new[] { VoiceDownloadStatus.Pending, VoiceDownloadStatus.Downloading });
@@ -184,13 +184,13 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<RuleSets>(ctx, "Standard scoring");
-        StartCreate(page, "New ruleset");
-        Fill(page, "Strict");
-        page.Find(".json-editor-textarea").Input("""[{"id":"late","description":"Late handoff","scope":"sometimes","points":-5,"category":"handoff","params":{}}]""");
-        Save(page);
+        await StartCreate(page, "New ruleset");
+        await Fill(page, "Strict");
+        await Ui.Act(() => page.Find(".json-editor-textarea").InputAsync(new() { Value = """[{"id":"late","description":"Late handoff","scope":"sometimes","points":-5,"category":"handoff","params":{}}]""" }));
+        await Save(page);
         page.WaitForAssertion(() => Assert.Contains("Scope must be event, window or aggregate.", page.Find(".form-card").TextContent), Wait);
-        page.Find(".json-editor-textarea").Input("""[{"id":"late","description":"Late handoff","scope":"event","points":-5,"category":"handoff","params":{}}]""");
-        Save(page);
+        await Ui.Act(() => page.Find(".json-editor-textarea").InputAsync(new() { Value = """[{"id":"late","description":"Late handoff","scope":"event","points":-5,"category":"handoff","params":{}}]""" }));
+        await Save(page);
         WaitForRow(page, "Strict");
         Assert.Contains(await Api(ctx).GetRuleSetsAsync(), r => r.Name == "Strict" && r.Rules.Single().Scope == "event");
     }
@@ -200,8 +200,8 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<PhraseologyConfig>(ctx, "json-editor-textarea");
-        page.Find(".json-editor-textarea").Input("""{"actions":{"squawk":{"category":"Center","triggers":["squawk"],"example":"DLH4, squawk 4521"}}}""");
-        SaveBar(page);
+        await Ui.Act(() => page.Find(".json-editor-textarea").InputAsync(new() { Value = """{"actions":{"squawk":{"category":"Center","triggers":["squawk"],"example":"DLH4, squawk 4521"}}}""" }));
+        await SaveBar(page);
         page.WaitForAssertion(() => Assert.Contains("Saved", page.Markup), Wait);
         var sheet = await Public(ctx).GetPhraseologyCheatsheetAsync();
         Assert.Equal("squawk", Assert.Single(sheet!.Entries).Action);
@@ -212,8 +212,8 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<SiteSettings>(ctx, "signups-enabled");
-        page.Find("#signups-enabled").Change(false);
-        SaveBar(page);
+        await Ui.Act(() => page.Find("#signups-enabled").ChangeAsync(new() { Value = false }));
+        await SaveBar(page);
         page.WaitForAssertion(() => Assert.Contains("Saved", page.Markup), Wait);
         Assert.False((await Public(ctx).GetSiteSettingsAsync())!.SignupsEnabled);
         Assert.Equal("2", (await Api(ctx).GetSiteSettingsAsync())!.Version);
@@ -254,7 +254,7 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     {
         await using var ctx = await ContextAsync();
         var page = Open<Organizations>(ctx, "Demo Flight School");
-        page.Find(".filter-input").Input(filter);
+        await Ui.Act(() => page.Find(".filter-input").InputAsync(new() { Value = filter }));
         page.WaitForAssertion(() => Assert.Contains(shown, page.Markup), Wait);
     }
 

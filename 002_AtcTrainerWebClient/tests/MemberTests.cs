@@ -49,9 +49,12 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         var u = NewUser("upgrader");
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Upgrade>();
-        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".tier-card").Count), Wait);
-        Assert.Contains("Your Plan", page.FindAll(".tier-card")[0].TextContent);
-        page.FindAll(".tier-card")[1].QuerySelector("button.tier-cta")!.Click();
+        page.WaitForAssertion(() =>
+        {
+            Assert.Equal(3, page.FindAll(".tier-card").Count);
+            Assert.Contains("Your Plan", page.FindAll(".tier-card")[0].TextContent);
+        }, Wait);
+        await Ui.Act(() => page.FindAll(".tier-card")[1].QuerySelector("button.tier-cta")!.ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Payments are not available", page.Find(".tier-request-note").TextContent), Wait);
     }
 
@@ -65,17 +68,20 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
 
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Dashboard>();
-        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".home-quota-list li")), Wait);
-        Assert.Contains("Welcome back, " + u.DisplayName, page.Markup);
-        Assert.Contains(title, page.Find(".home-notices").TextContent);
-        Assert.Equal("Free", page.Find(".home-tier-name").TextContent);
+        page.WaitForAssertion(() =>
+        {
+            Assert.NotEmpty(page.FindAll(".home-quota-list li"));
+            Assert.Contains("Welcome back, " + u.DisplayName, page.Markup);
+            Assert.Contains(title, page.Find(".home-notices").TextContent);
+            Assert.Equal("Free", page.Find(".home-tier-name").TextContent);
+        }, Wait);
 
-        page.FindAll("button").Single(b => b.TextContent == "Send feedback").Click();
+        await Ui.Act(() => page.FindAll("button").Single(b => b.TextContent == "Send feedback").ClickAsync(new()));
         var submit = () => page.FindAll("button").Single(b => b.TextContent == "Submit");
-        page.Find("textarea").Change("The radar could show range rings.");
+        await Ui.Act(() => page.Find("textarea").ChangeAsync(new() { Value = "The radar could show range rings." }));
         Assert.True(submit().HasAttribute("disabled"));
-        page.Find("input.input").Change("Range rings");
-        submit().Click();
+        await Ui.Act(() => page.Find("input.input").ChangeAsync(new() { Value = "Range rings" }));
+        await Ui.Act(() => submit().ClickAsync(new()));
         page.WaitForAssertion(() => Assert.DoesNotContain("Submit", page.Markup), Wait);
         Assert.Contains(Store.FeedbackReports, f => f.Title == "Range rings" && f.SubmittedByDisplayName == u.DisplayName);
     }
@@ -91,10 +97,10 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         await using var ctx = await ContextAsync(host);
         var page = ctx.Render<Collaborators>();
         page.WaitForAssertion(() => Assert.Contains(peer.DisplayName, page.Find("[data-testid=collaborator-row]").TextContent), Wait);
-        page.Find("[data-testid=auto-admit]").Change(true);
+        await Ui.Act(() => page.Find("[data-testid=auto-admit]").ChangeAsync(new() { Value = true }));
         page.WaitForAssertion(() => Assert.Contains((host.Id, peer.Id), Store.AutoAdmits), Wait);
-        page.Find("[data-testid=block]").Click();
-        page.WaitForAssertion(() => page.FindAll(".btn-danger-solid").Single().Click(), Wait);
+        await Ui.Act(() => page.Find("[data-testid=block]").ClickAsync(new()));
+        await Ui.Act(() => page.FindAll(".btn-danger-solid").Single().ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Empty(page.FindAll("[data-testid=collaborator-row]")), Wait);
         Assert.Contains(Store.Blocks, b => b.BlockerId == host.Id && b.BlockedId == peer.Id);
         Assert.DoesNotContain((host.Id, peer.Id), Store.AutoAdmits);
@@ -109,8 +115,8 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         await using var ctx = await ContextAsync(blocker);
         var page = ctx.Render<BlockedUsers>();
         page.WaitForAssertion(() => Assert.Contains(blocked.DisplayName, page.Find("[data-testid=blocked-row]").TextContent), Wait);
-        page.Find("[data-testid=unblock]").Click();
-        page.Find(".btn-primary").Click();
+        await Ui.Act(() => page.Find("[data-testid=unblock]").ClickAsync(new()));
+        await Ui.Act(() => page.Find(".btn-primary").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("You have not blocked anyone", page.Markup), Wait);
         Assert.Empty(await ctx.Services.GetRequiredService<IAccountApi>().GetBlockedUsersAsync());
     }
@@ -135,9 +141,12 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
 
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Assignments>();
-        page.WaitForAssertion(() => Assert.Contains("Class " + u.DisplayName, page.Find(".class-section-title").TextContent), Wait);
-        Assert.Contains("Week 1", page.Markup);
-        Assert.Contains("1 attempt", page.Find(".list-row-sub").TextContent);
+        page.WaitForAssertion(() =>
+        {
+            Assert.Contains("Class " + u.DisplayName, page.Find(".class-section-title").TextContent);
+            Assert.Contains("Week 1", page.Markup);
+            Assert.Contains("1 attempt", page.Find(".list-row-sub").TextContent);
+        }, Wait);
     }
 
     [Fact]
@@ -151,11 +160,11 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         nav.NavigateTo("/home");
 
         overlay.WaitForAssertion(() => Assert.Contains("Step 1 of", overlay.Markup), Wait);
-        overlay.FindAll("button").Single(b => b.TextContent.Contains("Next")).Click();
+        await Ui.Act(() => overlay.FindAll("button").Single(b => b.TextContent.Contains("Next")).ClickAsync(new()));
         // The Home step stays on the dashboard, which is where it points.
         overlay.WaitForAssertion(() => Assert.Contains("Step 2 of", overlay.Markup), Wait);
         Assert.EndsWith("/home", nav.Uri);
-        overlay.FindAll("button").Single(b => b.TextContent == "Skip").Click();
+        await Ui.Act(() => overlay.FindAll("button").Single(b => b.TextContent == "Skip").ClickAsync(new()));
         overlay.WaitForAssertion(() => Assert.Empty(overlay.Markup.Trim()), Wait);
         overlay.WaitForAssertion(() => Assert.True(u.HasSeenTutorial), Wait);
     }
@@ -195,10 +204,12 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
 
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Dashboard>();
-        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".home-quota-list li")), Wait);
-        var area = page.FindAll(".home-quota-list li").Single(li => li.TextContent.Contains("Areas"));
-        Assert.Equal(count, area.QuerySelector(".home-quota-count")!.TextContent);
-        Assert.Equal(text, area.QuerySelector("." + badge)!.TextContent);
+        page.WaitForAssertion(() =>
+        {
+            var area = page.FindAll(".home-quota-list li").Single(li => li.TextContent.Contains("Areas"));
+            Assert.Equal(count, area.QuerySelector(".home-quota-count")!.TextContent);
+            Assert.Equal(text, area.QuerySelector("." + badge)!.TextContent);
+        }, Wait);
     }
 
     [Theory]

@@ -56,7 +56,7 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         var page = ctx.Render<SimulationHistory>();
         page.WaitForAssertion(() => Assert.Contains("Schiphol arrivals", page.Markup), Wait);
         // One aircraft handled (+10), one never given a command (-10).
-        Assert.Equal("0", page.Find(".list-row-meta").TextContent.Trim());
+        page.WaitForAssertion(() => Assert.Equal("0", page.Find(".list-row-meta").TextContent.Trim()), Wait);
 
         await Click(page, "Report");
         page.WaitForAssertion(() => Assert.Contains("DLH4 never given a command (-10)", page.Markup), Wait);
@@ -79,8 +79,8 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
             Assert.Contains("KLM123: ClimbTo FL120", page.Find(".event-wheel").TextContent);
             Assert.Equal("0", page.Find(".score-total").TextContent);
             Assert.Contains("KLM123 handled", page.Markup);
+            Assert.Equal("1 / 2", page.Find(".scrub-label").TextContent.Trim());
         }, Wait);
-        Assert.Equal("1 / 2", page.Find(".scrub-label").TextContent.Trim());
     }
 
     [Theory]
@@ -118,18 +118,8 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         return ctx.Render<T>();
     }
 
-    /// <summary>
-    /// Runs a page action once it can be done: the pages render again as their loads come in, so an
-    /// element may not be there yet, or a found one may already have been replaced (its event not sent).
-    /// </summary>
-    private static async Task Act(Func<Task> action)
-    {
-        for (var until = DateTime.UtcNow + Wait; ; await Task.Delay(50))
-        {
-            try { await action(); return; }
-            catch (Exception e) when (e is ElementNotFoundException or Bunit.Rendering.UnknownEventHandlerIdException or InvalidOperationException or ArgumentOutOfRangeException && DateTime.UtcNow < until) { }
-        }
-    }
+    /// <summary>Runs a page action once it can be done (see <see cref="Ui.Act"/>).</summary>
+    private static Task Act(Func<Task> action) => Ui.Act(action);
 
     private static Task Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
         Act(() => page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()));

@@ -80,7 +80,7 @@ public class SimulationHubTests(StubServer server) : IClassFixture<StubServer>
 
     private static async Task<T> UntilAsync<T>(Func<T?> probe)
     {
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 200; i++)
         {
             if (probe() is { } value) return value;
             await Task.Delay(100);

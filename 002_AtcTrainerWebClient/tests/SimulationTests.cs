@@ -238,10 +238,13 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
 
         var page = ctx.Render<Pages.Simulation>();
         page.WaitForAssertion(() => Assert.Contains("Play test arrivals", page.Markup), TimeSpan.FromSeconds(10));
-        page.WaitForAssertion(() => page.FindAll("button.list-row").Single(b => b.TextContent.Contains("Play test arrivals")).Click());
+        await Ui.Act(() => page.FindAll("button.list-row").Single(b => b.TextContent.Contains("Play test arrivals")).ClickAsync(new()));
 
-        Assert.Contains("1 flow", page.Find(".detail-grid").TextContent);
-        Assert.Equal($"/simulator/host/{scenario.Id}", page.Find(".detail-actions a").GetAttribute("href"));
+        page.WaitForAssertion(() =>
+        {
+            Assert.Contains("1 flow", page.Find(".detail-grid").TextContent);
+            Assert.Equal($"/simulator/host/{scenario.Id}", page.Find(".detail-actions a").GetAttribute("href"));
+        }, TimeSpan.FromSeconds(10));
     }
 
     [Fact]
@@ -256,19 +259,17 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         Assert.EndsWith(ActiveSimulationService.LiveRoute, nav.Uri);
         var first = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault());
 
-        page.WaitForState(() => page.FindAll(".sim-toolbar button").Any(b => b.TextContent.Trim() == "Controller"));
-        page.FindAll(".sim-toolbar button").Single(b => b.TextContent.Trim() == "Controller").Click();
-        page.WaitForState(() => page.FindAll("button.position-btn").Any(b => b.TextContent == "Approach"));
-        page.FindAll("button.position-btn").Single(b => b.TextContent == "Approach").Click();
-        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".numpad-seat-banner")), TimeSpan.FromSeconds(5));
+        await Ui.Act(() => page.FindAll(".sim-toolbar button").Single(b => b.TextContent.Trim() == "Controller").ClickAsync(new()));
+        await Ui.Act(() => page.FindAll("button.position-btn").Single(b => b.TextContent == "Approach").ClickAsync(new()));
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".numpad-seat-banner")), TimeSpan.FromSeconds(10));
         await page.InvokeAsync(() => page.Instance.OnAircraftClicked(first.Callsign));
-        page.FindAll(".numpad-actions button").First(b => b.TextContent.Trim() == "FL").Click();
-        foreach (var digit in "150") page.FindAll("button.numpad-digit").Single(b => b.TextContent.Trim() == digit.ToString()).Click();
-        page.FindAll(".numpad-footer button").Single(b => b.TextContent.Trim() == "EXE").Click();
+        await Ui.Act(() => page.FindAll(".numpad-actions button").First(b => b.TextContent.Trim() == "FL").ClickAsync(new()));
+        foreach (var digit in "150") await Ui.Act(() => page.FindAll("button.numpad-digit").Single(b => b.TextContent.Trim() == digit.ToString()).ClickAsync(new()));
+        await Ui.Act(() => page.FindAll(".numpad-footer button").Single(b => b.TextContent.Trim() == "EXE").ClickAsync(new()));
 
         var climbing = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault(a => a.Callsign == first.Callsign && a.TargetAltitude == 15000));
         Assert.Null(page.FindAll(".form-alert.alert-error").FirstOrDefault());
-        page.FindAll("button").Single(b => b.TextContent.Contains("End Session")).Click();
+        await Ui.Act(() => page.FindAll("button").Single(b => b.TextContent.Contains("End Session")).ClickAsync(new()));
         await UntilAsync(() => nav.Uri.Contains("/replay/") ? nav.Uri : null);
         Assert.Null(sim.Hub);
     }
@@ -286,7 +287,7 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         var nav = guest.Services.GetRequiredService<NavigationManager>();
         nav.NavigateTo("/simulator/join-invite#" + invite.Token);
         var page = guest.Render<Pages.JoinInvite>();
-        page.WaitForElement("button.btn-primary").Click();
+        await Ui.Act(() => page.Find("button.btn-primary").ClickAsync(new()));
 
         await UntilAsync(() => nav.Uri.EndsWith(ActiveSimulationService.LiveRoute) ? nav.Uri : null);
         Assert.Equal(hostSim.SessionId, guest.Services.GetRequiredService<ActiveSimulationService>().SessionId);
@@ -326,7 +327,7 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
 
     private static async Task<T> UntilAsync<T>(Func<T?> probe)
     {
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 200; i++)
         {
             if (probe() is { } value) return value;
             await Task.Delay(100);

@@ -48,8 +48,8 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
     private static IElement Row(IRenderedComponent<IComponent> page, string text) =>
         page.FindAll(".list-row").Single(r => r.TextContent.Contains(text));
 
-    private static void Click(IRenderedComponent<IComponent> page, string text) =>
-        page.FindAll("button").First(b => b.TextContent.Trim() == text).Click();
+    private static Task Click(IRenderedComponent<IComponent> page, string text) =>
+        Ui.Act(() => page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()));
 
     [Fact]
     public async Task J15_an_area_created_on_the_page_joins_the_list()
@@ -57,7 +57,7 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Areas>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("Amsterdam TMA", page.Markup), Wait);
-        Click(page, "New area");
+        await Click(page, "New area");
         page.WaitForElement(".form-card form", Wait);
         Field(page, "Name").Change("Utrecht CTR");
         page.Find(".form-card form").Submit();
@@ -70,13 +70,13 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Airports>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("EHAM", page.Markup), Wait);
-        Click(page, "New airport");
+        await Click(page, "New airport");
         page.WaitForElement(".form-card form", Wait);
         Field(page, "ICAO").Change("EHRD");
         Field(page, "Name").Change("Rotterdam The Hague");
-        Click(page, "Add runway");
-        Field(page, "Designator").Change("06");
-        Field(page, "Designator", 1).Change("24");
+        await Click(page, "Add runway");
+        await Ui.Act(() => Field(page, "Designator").ChangeAsync(new() { Value = "06" }));
+        await Ui.Act(() => Field(page, "Designator", 1).ChangeAsync(new() { Value = "24" }));
         page.Find(".form-card form").Submit();
         page.WaitForAssertion(() => Assert.Contains("1 runway", Row(page, "Rotterdam The Hague").TextContent), Wait);
     }
@@ -87,12 +87,12 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<GroundLayouts>("admin");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("Import apt.dat", page.Markup), Wait);
-        Click(page, "Import apt.dat");
+        await Click(page, "Import apt.dat");
         page.WaitForElement("textarea", Wait);
         page.Find("textarea").Change(AptDat);
-        Click(page, "Import");
+        await Click(page, "Import");
         page.WaitForAssertion(() => Assert.Contains("Apron / taxiway shapes (2)", page.Markup), Wait);
-        Click(page, "Save");
+        await Click(page, "Save");
         page.WaitForAssertion(() => Assert.Contains("2 shapes · AptDat", Row(page, "EHAM ground (apt.dat)").TextContent), Wait);
     }
 
@@ -102,10 +102,10 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Waypoints>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("ARTIP", page.Markup), Wait);
-        Click(page, "New waypoint");
+        await Click(page, "New waypoint");
         page.WaitForElement(".form-card form", Wait);
-        page.Find(".form-card form").Submit();
-        Assert.Contains("Enter a name.", page.Find(".form-card").TextContent);
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
+        page.WaitForAssertion(() => Assert.Contains("Enter a name.", page.Find(".form-card").TextContent), Wait);
         Field(page, "Name").Change("NIRSI");
         page.Find(".form-card form").Submit();
         page.WaitForAssertion(() => Assert.Contains("NIRSI", page.Find(".row-list").TextContent), Wait);
@@ -117,14 +117,17 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Regions>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("No regions yet.", page.Markup), Wait);
-        Click(page, "New region");
+        await Click(page, "New region");
         page.WaitForElement(".form-panel form", Wait);
         page.Find(".form-panel form").Submit();
         page.WaitForAssertion(() => Assert.Contains("Name is required.", page.Find(".form-panel").TextContent), Wait);
-        Field(page, "Name").Change("EHAM_APP_SOUTH");
-        var centre = Field(page, "Center point", 1);
-        centre.Change(centre.QuerySelectorAll("option").First(o => o.TextContent == "ARTIP").GetAttribute("value"));
-        Field(page, "Radius").Change("20000");
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "EHAM_APP_SOUTH" }));
+        await Ui.Act(() =>
+        {
+            var centre = Field(page, "Center point", 1);
+            return centre.ChangeAsync(new() { Value = centre.QuerySelectorAll("option").First(o => o.TextContent == "ARTIP").GetAttribute("value") });
+        });
+        await Ui.Act(() => Field(page, "Radius").ChangeAsync(new() { Value = "20000" }));
         page.Find(".form-panel form").Submit();
         page.WaitForAssertion(() => Assert.Contains("Waypoint ARTIP / 20000m", page.Find(".row-list").TextContent), Wait);
     }

@@ -58,8 +58,8 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         page.WaitForAssertion(() => Assert.Contains("KLM Royal Dutch Airlines", page.Markup), Wait);
         page.FindAll("button").First(b => b.TextContent == "New airline").Click();
         page.WaitForElement("input[placeholder='KLM']", Wait).Change("DLH");
-        page.Find("form").Submit();
-        Assert.Contains("The AirlineName field is required.", page.Find(".validation-errors").TextContent);
+        await Ui.Act(() => page.Find("form").SubmitAsync());
+        page.WaitForAssertion(() => Assert.Contains("The AirlineName field is required.", page.Find(".validation-errors").TextContent), Wait);
         Assert.DoesNotContain("DLH", page.Find(".row-list").TextContent);
     }
 
@@ -75,8 +75,11 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         created.EnsureSuccessStatusCode();
         var page = ctx.Render<Scenarios>();
         page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent == "Preview").Click(), Wait);
-        page.WaitForAssertion(() => Assert.Contains("KLM123", page.Find(".scenario-preview-card").TextContent), Wait);
-        Assert.Contains("1:30", page.Find(".scenario-preview-card").TextContent);
+        page.WaitForAssertion(() =>
+        {
+            Assert.Contains("KLM123", page.Find(".scenario-preview-card").TextContent);
+            Assert.Contains("1:30", page.Find(".scenario-preview-card").TextContent);
+        }, Wait);
     }
 
     [Fact]

@@ -53,6 +53,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         {
             Assert.Equal(3, page.FindAll(".tier-card").Count);
             Assert.Contains("Your Plan", page.FindAll(".tier-card")[0].TextContent);
+            Assert.NotNull(page.FindAll(".tier-card")[1].QuerySelector("button.tier-cta"));
         }, Wait);
         await Ui.Act(() => page.FindAll(".tier-card")[1].QuerySelector("button.tier-cta")!.ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Payments are not available", page.Find(".tier-request-note").TextContent), Wait);

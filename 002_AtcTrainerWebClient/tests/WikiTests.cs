@@ -19,7 +19,7 @@ public class WikiTests(StubServer server) : IClassFixture<StubServer>
             Assert.Equal("/wiki/path-student", page.Find(".wiki-pager-next").GetAttribute("href"));
         }, TimeSpan.FromSeconds(10));
 
-        page.Find("#wiki-search-input").Input("squawk");
+        await Ui.Act(() => page.Find("#wiki-search-input").InputAsync(new() { Value = "squawk" }));
         page.WaitForAssertion(() =>
             Assert.Equal("/wiki/glossary#squawk", page.Find(".wiki-results a").GetAttribute("href")), TimeSpan.FromSeconds(10));
     }

@@ -51,6 +51,14 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
     private static Task Click(IRenderedComponent<IComponent> page, string text) =>
         Ui.Act(() => page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()));
 
+    /// <summary>Picks the option with the text in the field's select, once it is offered (a form opened
+    /// before the page's areas loaded has no area chosen, so the tests choose it, as a user would).</summary>
+    private static Task Choose(IRenderedComponent<IComponent> page, string label, string option, int nth = 0) => Ui.Act(() =>
+    {
+        var select = Field(page, label, nth);
+        return select.ChangeAsync(new() { Value = select.QuerySelectorAll("option").First(o => o.TextContent == option).GetAttribute("value") });
+    });
+
     [Fact]
     public async Task J15_an_area_created_on_the_page_joins_the_list()
     {
@@ -59,8 +67,8 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         page.WaitForAssertion(() => Assert.Contains("Amsterdam TMA", page.Markup), Wait);
         await Click(page, "New area");
         page.WaitForElement(".form-card form", Wait);
-        Field(page, "Name").Change("Utrecht CTR");
-        page.Find(".form-card form").Submit();
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "Utrecht CTR" }));
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Utrecht CTR", page.Find(".row-list").TextContent), Wait);
     }
 
@@ -72,12 +80,13 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         page.WaitForAssertion(() => Assert.Contains("EHAM", page.Markup), Wait);
         await Click(page, "New airport");
         page.WaitForElement(".form-card form", Wait);
-        Field(page, "ICAO").Change("EHRD");
-        Field(page, "Name").Change("Rotterdam The Hague");
+        await Choose(page, "Area", "Amsterdam TMA");
+        await Ui.Act(() => Field(page, "ICAO").ChangeAsync(new() { Value = "EHRD" }));
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "Rotterdam The Hague" }));
         await Click(page, "Add runway");
         await Ui.Act(() => Field(page, "Designator").ChangeAsync(new() { Value = "06" }));
         await Ui.Act(() => Field(page, "Designator", 1).ChangeAsync(new() { Value = "24" }));
-        page.Find(".form-card form").Submit();
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("1 runway", Row(page, "Rotterdam The Hague").TextContent), Wait);
     }
 
@@ -89,7 +98,7 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         page.WaitForAssertion(() => Assert.Contains("Import apt.dat", page.Markup), Wait);
         await Click(page, "Import apt.dat");
         page.WaitForElement("textarea", Wait);
-        page.Find("textarea").Change(AptDat);
+        await Ui.Act(() => page.Find("textarea").ChangeAsync(new() { Value = AptDat }));
         await Click(page, "Import");
         page.WaitForAssertion(() => Assert.Contains("Apron / taxiway shapes (2)", page.Markup), Wait);
         await Click(page, "Save");
@@ -106,8 +115,9 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         page.WaitForElement(".form-card form", Wait);
         await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Enter a name.", page.Find(".form-card").TextContent), Wait);
-        Field(page, "Name").Change("NIRSI");
-        page.Find(".form-card form").Submit();
+        await Choose(page, "Area", "Amsterdam TMA");
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "NIRSI" }));
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("NIRSI", page.Find(".row-list").TextContent), Wait);
     }
 
@@ -119,16 +129,13 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         page.WaitForAssertion(() => Assert.Contains("No regions yet.", page.Markup), Wait);
         await Click(page, "New region");
         page.WaitForElement(".form-panel form", Wait);
-        page.Find(".form-panel form").Submit();
+        await Ui.Act(() => page.Find(".form-panel form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Name is required.", page.Find(".form-panel").TextContent), Wait);
         await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "EHAM_APP_SOUTH" }));
-        await Ui.Act(() =>
-        {
-            var centre = Field(page, "Center point", 1);
-            return centre.ChangeAsync(new() { Value = centre.QuerySelectorAll("option").First(o => o.TextContent == "ARTIP").GetAttribute("value") });
-        });
+        await Choose(page, "Area", "Amsterdam TMA");
+        await Choose(page, "Center point", "ARTIP", 1);
         await Ui.Act(() => Field(page, "Radius").ChangeAsync(new() { Value = "20000" }));
-        page.Find(".form-panel form").Submit();
+        await Ui.Act(() => page.Find(".form-panel form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Waypoint ARTIP / 20000m", page.Find(".row-list").TextContent), Wait);
     }
 

@@ -43,10 +43,10 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         await using var ctx = await ContextAsync("admin");
         var page = ctx.Render<AircraftTypes>();
         page.WaitForAssertion(() => Assert.Contains("A320", page.Markup), Wait);
-        page.FindAll("button").First(b => b.TextContent == "New aircraft type").Click();
-        page.WaitForElement("input[placeholder='B738']", Wait).Change("B77W");
-        page.Find("input[placeholder='Boeing 737-800']").Change("Boeing 777-300ER");
-        page.Find("form").Submit();
+        await Ui.Act(() => page.FindAll("button").First(b => b.TextContent == "New aircraft type").ClickAsync(new()));
+        await Ui.Act(() => page.Find("input[placeholder='B738']").ChangeAsync(new() { Value = "B77W" }));
+        await Ui.Act(() => page.Find("input[placeholder='Boeing 737-800']").ChangeAsync(new() { Value = "Boeing 777-300ER" }));
+        await Ui.Act(() => page.Find("form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Boeing 777-300ER", page.Find(".row-list").TextContent), Wait);
     }
 
@@ -56,8 +56,8 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         await using var ctx = await ContextAsync("admin");
         var page = ctx.Render<Airlines>();
         page.WaitForAssertion(() => Assert.Contains("KLM Royal Dutch Airlines", page.Markup), Wait);
-        page.FindAll("button").First(b => b.TextContent == "New airline").Click();
-        page.WaitForElement("input[placeholder='KLM']", Wait).Change("DLH");
+        await Ui.Act(() => page.FindAll("button").First(b => b.TextContent == "New airline").ClickAsync(new()));
+        await Ui.Act(() => page.Find("input[placeholder='KLM']").ChangeAsync(new() { Value = "DLH" }));
         await Ui.Act(() => page.Find("form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("The AirlineName field is required.", page.Find(".validation-errors").TextContent), Wait);
         Assert.DoesNotContain("DLH", page.Find(".row-list").TextContent);
@@ -74,7 +74,7 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
             [type.Id], [], [], [], [new UpsertScheduledEventRequest(90, route.Id, type.Id, "KLM123")]));
         created.EnsureSuccessStatusCode();
         var page = ctx.Render<Scenarios>();
-        page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent == "Preview").Click(), Wait);
+        await Ui.Act(() => page.FindAll("button").First(b => b.TextContent == "Preview").ClickAsync(new()));
         page.WaitForAssertion(() =>
         {
             Assert.Contains("KLM123", page.Find(".scenario-preview-card").TextContent);
@@ -90,10 +90,10 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
             new UpsertAirlineRequest("SAS", "Scandinavian Airlines", "scandinavian", "Sweden", false, MakeCurated: true))).EnsureSuccessStatusCode();
         await using var ctx = await ContextAsync("trainee");
         var page = ctx.Render<Library>();
-        page.WaitForAssertion(() => page.Find("select.library-kind-select").Change(nameof(LibraryKind.Airlines)), Wait);
-        page.WaitForAssertion(() => page.FindAll("tr").First(r => r.TextContent.Contains("Scandinavian Airlines"))
-            .QuerySelectorAll("button").First(b => b.TextContent == "Preview").Click(), Wait);
-        page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent == "Clone").Click(), Wait);
+        await Ui.Act(() => page.Find("select.library-kind-select").ChangeAsync(new() { Value = nameof(LibraryKind.Airlines) }));
+        await Ui.Act(() => page.FindAll("tr").First(r => r.TextContent.Contains("Scandinavian Airlines"))
+            .QuerySelectorAll("button").First(b => b.TextContent == "Preview").ClickAsync(new()));
+        await Ui.Act(() => page.FindAll("button").First(b => b.TextContent == "Clone").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Owned", page.FindAll("button").Select(b => b.TextContent)), Wait);
         var mine = await ctx.Services.GetRequiredService<IWorldEditorApi>().GetAirlinesAsync();
         Assert.Contains(mine!, a => a.IcaoCode == "SAS" && a.IsCuratedClone && a.OwnershipType == OwnershipType.User);

@@ -48,8 +48,16 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
     private static IElement Row(IRenderedComponent<IComponent> page, string text) =>
         page.FindAll(".list-row").Single(r => r.TextContent.Contains(text));
 
-    private static void Click(IRenderedComponent<IComponent> page, string text) =>
-        page.FindAll("button").First(b => b.TextContent.Trim() == text).Click();
+    private static Task Click(IRenderedComponent<IComponent> page, string text) =>
+        Ui.Act(() => page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()));
+
+    /// <summary>Picks the option with the text in the field's select, once it is offered (a form opened
+    /// before the page's areas loaded has no area chosen, so the tests choose it, as a user would).</summary>
+    private static Task Choose(IRenderedComponent<IComponent> page, string label, string option, int nth = 0) => Ui.Act(() =>
+    {
+        var select = Field(page, label, nth);
+        return select.ChangeAsync(new() { Value = select.QuerySelectorAll("option").First(o => o.TextContent == option).GetAttribute("value") });
+    });
 
     [Fact]
     public async Task J15_an_area_created_on_the_page_joins_the_list()
@@ -57,10 +65,10 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Areas>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("Amsterdam TMA", page.Markup), Wait);
-        Click(page, "New area");
+        await Click(page, "New area");
         page.WaitForElement(".form-card form", Wait);
-        Field(page, "Name").Change("Utrecht CTR");
-        page.Find(".form-card form").Submit();
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "Utrecht CTR" }));
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Utrecht CTR", page.Find(".row-list").TextContent), Wait);
     }
 
@@ -70,14 +78,15 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Airports>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("EHAM", page.Markup), Wait);
-        Click(page, "New airport");
+        await Click(page, "New airport");
         page.WaitForElement(".form-card form", Wait);
-        Field(page, "ICAO").Change("EHRD");
-        Field(page, "Name").Change("Rotterdam The Hague");
-        Click(page, "Add runway");
-        Field(page, "Designator").Change("06");
-        Field(page, "Designator", 1).Change("24");
-        page.Find(".form-card form").Submit();
+        await Choose(page, "Area", "Amsterdam TMA");
+        await Ui.Act(() => Field(page, "ICAO").ChangeAsync(new() { Value = "EHRD" }));
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "Rotterdam The Hague" }));
+        await Click(page, "Add runway");
+        await Ui.Act(() => Field(page, "Designator").ChangeAsync(new() { Value = "06" }));
+        await Ui.Act(() => Field(page, "Designator", 1).ChangeAsync(new() { Value = "24" }));
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("1 runway", Row(page, "Rotterdam The Hague").TextContent), Wait);
     }
 
@@ -87,12 +96,12 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<GroundLayouts>("admin");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("Import apt.dat", page.Markup), Wait);
-        Click(page, "Import apt.dat");
+        await Click(page, "Import apt.dat");
         page.WaitForElement("textarea", Wait);
-        page.Find("textarea").Change(AptDat);
-        Click(page, "Import");
+        await Ui.Act(() => page.Find("textarea").ChangeAsync(new() { Value = AptDat }));
+        await Click(page, "Import");
         page.WaitForAssertion(() => Assert.Contains("Apron / taxiway shapes (2)", page.Markup), Wait);
-        Click(page, "Save");
+        await Click(page, "Save");
         page.WaitForAssertion(() => Assert.Contains("2 shapes · AptDat", Row(page, "EHAM ground (apt.dat)").TextContent), Wait);
     }
 
@@ -102,12 +111,13 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Waypoints>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("ARTIP", page.Markup), Wait);
-        Click(page, "New waypoint");
+        await Click(page, "New waypoint");
         page.WaitForElement(".form-card form", Wait);
-        page.Find(".form-card form").Submit();
-        Assert.Contains("Enter a name.", page.Find(".form-card").TextContent);
-        Field(page, "Name").Change("NIRSI");
-        page.Find(".form-card form").Submit();
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
+        page.WaitForAssertion(() => Assert.Contains("Enter a name.", page.Find(".form-card").TextContent), Wait);
+        await Choose(page, "Area", "Amsterdam TMA");
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "NIRSI" }));
+        await Ui.Act(() => page.Find(".form-card form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("NIRSI", page.Find(".row-list").TextContent), Wait);
     }
 
@@ -117,15 +127,15 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
         var (ctx, page) = await OpenAsync<Regions>("trainee");
         await using var _ = ctx;
         page.WaitForAssertion(() => Assert.Contains("No regions yet.", page.Markup), Wait);
-        Click(page, "New region");
+        await Click(page, "New region");
         page.WaitForElement(".form-panel form", Wait);
-        page.Find(".form-panel form").Submit();
+        await Ui.Act(() => page.Find(".form-panel form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Name is required.", page.Find(".form-panel").TextContent), Wait);
-        Field(page, "Name").Change("EHAM_APP_SOUTH");
-        var centre = Field(page, "Center point", 1);
-        centre.Change(centre.QuerySelectorAll("option").First(o => o.TextContent == "ARTIP").GetAttribute("value"));
-        Field(page, "Radius").Change("20000");
-        page.Find(".form-panel form").Submit();
+        await Ui.Act(() => Field(page, "Name").ChangeAsync(new() { Value = "EHAM_APP_SOUTH" }));
+        await Choose(page, "Area", "Amsterdam TMA");
+        await Choose(page, "Center point", "ARTIP", 1);
+        await Ui.Act(() => Field(page, "Radius").ChangeAsync(new() { Value = "20000" }));
+        await Ui.Act(() => page.Find(".form-panel form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Waypoint ARTIP / 20000m", page.Find(".row-list").TextContent), Wait);
     }
 

@@ -102,6 +102,12 @@ public static class WorldEditorRoutes
     {
         var g = api.MapGroup(k.Route);
         TDto View(StubStore store, Guid id, StubUser user) => k.Stamp(k.Items[id], store.StampFor(id, user, k.Items[id].Version));
+        // An edit or delete needs the item visible, editable by the user and at the version the client sent.
+        IResult? Refusal(StubStore store, StubUser user, Guid id, HttpRequest req) =>
+            !k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id) ? Results.NotFound()
+            : !store.StampFor(id, user, "").CanEdit ? Results.StatusCode(403)
+            : IfMatch(req) is { } tag && tag != old.Version ? Conflict(k.Noun)
+            : null;
 
         g.MapGet("", (string? q, HttpContext ctx, ClaimsPrincipal p, StubStore store) =>
         {
@@ -150,16 +156,13 @@ public static class WorldEditorRoutes
             lock (store.Gate)
             {
                 var user = store.CurrentUser(p)!;
-                if (!k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id))
-                    return Results.NotFound();
-                if (!store.StampFor(id, user, "").CanEdit)
-                    return Results.StatusCode(403);
-                if (IfMatch(req) is { } tag && tag != old.Version)
-                    return Conflict(k.Noun);
+                if (Refusal(store, user, id, req) is { } refusal)
+                    return refusal;
                 if (StubStore.Validate(r) is { Count: > 0 } errors)
                     return Results.ValidationProblem(errors);
                 if (store.IsAdmin(user) && k.MakeCurated(r)) store.Curated.Add(id);
                 else if (store.IsAdmin(user)) store.Curated.Remove(id);
+                var old = k.Items[id];
                 k.Items[id] = k.Stamp(k.Build(r, id, old), store.StampFor(id, user, Next(old.Version)));
                 return Results.Ok(k.Items[id]);
             }
@@ -170,12 +173,8 @@ public static class WorldEditorRoutes
             lock (store.Gate)
             {
                 var user = store.CurrentUser(p)!;
-                if (!k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id))
-                    return Results.NotFound();
-                if (!store.StampFor(id, user, "").CanEdit)
-                    return Results.StatusCode(403);
-                if (IfMatch(req) is { } tag && tag != old.Version)
-                    return Conflict(k.Noun);
+                if (Refusal(store, user, id, req) is { } refusal)
+                    return refusal;
                 k.Items.Remove(id);
                 store.Owners.Remove(id);
                 store.Published.Remove(id);

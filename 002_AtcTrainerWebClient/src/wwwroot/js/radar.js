@@ -146,6 +146,8 @@ export function drawAircraft(ctx, p, s, aircraft) {
         const callsign = a.callsign ?? a.Callsign ?? '';
         ctx.strokeStyle = callsign === s.selected ? '#ffd54a' : '#7cf29a';
         ctx.strokeRect(q.x - 4, q.y - 4, 8, 8);
+        // The tutorial marks the aircraft it talks about (tutorial.js setAircraftHighlight).
+        if (callsign && callsign === document.documentElement.dataset.tutorialAircraft) ctx.strokeRect(q.x - 9, q.y - 9, 18, 18);
         ctx.fillStyle = ctx.strokeStyle;
         const alt = num(a.altitude ?? a.Altitude);
         ctx.fillText(callsign + (alt !== null ? ' ' + Math.round(alt / 100).toString().padStart(3, '0') : ''), q.x + 8, q.y - 8);

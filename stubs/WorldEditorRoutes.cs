@@ -103,9 +103,10 @@ public static class WorldEditorRoutes
         var g = api.MapGroup(k.Route);
         TDto View(StubStore store, Guid id, StubUser user) => k.Stamp(k.Items[id], store.StampFor(id, user, k.Items[id].Version));
         // An edit or delete needs the item visible, editable by the user and at the version the client sent.
-        IResult? Refusal(StubStore store, StubUser user, Guid id, HttpRequest req) =>
+        // Its owner may still delete an adopted (locked) copy.
+        IResult? Refusal(StubStore store, StubUser user, Guid id, HttpRequest req, bool delete = false) =>
             !k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id) ? Results.NotFound()
-            : !store.StampFor(id, user, "").CanEdit ? Results.StatusCode(403)
+            : !store.StampFor(id, user, "").CanEdit && !(delete && store.Owners.GetValueOrDefault(id) == user.Id) ? Results.StatusCode(403)
             : IfMatch(req) is { } tag && tag != old.Version ? Conflict(k.Noun)
             : null;
 
@@ -173,7 +174,7 @@ public static class WorldEditorRoutes
             lock (store.Gate)
             {
                 var user = store.CurrentUser(p)!;
-                if (Refusal(store, user, id, req) is { } refusal)
+                if (Refusal(store, user, id, req, delete: true) is { } refusal)
                     return refusal;
                 k.Items.Remove(id);
                 store.Owners.Remove(id);

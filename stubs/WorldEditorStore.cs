@@ -116,9 +116,11 @@ public sealed partial class StubStore
         var owner = owned ? Users.FirstOrDefault(u => u.Id == ownerId) : null;
         var canShare = viewer is not null && Tiers.FirstOrDefault(t => t.Id == viewer.TierId)?.CanShare == true;
         var mine = viewer is not null && owned && ownerId == viewer.Id;
+        // A copy adopted from curated content stays locked: it is updated from the Library, not edited.
+        var adopted = ClonedFrom.TryGetValue(id, out var from) && Curated.Contains(from.Source);
         return new WorldStamp(owned ? OwnershipType.User : OwnershipType.BuiltIn,
             Organizations.FirstOrDefault(o => o.Id == owner?.OrganizationId)?.Name, !owned,
-            mine || viewer is not null && IsAdmin(viewer), mine && canShare, Published.Contains(id), version, Curated.Contains(id));
+            (mine || viewer is not null && IsAdmin(viewer)) && !adopted, mine && canShare, Published.Contains(id), version, Curated.Contains(id));
     }
 
     // Names of referenced items, as the server fills them in.

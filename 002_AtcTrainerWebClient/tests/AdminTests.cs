@@ -17,12 +17,7 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
-    private async Task<BunitContext> ContextAsync(string user = "admin")
-    {
-        var ctx = await server.ContextAsync(user);
-        ctx.AddBunitPersistentComponentState();
-        return ctx;
-    }
+    private Task<BunitContext> ContextAsync(string user = "admin") => server.ContextAsync(user);
 
     private static IAdminApi Api(BunitContext ctx) => ctx.Services.GetRequiredService<IAdminApi>();
 

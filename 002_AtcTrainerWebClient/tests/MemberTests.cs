@@ -36,12 +36,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
 
     private static string Login(StubUser u) => u.Password;
 
-    private async Task<BunitContext> ContextAsync(StubUser u)
-    {
-        var ctx = await server.ContextAsync(Login(u));
-        ctx.AddBunitPersistentComponentState();
-        return ctx;
-    }
+    private Task<BunitContext> ContextAsync(StubUser u) => server.ContextAsync(Login(u));
 
     [Fact]
     public async Task J5_upgrade_lists_the_tiers_and_checkout_answers_unpaid()

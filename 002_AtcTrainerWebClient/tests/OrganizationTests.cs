@@ -19,13 +19,8 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
 
     private StubStore Store => server.Services.GetRequiredService<StubStore>();
 
-    /// <summary>A page context signed in as the user; the pages keep their prerender hand-off in persistent state.</summary>
-    private async Task<BunitContext> SignedInAsync(string user)
-    {
-        var ctx = await server.ContextAsync(user);
-        ctx.AddBunitPersistentComponentState();
-        return ctx;
-    }
+    /// <summary>A page context signed in as the user.</summary>
+    private Task<BunitContext> SignedInAsync(string user) => server.ContextAsync(user);
 
     /// <summary>A user of its own (password = name), so each test sees only its own sessions.</summary>
     private StubUser NewUser(string name, Guid? organizationId = null)

@@ -309,7 +309,6 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         var auth = ctx.AddAuthorization();
         auth.SetAuthorized(user);
         auth.SetClaims(new Claim(ClaimTypes.NameIdentifier, id.ToString()));
-        ctx.AddBunitPersistentComponentState();
         return ctx;
     }
 

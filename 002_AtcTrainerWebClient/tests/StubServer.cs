@@ -31,6 +31,8 @@ public sealed class StubServer : WebApplicationFactory<Program>
     {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        // The pages keep their prerender hand-off in the state the host provides.
+        ctx.AddBunitPersistentComponentState();
         var http = await ClientAsync(user);
         ctx.Services.AddSingleton(http);
         ctx.Services.AddAtcClientServices();

@@ -10,7 +10,6 @@ public class WikiTests(StubServer server) : IClassFixture<StubServer>
     public async Task Wiki_shows_a_page_from_its_markdown_and_search_finds_it_by_a_heading()
     {
         await using var ctx = await server.ContextAsync("trainee");
-        ctx.AddBunitPersistentComponentState();
         var page = ctx.Render<Pages.Wiki>(p => p.Add(x => x.Slug, "glossary"));
         page.WaitForAssertion(() =>
         {

@@ -34,7 +34,6 @@ public class WorldEditorAreasTests(StubServer server) : IClassFixture<StubServer
     private async Task<(BunitContext Ctx, IRenderedComponent<T> Page)> OpenAsync<T>(string user) where T : IComponent
     {
         var ctx = await server.ContextAsync(user);
-        ctx.AddBunitPersistentComponentState();
         var page = ctx.Render<T>();
         page.WaitForAssertion(() => Assert.NotNull(page.Find(".toolbar")), Wait);
         return (ctx, page);

@@ -21,13 +21,7 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
-    /// <summary>The stand-in's context, with the persisted state the world-editor pages restore from.</summary>
-    private async Task<BunitContext> ContextAsync(string user)
-    {
-        var ctx = await server.ContextAsync(user);
-        ctx.AddBunitPersistentComponentState();
-        return ctx;
-    }
+    private Task<BunitContext> ContextAsync(string user) => server.ContextAsync(user);
 
     [Fact]
     public async Task J20_Routes_page_lists_the_stored_route_with_its_legs()

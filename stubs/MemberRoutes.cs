@@ -12,7 +12,22 @@ public static class MemberRoutes
     {
         api.MapGet("me/quota", (ClaimsPrincipal p, StubStore s) => s.CurrentUser(p) is { } u ? Results.Ok(s.QuotaOf(u)) : Results.Unauthorized());
         api.MapPost("me/tutorial-seen", (ClaimsPrincipal p, StubStore s) => Change(p, s, u => u.HasSeenTutorial = true));
-        api.MapPost("me/mode-switch-notice/consume", (ClaimsPrincipal p, StubStore s) => Change(p, s, u => u.ModeSwitchNoticePending = false));
+        api.MapPut("me/mode", (SetModeRequest body, ClaimsPrincipal p, StubStore s) => Change(p, s, u =>
+        {
+            // A switch leaves a one-time notice, which the world editor's workspace banner consumes.
+            u.ModeSwitchNoticePending |= u.PreferOrganizationMode != body.PreferOrganizationMode;
+            u.PreferOrganizationMode = body.PreferOrganizationMode;
+        }));
+        api.MapPost("me/mode-switch-notice/consume", (ClaimsPrincipal p, StubStore s) =>
+        {
+            if (s.CurrentUser(p) is not { } u) return Results.Unauthorized();
+            lock (s.Gate)
+            {
+                var pending = u.ModeSwitchNoticePending;
+                u.ModeSwitchNoticePending = false;
+                return Results.Ok(pending);
+            }
+        });
         api.MapGet("me/assignments", (ClaimsPrincipal p, StubStore s) => s.CurrentUser(p) is { } u ? Results.Ok(s.AssignmentsFor(u.Id)) : Results.Unauthorized());
 
         api.MapGet("me/blocked-users", (ClaimsPrincipal p, StubStore s) =>
@@ -44,7 +59,7 @@ public static class MemberRoutes
         api.MapPost("me/collaborators/{userId:guid}/block", (Guid userId, ClaimsPrincipal p, StubStore s) =>
             WithCollaborator(p, s, userId, me =>
             {
-                s.AutoAdmits.Remove((me, userId));
+                s.Forget(me, userId);
                 s.Blocks.Add((me, userId, DateTimeOffset.UtcNow));
             }));
         api.MapDelete("me/collaborators/{userId:guid}", (Guid userId, ClaimsPrincipal p, StubStore s) =>

@@ -67,10 +67,10 @@ public static class OrganizationRoutes
         {
             var i = s.Assignments.FindIndex(a => a.Id == id && a.OrganizationId == orgId);
             if (i < 0 || s.Assignments[i].Scenarios.All(r => r.Id != rowId)) return Results.NotFound();
+            // Overrides are stored on the scenario row, so the assignment keeps its version.
             s.Assignments[i] = s.Assignments[i] with
             {
                 Scenarios = s.Assignments[i].Scenarios.Select(r => r.Id == rowId ? r with { ConfigOverrides = overrides } : r).ToList(),
-                Version = s.NextVersion(),
             };
             return Results.Ok(s.Named(s.Assignments[i]));
         }));
@@ -207,7 +207,8 @@ public static class OrganizationRoutes
     {
         var times = rec.Commands.Select(c => (c.At - rec.StartedAt).TotalSeconds).Prepend(0).Distinct().Order().ToList();
         return new SessionReplayDto(rec.Id, rec.ScenarioName, rec.StartedAt, rec.EndedAt,
-            rec.Snapshots.Count > 0 ? [.. rec.Snapshots] : times.Select((t, i) => new SimulationSnapshotDto(t, i, [], [])).ToList(), [], [], [], [],
+            rec.Snapshots.Count > 0 ? [.. rec.Snapshots] : times.Select((t, i) => new SimulationSnapshotDto(t, i, [], [])).ToList(),
+            rec.Map.Regions, rec.Map.Waypoints, rec.Map.Runways, rec.Map.GroundLayouts,
             rec.Commands.OrderBy(c => c.At).Select(c => new SimEventSummaryDto((c.At - rec.StartedAt).TotalSeconds, "Command",
                 $"{c.Callsign}: {c.Method}{(c.Argument is null ? "" : " " + c.Argument)}")).ToList());
     }

@@ -75,16 +75,21 @@ public sealed partial class SimulationHub(StubStore store) : Hub
         var scenario = store.SimScenarioOf(scenarioId) ?? throw Error(HubErrorCode.NotFound, "No such scenario.");
         var record = new StubSessionRecord { OwnerId = me.Id, ScenarioId = scenarioId, ScenarioName = scenario.Name, AssignmentScenarioId = assignmentScenarioId };
         var icao = scenario.Runways.FirstOrDefault()?.AirportIcao ?? "";
+        // The host's tier sets the ATIS ceiling; a tier that allows more than a fixed ATIS starts it rotating.
+        var atisCapability = store.Tiers.FirstOrDefault(t => t.Id == me.TierId)?.AtisCapability ?? AtisCapability.Fixed;
         var s = new LiveSession
         {
             Record = record, Scenario = scenario, ConfigLocked = assignmentScenarioId is not null, OwnerOrganizationId = me.OrganizationId,
-            Atis = new(icao, "A", 1013, 0, 10, DateTimeOffset.UtcNow, false, false),
+            Atis = new(icao, "A", 1013, 0, 10, DateTimeOffset.UtcNow, false, false, Mode: atisCapability == AtisCapability.Fixed ? AtisMode.Fixed : AtisMode.Rotating),
+            HostAtisCapability = atisCapability,
         };
         store.Sessions.Add(record);
         Live.Sessions.Add(s);
         Enter(s, me);
         Post(Live.Sessions.SelectMany(x => x.Connections.Keys), C.ReceiveCapacity, store.Capacity());
-        return s.JoinedFor(me.Id);
+        var joined = s.JoinedFor(me.Id);
+        record.Map = (joined.Regions, joined.Waypoints, joined.Runways, joined.GroundLayouts);
+        return joined;
     });
 
     public Task<SessionJoinedDto> JoinSession(string code) => Run(() =>
@@ -313,11 +318,12 @@ public sealed partial class SimulationHub(StubStore store) : Hub
         s.Invites.RemoveAll(i => i.Dto.ExpiresAt <= now);
         if (s.Invites.Count >= SessionInviteRules.MaxOpenInvites)
             throw Error(HubErrorCode.LimitReached, $"At most {SessionInviteRules.MaxOpenInvites} invites can be open.");
-        var name = "";
+        // An invite bound to nobody carries no name, which the people dialog shows as "Anyone with the link".
+        string? name = null;
         if (userId is { } id)
             name = store.Users.FirstOrDefault(u => u.Id == id)?.DisplayName ?? throw Error(HubErrorCode.NotFound, "No such user.");
         var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).Replace('+', '-').Replace('/', '_');
-        var invite = new LiveInvite(token, new SessionInviteDto(Guid.NewGuid(), now, now.AddMinutes(lifetimeMinutes), userId, name));
+        var invite = new LiveInvite(token, new SessionInviteDto(Guid.NewGuid(), now, now.AddMinutes(lifetimeMinutes), userId, name!));
         s.Invites.Add(invite);
         PushAccess(s);
         return new CreatedInviteDto(token, invite.Dto);

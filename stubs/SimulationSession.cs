@@ -36,6 +36,7 @@ public sealed class LiveSession
     public SessionSettingsDto Settings { get; set; } = new(false);
     public SimConfigDto Config { get; set; } = new(40, 5, 40, 5, 40, 3, 40, 4, 60, 30, false, 2.0, 1000, 3.0, 0.0, 10.0, 2500.0, 4.0, 2.0, 2000.0, 4.0, 4.0, 4.0);
     public required AtisDto Atis { get; set; }
+    public AtisCapability HostAtisCapability { get; init; }
     /// <summary>Connection id → user id of everyone connected.</summary>
     public Dictionary<string, Guid> Connections { get; } = [];
     public Dictionary<Guid, (string Name, DateTimeOffset JoinedAt)> Participants { get; } = [];
@@ -162,8 +163,8 @@ public sealed class LiveSession
         return new(Id, JoinCode, Scenario.Id, SeatsDto(), Settings, Config, ConfigLocked, Running,
             Scenario.Regions, waypoints, Scenario.Runways,
             routes.Select(r => new RouteSummaryDto(r.Name, r.Points.Select(p => new RouteWaypointSnapshotDto(p.Name, p.Lat, p.Lon, p.Function)).ToList())).ToList(),
-            [], Snapshot(), routes.Where(r => r.RouteType == RouteType.Approach).Select(r => r.Name).ToList(),
-            Scenario.AircraftTypeCodes.Select(c => new AircraftTypePerformanceDto(c, 480)).ToList(), SeatDefinitions,
-            Atis, AtisCapability.Rotating, airports, AuthorityOf(userId), AccessFor(userId));
+            Scenario.GroundLayouts, Snapshot(), routes.Where(r => r.RouteType == RouteType.Approach).Select(r => r.Name).ToList(),
+            Scenario.AircraftTypes, SeatDefinitions,
+            Atis, HostAtisCapability, airports, AuthorityOf(userId), AccessFor(userId));
     }
 }

@@ -2,6 +2,7 @@
 // history, replay and collaborator routes read these records.
 using AtcTrainer.Contracts.Airports;
 using AtcTrainer.Contracts.Enums;
+using AtcTrainer.Contracts.Ground;
 using AtcTrainer.Contracts.Regions;
 using AtcTrainer.Contracts.Routes;
 using AtcTrainer.Contracts.Simulation;
@@ -26,6 +27,8 @@ public sealed class StubSessionRecord
     public List<string> Callsigns { get; } = [];
     /// <summary>The snapshot of each tick the session ran, in order (for replay).</summary>
     public List<SimulationSnapshotDto> Snapshots { get; } = [];
+    /// <summary>The map the session was played on, for its replay.</summary>
+    public (List<RegionSnapshotDto> Regions, List<WaypointSnapshotDto> Waypoints, List<RunwaySnapshotDto> Runways, List<GroundLayoutSnapshotDto> GroundLayouts) Map { get; set; } = ([], [], [], []);
 }
 
 /// <summary>One point of a playable route: where it is and the level/speed it asks for.</summary>
@@ -41,7 +44,7 @@ public sealed record SimFlow(string Name, FlowType FlowType, SimRoute Route, int
 public sealed record SimScenario(
     Guid Id, string Name, string AreaName, List<SimFlow> Flows, List<SimRoute> Routes,
     List<string> AircraftTypeCodes, List<string> AirlineCodes, List<RunwaySnapshotDto> Runways,
-    List<RegionSnapshotDto> Regions);
+    List<RegionSnapshotDto> Regions, List<AircraftTypePerformanceDto> AircraftTypes, List<GroundLayoutSnapshotDto> GroundLayouts);
 
 public sealed partial class StubStore
 {
@@ -61,7 +64,7 @@ public sealed partial class StubStore
     private SimulationLive? live;
 
     /// <summary>The one place the hub reads a scenario to play: the world editor's scenario with its flows'
-    /// routes, and the routes, runways and the scenario's regions of its area.</summary>
+    /// routes, and the routes, runways, ground layouts and the scenario's regions of its area.</summary>
     public SimScenario? SimScenarioOf(Guid scenarioId)
     {
         lock (Gate)
@@ -69,12 +72,24 @@ public sealed partial class StubStore
             if (!Scenarios.TryGetValue(scenarioId, out var s)) return null;
             var flows = s.SpawnFlows.Where(f => Routes.ContainsKey(f.RouteId))
                 .Select(f => new SimFlow(f.Name, f.FlowType, SimRouteOf(Routes[f.RouteId]), f.SpawnIntervalSeconds, f.MaxAircraft)).ToList();
-            var runways = Airports.Values.Where(a => a.AreaId == s.AreaId).SelectMany(a => a.Runways.SelectMany(r => RunwayEnds(a, r))).ToList();
+            var airports = Airports.Values.Where(a => a.AreaId == s.AreaId).ToList();
+            var runways = airports.SelectMany(a => a.Runways.SelectMany(r => RunwayEnds(a, r))).ToList();
             var regions = s.RegionIds.Where(Regions.ContainsKey).Select(id => RegionSnapshotOf(Regions[id])).OfType<RegionSnapshotDto>().ToList();
+            var types = s.AircraftTypeIds.Where(AircraftTypes.ContainsKey).Select(id => new AircraftTypePerformanceDto(AircraftTypes[id].Code, AircraftTypes[id].MaxSpeedKt)).ToList();
+            var layouts = GroundLayouts.Values.Where(g => airports.Any(a => a.Id == g.AirportId)).Select(GroundLayoutSnapshotOf).ToList();
             return new SimScenario(s.Id, s.Name, s.AreaName, flows, Routes.Values.Where(r => r.AreaId == s.AreaId).Select(SimRouteOf).ToList(),
-                s.AircraftTypeCodes, s.AirlineIcaoCodes, runways, regions);
+                s.AircraftTypeCodes, s.AirlineIcaoCodes, runways, regions, types, layouts);
         }
     }
+
+    /// <summary>A layout's runway, taxiway and apron polygons as the simulator draws them; a pavement
+    /// named after a runway is that runway, any other pavement an apron.</summary>
+    private static GroundLayoutSnapshotDto GroundLayoutSnapshotOf(GroundLayoutDto g) => new(g.AirportIcao, g.Shapes
+        .Where(sh => sh.Kind is GroundShapeKind.Pavement or GroundShapeKind.Taxiway)
+        .Select(sh => new GroundShapeSnapshotDto(sh.Kind == GroundShapeKind.Taxiway ? "taxiway" : string.IsNullOrEmpty(sh.RunwayName) ? "apron" : "runway",
+            string.IsNullOrEmpty(sh.RunwayName) ? null : sh.RunwayName, sh.ColorHex, sh.FillOpacityPercent, sh.Vertices.Select(v => new GroundVertexDto(v.Lat, v.Lon)).ToList(),
+            sh.Name, sh.HeadingDeg, sh.Holes?.Select(h => h.Select(v => new GroundVertexDto(v.Lat, v.Lon)).ToList()).ToList(), sh.Surface?.ToString(), sh.WidthM, sh.LineType, sh.WidthClass))
+        .ToList());
 
     private SimRoute SimRouteOf(RouteDto r) => new(r.Id, r.Name, r.RouteType,
         r.Legs.OrderBy(l => l.Sequence).Select(l =>

@@ -57,8 +57,8 @@ public sealed partial class StubStore
         Roles.Add(new(Guid.NewGuid(), OrgAdminRole, true, ["classes.manage"]));
         Roles.Add(new(Guid.NewGuid(), TraineeRole, true, []));
         Tiers.Add(Tier("Free", "Try the simulator", 0, true, 0m, 2));
-        Tiers.Add(Tier("Pro", "For serious trainees", 1, false, 9m, 20));
-        Tiers.Add(Tier("School", "For training organizations", 2, false, 49m, null));
+        Tiers.Add(Tier("Pro", "For serious trainees", 1, false, 9m, 20) with { AtisCapability = AtisCapability.Rotating });
+        Tiers.Add(Tier("School", "For training organizations", 2, false, 49m, null) with { AtisCapability = AtisCapability.Rotating });
         var org = new OrganizationDto(Guid.NewGuid(), "Demo Flight School", 0, DateTimeOffset.UtcNow);
         Organizations.Add(org);
         Users.Add(new() { Email = "admin@example.test", DisplayName = "Admin", Password = "admin", Roles = [AdminRole], TierId = Tiers[2].Id });

@@ -3,6 +3,7 @@ using AtcTrainer.Contracts.Scenarios;
 using AtcTrainer.Contracts.Simulation;
 using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
+using AtcTrainer.Web.Client.Shared;
 using AtcTrainer.Web.Client.Shared.Simulator;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -120,6 +121,11 @@ public class Simulator : ComponentBase, IAsyncDisposable
             ? selected.Callsign + " — " + selected.NextWaypoint
             : "No aircraft selected");
         builder.CloseElement();
+        builder.OpenComponent<AtisPanel>(39);
+        builder.CloseComponent();
+        builder.OpenComponent<FlightPlanPanel>(40);
+        builder.AddComponentParameter(41, "SelectedCallsign", selected?.Callsign);
+        builder.CloseComponent();
         builder.OpenComponent<NumpadConsole>(33);
         builder.AddComponentParameter(34, "State", state);
         builder.CloseComponent();

@@ -42,6 +42,10 @@ public sealed class AccountApi(HttpClient http) : ApiClientBase(http), IAccountA
     public Task<HttpResponseMessage> ConsumeModeSwitchNoticeAsync(CancellationToken ct = default) =>
         PostEmptyAsync("api/me/mode-switch-notice/consume", ct);
 
+    /// <summary>Switches the viewer between Personal and Organization mode.</summary>
+    public Task<HttpResponseMessage> SetModeAsync(SetModeRequest request, CancellationToken ct = default) =>
+        PutAsync("api/me/mode", request, ct);
+
     /// <summary>Records that the viewer has seen the How-it-works tutorial.</summary>
     public Task<HttpResponseMessage> MarkTutorialSeenAsync(CancellationToken ct = default) =>
         PostEmptyAsync("api/me/tutorial-seen", ct);

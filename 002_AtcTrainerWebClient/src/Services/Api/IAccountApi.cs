@@ -22,6 +22,7 @@ public interface IAccountApi
     /// </summary>
     Task<HttpResponseMessage> UnblockUserAsync(Guid userId, CancellationToken ct = default);
     Task<HttpResponseMessage> ConsumeModeSwitchNoticeAsync(CancellationToken ct = default);
+    Task<HttpResponseMessage> SetModeAsync(SetModeRequest request, CancellationToken ct = default);
     Task<HttpResponseMessage> MarkTutorialSeenAsync(CancellationToken ct = default);
     /// <summary>
     /// The session id comes back from the checkout provider's redirect; a null result means the

@@ -112,7 +112,7 @@ function drawRunways(ctx, p, list, color) {
 function drawShape(ctx, p, shape, color) {
     const verts = vertsOf(shape);
     const kind = String(shape.kind ?? shape.Kind ?? '');
-    const area = /Pavement|Marking/.test(kind);
+    const area = /Pavement|Marking|apron|runway/.test(kind);
     line(ctx, p, verts, area, shape.colorHex || color, area ? 1 : 2, area ? hexAlpha(shape.colorHex || '#888888', shape.fillOpacityPercent ?? 40) : null);
     for (const hole of shape.holes ?? []) line(ctx, p, hole.map(v => ({ lat: v.lat, lon: v.lon })), true, color, 1);
     if (verts.length === 1 || /ParkingStand|RunwayExit/.test(kind)) verts.forEach(v => dot(ctx, p, v, color, shape.name));

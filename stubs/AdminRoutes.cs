@@ -55,15 +55,6 @@ public static class AdminRoutes
 
     private static IResult Bad(string detail) => Results.Problem(statusCode: 400, detail: detail);
 
-    /// <summary>True when the request carries If-Match with another version than the stored one.</summary>
-    private static bool Stale(HttpContext ctx, string? version) =>
-        ctx.Request.Headers.IfMatch.ToString() is { Length: > 0 } m && m.Trim('"') != version;
-
-    private static IResult Conflict() => Results.Problem(statusCode: 409, type: ProblemTypes.ConcurrencyConflict,
-        detail: "Someone saved a newer version since you loaded this. Reload and try again.");
-
-    private static string Next(string? version) => ((int.TryParse(version, out var v) ? v : 0) + 1).ToString();
-
     private static UserSummaryDto Summary(StubStore s, StubUser u) =>
         new(u.Id, u.Email, u.DisplayName, [.. u.Roles], u.TierId, s.Tiers.FirstOrDefault(t => t.Id == u.TierId)?.Name,
             u.OrganizationId, s.Organizations.FirstOrDefault(o => o.Id == u.OrganizationId)?.Name, AuthProvider.Local,
@@ -413,9 +404,9 @@ public static class AdminRoutes
             {
                 var set = s.RuleSets.FirstOrDefault(x => x.Id == id);
                 if (set is null) return Results.NotFound();
-                if (Stale(ctx, set.Version)) return Conflict();
+                if (StubStore.Conflict(ctx.Request, set.Version) is { } conflict) return conflict;
                 if (CheckRuleSet(s, r, id) is { } bad) return bad;
-                var updated = set with { Name = r.Name.Trim(), Description = r.Description, Rules = r.Rules ?? [], Version = Next(set.Version) };
+                var updated = set with { Name = r.Name.Trim(), Description = r.Description, Rules = r.Rules ?? [], Version = s.NextVersion(set.Version) };
                 Replace(s.RuleSets, set, updated);
                 return Results.Ok(updated);
             }
@@ -426,7 +417,7 @@ public static class AdminRoutes
             {
                 var set = s.RuleSets.FirstOrDefault(x => x.Id == id);
                 if (set is null) return Results.NotFound();
-                if (Stale(ctx, set.Version)) return Conflict();
+                if (StubStore.Conflict(ctx.Request, set.Version) is { } conflict) return conflict;
                 s.RuleSets.Remove(set);
                 return Results.NoContent();
             }
@@ -441,9 +432,9 @@ public static class AdminRoutes
         {
             lock (s.Gate)
             {
-                if (Stale(ctx, s.Phraseology.Version)) return Conflict();
+                if (StubStore.Conflict(ctx.Request, s.Phraseology.Version) is { } conflict) return conflict;
                 if (Invalid(("Config", r.Config.ValueKind != JsonValueKind.Object ? "The configuration must be a JSON object." : null)) is { } bad) return bad;
-                s.Phraseology = s.Phraseology with { Config = r.Config.Clone(), Version = Next(s.Phraseology.Version) };
+                s.Phraseology = s.Phraseology with { Config = r.Config.Clone(), Version = s.NextVersion(s.Phraseology.Version) };
                 return Results.Ok(s.Phraseology);
             }
         });
@@ -456,9 +447,9 @@ public static class AdminRoutes
         {
             lock (s.Gate)
             {
-                if (Stale(ctx, s.SiteSettings.Version)) return Conflict();
+                if (StubStore.Conflict(ctx.Request, s.SiteSettings.Version) is { } conflict) return conflict;
                 if (Invalid(("MaxActiveSessions", r.MaxActiveSessions is < 1 ? "Maximum active sessions must be at least 1." : null)) is { } bad) return bad;
-                s.SiteSettings = r with { Version = Next(s.SiteSettings.Version) };
+                s.SiteSettings = r with { Version = s.NextVersion(s.SiteSettings.Version) };
                 return Results.Ok(s.SiteSettings);
             }
         });

@@ -18,18 +18,6 @@ public sealed partial class StubStore
 {
     /// <summary>Clone id → the library item it was cloned from and that item's version then.</summary>
     public Dictionary<Guid, (Guid Source, string Version)> ClonedFrom { get; } = new();
-
-    /// <summary>Latitude/longitude of a waypoint, an airport or a runway end.</summary>
-    public (double Lat, double Lon)? CoordOf(RegionPointType? type, Guid? id, RunwayEnd? end) => type switch
-    {
-        RegionPointType.Waypoint => id is { } w && Waypoints.TryGetValue(w, out var wp) ? (wp.Latitude, wp.Longitude) : null,
-        RegionPointType.Airport => id is { } a && Airports.TryGetValue(a, out var ap) ? (ap.Latitude, ap.Longitude) : null,
-        RegionPointType.Runway => RunwayOf(id) is { } p
-            ? end == RunwayEnd.End2 && p.Runway.End2ThresholdLat is { } lat2 && p.Runway.End2ThresholdLon is { } lon2
-                ? (lat2, lon2) : (p.Runway.End1ThresholdLat, p.Runway.End1ThresholdLon)
-            : null,
-        _ => null,
-    };
 }
 
 public static class LibraryRoutes
@@ -51,7 +39,7 @@ public static class LibraryRoutes
             r => new() { ["type"] = r.RouteType.ToString(), ["sourceArea"] = r.AreaName, ["airport"] = r.AirportIcao },
             (s, r) => new LibraryRoutePreviewDto(r.Id, r.Name, r.RouteType, r.Legs.OrderBy(l => l.Sequence).Select((l, i) =>
             {
-                var at = l.WaypointId is not null ? s.CoordOf(RegionPointType.Waypoint, l.WaypointId, null) : s.CoordOf(RegionPointType.Runway, l.RunwayId, l.RunwayEnd);
+                var at = l.WaypointId is not null ? s.PositionOf(RegionPointType.Waypoint, l.WaypointId, null) : s.PositionOf(RegionPointType.Runway, l.RunwayId, l.RunwayEnd);
                 return new LibraryRouteLegPreviewDto(i, l.Role, l.WaypointName ?? l.RunwayName ?? "", at?.Lat, at?.Lon, l.AltitudeConstraintFt,
                     l.SpeedConstraintKt, l.AltitudeConstraintKind, l.AltitudeConstraintMaxFt, l.SpeedConstraintKind, l.SpeedConstraintMaxKt);
             }).ToList()),
@@ -63,10 +51,10 @@ public static class LibraryRoutes
             r => new() { ["shape"] = r.Shape.ToString(), ["sourceArea"] = r.AreaName },
             (s, r) =>
             {
-                var center = s.CoordOf(r.CenterPointType, r.CenterPointId, r.CenterPointRunwayEnd);
+                var center = s.PositionOf(r.CenterPointType, r.CenterPointId, r.CenterPointRunwayEnd);
                 return new LibraryRegionPreviewDto(r.Id, r.Name, r.Shape, r.ColorHex, r.FillOpacityPercent, r.LineWidth, r.LineStyle,
                     center?.Lat, center?.Lon, r.RadiusMeters is { } m ? m / 1852.0 : null,
-                    r.Points.OrderBy(p => p.Sequence).Select((p, i) => (i, p, at: s.CoordOf(p.Type, p.Id, p.RunwayEnd)))
+                    r.Points.OrderBy(p => p.Sequence).Select((p, i) => (i, p, at: s.PositionOf(p.Type, p.Id, p.RunwayEnd)))
                         .Select(x => new LibraryRegionPointPreviewDto(x.i, x.p.Name ?? "", x.at?.Lat, x.at?.Lon)).ToList());
             },
             "areaId", r => r.AreaId,
@@ -97,7 +85,6 @@ public static class LibraryRoutes
                 ? g with { Id = id, AirportId = to.Value, AirportIcao = s.AirportIcao(to.Value) ?? "", IsCurated = false, IsCuratedClone = fromCurated } : null);
     }
 
-    private static string Next(string? version) => ((int.TryParse(version, out var v) ? v : 0) + 1).ToString();
 
     /// <param name="facets">The item's value for each facet the client filters this kind by.</param>
     /// <param name="targetField">The clone request's field naming where the copy lands (null: none).</param>
@@ -222,7 +209,7 @@ public static class LibraryRoutes
                 foreach (var cloneId in mine)
                 {
                     var old = k.Items[cloneId];
-                    var version = Next(old.Version);
+                    var version = s.NextVersion(old.Version);
                     if (copy(s, src, cloneId, targetOf(old), curated(src)) is { } dto)
                     {
                         k.Items[cloneId] = k.Stamp(dto, s.StampFor(cloneId, user, version));

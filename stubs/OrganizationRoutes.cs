@@ -38,12 +38,12 @@ public static class OrganizationRoutes
         {
             var i = s.Assignments.FindIndex(a => a.Id == id && a.OrganizationId == orgId);
             if (i < 0) return Results.NotFound();
-            if (Conflict(ctx, s.Assignments[i].Version) is { } conflict) return conflict;
+            if (StubStore.Conflict(ctx.Request, s.Assignments[i].Version) is { } conflict) return conflict;
             if (Invalid(s, req) is { } bad) return bad;
             s.Assignments[i] = s.Assignments[i] with
             {
                 Name = req.Name.Trim(), Description = req.Description, RuleSetId = req.RuleSetId,
-                Scenarios = Rows(s.Assignments[i].Scenarios, req.ScenarioIds), Version = s.NextVersion(),
+                Scenarios = Rows(s.Assignments[i].Scenarios, req.ScenarioIds), Version = s.NextVersion(s.Assignments[i].Version),
             };
             return Results.Ok(s.Named(s.Assignments[i]));
         }));
@@ -51,14 +51,14 @@ public static class OrganizationRoutes
         {
             var a = s.Assignments.FirstOrDefault(a => a.Id == id && a.OrganizationId == orgId);
             if (a is null) return Results.NotFound();
-            if (Conflict(ctx, a.Version) is { } conflict) return conflict;
+            if (StubStore.Conflict(ctx.Request, a.Version) is { } conflict) return conflict;
             s.Assignments.Remove(a);
             // Curricula drop the deleted assignment and close up their sequence.
             for (var k = 0; k < s.Curricula.Count; k++)
             {
                 if (s.Curricula[k].Assignments.Any(x => x.AssignmentId == id))
                 {
-                    s.Curricula[k] = s.Curricula[k] with { Assignments = Sequenced(s.Curricula[k].Assignments.Where(x => x.AssignmentId != id).Select(x => x.AssignmentId)), Version = s.NextVersion() };
+                    s.Curricula[k] = s.Curricula[k] with { Assignments = Sequenced(s.Curricula[k].Assignments.Where(x => x.AssignmentId != id).Select(x => x.AssignmentId)), Version = s.NextVersion(s.Curricula[k].Version) };
                 }
             }
             return Results.NoContent();
@@ -89,21 +89,21 @@ public static class OrganizationRoutes
         {
             var i = s.Curricula.FindIndex(c => c.Id == id && c.OrganizationId == orgId);
             if (i < 0) return Results.NotFound();
-            if (Conflict(ctx, s.Curricula[i].Version) is { } conflict) return conflict;
+            if (StubStore.Conflict(ctx.Request, s.Curricula[i].Version) is { } conflict) return conflict;
             if (Invalid(s, orgId, req) is { } bad) return bad;
-            s.Curricula[i] = s.Curricula[i] with { Name = req.Name.Trim(), Description = req.Description ?? "", Assignments = Sequenced(req.AssignmentIds), Version = s.NextVersion() };
+            s.Curricula[i] = s.Curricula[i] with { Name = req.Name.Trim(), Description = req.Description ?? "", Assignments = Sequenced(req.AssignmentIds), Version = s.NextVersion(s.Curricula[i].Version) };
             return Results.Ok(s.Named(s.Curricula[i]));
         }));
         org.MapDelete("curricula/{id:guid}", (Guid id, HttpContext ctx, StubStore s) => OrgAdmin(ctx.User, s, (u, orgId) =>
         {
             var c = s.Curricula.FirstOrDefault(c => c.Id == id && c.OrganizationId == orgId);
             if (c is null) return Results.NotFound();
-            if (Conflict(ctx, c.Version) is { } conflict) return conflict;
+            if (StubStore.Conflict(ctx.Request, c.Version) is { } conflict) return conflict;
             s.Curricula.Remove(c);
             // Classes that followed it are left without a curriculum.
             for (var k = 0; k < s.Classes.Count; k++)
             {
-                if (s.Classes[k].CurriculumId == id) s.Classes[k] = s.Classes[k] with { CurriculumId = null, Version = s.NextVersion() };
+                if (s.Classes[k].CurriculumId == id) s.Classes[k] = s.Classes[k] with { CurriculumId = null, Version = s.NextVersion(s.Classes[k].Version) };
             }
             return Results.NoContent();
         }));
@@ -128,12 +128,12 @@ public static class OrganizationRoutes
         {
             var i = s.Classes.FindIndex(c => c.Id == id && s.ClassOrganization.GetValueOrDefault(c.Id) == orgId);
             if (i < 0) return Results.NotFound();
-            if (Conflict(ctx, s.Classes[i].Version) is { } conflict) return conflict;
+            if (StubStore.Conflict(ctx.Request, s.Classes[i].Version) is { } conflict) return conflict;
             if (Invalid(s, orgId, req) is { } bad) return bad;
             s.Classes[i] = s.Classes[i] with
             {
                 Name = req.Name.Trim(), Description = req.Description ?? "", StartDate = req.StartDate, State = req.State,
-                CurriculumId = req.CurriculumId, Members = Members(req), Version = s.NextVersion(),
+                CurriculumId = req.CurriculumId, Members = Members(req), Version = s.NextVersion(s.Classes[i].Version),
             };
             return Results.Ok(s.Named(s.Classes[i]));
         }));
@@ -141,7 +141,7 @@ public static class OrganizationRoutes
         {
             var c = OrgClasses(s, orgId).FirstOrDefault(c => c.Id == id);
             if (c is null) return Results.NotFound();
-            if (Conflict(ctx, c.Version) is { } conflict) return conflict;
+            if (StubStore.Conflict(ctx.Request, c.Version) is { } conflict) return conflict;
             s.Classes.Remove(c);
             return Results.NoContent();
         }));
@@ -292,15 +292,6 @@ public static class OrganizationRoutes
 
     private static IEnumerable<AtcClassDto> OrgClasses(StubStore s, Guid orgId) =>
         s.Classes.Where(c => s.ClassOrganization.GetValueOrDefault(c.Id) == orgId);
-
-    /// <summary>A 409 concurrency problem when the request's If-Match names another version than the stored one.</summary>
-    private static IResult? Conflict(HttpContext ctx, string? current)
-    {
-        var ifMatch = ctx.Request.Headers.IfMatch.ToString();
-        if (ifMatch.Length == 0 || ifMatch.Trim('"') == current) return null;
-        return Results.Problem(statusCode: StatusCodes.Status409Conflict, type: "urn:atc-trainer:problem:concurrency-conflict",
-            title: "Someone else changed this since you loaded it. Reload and try again.");
-    }
 
     private static IResult? Problems(Dictionary<string, string[]> errors) => errors.Count == 0 ? null : Results.ValidationProblem(errors);
 

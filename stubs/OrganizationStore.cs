@@ -21,10 +21,6 @@ public sealed partial class StubStore
     public List<AtcClassDto> Classes { get; } = [];
     /// <summary>The organization each class belongs to (the class contract does not carry it).</summary>
     public Dictionary<Guid, Guid> ClassOrganization { get; } = [];
-    private long orgVersion;
-
-    public string NextVersion() => Interlocked.Increment(ref orgVersion).ToString();
-
     /// <summary>The assignments of every active class the user is a member of, in curriculum order.</summary>
     public List<MyClassAssignmentsDto> AssignmentsFor(Guid userId)
     {

@@ -114,7 +114,8 @@ public sealed partial class StubStore
             yield return new(end2Id, r.Id, r.End2Designator, Geo.Norm(heading + 180), lat2, lon2, length, a.Icao, a.Name, a.Latitude, a.Longitude, r.WidthM, r.Surface.ToString());
     }
 
-    private (double Lat, double Lon)? PositionOf(RegionPointType? type, Guid? id, RunwayEnd? end) => type switch
+    /// <summary>Latitude/longitude of a waypoint, an airport or a runway end.</summary>
+    public (double Lat, double Lon)? PositionOf(RegionPointType? type, Guid? id, RunwayEnd? end) => type switch
     {
         RegionPointType.Waypoint => id is { } w && Waypoints.TryGetValue(w, out var wp) ? (wp.Latitude, wp.Longitude) : null,
         RegionPointType.Airport => id is { } a && Airports.TryGetValue(a, out var ap) ? (ap.Latitude, ap.Longitude) : null,

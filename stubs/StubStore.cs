@@ -3,6 +3,7 @@
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Text.Json;
+using AtcTrainer.Contracts;
 using AtcTrainer.Contracts.Admin;
 using AtcTrainer.Contracts.Capacity;
 using AtcTrainer.Contracts.Enums;
@@ -42,6 +43,16 @@ public sealed partial class StubStore
     ];
 
     public object Gate { get; } = new();
+
+    /// <summary>The version after the given one ("1" for a new item).</summary>
+    public string NextVersion(string? version = null) => ((int.TryParse(version, out var v) ? v : 0) + 1).ToString();
+
+    /// <summary>A 409 concurrency problem when the request's If-Match names another version than the stored one; else null.</summary>
+    public static IResult? Conflict(HttpRequest request, string? version) =>
+        request.Headers.IfMatch.ToString() is { Length: > 0 } tag && tag.Trim().Trim('"') != version
+            ? Results.Problem(statusCode: StatusCodes.Status409Conflict, type: ProblemTypes.ConcurrencyConflict, title: "Concurrency conflict",
+                detail: "Someone else changed this since you loaded it. Reload the latest version and try again.")
+            : null;
     public List<StubUser> Users { get; } = [];
     public List<RoleDto> Roles { get; } = [];
     public List<TierDto> Tiers { get; } = [];

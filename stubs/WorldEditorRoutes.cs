@@ -76,7 +76,7 @@ public static class WorldEditorRoutes
                 if (shapes.Count == 0)
                     return Results.ValidationProblem(new Dictionary<string, string[]> { ["AptDatText"] = ["No pavement blocks (row 110 with its 111–116 nodes) found in the apt.dat text."] });
                 var kept = old.Shapes.Where(s => s.Kind is GroundShapeKind.HoldShort or GroundShapeKind.RunwayExit || s.Origin == GroundShapeOrigin.Authored).ToList();
-                var version = Next(old.Version);
+                var version = store.NextVersion(old.Version);
                 k.Items[id] = old with
                 {
                     Shapes = [.. shapes, .. kept], SourceKind = GroundLayoutSource.AptDat,
@@ -88,15 +88,6 @@ public static class WorldEditorRoutes
         });
     }
 
-    private static string Next(string? version) => ((int.TryParse(version, out var v) ? v : 0) + 1).ToString();
-
-    private static IResult Conflict(string noun) => Results.Problem(statusCode: 409, type: ProblemTypes.ConcurrencyConflict,
-        title: "Concurrency conflict", detail: $"This {noun} was changed by someone else since you opened it. Reload the latest version and try again.");
-
-    /// <summary>The If-Match tag the client sends ("\"3\""), unquoted; null when absent.</summary>
-    private static string? IfMatch(HttpRequest req) =>
-        req.Headers.IfMatch.FirstOrDefault() is { } tag ? tag.Trim().Trim('"') : null;
-
     private static void MapKind<TDto, TReq>(RouteGroupBuilder api, WorldKind<TDto, TReq> k, Func<TDto, object>? listItem = null)
         where TDto : class, IVersioned where TReq : class
     {
@@ -107,8 +98,7 @@ public static class WorldEditorRoutes
         IResult? Refusal(StubStore store, StubUser user, Guid id, HttpRequest req, bool delete = false) =>
             !k.Items.TryGetValue(id, out var old) || !store.CanSee(user, id) ? Results.NotFound()
             : !store.StampFor(id, user, "").CanEdit && !(delete && store.Owners.GetValueOrDefault(id) == user.Id) ? Results.StatusCode(403)
-            : IfMatch(req) is { } tag && tag != old.Version ? Conflict(k.Noun)
-            : null;
+            : StubStore.Conflict(req, old.Version);
 
         g.MapGet("", (string? q, HttpContext ctx, ClaimsPrincipal p, StubStore store) =>
         {
@@ -164,7 +154,7 @@ public static class WorldEditorRoutes
                 if (store.IsAdmin(user) && k.MakeCurated(r)) store.Curated.Add(id);
                 else if (store.IsAdmin(user)) store.Curated.Remove(id);
                 var old = k.Items[id];
-                k.Items[id] = k.Stamp(k.Build(r, id, old), store.StampFor(id, user, Next(old.Version)));
+                k.Items[id] = k.Stamp(k.Build(r, id, old), store.StampFor(id, user, store.NextVersion(old.Version)));
                 return Results.Ok(k.Items[id]);
             }
         });

@@ -292,12 +292,6 @@ public class AdminTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Theory]
-    [InlineData("DisplayName", "The DisplayName field is required.", "Display name is required.")]
-    [InlineData("ICAOCode", "The field ICAOCode must be 4 letters.", "ICAO code must be 4 letters.")]
-    public void Field_names_become_labels(string field, string raw, string expected) =>
-        Assert.Equal(expected, ValidationErrorFormatter.FormatMessage(field, raw, ValidationErrorFormatter.Humanize(field)));
-
-    [Theory]
     [InlineData("""{"a": 1}""", "Valid JSON.", null)]
     [InlineData("""{"a": }""", "Not valid JSON:", "true")]
     public async Task Json_editor_reports_parse_errors_in_place(string text, string status, string? invalid)

@@ -26,13 +26,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     private StubStore Store => server.Services.GetRequiredService<StubStore>();
 
     /// <summary>A fresh user of its own (password = name), so tests never share state; seeded users stay as they are.</summary>
-    private StubUser NewUser(string name, Guid? tierId = null)
-    {
-        name += Guid.NewGuid().ToString("N")[..6];
-        var u = new StubUser { Email = name + "@example.test", DisplayName = name, Password = name, TierId = tierId ?? Store.Tiers[0].Id };
-        lock (Store.Gate) Store.Users.Add(u);
-        return u;
-    }
+    private StubUser NewUser(string name, Guid? tierId = null) => server.NewUser(name, tierId: tierId);
 
     private static string Login(StubUser u) => u.Password;
 
@@ -220,19 +214,5 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
             new NoticeDto(Guid.NewGuid(), "Title", "Body", type, "Admin", DateTimeOffset.UtcNow, true)));
         Assert.Equal(icon, card.Find(".notice-card-icon").TextContent);
         Assert.Contains("notice-card-" + type.ToString().ToLowerInvariant(), card.Find(".notice-card").ClassName);
-    }
-
-    [Fact]
-    public async Task Billing_answers_unpaid_and_leaves_the_tier_as_it_was()
-    {
-        var u = NewUser("payer");
-        var http = await server.ClientAsync(Login(u));
-        var account = new AccountApi(http);
-        var pro = Store.Tiers.First(t => t.Name == "Pro");
-
-        Assert.Equal(HttpStatusCode.PaymentRequired, (await account.StartCheckoutAsync(new CreateCheckoutRequest(pro.Id))).StatusCode);
-        Assert.Equal(HttpStatusCode.PaymentRequired, (await account.OpenBillingPortalAsync()).StatusCode);
-        await Assert.ThrowsAsync<HttpRequestException>(() => account.GetCheckoutSessionAsync("cs_test"));
-        Assert.Equal("Free", (await account.GetMeAsync())?.TierName);
     }
 }

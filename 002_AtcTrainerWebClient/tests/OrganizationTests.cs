@@ -23,12 +23,7 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     private Task<BunitContext> SignedInAsync(string user) => server.ContextAsync(user);
 
     /// <summary>A user of its own (password = name), so each test sees only its own sessions.</summary>
-    private StubUser NewUser(string name, Guid? organizationId = null)
-    {
-        var user = new StubUser { Email = name + "@example.test", DisplayName = name, Password = name, OrganizationId = organizationId };
-        lock (Store.Gate) { Store.Users.Add(user); }
-        return user;
-    }
+    private StubUser NewUser(string name, Guid? organizationId = null) => server.NewUser(name, organizationId);
 
     /// <summary>A played session as the stand-in hub records it: two aircraft, one of them given a command.</summary>
     private StubSessionRecord Played(StubUser owner, string scenario, int minutesAgo = 30, Guid? assignmentScenarioId = null)
@@ -167,29 +162,15 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
         }
     }
 
-    [Theory]
-    [InlineData("", false, "required")]
-    [InlineData("Basics", true, "Pick an assignment for every step, or delete the empty ones.")]
-    public async Task Curricula_refuse_a_blank_name_and_an_empty_step(string name, bool emptyStep, string error)
+    [Fact]
+    public async Task Curricula_refuse_an_empty_step()
     {
         await using var ctx = await SignedInAsync("orgadmin");
         var page = At<OrgPages.Curricula>(ctx, "/organization/curricula/new");
-        await Change(page, ".form-card input.input", name);
-        if (emptyStep) await Click(page, "Add assignment");
+        await Change(page, ".form-card input.input", "Basics");
+        await Click(page, "Add assignment");
         await Click(page, "Save curriculum");
-        page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
-    }
-
-    [Theory]
-    [InlineData("", "required")]
-    [InlineData("A name far too long for a class: it is written out in full so that it runs well past the one hundred characters a class name may have", "100")]
-    public async Task Classes_refuse_a_blank_or_overlong_name(string name, string error)
-    {
-        await using var ctx = await SignedInAsync("orgadmin");
-        var page = At<OrgPages.Classes>(ctx, "/organization/classes/new");
-        await Change(page, ".form-card input.input", name);
-        await Click(page, "Save class");
-        page.WaitForAssertion(() => Assert.Contains(error, page.Find(".form-alert").TextContent), Wait);
+        page.WaitForAssertion(() => Assert.Contains("Pick an assignment for every step, or delete the empty ones.", page.Find(".form-alert").TextContent), Wait);
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public class SharedTests(StubServer server) : IClassFixture<StubServer>
     [InlineData("/world-editor", null)]
     public void The_nav_item_for_a_path_is_the_longest_matching_href(string path, string? label)
     {
-        var group = NavSections.All.First(g => g.Matches(path) || label is null);
+        var group = NavSections.All.First(g => g.Matches(path));
         Assert.Equal(label, group.CurrentItem(path)?.Label);
     }
 

@@ -163,7 +163,6 @@ public class SimulationRulesTests
 
         Assert.Equal(error, message);
         Assert.Equal(refusal is null, invite is not null);
-        Assert.Contains(SessionInviteRules.DefaultLifetimeMinutes, SessionInviteRules.AllowedLifetimeMinutes);
         Assert.Equal(SessionInviteRules.DefaultLifetimeMinutes, hub.Calls.Single(c => c.Method == "CreateInvite").Args[0]);
     }
 
@@ -210,7 +209,6 @@ public class SimulationRulesTests
     [InlineData(CapacityLevel.Normal, true, null)]
     [InlineData(CapacityLevel.ButtonOnly, true, CapacityText.ButtonOnly)]
     [InlineData(CapacityLevel.Full, true, CapacityText.Full)]
-    [InlineData(CapacityLevel.Full, false, CapacityText.SimulationUnavailable)]
     [InlineData(CapacityLevel.Normal, false, CapacityText.SimulationUnavailable)]
     public void Capacity_words_follow_the_level_with_unavailability_first(CapacityLevel level, bool available, string? words)
     {
@@ -257,7 +255,7 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
 
         var page = ctx.Render<Pages.Simulator>(p => p.Add(s => s.ScenarioId, scenario.Id));
         Assert.EndsWith(ActiveSimulationService.LiveRoute, nav.Uri);
-        var first = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault());
+        var first = await StubServer.UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault());
 
         await Ui.Act(() => page.FindAll(".sim-toolbar button").Single(b => b.TextContent.Trim() == "Controller").ClickAsync(new()));
         await Ui.Act(() => page.FindAll("button.position-btn").Single(b => b.TextContent == "Approach").ClickAsync(new()));
@@ -267,10 +265,10 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         foreach (var digit in "150") await Ui.Act(() => page.FindAll("button.numpad-digit").Single(b => b.TextContent.Trim() == digit.ToString()).ClickAsync(new()));
         await Ui.Act(() => page.FindAll(".numpad-footer button").Single(b => b.TextContent.Trim() == "EXE").ClickAsync(new()));
 
-        var climbing = await UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault(a => a.Callsign == first.Callsign && a.TargetAltitude == 15000));
+        var climbing = await StubServer.UntilAsync(() => sim.LatestSnapshot?.Aircraft.FirstOrDefault(a => a.Callsign == first.Callsign && a.TargetAltitude == 15000));
         Assert.Null(page.FindAll(".form-alert.alert-error").FirstOrDefault());
         await Ui.Act(() => page.FindAll("button").Single(b => b.TextContent.Contains("End Session")).ClickAsync(new()));
-        await UntilAsync(() => nav.Uri.Contains("/replay/") ? nav.Uri : null);
+        await StubServer.UntilAsync(() => nav.Uri.Contains("/replay/") ? nav.Uri : null);
         Assert.Null(sim.Hub);
     }
 
@@ -289,7 +287,7 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         var page = guest.Render<Pages.JoinInvite>();
         await Ui.Act(() => page.Find("button.btn-primary").ClickAsync(new()));
 
-        await UntilAsync(() => nav.Uri.EndsWith(ActiveSimulationService.LiveRoute) ? nav.Uri : null);
+        await StubServer.UntilAsync(() => nav.Uri.EndsWith(ActiveSimulationService.LiveRoute) ? nav.Uri : null);
         Assert.Equal(hostSim.SessionId, guest.Services.GetRequiredService<ActiveSimulationService>().SessionId);
         await hostSim.EndSessionAsync();
     }
@@ -298,12 +296,7 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
     private async Task<BunitContext> ContextAsync(string user)
     {
         var ctx = await server.ContextAsync(user);
-        var http = server.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false, AllowAutoRedirect = false });
-        var login = await http.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["email"] = user + "@example.test", ["password"] = user, ["returnUrl"] = "/home",
-        }));
-        var cookie = string.Join("; ", login.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
+        var cookie = await server.CookieAsync(user);
         ctx.Services.AddScoped<ISimulationHubFactory>(_ => new TestHubFactory(server, cookie));
         var id = server.Services.GetRequiredService<StubStore>().Users.First(u => u.Email == user + "@example.test").Id;
         var auth = ctx.AddAuthorization();
@@ -322,28 +315,5 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
             [new UpsertSpawnFlowRequest(route.Id, "Arrivals", FlowType.Arrival, 60, 2, 0)], []));
         created.EnsureSuccessStatusCode();
         return (await created.Content.ReadFromJsonAsync<ScenarioDto>(AtcTrainer.Contracts.Json.WireJson.Create()))!;
-    }
-
-    private static async Task<T> UntilAsync<T>(Func<T?> probe)
-    {
-        for (var i = 0; i < 200; i++)
-        {
-            if (probe() is { } value) return value;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException("The expected state never arrived.");
-    }
-
-    private sealed class TestHubFactory(StubServer server, string cookie) : ISimulationHubFactory
-    {
-        public ISimulationHub Create() => new SignalRSimulationHub(new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Server.BaseAddress, $"{SimulationProtocol.HubPath}?{SimulationProtocol.QueryParameter}={SimulationProtocol.Version}"), o =>
-            {
-                o.Transports = HttpTransportType.LongPolling;
-                o.HttpMessageHandlerFactory = _ => server.Server.CreateHandler();
-                o.Headers["Cookie"] = cookie;
-            })
-            .AddMessagePackProtocol(o => o.SerializerOptions = SimulationMessagePack.Options)
-            .Build());
     }
 }

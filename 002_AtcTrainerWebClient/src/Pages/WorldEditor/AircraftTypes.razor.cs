@@ -87,7 +87,7 @@ public partial class AircraftTypes : WorldEditorPageBase<AircraftTypeDto>
     /// </summary>
     protected override void StartCreate()
     {
-        OpenForm(null);
+        OpenForm();
         form = new AircraftTypeFormModel();
     }
 

@@ -3,7 +3,7 @@
 // the view centre, and turns clicks and wheel turns into the [JSInvokable] callbacks the Blazor
 // components wait for (OnRadarClicked, OnAircraftClicked, OnWheelZoom, OnGroundShapeCompleted).
 // Aircraft: draw(canvas, snapshot, …) draws snapshot.aircraft with their callsigns through
-// drawAircraft(), the hook the simulation work may extend.
+// drawAircraft().
 
 const NM_PER_DEG_LAT = 60;
 const states = new Map();
@@ -134,9 +134,8 @@ function drawRegion(ctx, p, region, color) {
     line(ctx, p, pts, String(region.shape) !== 'Line', stroke, region.lineWidth || 1, String(region.shape) === 'Line' ? null : fill);
 }
 
-/** Draws the aircraft of a snapshot with their callsigns and keeps their hit boxes for clicks.
- *  The hook the simulation work may extend (data blocks, history dots, route lines…). */
-export function drawAircraft(ctx, p, s, aircraft) {
+/** Draws the aircraft of a snapshot with their callsigns and keeps their hit boxes for clicks. */
+function drawAircraft(ctx, p, s, aircraft) {
     s.hits = [];
     ctx.font = '12px monospace';
     for (const a of aircraft ?? []) {

@@ -13,6 +13,7 @@ using AtcTrainer.Web.Client.Pages;
 using AtcTrainer.Web.Client.Services.Api;
 using AtcTrainer.Web.Client.Shared;
 using AtcTrainer.Web.Client.Tutorial;
+using AtcTrainer.Web.Client.Layout;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -31,6 +32,24 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     private static string Login(StubUser u) => u.Password;
 
     private Task<BunitContext> ContextAsync(StubUser u) => server.ContextAsync(Login(u));
+
+    /// <summary>Makes the user a member of an active class of the school whose curriculum holds assignment "Week 1"; answers its scenario row.</summary>
+    private AssignmentScenarioDto Enrol(StubUser u)
+    {
+        var org = Store.Organizations[0].Id;
+        var row = new AssignmentScenarioDto(Guid.NewGuid(), 0, Guid.NewGuid(), "", null);
+        var assignment = new AssignmentDto(Guid.NewGuid(), org, "Week 1", null, DateTimeOffset.UtcNow, null, "", [row]);
+        var curriculum = new CurriculumDto(Guid.NewGuid(), org, "Approach", "", DateTimeOffset.UtcNow, [new(0, assignment.Id, "")]);
+        lock (Store.Gate)
+        {
+            u.OrganizationId = org;
+            Store.Assignments.Add(assignment);
+            Store.Curricula.Add(curriculum);
+            Store.Classes.Add(new(Guid.NewGuid(), "Class " + u.DisplayName, "", DateOnly.FromDateTime(DateTime.UtcNow), AtcClassState.Active,
+                curriculum.Id, null, [new(u.Id, u.DisplayName, u.Email)], DateTimeOffset.UtcNow));
+        }
+        return row;
+    }
 
     [Fact]
     public async Task J5_upgrade_lists_the_tiers_and_checkout_answers_unpaid()
@@ -115,19 +134,8 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     public async Task J14_assignments_shows_the_trainees_class_assignments_and_attempts()
     {
         var u = NewUser("student");
-        var org = Store.Organizations[0].Id;
-        var row = new AssignmentScenarioDto(Guid.NewGuid(), 0, Guid.NewGuid(), "", null);
-        var assignment = new AssignmentDto(Guid.NewGuid(), org, "Week 1", null, DateTimeOffset.UtcNow, null, "", [row]);
-        var curriculum = new CurriculumDto(Guid.NewGuid(), org, "Approach", "", DateTimeOffset.UtcNow, [new(0, assignment.Id, "")]);
-        var run = new StubSessionRecord { OwnerId = u.Id, AssignmentScenarioId = row.Id, ScenarioName = "Arrivals" };
-        lock (Store.Gate)
-        {
-            Store.Assignments.Add(assignment);
-            Store.Curricula.Add(curriculum);
-            Store.Classes.Add(new(Guid.NewGuid(), "Class " + u.DisplayName, "", DateOnly.FromDateTime(DateTime.UtcNow), AtcClassState.Active,
-                curriculum.Id, null, [new(u.Id, u.DisplayName, u.Email)], DateTimeOffset.UtcNow));
-            Store.Sessions.Add(run);
-        }
+        var row = Enrol(u);
+        lock (Store.Gate) Store.Sessions.Add(new StubSessionRecord { OwnerId = u.Id, AssignmentScenarioId = row.Id, ScenarioName = "Arrivals" });
 
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Assignments>();
@@ -137,6 +145,21 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
             Assert.Contains("Week 1", page.Markup);
             Assert.Contains("1 attempt", page.Find(".list-row-sub").TextContent);
         }, Wait);
+    }
+
+    [Fact]
+    public async Task The_top_bar_switches_a_class_member_to_organization_mode_where_home_shows_the_class_assignment()
+    {
+        var u = NewUser("switcher");
+        u.HasSeenTutorial = true;
+        Enrol(u);
+        await using var ctx = await ContextAsync(u);
+        var layout = ctx.Render<MainLayout>(p => p.Add(l => l.Body, _ => { }));
+        await Ui.Act(() => layout.FindAll("button").Single(b => b.TextContent.Trim() == "Personal mode").ClickAsync(new()));
+        Assert.True(u.PreferOrganizationMode);
+
+        var home = ctx.Render<Dashboard>();
+        home.WaitForAssertion(() => Assert.Equal("Week 1", home.Find(".next-up-title").TextContent), Wait);
     }
 
     [Fact]

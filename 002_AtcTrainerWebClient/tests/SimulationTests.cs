@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using AtcTrainer.Contracts.Capacity;
 using AtcTrainer.Contracts.Enums;
+using AtcTrainer.Contracts.Ground;
 using AtcTrainer.Contracts.Scenarios;
 using AtcTrainer.Stubs;
 using AtcTrainer.Contracts.Simulation;
@@ -261,6 +262,8 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         await Ui.Act(() => page.FindAll("button.position-btn").Single(b => b.TextContent == "Approach").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".numpad-seat-banner")), TimeSpan.FromSeconds(10));
         await page.InvokeAsync(() => page.Instance.OnAircraftClicked(first.Callsign));
+        page.WaitForAssertion(() => Assert.Contains(first.Callsign, page.Find(".flight-plan-header").TextContent), TimeSpan.FromSeconds(10));
+        Assert.Contains("INFO A", page.Find(".atis-panel").TextContent);
         await Ui.Act(() => page.FindAll(".numpad-actions button").First(b => b.TextContent.Trim() == "FL").ClickAsync(new()));
         foreach (var digit in "150") await Ui.Act(() => page.FindAll("button.numpad-digit").Single(b => b.TextContent.Trim() == digit.ToString()).ClickAsync(new()));
         await Ui.Act(() => page.FindAll(".numpad-footer button").Single(b => b.TextContent.Trim() == "EXE").ClickAsync(new()));
@@ -270,6 +273,23 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         await Ui.Act(() => page.FindAll("button").Single(b => b.TextContent.Contains("End Session")).ClickAsync(new()));
         await StubServer.UntilAsync(() => nav.Uri.Contains("/replay/") ? nav.Uri : null);
         Assert.Null(sim.Hub);
+    }
+
+    [Fact]
+    public async Task A_session_on_an_airport_with_a_ground_layout_offers_the_tower_seat()
+    {
+        await using var ctx = await ContextAsync("admin");
+        var scenario = await StoreScenarioAsync(ctx, "Tower test arrivals");
+        var world = ctx.Services.GetRequiredService<IWorldEditorApi>();
+        var airport = (await world.GetAirportsAsync())!.First(a => a.AreaId == scenario.AreaId);
+        using var layout = await world.CreateAsync("api/ground-layouts", new UpsertGroundLayoutRequest(airport.Id, "Apron", [new(GroundShapeKind.Pavement, "Apron 1", "", "#888888", 40,
+            [new(airport.Latitude, airport.Longitude), new(airport.Latitude + .001, airport.Longitude), new(airport.Latitude, airport.Longitude + .001)])], false));
+        layout.EnsureSuccessStatusCode();
+
+        var page = ctx.Render<Pages.Simulator>(p => p.Add(s => s.ScenarioId, scenario.Id));
+        await Ui.Act(() => page.FindAll(".sim-toolbar button").Single(b => b.TextContent.Trim() == "Controller").ClickAsync(new()));
+        page.WaitForAssertion(() => Assert.False(page.FindAll("button.position-btn").Single(b => b.TextContent == "Tower").HasAttribute("disabled")), TimeSpan.FromSeconds(10));
+        await ctx.Services.GetRequiredService<ActiveSimulationService>().EndSessionAsync();
     }
 
     [Fact]

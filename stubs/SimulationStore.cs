@@ -88,7 +88,7 @@ public sealed partial class StubStore
         .Where(sh => sh.Kind is GroundShapeKind.Pavement or GroundShapeKind.Taxiway)
         .Select(sh => new GroundShapeSnapshotDto(sh.Kind == GroundShapeKind.Taxiway ? "taxiway" : string.IsNullOrEmpty(sh.RunwayName) ? "apron" : "runway",
             string.IsNullOrEmpty(sh.RunwayName) ? null : sh.RunwayName, sh.ColorHex, sh.FillOpacityPercent, sh.Vertices.Select(v => new GroundVertexDto(v.Lat, v.Lon)).ToList(),
-            sh.Name, sh.HeadingDeg, sh.Holes?.Select(h => h.Select(v => new GroundVertexDto(v.Lat, v.Lon)).ToList()).ToList(), sh.Surface?.ToString(), sh.WidthM, sh.LineType, sh.WidthClass))
+            sh.Name, Holes: sh.Holes?.Select(h => h.Select(v => new GroundVertexDto(v.Lat, v.Lon)).ToList()).ToList()))
         .ToList());
 
     private SimRoute SimRouteOf(RouteDto r) => new(r.Id, r.Name, r.RouteType,

@@ -1,9 +1,7 @@
-using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using AtcTrainer.Contracts.Areas;
 using AtcTrainer.Contracts.Assignments;
-using AtcTrainer.Contracts.Billing;
 using AtcTrainer.Contracts.Curricula;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Notices;

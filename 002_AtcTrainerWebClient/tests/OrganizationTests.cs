@@ -6,7 +6,6 @@ using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Pages;
 using Bunit;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using OrgPages = AtcTrainer.Web.Client.Pages.Organization;
 

@@ -1,18 +1,14 @@
 using System.Net.Http.Json;
-using System.Security.Claims;
 using AtcTrainer.Contracts.Capacity;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Ground;
 using AtcTrainer.Contracts.Scenarios;
-using AtcTrainer.Stubs;
 using AtcTrainer.Contracts.Simulation;
 using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
 using AtcTrainer.Web.Client.Shared.Simulator;
 using Bunit;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Http.Connections;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
@@ -293,6 +289,19 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Fact]
+    public async Task A_client_on_another_protocol_is_told_the_servers_version()
+    {
+        await using var ctx = await ContextAsync("orgadmin");
+        var scenario = await StoreScenarioAsync(ctx, "Protocol test arrivals");
+        var sim = new ActiveSimulationService(null!, new TestHubFactory(server, await server.CookieAsync("orgadmin"), SimulationProtocol.Version - 1));
+        await sim.EnsureConnectedAsync(scenario.Id, null);
+
+        await StubServer.UntilAsync(() => sim.ProtocolMismatch ? "" : null);
+        Assert.Equal(SimulationProtocol.Version, sim.ServerProtocolVersion);
+        await sim.LeaveAsync();
+    }
+
+    [Fact]
     public async Task J9_an_invite_link_joins_the_second_user_into_the_hosts_session()
     {
         await using var host = await ContextAsync("orgadmin");
@@ -318,10 +327,6 @@ public class SimulationPageTests(StubServer server) : IClassFixture<StubServer>
         var ctx = await server.ContextAsync(user);
         var cookie = await server.CookieAsync(user);
         ctx.Services.AddScoped<ISimulationHubFactory>(_ => new TestHubFactory(server, cookie));
-        var id = server.Services.GetRequiredService<StubStore>().Users.First(u => u.Email == user + "@example.test").Id;
-        var auth = ctx.AddAuthorization();
-        auth.SetAuthorized(user);
-        auth.SetClaims(new Claim(ClaimTypes.NameIdentifier, id.ToString()));
         return ctx;
     }
 

@@ -1,8 +1,8 @@
 using System.Net;
+using System.Security.Claims;
 using AtcTrainer.Contracts.Simulation;
 using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Services;
-using AtcTrainer.Web.Client.Services.Api;
 using Bunit;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -76,6 +76,7 @@ public sealed class StubServer : WebApplicationFactory<Program>
         if (user is not null)
         {
             auth.SetAuthorized(user);
+            auth.SetClaims(new Claim(ClaimTypes.NameIdentifier, Services.GetRequiredService<StubStore>().Users.First(u => u.Email == user + "@example.test").Id.ToString()));
         }
         return ctx;
     }

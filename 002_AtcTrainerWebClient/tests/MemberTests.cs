@@ -24,9 +24,6 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
 
     private StubStore Store => server.Services.GetRequiredService<StubStore>();
 
-    /// <summary>A fresh user of its own (password = name), so tests never share state; seeded users stay as they are.</summary>
-    private StubUser NewUser(string name, Guid? tierId = null) => server.NewUser(name, tierId: tierId);
-
     private static string Login(StubUser u) => u.Password;
 
     private Task<BunitContext> ContextAsync(StubUser u) => server.ContextAsync(Login(u));
@@ -52,7 +49,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task J5_upgrade_lists_the_tiers_and_checkout_answers_unpaid()
     {
-        var u = NewUser("upgrader");
+        var u = server.NewUser("upgrader");
         await using var ctx = await ContextAsync(u);
         var page = ctx.Render<Upgrade>();
         page.WaitForAssertion(() =>
@@ -68,7 +65,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task J6_dashboard_shows_profile_notice_and_quota_and_sends_feedback()
     {
-        var u = NewUser("member");
+        var u = server.NewUser("member");
         u.HasSeenTutorial = true;
         var title = "Notice " + u.DisplayName;
         lock (Store.Gate) Store.Notices.Add(new(Guid.NewGuid(), title, "Body", NoticeType.Maintenance, "Admin", DateTimeOffset.UtcNow, true));
@@ -96,7 +93,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task J12_collaborators_lists_who_played_together_and_sets_auto_admit_and_blocks()
     {
-        var (host, peer) = (NewUser("host"), NewUser("peer"));
+        var (host, peer) = (server.NewUser("host"), server.NewUser("peer"));
         var session = new StubSessionRecord { OwnerId = host.Id, ScenarioName = "Practice" };
         session.ParticipantIds.AddRange([host.Id, peer.Id]);
         lock (Store.Gate) Store.Sessions.Add(session);
@@ -116,7 +113,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task J13_blocked_users_lists_the_blocks_and_unblocks()
     {
-        var (blocker, blocked) = (NewUser("blocker"), NewUser("blocked"));
+        var (blocker, blocked) = (server.NewUser("blocker"), server.NewUser("blocked"));
         lock (Store.Gate) Store.Blocks.Add((blocker.Id, blocked.Id, DateTimeOffset.UtcNow));
 
         await using var ctx = await ContextAsync(blocker);
@@ -131,7 +128,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task J14_assignments_shows_the_trainees_class_assignments_and_attempts()
     {
-        var u = NewUser("student");
+        var u = server.NewUser("student");
         var row = Enrol(u);
         lock (Store.Gate) Store.Sessions.Add(new StubSessionRecord { OwnerId = u.Id, AssignmentScenarioId = row.Id, ScenarioName = "Arrivals" });
 
@@ -148,7 +145,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task The_top_bar_switches_a_class_member_to_organization_mode_where_home_shows_the_class_assignment()
     {
-        var u = NewUser("switcher");
+        var u = server.NewUser("switcher");
         u.HasSeenTutorial = true;
         Enrol(u);
         await using var ctx = await ContextAsync(u);
@@ -163,7 +160,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task Tutorial_starts_on_first_visit_walks_its_steps_and_is_recorded_when_skipped()
     {
-        var u = NewUser("newcomer");
+        var u = server.NewUser("newcomer");
         await using var ctx = await ContextAsync(u);
         var overlay = ctx.Render<TutorialOverlay>();
         ctx.Render<Dashboard>();
@@ -183,7 +180,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task Tutorial_skips_a_step_already_done_but_waits_on_it_when_gone_back_to()
     {
-        var u = NewUser("walker");
+        var u = server.NewUser("walker");
         await using var ctx = await ContextAsync(u);
         var tutorial = ctx.Services.GetRequiredService<TutorialService>();
         await tutorial.StartAsync([new("a", "A", ""), new("b", "B", "", IsComplete: _ => true), new("c", "C", "")]);
@@ -205,7 +202,7 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         var limits = JsonSerializer.SerializeToElement(new Dictionary<string, int?> { ["Area"] = limit });
         var tier = new TierDto(Guid.NewGuid(), "Test tier", false, false, false, "", 9, limits, [], "price_test");
         lock (Store.Gate) Store.Tiers.Add(tier);
-        var u = NewUser("quota", tier.Id);
+        var u = server.NewUser("quota", tierId: tier.Id);
         u.HasSeenTutorial = true;
         var http = await server.ClientAsync(Login(u));
         for (var i = 0; i < owned; i++)

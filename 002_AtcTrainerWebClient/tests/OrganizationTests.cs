@@ -21,9 +21,6 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     /// <summary>A page context signed in as the user.</summary>
     private Task<BunitContext> SignedInAsync(string user) => server.ContextAsync(user);
 
-    /// <summary>A user of its own (password = name), so each test sees only its own sessions.</summary>
-    private StubUser NewUser(string name, Guid? organizationId = null) => server.NewUser(name, organizationId);
-
     /// <summary>A played session as the stand-in hub records it: two aircraft, one of them given a command.</summary>
     private StubSessionRecord Played(StubUser owner, string scenario, int minutesAgo = 30, Guid? assignmentScenarioId = null)
     {
@@ -39,7 +36,7 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task J10_history_lists_a_played_session_opens_its_report_and_deletes_it()
     {
-        var user = NewUser("historian");
+        var user = server.NewUser("historian");
         var rec = Played(user, "Schiphol arrivals");
         await using var ctx = await SignedInAsync(user.Password);
         var page = ctx.Render<SimulationHistory>();
@@ -59,7 +56,7 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public async Task J11_replay_shows_the_sessions_commands_and_score()
     {
-        var user = NewUser("replayer");
+        var user = server.NewUser("replayer");
         var rec = Played(user, "Night departures");
         await using var ctx = await SignedInAsync(user.Password);
         var page = ctx.Render<Replay>(p => p.Add(r => r.SessionId, rec.Id));
@@ -78,7 +75,7 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     [InlineData(3, "nothing like it", 0, null)]
     public async Task History_filters_by_scenario_name_and_pages_by_25(int played, string filter, int rows, string? pager)
     {
-        var user = NewUser("filter" + Guid.NewGuid().ToString("N")[..8]);
+        var user = server.NewUser("filter" + Guid.NewGuid().ToString("N")[..8]);
         for (var i = 0; i < played; i++) Played(user, $"Pattern {i}", minutesAgo: 100 + i);
         await using var ctx = await SignedInAsync(user.Password);
         var page = ctx.Render<SimulationHistory>();
@@ -120,7 +117,7 @@ public class OrganizationTests(StubServer server) : IClassFixture<StubServer>
     public async Task J25_class_with_a_student_shows_the_students_assignment_results()
     {
         var (assignment, curriculum) = Syllabus("Tower");
-        var cadet = NewUser("cadet", SchoolId);
+        var cadet = server.NewUser("cadet", SchoolId);
         Played(cadet, "Tower run", assignmentScenarioId: assignment.Scenarios[0].Id);
         await using var ctx = await SignedInAsync("orgadmin");
         var form = At<OrgPages.Classes>(ctx, "/organization/classes/new");

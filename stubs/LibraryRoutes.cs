@@ -85,7 +85,6 @@ public static class LibraryRoutes
                 ? g with { Id = id, AirportId = to.Value, AirportIcao = s.AirportIcao(to.Value) ?? "", IsCurated = false, IsCuratedClone = fromCurated } : null);
     }
 
-
     /// <param name="facets">The item's value for each facet the client filters this kind by.</param>
     /// <param name="targetField">The clone request's field naming where the copy lands (null: none).</param>
     /// <param name="targetOf">Where an item lives (its area or airport), kept when a clone is updated.</param>

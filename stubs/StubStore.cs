@@ -53,6 +53,7 @@ public sealed partial class StubStore
             ? Results.Problem(statusCode: StatusCodes.Status409Conflict, type: ProblemTypes.ConcurrencyConflict, title: "Concurrency conflict",
                 detail: "Someone else changed this since you loaded it. Reload the latest version and try again.")
             : null;
+
     public List<StubUser> Users { get; } = [];
     public List<RoleDto> Roles { get; } = [];
     public List<TierDto> Tiers { get; } = [];

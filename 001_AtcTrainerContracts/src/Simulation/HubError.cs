@@ -14,7 +14,7 @@ public static class HubError
     public static string Format(string code, string text) => $"{code}|{text}";
 
     // The <text> may itself contain "|code|text" (an inner exception's message is echoed by the hub
-    // wrapper), so match only the outermost prefix — the last "HubException: " wrapper — to find the
+    // wrapper), so match only the outermost prefix — the first "HubException: " wrapper — to find the
     // message the server threw from.
     private static readonly Regex Prefixed = new(
         @"^(?<code>[a-z_]+)\|(?<text>.*)$",
@@ -27,8 +27,8 @@ public static class HubError
     public static (string? Code, string Message) Parse(string? message)
     {
         if (string.IsNullOrEmpty(message)) return (null, string.Empty);
-        // The last wrapper is used so nested prefixes leave only the innermost thrown payload.
-        var marker = message.LastIndexOf(WrapperMarker, StringComparison.Ordinal);
+        // The first wrapper is used so nested echoed prefixes stay inside the outermost thrown payload.
+        var marker = message.IndexOf(WrapperMarker, StringComparison.Ordinal);
         var payload = marker >= 0 ? message[(marker + WrapperMarker.Length)..] : message;
         var match = Prefixed.Match(payload);
         return match.Success

@@ -257,10 +257,11 @@ public class Assignments : ComponentBase, IDisposable
 
     private bool TryRestoreFromPersistedState()
     {
-        // Both keys must be present, otherwise nothing is restored and the page loads fresh; a
-        // lone "classes" entry taken here is dropped.
+        // Both keys must be present and non-null, otherwise nothing is restored and the page loads
+        // fresh; a lone "classes" entry taken here is dropped.
         if (!ApplicationState.TryTakeFromJson<List<MyClassAssignmentsDto>>("classes", out var cachedClasses)
-            || !ApplicationState.TryTakeFromJson<List<SessionSummaryDto>>("sessions", out var cachedSessions))
+            || !ApplicationState.TryTakeFromJson<List<SessionSummaryDto>>("sessions", out var cachedSessions)
+            || cachedClasses == null || cachedSessions == null)
         {
             return false;
         }
@@ -273,7 +274,7 @@ public class Assignments : ComponentBase, IDisposable
     private Task PersistLoadedState()
     {
         // Runs even when loading failed, so null can be persisted; TryTakeFromJson then yields
-        // null, the page treats that as still loading and sets no error.
+        // null, and the page loads fresh instead of restoring it.
         ApplicationState.PersistAsJson("classes", classes);
         ApplicationState.PersistAsJson("sessions", sessions);
         return Task.CompletedTask;

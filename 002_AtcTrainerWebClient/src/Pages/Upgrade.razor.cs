@@ -91,7 +91,8 @@ public partial class Upgrade : IDisposable
         // than mixing restored and fresh data.
         if (!ApplicationState.TryTakeFromJson("tiers", out List<TierDto>? persistedTiers) ||
             !ApplicationState.TryTakeFromJson("me", out MeDto? persistedMe) ||
-            !ApplicationState.TryTakeFromJson("settings", out AtcTrainer.Contracts.Admin.PublicSiteSettingsDto? persistedSettings))
+            !ApplicationState.TryTakeFromJson("settings", out AtcTrainer.Contracts.Admin.PublicSiteSettingsDto? persistedSettings) ||
+            persistedTiers is null)
         {
             return false;
         }

@@ -95,12 +95,13 @@ public partial class Assignments : IDisposable
             return true;
         }
 
-        // All three lists must restore together; if any one is missing, fall through to a full
+        // All three lists must restore together; if any one is missing or null, fall through to a full
         // reload instead of showing a partly filled page. The isOrgAdmin key has already been
         // taken by then, and the reload fetches it again.
         if (!ApplicationState.TryTakeFromJson("assignments", out List<AssignmentDto>? a) ||
             !ApplicationState.TryTakeFromJson("scenarios", out List<ScenarioDto>? s) ||
-            !ApplicationState.TryTakeFromJson("ruleSets", out List<RuleSetSummaryDto>? rs))
+            !ApplicationState.TryTakeFromJson("ruleSets", out List<RuleSetSummaryDto>? rs) ||
+            a is null || s is null || rs is null)
         {
             return false;
         }

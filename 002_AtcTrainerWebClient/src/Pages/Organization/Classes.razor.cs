@@ -1183,7 +1183,7 @@ public class Classes : ComponentBase, IDisposable
 			return true;
 		}
 
-		// All four lists must be present. If any is missing, the partial restore is abandoned and
+		// All four lists must be present and non-null. If any is not, the partial restore is abandoned and
 		// OnInitializedAsync loads everything again, so the page never mixes restored and missing
 		// data.
 		if (!this.ApplicationState.TryTakeFromJson<List<AtcTrainer.Contracts.Classes.AtcClassDto>>(
@@ -1193,7 +1193,8 @@ public class Classes : ComponentBase, IDisposable
 			!this.ApplicationState.TryTakeFromJson<List<AtcTrainer.Contracts.Classes.OrganizationMemberDto>>(
 				"members", out var members) ||
 			!this.ApplicationState.TryTakeFromJson<List<AtcTrainer.Contracts.RuleSets.RuleSetSummaryDto>>(
-				"ruleSets", out var ruleSets))
+				"ruleSets", out var ruleSets) ||
+			classes is null || curricula is null || members is null || ruleSets is null)
 		{
 			return false;
 		}

@@ -581,11 +581,12 @@ public class Curricula : ComponentBase, IDisposable
             return true;
         }
 
-        // All three lists must be present to count as restored. If any one is missing, the method
-        // returns false and the caller reloads everything, including the admin check.
+        // All three lists must be present and non-null to count as restored. If any one is not, the
+        // method returns false and the caller reloads everything, including the admin check.
         if (ApplicationState.TryTakeFromJson<List<CurriculumDto>>(nameof(curricula), out var dto) &&
             ApplicationState.TryTakeFromJson<List<AssignmentDto>>(nameof(assignments), out var asg) &&
-            ApplicationState.TryTakeFromJson<List<AtcClassDto>>(nameof(classes), out var cls))
+            ApplicationState.TryTakeFromJson<List<AtcClassDto>>(nameof(classes), out var cls) &&
+            dto is not null && asg is not null && cls is not null)
         {
             curricula = dto;
             assignments = asg;

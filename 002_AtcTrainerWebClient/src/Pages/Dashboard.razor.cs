@@ -697,9 +697,9 @@ public class Dashboard : ComponentBase, IDisposable
 
         // All four shared lists must be present for a restore. If any is missing, the page
         // refetches everything instead of mixing restored and fetched data.
-        if (!ApplicationState.TryTakeFromJson<List<NoticeDto>>("notices", out var noticesRestored) ||
-            !ApplicationState.TryTakeFromJson<List<RoadmapItemDto>>("roadmapItems", out var roadmapRestored) ||
-            !ApplicationState.TryTakeFromJson<List<SessionSummaryDto>>("sessions", out var sessionsRestored))
+        if (!ApplicationState.TryTakeFromJson<List<NoticeDto>>("notices", out var noticesRestored) || noticesRestored is null ||
+            !ApplicationState.TryTakeFromJson<List<RoadmapItemDto>>("roadmapItems", out var roadmapRestored) || roadmapRestored is null ||
+            !ApplicationState.TryTakeFromJson<List<SessionSummaryDto>>("sessions", out var sessionsRestored) || sessionsRestored is null)
         {
             return false;
         }
@@ -715,7 +715,7 @@ public class Dashboard : ComponentBase, IDisposable
         {
             // The key read here must match the branch PersistLoadedState wrote. Both branches
             // decide through isOrganizationMode from the same me.
-            if (!ApplicationState.TryTakeFromJson<List<MyClassAssignmentsDto>>("classAssignments", out var classesRestored))
+            if (!ApplicationState.TryTakeFromJson<List<MyClassAssignmentsDto>>("classAssignments", out var classesRestored) || classesRestored is null)
             {
                 return false;
             }
@@ -724,7 +724,7 @@ public class Dashboard : ComponentBase, IDisposable
         }
         else
         {
-            if (!ApplicationState.TryTakeFromJson<List<QuotaUsageDto>>("quota", out var quotaRestored))
+            if (!ApplicationState.TryTakeFromJson<List<QuotaUsageDto>>("quota", out var quotaRestored) || quotaRestored is null)
             {
                 return false;
             }

@@ -323,6 +323,7 @@ public partial class Assignments : IDisposable
             // Replacing the cached assignment keeps SlotIdFor and a later ToggleOverrides reading
             // the saved values. Other fields of the form are left untouched.
             editingAssignment = updated;
+            editingVersion = updated?.Version ?? editingVersion;
             openOverridesForId = null;
             await LoadAsync();
         }

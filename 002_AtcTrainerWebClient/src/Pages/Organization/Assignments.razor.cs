@@ -316,7 +316,17 @@ public partial class Assignments : IDisposable
         overridesSaveError = null;
         // The overrides endpoint takes the persisted row id, not the scenario id. That is why the
         // panel is only offered for slots that SlotIdFor can resolve.
-        HttpResponseMessage response = await OrgClient.UpdateConfigOverridesAsync(editingAssignment.Id, assignmentScenarioId, draftOverrides);
+        HttpResponseMessage response;
+        try
+        {
+            response = await OrgClient.UpdateConfigOverridesAsync(editingAssignment.Id, assignmentScenarioId, draftOverrides);
+        }
+        catch (Exception ex)
+        {
+            overridesSaveError = ApiProblem.Describe(ex);
+            return;
+        }
+
         if (response.IsSuccessStatusCode)
         {
             AssignmentDto? updated = await response.Content.ReadFromJsonAsync<AssignmentDto>();
@@ -352,9 +362,18 @@ public partial class Assignments : IDisposable
 
         // Updates send the version captured by StartEdit, so a stale edit is rejected by the
         // server rather than overwriting newer data. Creates carry no version.
-        HttpResponseMessage response = editingId is Guid id
-            ? await OrgClient.UpdateAssignmentAsync(id, request, default, editingVersion)
-            : await OrgClient.CreateAssignmentAsync(request);
+        HttpResponseMessage response;
+        try
+        {
+            response = editingId is Guid id
+                ? await OrgClient.UpdateAssignmentAsync(id, request, default, editingVersion)
+                : await OrgClient.CreateAssignmentAsync(request);
+        }
+        catch (Exception ex)
+        {
+            saveError = ApiProblem.Describe(ex);
+            return;
+        }
 
         if (response.IsSuccessStatusCode)
         {
@@ -391,7 +410,17 @@ public partial class Assignments : IDisposable
         AssignmentDto a = pendingDelete;
         pendingDelete = null;
 
-        HttpResponseMessage response = await OrgClient.DeleteAssignmentAsync(a.Id, default, a.Version);
+        HttpResponseMessage response;
+        try
+        {
+            response = await OrgClient.DeleteAssignmentAsync(a.Id, default, a.Version);
+        }
+        catch (Exception ex)
+        {
+            loadError = ApiProblem.Describe(ex);
+            return;
+        }
+
         if (response.IsSuccessStatusCode)
         {
             Toasts.Success($"Deleted assignment {a.Name}.");

@@ -1305,9 +1305,18 @@ public class Classes : ComponentBase, IDisposable
 			this.form.State,
 			this.form.CurriculumId,
 			this.form.MemberIds.Select(Guid.Parse).ToList());
-		var response = this.editingId is { } id
-			? await this.OrgClient.UpdateClassAsync(id, body, version: this.editingVersion)
-			: await this.OrgClient.CreateClassAsync(body);
+		System.Net.Http.HttpResponseMessage response;
+		try
+		{
+			response = this.editingId is { } id
+				? await this.OrgClient.UpdateClassAsync(id, body, version: this.editingVersion)
+				: await this.OrgClient.CreateClassAsync(body);
+		}
+		catch (Exception ex)
+		{
+			this.saveError = ApiProblem.Describe(ex);
+			return;
+		}
 
 		if (response.IsSuccessStatusCode)
 		{
@@ -1352,7 +1361,16 @@ public class Classes : ComponentBase, IDisposable
 		// request returns early at the null check.
 		this.pendingDelete = null;
 		// Sends the version the class was listed with, the same token StartEdit keeps for updates.
-		var response = await this.OrgClient.DeleteClassAsync(target.Id, version: target.Version);
+		System.Net.Http.HttpResponseMessage response;
+		try
+		{
+			response = await this.OrgClient.DeleteClassAsync(target.Id, version: target.Version);
+		}
+		catch (Exception ex)
+		{
+			this.loadError = ApiProblem.Describe(ex);
+			return;
+		}
 
 		if (response.IsSuccessStatusCode)
 		{

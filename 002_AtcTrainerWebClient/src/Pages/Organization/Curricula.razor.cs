@@ -701,9 +701,18 @@ public class Curricula : ComponentBase, IDisposable
             string.IsNullOrWhiteSpace(form.Description) ? null : form.Description,
             form.Rows.Select(row => row.AssignmentId!.Value).ToList());
 
-        HttpResponseMessage response = editingId is Guid id
-            ? await OrgClient.UpdateCurriculumAsync(id, request, version: editingVersion)
-            : await OrgClient.CreateCurriculumAsync(request);
+        HttpResponseMessage response;
+        try
+        {
+            response = editingId is Guid id
+                ? await OrgClient.UpdateCurriculumAsync(id, request, version: editingVersion)
+                : await OrgClient.CreateCurriculumAsync(request);
+        }
+        catch (Exception ex)
+        {
+            saveError = ApiProblem.Describe(ex);
+            return;
+        }
 
         if (response.IsSuccessStatusCode)
         {
@@ -750,7 +759,17 @@ public class Curricula : ComponentBase, IDisposable
         pendingDelete = null;
         // The version comes from the last load, so deleting a curriculum that changed in the
         // meantime is rejected.
-        var response = await OrgClient.DeleteCurriculumAsync(target.Id, version: target.Version);
+        HttpResponseMessage response;
+        try
+        {
+            response = await OrgClient.DeleteCurriculumAsync(target.Id, version: target.Version);
+        }
+        catch (Exception ex)
+        {
+            loadError = ApiProblem.Describe(ex);
+            return;
+        }
+
         if (response.IsSuccessStatusCode)
         {
             // Navigating away from a deleted selection avoids leaving the detail pane pointed at

@@ -453,8 +453,18 @@ public abstract class WorldEditorPageBase<TDto> : ComponentBase, IDisposable whe
         // Cleared before the request so the modal closes at once and a second click cannot send a
         // second delete.
         this.pendingDelete = default;
-        var response = await this.WorldClient.DeleteAsync(this.ApiPath, this.IdOf(target), CancellationToken.None,
-            (target as IVersioned)?.Version);
+        HttpResponseMessage response;
+        try
+        {
+            response = await this.WorldClient.DeleteAsync(this.ApiPath, this.IdOf(target), CancellationToken.None,
+                (target as IVersioned)?.Version);
+        }
+        catch (Exception ex)
+        {
+            this.loadError = ApiProblem.Describe(ex);
+            return;
+        }
+
         if (response.IsSuccessStatusCode)
         {
             await this.AfterDeleteSucceededAsync();

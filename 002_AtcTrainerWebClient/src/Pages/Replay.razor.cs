@@ -261,6 +261,11 @@ public partial class Replay : ComponentBase, IAsyncDisposable
 
     private Task PersistLoadedState()
     {
+        if (replay is null || score is null)
+        {
+            return Task.CompletedTask;
+        }
+
         ApplicationState.PersistAsJson($"{nameof(replay)}:{SessionId}", replay);
         ApplicationState.PersistAsJson($"{nameof(score)}:{SessionId}", score);
         return Task.CompletedTask;
@@ -299,10 +304,18 @@ public partial class Replay : ComponentBase, IAsyncDisposable
     }
 
     [JSInvokable]
-    public void OnRadarClicked() => openToolbarMenu = null;
+    public void OnRadarClicked()
+    {
+        openToolbarMenu = null;
+        _ = InvokeAsync(StateHasChanged);
+    }
 
     [JSInvokable]
-    public void OnToolDeactivated() => activeTool = null;
+    public void OnToolDeactivated()
+    {
+        activeTool = null;
+        _ = InvokeAsync(StateHasChanged);
+    }
 
     [JSInvokable]
     public void OnAircraftClicked(string callsign)

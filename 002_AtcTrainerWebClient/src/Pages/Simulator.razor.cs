@@ -458,12 +458,14 @@ public class Simulator : ComponentBase, IAsyncDisposable
     public void OnRadarClicked()
     {
         state.OpenToolbarMenu = null;
+        state.NotifyChanged();
     }
 
     [JSInvokable]
     public void OnToolDeactivated()
     {
         state.ActiveTool = null;
+        state.NotifyChanged();
     }
 
     [JSInvokable]

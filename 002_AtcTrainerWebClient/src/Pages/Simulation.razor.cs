@@ -116,7 +116,10 @@ public partial class Simulation : IDisposable
     {
         persistingSubscription = ApplicationState.RegisterOnPersisting(() =>
         {
-            ApplicationState.PersistAsJson("scenarios", scenarios);
+            if (scenarios is not null)
+            {
+                ApplicationState.PersistAsJson("scenarios", scenarios);
+            }
             ApplicationState.PersistAsJson("showBuiltIns", showBuiltIns);
             return Task.CompletedTask;
         });

@@ -291,7 +291,8 @@ public class SimulationHistory : ComponentBase, IDisposable
         // fetched again. The fetch overwrites both fields, so the two lists always come from the
         // same pass.
         if (ApplicationState.TryTakeFromJson<List<SessionSummaryDto>>(nameof(sessions), out var restoredSessions) &&
-            ApplicationState.TryTakeFromJson<List<RuleSetSummaryDto>>(nameof(ruleSets), out var restoredRuleSets))
+            ApplicationState.TryTakeFromJson<List<RuleSetSummaryDto>>(nameof(ruleSets), out var restoredRuleSets) &&
+            restoredSessions is not null)
         {
             sessions = restoredSessions;
             ruleSets = restoredRuleSets;
@@ -404,17 +405,24 @@ public class SimulationHistory : ComponentBase, IDisposable
         // repeated confirm returns early.
         pendingDelete = null;
 
-        var response = await SessionsClient.DeleteSessionAsync(s.Id);
-        if (response.IsSuccessStatusCode)
+        try
         {
-            // The row is removed only after the server reports success. A non-success status
-            // leaves the list as it was and shows the status code in the page alert.
-            sessions?.Remove(s);
-            Toasts.Success("Deleted replay of " + s.ScenarioName + ".");
+            var response = await SessionsClient.DeleteSessionAsync(s.Id);
+            if (response.IsSuccessStatusCode)
+            {
+                // The row is removed only after the server reports success. A non-success status
+                // leaves the list as it was and shows the status code in the page alert.
+                sessions?.Remove(s);
+                Toasts.Success("Deleted replay of " + s.ScenarioName + ".");
+            }
+            else
+            {
+                loadError = $"Could not delete the replay ({response.StatusCode}).";
+            }
         }
-        else
+        catch (Exception ex)
         {
-            loadError = $"Could not delete the replay ({response.StatusCode}).";
+            loadError = "Could not delete the replay: " + Shared.ApiProblem.Describe(ex);
         }
     }
 

@@ -49,7 +49,10 @@ public static class CoordinateFormat
         // A trailing letter is checked before any number parsing, so "45.5 E" on a latitude field
         // fails outright rather than parsing as 45.5.
         char last = char.ToUpperInvariant(text[^1]);
-        if (last is 'N' or 'S' or 'E' or 'W')
+        // An s written straight after the seconds digits is the seconds mark, not South.
+        bool secondsMark = last == 'S' && text.Length > 1 && char.IsDigit(text[^2])
+            && DmsPattern.Match(text).Groups["sec"].Success;
+        if (!secondsMark && last is 'N' or 'S' or 'E' or 'W')
         {
             string valid = axis == CoordinateAxis.Latitude ? "NS" : "EW";
             if (!valid.Contains(last))
@@ -75,7 +78,7 @@ public static class CoordinateFormat
             magnitude = Math.Abs(deg) + (min / 60) + (sec / 3600);
             // Only the degrees part can carry a sign; the pattern has no minus on minutes or
             // seconds.
-            negativeInSign = deg < 0;
+            negativeInSign = dms.Groups["deg"].Value.StartsWith('-');
         }
         else if (double.TryParse(numeric, NumberStyles.Float, CultureInfo.InvariantCulture, out double decimalDegrees))
         {

@@ -201,6 +201,11 @@ public class DataTable<TItem> : ComponentBase
     internal void Register(DataColumn<TItem> c)
     {
         columns.Add(c);
+        if (sortColumn is null && SortBy is not null && c.Title == SortBy)
+        {
+            sortColumn = c;
+            descending = SortDescending;
+        }
         InvokeAsync(StateHasChanged);
     }
 

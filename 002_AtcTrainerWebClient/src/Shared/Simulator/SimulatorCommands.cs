@@ -290,6 +290,14 @@ public sealed class SimulatorCommands
             return;
         }
 
+        if (Action == "SPD"
+            && double.Parse(Value, System.Globalization.CultureInfo.InvariantCulture) < 100)
+        {
+            _state.CommandError = "Speed min 100";
+            _state.NotifyChanged();
+            return;
+        }
+
         // Altitude commands take a spoken-style figure; make sure it converts to feet
         // before anything is sent to the hub.
         double altitudeEntry = 0;

@@ -319,6 +319,7 @@ public sealed partial class SimulatorComms
                 }
                 await _state.CommsModule.InvokeVoidAsync("setSelectedChannel", target);
             }
+            await SyncPeerRouteAsync();
             return;
         }
 
@@ -362,6 +363,7 @@ public sealed partial class SimulatorComms
             await _state.CommsModule.InvokeVoidAsync("setSelectedChannel", target);
         }
         _state.NotifyChanged();
+        await SyncPeerRouteAsync();
 
         // The call is answered → the directed AI's pickup greeting plays.
         if (_state.Hub is not { } hub) return;

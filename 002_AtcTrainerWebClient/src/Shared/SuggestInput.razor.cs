@@ -137,6 +137,7 @@ public class SuggestInput : ComponentBase, IAsyncDisposable
 
     private async Task FocusInputAsync()
     {
+        if (Disabled) return;
         OpenDropdown();
         await inputRef.FocusAsync();
     }

@@ -120,6 +120,7 @@ public class WaypointPicker : ComponentBase, IAsyncDisposable
 
     private async Task FocusSearchInputAsync()
     {
+        if (Disabled) return;
         OpenDropdown();
         await inputRef.FocusAsync();
     }

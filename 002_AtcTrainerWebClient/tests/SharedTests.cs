@@ -97,6 +97,8 @@ public class SharedTests(StubServer server) : IClassFixture<StubServer>
     [InlineData("-73.5 E", CoordinateAxis.Longitude, 73.5)]
     [InlineData("45°30'36\" N", CoordinateAxis.Latitude, 45.51)]
     [InlineData("73d 30m W", CoordinateAxis.Longitude, -73.5)]
+    [InlineData("45d 30m 36s", CoordinateAxis.Latitude, 45.51)]
+    [InlineData("-0°30'", CoordinateAxis.Longitude, -0.5)]
     [InlineData("12.34567891", CoordinateAxis.Longitude, 12.345679)]
     [InlineData("45.5 E", CoordinateAxis.Latitude, null)]
     [InlineData("north", CoordinateAxis.Latitude, null)]

@@ -83,6 +83,7 @@ public class SimulationRulesTests
     [Theory]
     [InlineData("HDG", "370", "Heading must be 0-360°")]
     [InlineData("SPD", "099", "Speed min 100")]
+    [InlineData("SPD", "80", "Speed min 100")]
     [InlineData("SPD", "260", "Speed max 250")]
     [InlineData("FL", "60001", "Altitude max 60000 ft")]
     [InlineData("DIR", "1", "Select a command type first")]

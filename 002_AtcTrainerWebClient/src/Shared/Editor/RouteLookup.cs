@@ -190,7 +190,7 @@ public sealed class RouteLookup
     /// <summary>The view the editor's preview should open on: fit the route's resolved legs, or —
     /// before any leg resolves — the area's default view (see
     /// <see cref="PreviewView.DefaultAreaView"/>).</summary>
-    public (double Lat, double Lon, double Zoom) FitView(RouteFormModel form)
+    public (double Lat, double Lon, double RangeNm) FitView(RouteFormModel form)
     {
         // Fitting uses only the legs that resolve. A single resolved point still goes to FitBounds
         // instead of the area default.

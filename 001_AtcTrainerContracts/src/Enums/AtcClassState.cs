@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace AtcTrainer.Contracts.Enums;
 
-/// <summary>Persisted spec state for feature 45 class lifecycle.</summary>
+/// <summary>Persisted lifecycle state of a class.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter<AtcClassState>))]
 public enum AtcClassState
 {

@@ -3,14 +3,14 @@ using AtcTrainer.Contracts.Enums;
 namespace AtcTrainer.Web.Client.Services;
 
 /// <summary>
-/// The words that say who a join code admits (issue #214) — one place, so the explanation
+/// The words that say who a join code admits — one place, so the explanation
 /// under the audience picker can never drift from the labels other hosts' people read.
 /// </summary>
 public static class AudienceText
 {
     /// <summary>
     /// Why an assignment's host sees the code admitting members of the class specifically
-    /// rather than picking the audience (issue #214).
+    /// rather than picking the audience.
     /// </summary>
     public const string AssignmentReason = "Limited to this assignment's class";
 

@@ -5,7 +5,7 @@ namespace AtcTrainer.Web.Client.Services;
 
 /// <summary>
 /// The browser's copy of the site's capacity, holding the server's word rather than guessing
-/// one of its own (issues #197, #198).
+/// one of its own.
 /// </summary>
 /// <remarks>
 /// Polls the server on a timer, and applies a returned status only when its
@@ -42,13 +42,12 @@ public sealed class CapacityService : IDisposable
 
     /// <summary>
     /// Whether to offer voice at all — the simulation being available *and* the site being at
-    /// its normal level (issue #197).
+    /// its normal level.
     /// </summary>
     public bool VoiceAvailable => Current.Level == CapacityLevel.Normal && Current.SimulationAvailable;
 
     /// <summary>
-    /// Whether to let a session start. Button-only still allows it, with voice switched off
-    /// (issue #197).
+    /// Whether to let a session start. Button-only still allows it, with voice switched off.
     /// </summary>
     public bool CanStartSession => Current.Level != CapacityLevel.Full && Current.SimulationAvailable;
 
@@ -94,7 +93,7 @@ public sealed class CapacityService : IDisposable
 
     /// <summary>
     /// Applies a status pushed over the streaming hub, which is what corrects a "servers are full"
-    /// reading the instant one frees rather than on the next poll (issue #198).
+    /// reading the instant one frees rather than on the next poll.
     /// </summary>
     public void Apply(CapacityStatusDto status)
     {
@@ -115,8 +114,7 @@ public sealed class CapacityService : IDisposable
     }
 
     /// <summary>
-    /// Enters <c>full</c> locally, the instant a request is refused with a capacity message
-    /// (issues #197, #198).
+    /// Enters <c>full</c> locally, the instant a request is refused with a capacity message.
     /// </summary>
     /// <remarks>
     /// Waiting on the poll after a refusal would leave the page offering the button for up to

@@ -3,7 +3,7 @@ using AtcTrainer.Contracts.Capacity;
 namespace AtcTrainer.Web.Client.Services;
 
 /// <summary>
-/// The exact words the site shows a visitor about capacity (issues #197, #198).
+/// The exact words the site shows a visitor about capacity.
 /// </summary>
 /// <remarks>
 /// One constant per condition, so the page, its bell and its screen reader never diverge, and so
@@ -12,13 +12,13 @@ namespace AtcTrainer.Web.Client.Services;
 public static class CapacityText
 {
     /// <summary>
-    /// Voice and speech are off; the simulation is otherwise unchanged (issue #197).
+    /// Voice and speech are off; the simulation is otherwise unchanged.
     /// </summary>
     public const string ButtonOnly =
         "Our servers are busy right now. You can still run the simulation using the buttons only "
         + "(voice and speech are switched off), or come back a little later.";
 
-    /// <summary>No new session can start (issue #197).</summary>
+    /// <summary>No new session can start.</summary>
     public const string Full =
         "Our servers are full. Please come back in a few minutes; sessions already running are not affected.";
 
@@ -53,8 +53,8 @@ public static class CapacityText
     }
 
     /// <summary>
-    /// Whether a failure message is the server refusing a *new* session because it is full
-    /// (issue #198), recognised by the <c>capacity_full</c> code it carries.
+    /// Whether a failure message is the server refusing a *new* session because it is full,
+    /// recognised by the <c>capacity_full</c> code it carries.
     /// </summary>
     public static bool IsFullRefusal(string? message) =>
         message?.Contains("capacity_full", StringComparison.Ordinal) ?? false;

@@ -7,7 +7,7 @@ namespace AtcTrainer.Web.Client.Services;
 
 /// <summary>
 /// The slice of <see cref="HubConnection"/> the simulation UI actually uses, so components
-/// can be driven against a test double (ISSUES.md #64) without opening a real connection.
+/// can be driven against a test double without opening a real connection.
 /// </summary>
 public interface ISimulationHub : IAsyncDisposable
 {
@@ -30,7 +30,7 @@ public interface ISimulationHub : IAsyncDisposable
 
     /// <summary>
     /// Invokes a hub method that can be cancelled, so a server that has stopped answering
-    /// surfaces as an <see cref="OperationCanceledException"/> (issue #128).
+    /// surfaces as an <see cref="OperationCanceledException"/>.
     /// </summary>
     Task<T> InvokeAsync<T>(string method, object?[] args, CancellationToken cancellationToken);
 
@@ -98,8 +98,7 @@ public sealed class SignalRSimulationHub : ISimulationHub
 }
 
 /// <summary>
-/// Builds a hub connection pointed at this site, speaking MessagePack rather than JSON
-/// (ADR 0020 findings #4 and #5).
+/// Builds a hub connection pointed at this site, speaking MessagePack rather than JSON.
 /// </summary>
 public sealed class SignalRSimulationHubFactory(NavigationManager nav) : ISimulationHubFactory
 {
@@ -109,7 +108,7 @@ public sealed class SignalRSimulationHubFactory(NavigationManager nav) : ISimula
             .WithUrl(nav.ToAbsoluteUri("/hubs/simulation?protocol=6"))
             .AddMessagePackProtocol(options =>
                 // MessagePack's default serializer ignores [JsonPropertyName], so the shared
-                // options keep the wire shape in step with the contracts (ISSUES.md #86).
+                // options keep the wire shape in step with the contracts.
                 options.SerializerOptions = SimulationMessagePack.Options)
             .WithAutomaticReconnect()
             .Build());

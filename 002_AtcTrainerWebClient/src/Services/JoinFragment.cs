@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Components;
 namespace AtcTrainer.Web.Client.Services;
 
 /// <summary>
-/// The shareable join link (issue #208): <c>/simulation#join=CODE</c>.
+/// The shareable join link: <c>/simulation#join=CODE</c>.
 /// </summary>
 /// <remarks>
 /// A fragment rather than a query string. The fragment is never sent to the server, so a

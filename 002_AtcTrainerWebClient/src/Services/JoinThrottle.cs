@@ -4,7 +4,7 @@ namespace AtcTrainer.Web.Client.Services;
 
 /// <summary>
 /// Reads the server's log-in throttle message, so the lobby can tell a host how long to
-/// wait rather than just saying "try again later" (issue #211).
+/// wait rather than just saying "try again later".
 /// </summary>
 /// <remarks>
 /// The server words the throttle as "Too many failed attempts. Try again in {n} seconds."

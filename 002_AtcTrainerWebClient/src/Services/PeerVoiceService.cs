@@ -16,7 +16,7 @@ namespace AtcTrainer.Web.Client.Services;
 public sealed class PeerVoiceService : IAsyncDisposable, IDisposable
 {
     /// <summary>
-    /// How often each client reports what its connections are actually doing (ADR 0026 step 4).
+    /// How often each client reports what its connections are actually doing.
     /// </summary>
     private static readonly TimeSpan ReportEvery = TimeSpan.FromSeconds(60);
 
@@ -45,7 +45,7 @@ public sealed class PeerVoiceService : IAsyncDisposable, IDisposable
     public event Action? Changed;
 
     /// <summary>
-    /// Peers the server would not carry a signal to (ADR 0026 step 5).
+    /// Peers the server would not carry a signal to.
     /// </summary>
     /// <remarks>
     /// These are not called again while they hold a seat, so no link is held open toward a
@@ -116,7 +116,7 @@ public sealed class PeerVoiceService : IAsyncDisposable, IDisposable
     /// <summary>Calls another seat's user.</summary>
     public async Task CallAsync(Guid userId)
     {
-        // Gated on ready, as the receive side is in HandleSignalAsync (issue #152).
+        // Gated on ready, as the receive side is in HandleSignalAsync.
         if (_module is null || !IsAvailable || Unreachable.Contains(userId))
             return;
         await _module.InvokeVoidAsync("call", userId.ToString());
@@ -159,7 +159,7 @@ public sealed class PeerVoiceService : IAsyncDisposable, IDisposable
         }
         catch (Exception) when (kind != "hangup")
         {
-            // The server will not carry this signal (ADR 0026 step 5): mark the peer and drop
+            // The server will not carry this signal: mark the peer and drop
             // the link locally, without sending a hangup.
             Unreachable.Add(target);
             if (_module is not null)

@@ -1,6 +1,6 @@
 namespace AtcTrainer.Web.Client.Services;
 
-/// <summary>An ephemeral notification (issue #134).</summary>
+/// <summary>An ephemeral notification.</summary>
 public sealed record Toast(Guid Id, string Message, ToastKind Kind, string? Title = null);
 
 public interface IToastService
@@ -26,7 +26,7 @@ public interface IToastService
 
 /// <summary>
 /// Singleton rather than scoped: a toast raised from a task continuation after the circuit
-/// that spawned it has gone away still needs somewhere to live (see ISSUES.md #13).
+/// that spawned it has gone away still needs somewhere to live.
 ///
 /// Bounded by count: once more than <see cref="MaxVisible"/> are live, the oldest goes.
 /// </summary>

@@ -15,7 +15,7 @@ public class OwnershipChips : ComponentBase
     [Parameter] public string? OwnerOrganizationName { get; set; }
     [Parameter] public bool IsCurated { get; set; }
     /// <summary>
-    /// System-owned content that came from a user clone of a curated original (198). Passed
+    /// System-owned content that came from a user clone of a curated original. Passed
     /// through to the ownership badge so it reads "User clones" rather than "System".
     /// </summary>
     [Parameter] public bool IsCuratedClone { get; set; }

@@ -6,7 +6,7 @@ namespace AtcTrainer.Web.Client.Shared;
 
 /// <summary>
 /// A "start a session" link that swaps to a disabled, explained button while the learner is at a
-/// session cap (055) — so the button never lets them click through to a server rejection. A
+/// session cap — so the button never lets them click through to a server rejection. A
 /// component (rather than a markup partial) so the pages that use it keep their code-behind free
 /// of markup, per project convention.
 /// </summary>

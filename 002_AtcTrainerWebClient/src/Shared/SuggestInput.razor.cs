@@ -11,7 +11,7 @@ namespace AtcTrainer.Web.Client.Shared;
 /// possible value — carrier callsigns, value-only route endpoints — so your own text must
 /// never be blocked.
 /// Value carries exactly what is typed or picked (trimmed when the box loses focus): picking a
-/// suggestion is merely a convenience, exactly equivalent to typing that value by hand (057(a)).
+/// suggestion is merely a convenience, exactly equivalent to typing that value by hand.
 /// Additional attributes (class, style, id…) land on the inner text input — they may be
 /// written on the tag (<c>&lt;SuggestInput ... style="..." /&gt;</c>) or as a
 /// <c>[Parameter(CaptureUnmatchedValues = true)] Dictionary&lt;string, object&gt;</c> capture.

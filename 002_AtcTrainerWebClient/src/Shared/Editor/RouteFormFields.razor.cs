@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace AtcTrainer.Web.Client.Shared.Editor;
 
-/// <summary>The shared metadata + legs block of the inline brief / approach / departure-routes editors (UX-10).</summary>
+/// <summary>The shared metadata + legs block of the inline brief / approach / departure-routes editors.</summary>
 public class RouteFormFields : ComponentBase
 {
     [Parameter, EditorRequired] public RouteFormModel Form { get; set; } = new();
@@ -23,7 +23,7 @@ public class RouteFormFields : ComponentBase
     [Parameter] public EventCallback OnPreviewChanged { get; set; }
 
     [Parameter] public EventCallback<int> OnAddLeg { get; set; }
-    /// <summary>Removes the leg at this zero-based index (UX-10).</summary>
+    /// <summary>Removes the leg at this zero-based index.</summary>
     [Parameter] public EventCallback<int> OnRemoveLeg { get; set; }
 
     /// <summary>
@@ -406,7 +406,7 @@ public class RouteFormFields : ComponentBase
     private Task PreviewChangedAsync() => OnPreviewChanged.InvokeAsync();
 
     /// <summary>Runs when a level-restriction field changes - keeps the canonical grammar text in sync
-    /// with the structured value before recomputing the preview (UX-13a/b).</summary>
+    /// with the structured value before recomputing the preview.</summary>
     private async Task ConstraintChangedAsync(RouteLegFormModel leg, bool isAltitude)
     {
         var constraint = isAltitude ? leg.Altitude : leg.Speed;

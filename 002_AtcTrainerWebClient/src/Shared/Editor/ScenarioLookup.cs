@@ -6,7 +6,7 @@ using AtcTrainer.Contracts.Routes;
 namespace AtcTrainer.Web.Client.Shared.Editor;
 
 /// <summary>
-/// The "pick from a list, don't type a UUID" rule (#246): the small set of cross-resource
+/// The "pick from a list, don't type a UUID" rule: the small set of cross-resource
 /// lookups scenario-builder pickers need, derived from the same cached loads the scenario
 /// editor already does for every other picker — so there is never a separate "fetch routes
 /// for this scenario's area" round trip per form.
@@ -62,7 +62,7 @@ public sealed class ScenarioLookup
 		return ats?.FirstOrDefault((RouteDto r) => Guid.TryParse(routeIdStr, out Guid routeId) && r.Id == routeId)?.RouteType;
 	}
 
-	/// <summary>The <see cref="FlowType"/> values that make sense for the route <paramref name="routeIdStr"/> names (#253) — <see cref="RouteType.Departure"/> → just <see cref="FlowType.Departure"/>, <see cref="RouteType.Arrival"/> → just <see cref="FlowType.Arrival"/>, <see cref="RouteType.Crossing"/> → <see cref="FlowType.CivilCrossing"/>/<see cref="FlowType.MilitaryCrossing"/>. Any other route type, or no recognised route (blank/stale) → every flow type is on offer.</summary>
+	/// <summary>The <see cref="FlowType"/> values that make sense for the route <paramref name="routeIdStr"/> names — <see cref="RouteType.Departure"/> → just <see cref="FlowType.Departure"/>, <see cref="RouteType.Arrival"/> → just <see cref="FlowType.Arrival"/>, <see cref="RouteType.Crossing"/> → <see cref="FlowType.CivilCrossing"/>/<see cref="FlowType.MilitaryCrossing"/>. Any other route type, or no recognised route (blank/stale) → every flow type is on offer.</summary>
 	public List<FlowType> FlowTypesFor(string routeIdStr)
 	{
 		switch (RouteTypeFor(routeIdStr))
@@ -158,7 +158,7 @@ public sealed class ScenarioLookup
 		return !(atv ?? Array.Empty<AtcTrainer.Contracts.Airlines.AirlineDto>()).Any((AtcTrainer.Contracts.Airlines.AirlineDto a) => form.AirlineIds.Contains(a.Id.ToString()) && a.Category == AirlineCategory.Military);
 	}
 
-	/// <summary>Editor-local soft warnings over a ScenarioFormModel's ScheduledEvents — derived off the same already-cached loads every other picker here uses, and deliberately *not* hard validation. (#248.)</summary>
+	/// <summary>Editor-local soft warnings over a ScenarioFormModel's ScheduledEvents — derived off the same already-cached loads every other picker here uses, and deliberately *not* hard validation.</summary>
 	public List<string> ScheduledEventWarnings(ScenarioFormModel form)
 	{
 		List<string> warnings = new List<string>();

@@ -66,7 +66,7 @@ public sealed class WorldEditorApi : ApiClientBase, IWorldEditorApi
   public Task<GroundLayoutDto?> GetGroundLayoutAsync(Guid id, CancellationToken ct = default)
     => GetAsync<GroundLayoutDto>($"api/ground-layouts/{id}", ct);
 
-  /// <summary>Parse a pasted SURF dump into a draft ground layout.</summary>
+  /// <summary>Parse pasted apt.dat text into a draft ground layout.</summary>
   public Task<HttpResponseMessage> ImportGroundLayoutAsync<TRequest>(TRequest request, CancellationToken ct = default)
     => PostAsync("api/ground-layouts/import", request, ct);
 

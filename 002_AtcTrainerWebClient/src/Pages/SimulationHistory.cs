@@ -165,7 +165,7 @@ public class SimulationHistory : ComponentBase, IDisposable
                     builder.OpenElement(78, "button");
                     builder.AddAttribute(79, "type", "button");
                     builder.AddAttribute(80, "class", "btn btn-sm btn-danger");
-                    builder.AddAttribute(81, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteSessionAsync(s)));
+                    builder.AddAttribute(81, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RequestDeleteSession(s)));
                     builder.AddContent(82, "Delete");
                     builder.CloseElement();
                     builder.CloseElement();
@@ -391,9 +391,9 @@ public class SimulationHistory : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Despite the name, this only marks the row. Nothing is sent until the dialog confirms.
+    /// Only marks the row. Nothing is sent until the dialog confirms.
     /// </summary>
-    private void DeleteSessionAsync(SessionSummaryDto s) => pendingDelete = s;
+    private void RequestDeleteSession(SessionSummaryDto s) => pendingDelete = s;
 
     private async Task ConfirmDeleteSessionAsync()
     {

@@ -393,7 +393,7 @@ public partial class Assignments : IDisposable
 
     private AssignmentDto? pendingDelete;
 
-    private void DeleteAsync(AssignmentDto a)
+    private void RequestDelete(AssignmentDto a)
     {
         pendingDelete = a;
     }

@@ -375,7 +375,7 @@ public class Curricula : ComponentBase, IDisposable
         builder.AddMarkupContent(157, "\n");
         builder.OpenElement(158, "button");
         builder.AddAttribute(159, "class", "btn btn-danger");
-        builder.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteAsync(c)));
+        builder.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RequestDelete(c)));
         builder.AddContent(161, "Delete");
         builder.CloseElement();
         builder.CloseElement();
@@ -738,10 +738,9 @@ public class Curricula : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Despite its name, this only opens the confirmation dialog. The request itself is sent from
-    /// ConfirmDeleteAsync.
+    /// Only opens the confirmation dialog. The request itself is sent from ConfirmDeleteAsync.
     /// </summary>
-    private void DeleteAsync(CurriculumDto c)
+    private void RequestDelete(CurriculumDto c)
     {
         pendingDelete = c;
     }

@@ -97,8 +97,8 @@ public static class LibraryRoutes
         var g = api.MapGroup("library/" + k.Route);
 
         // The tab's items: curated (not clones) or published.
-        IEnumerable<TDto> Tab(StubStore s, bool cur) => k.Items.Values
-            .Where(d => cur ? curated(d) && !s.ClonedFrom.ContainsKey(idOf(d)) : s.Published.Contains(idOf(d)));
+        IEnumerable<TDto> Tab(StubStore s, bool curatedTab) => k.Items.Values
+            .Where(d => curatedTab ? curated(d) && !s.ClonedFrom.ContainsKey(idOf(d)) : s.Published.Contains(idOf(d)));
 
         LibraryInfo Info(StubStore s, TDto d, StubUser user)
         {
@@ -119,14 +119,14 @@ public static class LibraryRoutes
             return f;
         }
 
-        IResult Page(bool cur, HttpContext ctx, ClaimsPrincipal p, StubStore s)
+        IResult Page(bool curatedTab, HttpContext ctx, ClaimsPrincipal p, StubStore s)
         {
             var query = ctx.Request.Query;
             lock (s.Gate)
             {
                 var user = s.CurrentUser(p)!;
                 var q = query["q"].ToString().Trim();
-                var rows = Tab(s, cur)
+                var rows = Tab(s, curatedTab)
                     .Where(d => q.Length == 0 || text(d).Contains(q, StringComparison.OrdinalIgnoreCase))
                     .Where(d => AllFacets(s, d, user).All(f => query[f.Key].Count == 0 ||
                         query[f.Key].Any(v => string.Equals(v, f.Value, StringComparison.OrdinalIgnoreCase))))

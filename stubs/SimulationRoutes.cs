@@ -25,9 +25,9 @@ public static class SimulationRoutes
                 if (s.Live.OfCode(request.Code ?? "") is not { } live) return Results.NotFound();
                 var host = s.Users.FirstOrDefault(u => u.Id == live.OwnerId)?.DisplayName ?? "";
                 var banned = live.Banned.Contains(me!.Id) || s.Blocks.Any(b => b.BlockerId == live.OwnerId && b.BlockedId == me.Id);
-                var audience = live.Audience != JoinAudience.Anyone && me.OrganizationId != live.OwnerOrganizationId;
-                var blocked = banned ? "The host blocked you from this session."
-                    : audience ? "This session is limited to the host's organization."
+                var outsideAudience = live.Audience != JoinAudience.Anyone && me.OrganizationId != live.OwnerOrganizationId;
+                var blockedReason = banned ? "The host blocked you from this session."
+                    : outsideAudience ? "This session is limited to the host's organization."
                     : live.Policy == JoinPolicy.Locked ? "This session is not taking new people." : "";
                 var flows = live.Scenario.Flows;
                 return Results.Ok(new SessionPreviewDto(host, live.Scenario.Name, live.Scenario.AreaName, (int)live.SimTime, !live.Running,
@@ -35,7 +35,7 @@ public static class SimulationRoutes
                     new PreviewTrafficDto(flows.Count(f => f.FlowType == FlowType.Arrival), flows.Count(f => f.FlowType == FlowType.Departure),
                         flows.Count(f => f.FlowType is FlowType.CivilCrossing or FlowType.MilitaryCrossing)),
                     LiveSession.SeatDefinitions.Select(d => new PreviewSeatDto(d.SeatName, d.Family, d.TelephonyName, live.Seats[d.SeatName] is not null)).ToList(),
-                    live.Policy, live.Record.AssignmentScenarioId is not null, blocked.Length == 0, blocked,
+                    live.Policy, live.Record.AssignmentScenarioId is not null, blockedReason.Length == 0, blockedReason,
                     Audience: live.Audience, AudienceLabel: live.Audience == JoinAudience.Anyone ? "Anyone with the code" : "The host's organization"));
             }
         });

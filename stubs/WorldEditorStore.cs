@@ -7,7 +7,7 @@
 //   Owners     — item id → owning user id, for every kind; an id absent here is built-in.
 //   Published  — ids of published items, for every kind (the library reads these).
 //   Curated    — ids of curated items (team content; only curators, i.e. admins here, may mark them).
-// ViewFor(kind, dto, user) gives the DTO as a given user sees it (CanEdit, CanPublish, IsPublished);
+// StampFor(id, viewer, version) gives what a given user sees of an item (CanEdit, CanPublish, IsPublished);
 // Kinds lists every kind with its route, resource kind and builder (used by WorldEditorRoutes).
 using System.Collections;
 using System.ComponentModel.DataAnnotations;

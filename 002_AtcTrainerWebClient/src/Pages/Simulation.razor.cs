@@ -126,11 +126,11 @@ public partial class Simulation : IDisposable
 
         // Both keys must be present to skip loading. If only one was persisted, both loads run
         // again, so the scenarios and the built-ins toggle always come from the same source.
-        if (ApplicationState.TryTakeFromJson<List<ScenarioDto>>("scenarios", out var s)
-            && ApplicationState.TryTakeFromJson<bool>("showBuiltIns", out var m))
+        if (ApplicationState.TryTakeFromJson<List<ScenarioDto>>("scenarios", out var restoredScenarios)
+            && ApplicationState.TryTakeFromJson<bool>("showBuiltIns", out var restoredShowBuiltIns))
         {
-            scenarios = s;
-            showBuiltIns = m;
+            scenarios = restoredScenarios;
+            showBuiltIns = restoredShowBuiltIns;
             return;
         }
 

@@ -147,14 +147,14 @@ public static class RouteRequirementsAnalyzer
         // Mean Earth radius in nautical miles; the inputs are degrees and are converted to radians
         // below.
         const double earthRadiusNm = 3440.065;
-        var orig1 = lat1 * Math.PI / 180.0;
-        var orig2 = lon1 * Math.PI / 180.0;
-        var dest1 = lat2 * Math.PI / 180.0;
-        var dest2 = lon2 * Math.PI / 180.0;
+        var lat1Rad = lat1 * Math.PI / 180.0;
+        var lon1Rad = lon1 * Math.PI / 180.0;
+        var lat2Rad = lat2 * Math.PI / 180.0;
+        var lon2Rad = lon2 * Math.PI / 180.0;
 
-        var diff1 = dest1 - orig1;
-        var diff2 = dest2 - orig2;
-        var a = Math.Pow(Math.Sin(diff1 / 2.0), 2) + (Math.Cos(orig1) * Math.Cos(dest1) * Math.Pow(Math.Sin(diff2 / 2.0), 2));
+        var dLatRad = lat2Rad - lat1Rad;
+        var dLonRad = lon2Rad - lon1Rad;
+        var a = Math.Pow(Math.Sin(dLatRad / 2.0), 2) + (Math.Cos(lat1Rad) * Math.Cos(lat2Rad) * Math.Pow(Math.Sin(dLonRad / 2.0), 2));
         // Atan2 form stays accurate for very short distances, such as FAF to threshold, where acos
         // would lose precision.
         var c = 2.0 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1.0 - a));

@@ -583,14 +583,14 @@ public class Curricula : ComponentBase, IDisposable
 
         // All three lists must be present and non-null to count as restored. If any one is not, the
         // method returns false and the caller reloads everything, including the admin check.
-        if (ApplicationState.TryTakeFromJson<List<CurriculumDto>>(nameof(curricula), out var dto) &&
-            ApplicationState.TryTakeFromJson<List<AssignmentDto>>(nameof(assignments), out var asg) &&
-            ApplicationState.TryTakeFromJson<List<AtcClassDto>>(nameof(classes), out var cls) &&
-            dto is not null && asg is not null && cls is not null)
+        if (ApplicationState.TryTakeFromJson<List<CurriculumDto>>(nameof(curricula), out var restoredCurricula) &&
+            ApplicationState.TryTakeFromJson<List<AssignmentDto>>(nameof(assignments), out var restoredAssignments) &&
+            ApplicationState.TryTakeFromJson<List<AtcClassDto>>(nameof(classes), out var restoredClasses) &&
+            restoredCurricula is not null && restoredAssignments is not null && restoredClasses is not null)
         {
-            curricula = dto;
-            assignments = asg;
-            classes = cls;
+            curricula = restoredCurricula;
+            assignments = restoredAssignments;
+            classes = restoredClasses;
             return true;
         }
 

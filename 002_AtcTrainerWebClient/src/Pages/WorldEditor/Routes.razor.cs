@@ -66,19 +66,19 @@ public partial class Routes : WorldEditorPageBase<RouteDto>
     {
         // Restoring is all-or-nothing: if any key is missing, false is returned and no field is
         // changed.
-        if (!TryTake("routes", out List<RouteDto>? targetList) ||
-            !TryTake("airports", out List<AirportDto>? targetAirports) ||
-            !TryTake("waypoints", out List<WaypointDto>? targetWaypoints) ||
-            !TryTake("areas", out List<AreaDto>? targetAreas) ||
-            !TryTake("defaultAreaId", out Guid? targetDefaultAreaId))
+        if (!TryTake("routes", out List<RouteDto>? restoredRoutes) ||
+            !TryTake("airports", out List<AirportDto>? restoredAirports) ||
+            !TryTake("waypoints", out List<WaypointDto>? restoredWaypoints) ||
+            !TryTake("areas", out List<AreaDto>? restoredAreas) ||
+            !TryTake("defaultAreaId", out Guid? restoredDefaultAreaId))
         {
             return false;
         }
-        routes = targetList;
-        airports = targetAirports;
-        waypoints = targetWaypoints;
-        areas = targetAreas;
-        defaultAreaId = targetDefaultAreaId;
+        routes = restoredRoutes;
+        airports = restoredAirports;
+        waypoints = restoredWaypoints;
+        areas = restoredAreas;
+        defaultAreaId = restoredDefaultAreaId;
 
         return true;
     }

@@ -315,8 +315,8 @@ public sealed class GroundEditSession : IAsyncDisposable
     {
         if (radar is null || !CanvasReady) return;
         // Each pan step is 15% of the current range, so at 2 nm one step moves 0.3 nm.
-        var span = RangeNm * 0.15;
-        await radar.Radar.InvokeVoidAsync("panBy", Canvas, step.x * span, step.y * span);
+        var panNm = RangeNm * 0.15;
+        await radar.Radar.InvokeVoidAsync("panBy", Canvas, step.x * panNm, step.y * panNm);
     }
 
     public async Task ResetViewAsync()

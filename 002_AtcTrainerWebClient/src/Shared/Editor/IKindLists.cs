@@ -34,7 +34,7 @@ public interface IKindLists
     bool HasFacets(bool curated);
 
     /// <summary>This kind's loaded distinct values for one facet label.</summary>
-    List<(string Value, string Count)> FacetOptions(bool curated, string facet);
+    List<(string Value, string Label)> FacetOptions(bool curated, string facet);
 
 
     /// <summary>Saves the lists to <paramref name="state"/> under <paramref name="key"/>.</summary>

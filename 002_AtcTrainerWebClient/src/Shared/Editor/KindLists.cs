@@ -71,7 +71,7 @@ public sealed class KindLists<T>(string segment, Func<T, string?> publishedBy) :
     /// The values of one facet for that kind, each offered under its own value — empty until the kind's facets have
     /// loaded or when the facet is unknown.
     /// </summary>
-    public List<(string Value, string Count)> FacetOptions(bool curated, string facet) =>
+    public List<(string Value, string Label)> FacetOptions(bool curated, string facet) =>
         (curated ? CuratedFacets : PublishedFacets)?.Facets.GetValueOrDefault(facet)
             ?.Select(v => (v.Value, v.Value)).ToList()
         ?? [];

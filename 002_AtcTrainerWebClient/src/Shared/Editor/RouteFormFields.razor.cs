@@ -161,11 +161,11 @@ public class RouteFormFields : ComponentBase
                         options.AddMarkupContent(89, "<option value>— none —</option>");
                         // EditingId is passed so the lookup can take the route being edited into
                         // account when listing candidates.
-                        foreach (var approach in Lookup.GoAroundRoutes(Form.AreaId, EditingId))
+                        foreach (var goAroundRoute in Lookup.GoAroundRoutes(Form.AreaId, EditingId))
                         {
                             options.OpenElement(90, "option");
-                            options.AddAttribute(91, "value", approach.Id);
-                            options.AddContent(92, approach.Name);
+                            options.AddAttribute(91, "value", goAroundRoute.Id);
+                            options.AddContent(92, goAroundRoute.Name);
                             options.CloseElement();
                         }
                     })));

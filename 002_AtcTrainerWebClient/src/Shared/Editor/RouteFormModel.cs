@@ -102,8 +102,8 @@ public sealed class RouteFormModel : IOwnershipFlags
                     l.Speed?.MaxValue);
             }).ToList(),
             MakeCurated,
-            Guid.TryParse(GoAroundRouteId, out var garId) ? garId : null,
-            Guid.TryParse(AirportId, out var apId) ? apId : null);
+            Guid.TryParse(GoAroundRouteId, out var goAroundRouteId) ? goAroundRouteId : null,
+            Guid.TryParse(AirportId, out var airportId) ? airportId : null);
     }
 }
 

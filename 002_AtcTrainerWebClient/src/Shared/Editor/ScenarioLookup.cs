@@ -13,34 +13,34 @@ namespace AtcTrainer.Web.Client.Shared.Editor;
 /// </summary>
 public sealed class ScenarioLookup
 {
-	private IReadOnlyList<RouteDto> ats;
+	private IReadOnlyList<RouteDto> routes;
 
-	private IReadOnlyList<RegionDto> att;
+	private IReadOnlyList<RegionDto> regions;
 
-	private IReadOnlyList<AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto> atu;
+	private IReadOnlyList<AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto> aircraftTypes;
 
-	private IReadOnlyList<AtcTrainer.Contracts.Airlines.AirlineDto> atv;
+	private IReadOnlyList<AtcTrainer.Contracts.Airlines.AirlineDto> airlines;
 
 	/// <summary>Hands the same already-loaded collections every other picker uses — the caller owns the cache; this never refetches on its own.</summary>
 	public ScenarioLookup(IReadOnlyList<RouteDto> routes, IReadOnlyList<RegionDto> regions, IReadOnlyList<AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto> aircraftTypes, IReadOnlyList<AtcTrainer.Contracts.Airlines.AirlineDto> airlines)
 	{
-		ats = routes;
-		att = regions;
-		atu = aircraftTypes;
-		atv = airlines;
+		this.routes = routes;
+		this.regions = regions;
+		this.aircraftTypes = aircraftTypes;
+		this.airlines = airlines;
 	}
 
 	/// <summary>Every known aircraft type — the whole catalogue, not filtered to anything.</summary>
-	public IReadOnlyList<AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto> AircraftTypes => atu ?? Array.Empty<AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto>();
+	public IReadOnlyList<AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto> AircraftTypes => aircraftTypes ?? Array.Empty<AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto>();
 
 	/// <summary>Every route belonging to <paramref name="areaId"/>.</summary>
-	public List<RouteDto> RoutesFor(Guid areaId) => ats?.Where((RouteDto r) => r.AreaId == areaId).ToList() ?? new List<RouteDto>();
+	public List<RouteDto> RoutesFor(Guid areaId) => routes?.Where((RouteDto r) => r.AreaId == areaId).ToList() ?? new List<RouteDto>();
 
 	/// <summary>Just the APPROACH-type routes of <paramref name="areaId"/>. Ordered same as <see cref="RoutesFor"/> — nothing here re-sorts.</summary>
 	public List<RouteDto> ApproachRoutesFor(Guid areaId) => RoutesFor(areaId).Where((RouteDto r) => r.RouteType == RouteType.Approach).ToList();
 
 	/// <summary>All regions of <paramref name="areaId"/> as <c>(value, display)</c> option pairs — "(&lt;position family&gt;) &lt;region name&gt;", value = the region id. Family only, not the specific sub-type.</summary>
-	public List<(string Value, string Display)> RegionOptions(Guid areaId) => (att == null ? Array.Empty<RegionDto>() : att.Where((RegionDto r) => r.AreaId == areaId)).Select((RegionDto r) => (Value: r.Id.ToString(), Display: "(" + FamilyAbbreviation(r.OwnerPosition) + ") " + r.Name)).ToList();
+	public List<(string Value, string Display)> RegionOptions(Guid areaId) => (regions == null ? Array.Empty<RegionDto>() : regions.Where((RegionDto r) => r.AreaId == areaId)).Select((RegionDto r) => (Value: r.Id.ToString(), Display: "(" + FamilyAbbreviation(r.OwnerPosition) + ") " + r.Name)).ToList();
 
 	/// <summary>
 	/// Unlisted positions fall back to the enum name, so a new position type still gets a label.
@@ -59,7 +59,7 @@ public sealed class ScenarioLookup
 	{
 		// The id is parsed again inside the lambda for every route; an unparsable id matches
 		// nothing and yields null.
-		return ats?.FirstOrDefault((RouteDto r) => Guid.TryParse(routeIdStr, out Guid routeId) && r.Id == routeId)?.RouteType;
+		return routes?.FirstOrDefault((RouteDto r) => Guid.TryParse(routeIdStr, out Guid routeId) && r.Id == routeId)?.RouteType;
 	}
 
 	/// <summary>The <see cref="FlowType"/> values that make sense for the route <paramref name="routeIdStr"/> names — <see cref="RouteType.Departure"/> → just <see cref="FlowType.Departure"/>, <see cref="RouteType.Arrival"/> → just <see cref="FlowType.Arrival"/>, <see cref="RouteType.Crossing"/> → <see cref="FlowType.CivilCrossing"/>/<see cref="FlowType.MilitaryCrossing"/>. Any other route type, or no recognised route (blank/stale) → every flow type is on offer.</summary>
@@ -86,8 +86,7 @@ public sealed class ScenarioLookup
 		Guid routeId;
 		// A non-GUID route id short-circuits to null before the list is scanned, so it is handled
 		// the same as an unknown route.
-		RouteDto rt = ((!Guid.TryParse(flow.RouteId, out routeId)) ? null : ats?.FirstOrDefault((RouteDto r) => r.Id == routeId));
-		SpawnFlowFormModel spawnFlowFormModel = flow;
+		RouteDto rt = ((!Guid.TryParse(flow.RouteId, out routeId)) ? null : routes?.FirstOrDefault((RouteDto r) => r.Id == routeId));
 		FlowType flowType;
 		switch (rt?.RouteType)
 		{
@@ -109,7 +108,7 @@ public sealed class ScenarioLookup
 			flowType = flow.FlowType;
 			break;
 		}
-		spawnFlowFormModel.FlowType = flowType;
+		flow.FlowType = flowType;
 		// A null route also differs from ARRIVAL, so an unknown route clears the continuation as
 		// well.
 		if (rt?.RouteType != RouteType.Arrival)
@@ -122,7 +121,7 @@ public sealed class ScenarioLookup
 	public void OnScheduledEventRouteChanged(ScheduledEventFormModel evt)
 	{
 		Guid routeId;
-		RouteDto rt = ((!Guid.TryParse(evt.RouteId, out routeId)) ? null : ats?.FirstOrDefault((RouteDto r) => r.Id == routeId));
+		RouteDto rt = ((!Guid.TryParse(evt.RouteId, out routeId)) ? null : routes?.FirstOrDefault((RouteDto r) => r.Id == routeId));
 		if (rt == null || rt.RouteType != RouteType.Arrival)
 		{
 			evt.ContinuationRouteId = "";
@@ -155,7 +154,7 @@ public sealed class ScenarioLookup
 		}
 		// Matches on the airline id's string form, so AirlineIds entries must be in
 		// Guid.ToString() form to count.
-		return !(atv ?? Array.Empty<AtcTrainer.Contracts.Airlines.AirlineDto>()).Any((AtcTrainer.Contracts.Airlines.AirlineDto a) => form.AirlineIds.Contains(a.Id.ToString()) && a.Category == AirlineCategory.Military);
+		return !(airlines ?? Array.Empty<AtcTrainer.Contracts.Airlines.AirlineDto>()).Any((AtcTrainer.Contracts.Airlines.AirlineDto a) => form.AirlineIds.Contains(a.Id.ToString()) && a.Category == AirlineCategory.Military);
 	}
 
 	/// <summary>Editor-local soft warnings over a ScenarioFormModel's ScheduledEvents — derived off the same already-cached loads every other picker here uses, and deliberately *not* hard validation.</summary>
@@ -181,13 +180,13 @@ public sealed class ScenarioLookup
 		}
 		// Events with no aircraft type are skipped; the comparison is by exact string against the
 		// scenario's selected ids.
-		foreach (ScheduledEventFormModel evt2 in form.ScheduledEvents.Where((ScheduledEventFormModel e) => !string.IsNullOrEmpty(e.AircraftTypeId) && !form.AircraftTypeIds.Contains(e.AircraftTypeId)))
+		foreach (ScheduledEventFormModel evt in form.ScheduledEvents.Where((ScheduledEventFormModel e) => !string.IsNullOrEmpty(e.AircraftTypeId) && !form.AircraftTypeIds.Contains(e.AircraftTypeId)))
 		{
-			AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto aircraftTypeDto = atu?.FirstOrDefault((AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto t) => t.Id.ToString() == evt2.AircraftTypeId);
+			AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto aircraftTypeDto = aircraftTypes?.FirstOrDefault((AtcTrainer.Contracts.AircraftTypes.AircraftTypeDto t) => t.Id.ToString() == evt.AircraftTypeId);
 			// A type id missing from the cached catalogue still raises the warning, shown with "?"
 			// as its code.
 			string aircraftTypeCode = aircraftTypeDto?.Code ?? "?";
-			warnings.Add($"A scripted spawn at {evt2.TimeText} uses aircraft type {aircraftTypeCode}, which isn't in this scenario's own Aircraft types selection above — probably not intended.");
+			warnings.Add($"A scripted spawn at {evt.TimeText} uses aircraft type {aircraftTypeCode}, which isn't in this scenario's own Aircraft types selection above — probably not intended.");
 		}
 		return warnings;
 	}

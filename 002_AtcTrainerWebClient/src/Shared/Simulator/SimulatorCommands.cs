@@ -13,7 +13,7 @@ namespace AtcTrainer.Web.Client.Shared.Simulator;
 /// </summary>
 public sealed class SimulatorCommands
 {
-    private const double MaxFlightLevel = 60000d;
+    private const double MaxAltitudeFt = 60000d;
 
     private readonly SimulatorUiState _state;
     private Guid? _runwayId;
@@ -216,7 +216,7 @@ public sealed class SimulatorCommands
                 // The altitude cap applies to the raw entry in feet, so any shorthand figure below
                 // it also passes here; whether the figure converts to feet is checked only at send
                 // time.
-                if (v > MaxFlightLevel) return (false, $"Altitude max {MaxFlightLevel:0} ft");
+                if (v > MaxAltitudeFt) return (false, $"Altitude max {MaxAltitudeFt:0} ft");
                 break;
             case "HDG":
                 // 360 is accepted along with 0.

@@ -85,8 +85,8 @@ public sealed class SimulatorRadar
         if (_state.RadarModule is null) return;
         // Each pan moves 15% of the current range, e.g. 4.5 nm per step at 30 nm, so panning
         // scales with zoom.
-        var dHeading = _state.RangeNm * 0.15;
-        await _state.RadarModule.InvokeVoidAsync("panBy", _state.CanvasElement, dLon * dHeading, dLat * dHeading);
+        var panNm = _state.RangeNm * 0.15;
+        await _state.RadarModule.InvokeVoidAsync("panBy", _state.CanvasElement, dLon * panNm, dLat * panNm);
     }
 
     public async Task SetToolAsync(string tool)

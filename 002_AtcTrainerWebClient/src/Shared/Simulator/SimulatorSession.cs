@@ -30,11 +30,11 @@ public sealed class SimulatorSession
     // The guard a command checks before it reaches the hub.
     private enum Guard { None, Rules, Atis, Moderate }
 
-    private readonly SimulatorUiState _s;
+    private readonly SimulatorUiState _state;
 
     public SimulatorSession(SimulatorUiState state)
     {
-        _s = state;
+        _state = state;
     }
 
     // ---------------- shared plumbing ----------------
@@ -48,7 +48,7 @@ public sealed class SimulatorSession
     {
         // A missing hub returns false without setting CommandError, so the user sees no message in
         // that case.
-        var hub = _s.Hub;
+        var hub = _state.Hub;
         if (hub is null)
             return false;
 
@@ -57,10 +57,10 @@ public sealed class SimulatorSession
         // set the session rules.
         var refusal = guard switch
         {
-            Guard.Rules when !_s.CanSetRules => _s.RulesDeniedReason,
-            Guard.Atis when !_s.CanControlAtis =>
+            Guard.Rules when !_state.CanSetRules => _state.RulesDeniedReason,
+            Guard.Atis when !_state.CanControlAtis =>
                 "Only the host or a seated controller can change the ATIS. Take a seat in the Controller menu first.",
-            Guard.Moderate when !_s.CanModerate => "Only the host or a supervisor can manage who is in the session.",
+            Guard.Moderate when !_state.CanModerate => "Only the host or a supervisor can manage who is in the session.",
             _ => null
         };
         if (refusal is not null)
@@ -98,12 +98,12 @@ public sealed class SimulatorSession
     {
         // Unlike RunAsync, a missing hub here returns the not-connected message, because callers
         // of TryAsync show whatever string comes back.
-        var hub = _s.Hub;
+        var hub = _state.Hub;
         if (hub is null)
             return NotConnectedMessage;
         // Only Guard.Moderate is enforced here. Any other guard passed to TryAsync skips the
         // permission check and goes straight to the connection check.
-        if (guard == Guard.Moderate && !_s.CanModerate)
+        if (guard == Guard.Moderate && !_state.CanModerate)
             return "Only the host or a supervisor can manage who is in the session.";
         if (hub.State != HubConnectionState.Connected)
             return NotConnectedMessage;
@@ -127,8 +127,8 @@ public sealed class SimulatorSession
     {
         // CommandError holds only the latest failure, and each new failure overwrites the previous
         // message.
-        _s.CommandError = message;
-        _s.NotifyChanged();
+        _state.CommandError = message;
+        _state.NotifyChanged();
     }
 
     /// <summary>
@@ -139,10 +139,10 @@ public sealed class SimulatorSession
     {
         // The new view is applied to the live session before the write, so the screen updates even
         // if saving is slow.
-        var updated = apply(_s.Sim.View);
-        _s.Sim.SetView(updated);
-        if (_s.ViewStore is not null)
-            await _s.ViewStore.SaveAsync(_s.MyUserId, updated);
+        var updated = apply(_state.Sim.View);
+        _state.Sim.SetView(updated);
+        if (_state.ViewStore is not null)
+            await _state.ViewStore.SaveAsync(_state.MyUserId, updated);
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ public sealed class SimulatorSession
     public async Task TogglePositionAsync(string position) => await RunAsync(async hub =>
     {
         // Release when you already hold this seat; otherwise take it.
-        if (_s.Sim.Seats.GetValueOrDefault(position) is { } occupant && occupant == _s.MyUserId)
+        if (_state.Sim.Seats.GetValueOrDefault(position) is { } occupant && occupant == _state.MyUserId)
             await hub.InvokeAsync("ReleasePosition", position);
         else
             if (!await hub.InvokeAsync<bool>("TakePosition", position))
@@ -177,10 +177,10 @@ public sealed class SimulatorSession
     /// Starts or pauses the running clock; refused unless you may set the session rules.
     /// </summary>
     public Task TogglePlayPauseAsync() =>
-        RunAsync(hub => hub.InvokeAsync("SetRunning", !_s.Sim.IsRunning));
+        RunAsync(hub => hub.InvokeAsync("SetRunning", !_state.Sim.IsRunning));
 
     private Task UpdateSettingsAsync(Func<SessionSettingsDto, SessionSettingsDto> apply) =>
-        RunAsync(hub => hub.InvokeAsync("UpdateSessionSettings", apply(_s.Sim.Settings)));
+        RunAsync(hub => hub.InvokeAsync("UpdateSessionSettings", apply(_state.Sim.Settings)));
 
     public Task OnAllowMultiSeatChangedAsync(ChangeEventArgs e)
     {
@@ -344,7 +344,7 @@ public sealed class SimulatorSession
         {
             // The whole config is sent, built from the current local snapshot with the one value
             // changed by the caller's apply function.
-            await hub.InvokeAsync("UpdateSimConfig", apply(_s.Sim.Config, value));
+            await hub.InvokeAsync("UpdateSimConfig", apply(_state.Sim.Config, value));
         });
     }
 
@@ -358,13 +358,13 @@ public sealed class SimulatorSession
                 System.Globalization.CultureInfo.InvariantCulture, out var value))
             return Task.CompletedTask;
 
-        return RunAsync(hub => hub.InvokeAsync("UpdateSimConfig", apply(_s.Sim.Config, value)));
+        return RunAsync(hub => hub.InvokeAsync("UpdateSimConfig", apply(_state.Sim.Config, value)));
     }
 
     public Task UpdateConfigBoolAsync(ChangeEventArgs e, Func<SimConfigDto, bool, SimConfigDto> apply)
     {
         var value = e.Value is bool b && b;
-        return RunAsync(hub => hub.InvokeAsync("UpdateSimConfig", apply(_s.Sim.Config, value)));
+        return RunAsync(hub => hub.InvokeAsync("UpdateSimConfig", apply(_state.Sim.Config, value)));
     }
 
     // ---------------- session ----------------
@@ -377,12 +377,12 @@ public sealed class SimulatorSession
     {
         // EndingSession acts as the re-entry flag, so a second press during the await returns at
         // once. A missing hub also returns silently.
-        if (_s.Hub is null || _s.EndingSession)
+        if (_state.Hub is null || _state.EndingSession)
             return;
 
         // The host check comes after the re-entry check, so repeated presses during an end in
         // progress never show this message.
-        if (!_s.CanEndSession)
+        if (!_state.CanEndSession)
         {
             Fail("Only the host can end this session.");
             return;
@@ -390,26 +390,26 @@ public sealed class SimulatorSession
 
         // The flag is set before the await so a second press is ignored while the server finalises
         // the replay.
-        _s.EndingSession = true;
+        _state.EndingSession = true;
         // An earlier error is cleared so that a stale message is not shown while ending.
-        _s.CommandError = null;
+        _state.CommandError = null;
 
         try
         {
             // EndSessionAsync throws when the server refuses, so reaching here means the session ended.
-            if (await _s.Sim.EndSessionAsync() is { } replayId)
+            if (await _state.Sim.EndSessionAsync() is { } replayId)
                 nav.NavigateTo($"/replay/{replayId}");
         }
         catch (Exception ex)
         {
-            _s.CommandError = SimulatorUiState.ExtractServerErrorMessage(ex);
+            _state.CommandError = SimulatorUiState.ExtractServerErrorMessage(ex);
             // The flag is reset only on failure, which lets the host try again. On success it
             // stays set as the page navigates away.
-            _s.EndingSession = false;
+            _state.EndingSession = false;
         }
 
         // Notify on both paths so the screen reflects either the cleared error and ending state or
         // the new error message.
-        _s.NotifyChanged();
+        _state.NotifyChanged();
     }
 }

@@ -100,12 +100,12 @@ function vertsOf(shape) { return (shape.vertices ?? shape.Vertices ?? []).map(v 
 
 function drawRunways(ctx, p, list, color) {
     for (const r of list ?? []) {
-        const a = num(r.end1ThresholdLat ?? r.end1Lat), b = num(r.end1ThresholdLon ?? r.end1Lon);
-        const c = num(r.end2ThresholdLat ?? r.end2Lat), d = num(r.end2ThresholdLon ?? r.end2Lon);
-        if (a === null || b === null) { pointsOf(r).forEach(q => dot(ctx, p, q, color, q.name)); continue; }
-        if (c !== null && d !== null) line(ctx, p, [{ lat: a, lon: b }, { lat: c, lon: d }], false, color, 3);
-        dot(ctx, p, { lat: a, lon: b }, color, r.end1Designator);
-        if (c !== null && d !== null) dot(ctx, p, { lat: c, lon: d }, color, r.end2Designator);
+        const lat1 = num(r.end1ThresholdLat ?? r.end1Lat), lon1 = num(r.end1ThresholdLon ?? r.end1Lon);
+        const lat2 = num(r.end2ThresholdLat ?? r.end2Lat), lon2 = num(r.end2ThresholdLon ?? r.end2Lon);
+        if (lat1 === null || lon1 === null) { pointsOf(r).forEach(q => dot(ctx, p, q, color, q.name)); continue; }
+        if (lat2 !== null && lon2 !== null) line(ctx, p, [{ lat: lat1, lon: lon1 }, { lat: lat2, lon: lon2 }], false, color, 3);
+        dot(ctx, p, { lat: lat1, lon: lon1 }, color, r.end1Designator);
+        if (lat2 !== null && lon2 !== null) dot(ctx, p, { lat: lat2, lon: lon2 }, color, r.end2Designator);
     }
 }
 

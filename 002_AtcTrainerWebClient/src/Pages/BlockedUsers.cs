@@ -189,11 +189,9 @@ public class BlockedUsers : ComponentBase, IDisposable
     loadError = null;
     try
     {
-      System.Collections.Generic.List<BlockedUserDto>? loaded =
-          await Account.GetBlockedUsersAsync(cts.Token);
       // A null body is shown as the empty state rather than leaving users null, which would keep
       // the loading skeleton on screen forever.
-      users = loaded ?? [];
+      users = await Account.GetBlockedUsersAsync(cts.Token) ?? [];
     }
     catch (OperationCanceledException) when (cts.IsCancellationRequested)
     {

@@ -232,11 +232,11 @@ public partial class LibraryPreviewMap : ComponentBase, IAsyncDisposable
             object? regionData = Region is { } reg
                 ? new
                 {
-                    shape = reg.Shape.ToString(),
+                    shape = reg.Shape,
                     colorHex = reg.ColorHex,
                     fillOpacityPercent = reg.FillOpacityPercent,
                     lineWidth = reg.LineWidth,
-                    lineStyle = reg.LineStyle.ToString(),
+                    lineStyle = reg.LineStyle,
                     centerLat = reg.CenterLat,
                     centerLon = reg.CenterLon,
                     radiusNm = reg.RadiusNm,

@@ -140,8 +140,7 @@ public partial class Assignments : IDisposable
             var scenariosTask = WorldClient.GetScenariosAsync();
             var ruleSetsTask = SessionsClient.GetRuleSetSummariesAsync();
 
-            var assignmentsResult = await assignmentsTask;
-            assignments = assignmentsResult;
+            assignments = await assignmentsTask;
             // Renders the assignment list as soon as it arrives, without waiting for scenarios and
             // rulesets. Until then ScenarioName shows "(unknown)" and the New button stays
             // disabled.

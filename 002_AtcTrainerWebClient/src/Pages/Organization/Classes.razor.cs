@@ -97,19 +97,15 @@ public class Classes : ComponentBase, IDisposable
 	{
 		get
 		{
-			var currentId = SelectedId;
-
 			// Without an id in the URL nothing is selected, even if a class was opened before.
-			if (currentId is not { } id)
+			if (SelectedId is not { } id)
 			{
 				return null;
 			}
 
-			var currentList = classes;
-
 			// Null while classes are still loading, or when the URL's id is not in the loaded
 			// list, for example a class from another organization or one just deleted.
-			return currentList?.FirstOrDefault(c => c.Id == id);
+			return classes?.FirstOrDefault(c => c.Id == id);
 		}
 	}
 

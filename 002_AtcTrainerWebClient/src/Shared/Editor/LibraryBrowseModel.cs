@@ -349,8 +349,7 @@ public sealed partial class LibraryBrowseModel
             {
                 // The status code becomes the fallback text when the response carries no readable
                 // problem message.
-                var msg = await ApiProblem.ReadMessageAsync(response, $"Update failed ({response.StatusCode}).");
-                this.CloneError = msg;
+                this.CloneError = await ApiProblem.ReadMessageAsync(response, $"Update failed ({response.StatusCode}).");
                 return;
             }
             this.toasts.Success($"Updated {label} to the latest curated version.");
@@ -418,7 +417,6 @@ public sealed partial class LibraryBrowseModel
     // Sorted, case-insensitively distinct non-blank options for a text field.
     private static List<(string Key, string Label)> DistinctOptions(IEnumerable<string> values)
         => values.Where(v => !string.IsNullOrWhiteSpace(v))
-            .Select(v => v)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(v => v, StringComparer.OrdinalIgnoreCase)
             .Select(v => (v, v))

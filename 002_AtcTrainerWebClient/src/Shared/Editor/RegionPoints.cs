@@ -85,10 +85,9 @@ public sealed class RegionPoints(
 
                 // End2 is used only when End2 is requested and both of its threshold coordinates
                 // are present; otherwise this falls back to End1.
-                var threshold = end == RunwayEnd.End2 && rw.End2ThresholdLat is { } lat && rw.End2ThresholdLon is { } lon
+                return end == RunwayEnd.End2 && rw.End2ThresholdLat is { } lat && rw.End2ThresholdLon is { } lon
                     ? (lat, lon)
                     : (rw.End1ThresholdLat, rw.End1ThresholdLon);
-                return threshold;
             }
             default:
                 return null;

@@ -152,13 +152,12 @@ public sealed class SimulatorSession
     {
         // Toggling removes the id when present and appends it otherwise. For example, toggling B
         // on [A, B] gives [A], and toggling C gives [A, B, C].
-        var updated = v with
+        return v with
         {
             ActiveRunwayIds = v.ActiveRunwayIds.Contains(runwayId)
                 ? v.ActiveRunwayIds.Where(id => id != runwayId).ToList()
                 : [.. v.ActiveRunwayIds, runwayId]
         };
-        return updated;
     });
 
     // ---------------- position ----------------

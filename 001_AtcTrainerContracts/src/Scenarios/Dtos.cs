@@ -4,9 +4,8 @@ using AtcTrainer.Contracts.Enums;
 namespace AtcTrainer.Contracts.Scenarios;
 
 /// <summary>
-/// Request to create or update a scenario. Each list is capped by MaxLength, and the constants in
-/// the body hold the same caps (100 linked ids, 50 flows, 2000 events), so a change to one must be
-/// matched in the other.
+/// Request to create or update a scenario. Each list is capped by MaxLength with the constants in
+/// the body (100 linked ids, 50 flows, 2000 events).
 /// </summary>
 public record UpsertScenarioRequest(
     Guid AreaId,
@@ -14,11 +13,11 @@ public record UpsertScenarioRequest(
     [property: Range(1, 1440)] int DurationMinutes,
     int? Seed,
     bool MakeBuiltIn,
-    [property: MaxLength(100)] List<Guid> AircraftTypeIds,
-    [property: MaxLength(100)] List<Guid> RegionIds,
-    [property: MaxLength(100)] List<Guid> AirlineIds,
-    [property: MaxLength(50)] List<UpsertSpawnFlowRequest> SpawnFlows,
-    [property: MaxLength(2000)] List<UpsertScheduledEventRequest> ScheduledEvents = null!,
+    [property: MaxLength(UpsertScenarioRequest.MaxLinkedIds)] List<Guid> AircraftTypeIds,
+    [property: MaxLength(UpsertScenarioRequest.MaxLinkedIds)] List<Guid> RegionIds,
+    [property: MaxLength(UpsertScenarioRequest.MaxLinkedIds)] List<Guid> AirlineIds,
+    [property: MaxLength(UpsertScenarioRequest.MaxSpawnFlows)] List<UpsertSpawnFlowRequest> SpawnFlows,
+    [property: MaxLength(UpsertScenarioRequest.MaxScheduledEvents)] List<UpsertScheduledEventRequest> ScheduledEvents = null!,
     bool MakeCurated = false)
 {
     public const int MaxSpawnFlows = 50;

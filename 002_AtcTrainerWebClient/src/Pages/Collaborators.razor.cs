@@ -12,8 +12,8 @@ namespace AtcTrainer.Web.Client.Pages;
 /// one of them or forgets everyone after a confirmation.</summary>
 public partial class Collaborators : ComponentBase, IDisposable
 {
-    [global::Microsoft.AspNetCore.Components.InjectAttribute] private IToastService Toasts { get; set; } = default!;
-    [global::Microsoft.AspNetCore.Components.InjectAttribute] private ICollaboratorsApi PeopleClient { get; set; } = default!;
+    [Inject] private IToastService Toasts { get; set; } = default!;
+    [Inject] private ICollaboratorsApi PeopleClient { get; set; } = default!;
 
     enum Choice { Forget, Block, ForgetAll }
 

@@ -189,6 +189,18 @@ public class SimulationRulesTests
         Assert.Equal("ABC123", sim.AskCode);
     }
 
+    [Fact]
+    public async Task A_host_that_failed_is_created_again_when_the_same_scenario_is_retried()
+    {
+        var hub = new RecordingHub((_, _) => throw new HubException("not_found|No such scenario."));
+        var sim = new ActiveSimulationService(null!, new HubFactory(hub));
+        var scenarioId = Guid.NewGuid();
+
+        for (var attempt = 0; attempt < 2; attempt++)
+            await Assert.ThrowsAsync<HubException>(() => sim.EnsureConnectedAsync(scenarioId, null, Guid.NewGuid()));
+        Assert.Equal(2, hub.Calls.Count(c => c.Method == "CreateSessionFromAssignment"));
+    }
+
     [Theory]
     [InlineData(PttState.Idle, true, "", "[SPACE] / HOLD — aircraft transmit")]
     [InlineData(PttState.Idle, false, "", "voice off — use the buttons")]

@@ -253,7 +253,9 @@ public class ActiveSimulationService
             // A capacity refusal is recorded so the rest of the app can show the service as full.
             if (CapacityText.IsFullRefusal(ex.Message))
                 capacityService?.NoteFull();
-            // On failure Hub stays set to the started connection; callers see the exception.
+            // On failure Hub stays set to the started connection; callers see the exception. The
+            // route id is dropped, so a retry for the same scenario creates the session again.
+            createdViaScenarioRouteId = null;
             throw;
         }
 

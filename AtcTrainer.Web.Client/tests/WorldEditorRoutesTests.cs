@@ -4,6 +4,7 @@ using AtcTrainer.Contracts.AircraftTypes;
 using AtcTrainer.Contracts.Airlines;
 using AtcTrainer.Contracts.Enums;
 using AtcTrainer.Contracts.Library;
+using AtcTrainer.Contracts.Routes;
 using AtcTrainer.Contracts.Scenarios;
 using AtcTrainer.Web.Client.Pages.WorldEditor;
 using AtcTrainer.Web.Client.Services;
@@ -91,6 +92,18 @@ public class WorldEditorRoutesTests(StubServer server) : IClassFixture<StubServe
         page.WaitForAssertion(() => Assert.Contains("Owned", page.FindAll("button").Select(b => b.TextContent)), Wait);
         var mine = await ctx.Services.GetRequiredService<IWorldEditorApi>().GetAirlinesAsync();
         Assert.Contains(mine!, a => a.IcaoCode == "SAS" && a.IsCuratedClone && a.OwnershipType == OwnershipType.User);
+    }
+
+    [Theory]
+    [InlineData(RouteType.Crossing, FlowType.MilitaryCrossing, FlowType.MilitaryCrossing)]
+    [InlineData(RouteType.Crossing, FlowType.Arrival, FlowType.CivilCrossing)]
+    [InlineData(RouteType.Departure, FlowType.MilitaryCrossing, FlowType.Departure)]
+    public void A_spawn_flow_keeps_a_flow_type_its_route_offers_when_the_routes_are_resynced(RouteType type, FlowType chosen, FlowType kept)
+    {
+        var route = new RouteDto(Guid.NewGuid(), Guid.Empty, "", "XING 1", type, null, null, "", OwnershipType.User, null, false, true, false, false, [], false, false);
+        var form = new ScenarioFormModel { SpawnFlows = [new SpawnFlowFormModel { RouteId = route.Id.ToString(), FlowType = chosen }] };
+        new ScenarioLookup([route], [], [], []).Resync(form);
+        Assert.Equal(kept, form.SpawnFlows.Single().FlowType);
     }
 
     [Theory]

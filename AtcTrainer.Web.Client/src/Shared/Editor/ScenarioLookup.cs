@@ -100,7 +100,8 @@ public sealed class ScenarioLookup
 			flowType = FlowType.Arrival;
 			break;
 		case RouteType.Crossing:
-			flowType = FlowType.CivilCrossing;
+			// Both crossing types suit a crossing route, so a military choice is kept.
+			flowType = flow.FlowType == FlowType.MilitaryCrossing ? FlowType.MilitaryCrossing : FlowType.CivilCrossing;
 			break;
 		default:
 			// An unrecognised or blank route keeps the user's current choice instead of resetting

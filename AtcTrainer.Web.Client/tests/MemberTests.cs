@@ -8,6 +8,7 @@ using AtcTrainer.Contracts.Notices;
 using AtcTrainer.Contracts.Tiers;
 using AtcTrainer.Stubs;
 using AtcTrainer.Web.Client.Pages;
+using AtcTrainer.Web.Client.Services;
 using AtcTrainer.Web.Client.Services.Api;
 using AtcTrainer.Web.Client.Shared;
 using AtcTrainer.Web.Client.Tutorial;
@@ -190,6 +191,15 @@ public class MemberTests(StubServer server) : IClassFixture<StubServer>
         await tutorial.PreviousAsync();
         Assert.Equal("b", tutorial.CurrentStep?.Key);
         Assert.True(tutorial.AwaitingManualAdvance);
+    }
+
+    [Fact]
+    public void The_approach_step_waits_for_the_seat_and_not_for_a_selected_aircraft()
+    {
+        var sim = new ActiveSimulationService(null!);
+        sim.SetSelectedAircraft("DLH4AB");
+        var step = TutorialContent.BuildSteps(false, false).Single(s => s.Key == "take-approach-seat");
+        Assert.False(step.IsComplete!(sim));
     }
 
     [Theory]

@@ -18,7 +18,7 @@ public static class TutorialContent
     /// <summary>
     /// Order matters here; the walkthrough runs top to bottom. The hands-on run from
     /// "host-tutorial-scenario" to "command-landed" depends on each earlier step's effect. Hosting
-    /// makes the session active, taking Approach selects a callsign, and FL is pressed before the
+    /// makes the session active, taking Approach fills its seat, and FL is pressed before the
     /// value is typed. Moving one of these steps before its predecessor would leave its IsComplete
     /// condition unreachable or already met. Steps with no Route stay on whatever page the previous
     /// step left open. That is why "world-editor-routes-filter-popout" must follow a step that
@@ -80,7 +80,7 @@ public static class TutorialContent
             "You're in the live session now. Open Controller and take Approach — this step won't "
             + "move on until you actually do.",
             Selector: "[data-tutorial-id='sim-controller-toggle']",
-            IsComplete: sim => sim.SelectedCallsign is not null,
+            IsComplete: sim => sim.Seats.GetValueOrDefault("Approach") is not null,
             OffsetX: 0, OffsetY: -3),
         new TutorialStep("notice-aircraft",
             "Say Hello",
